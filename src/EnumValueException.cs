@@ -1,0 +1,20 @@
+using System;
+
+/// <summary>
+/// Carries the ErrorKind code. The message shows it both formatted and by name.
+/// </summary>
+public sealed class EnumValueException : Exception
+{
+    private ErrorKind _errorKind;
+
+    public EnumValueException(ErrorKind errorKind)
+        : base(string.Concat(StringTable.day(-302984484), errorKind.ToString(StringTable.day(-302984497)), StringTable.day(-302984649), errorKind.ToString()))
+    {
+        _errorKind = errorKind;
+    }
+
+    public ErrorKind GetErrorCode()
+    {
+        return _errorKind;
+    }
+}

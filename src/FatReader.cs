@@ -1,0 +1,759 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+#pragma warning disable 169
+
+public sealed class FatReader : GraphProcessor<PooledRecord>
+{
+	delegate void EntryCallback( int offset, out Boolean stop );
+
+	private UInt32 firstDataSector;
+	private UInt32 dataOffset;
+	private BootSector bootSector;
+	private UInt32 clusterSize;
+	private UInt32 [] fatTable;
+	private UInt32 fatSize;
+	private UInt32 totalSectors;
+	private FatKind fatKind;
+	private UInt32 badCluster;
+	private UInt32 clusterMask;
+	private UInt32 nextIndex;
+	private ObjectPool<PooledRecord> pool = new ObjectPool<PooledRecord>();
+	private volatile Boolean finished;
+	private Int64 bytesRead;
+
+	public FatReader( ArchiveSource source )
+		: base( source )
+	{
+	}
+
+	protected override void BeginLoad( Action<Int32> reportSize, Action<PooledRecord> onItem )
+	{
+		reportSize( 131072 );
+
+		using( FileStream stream = AppServices.csb().aqi( ProcessorName() ) )
+		{
+			this.ParseVolume( stream, onItem );
+		}
+	}
+
+	public unsafe void ParseVolume( Stream stream, Action<PooledRecord> onItem )
+	{
+		const Int32 bufferSize = 65536;
+
+		Byte [] buffer = new Byte [ bufferSize ];
+		Int32 read = stream.Read( buffer, 0, buffer.Length );
+
+		if( read != buffer.Length )
+		{
+			throw new InvalidDataException( StringTable.day( -302977326 ) );
+		}
+
+		fixed( Byte * bufferPointer = buffer )
+		{
+			BootSector * sector = ( BootSector * ) bufferPointer;
+
+			this.bootSector = * sector;
+		}
+
+		if( this.bootSector.ewg == 0 || this.bootSector.ewh == 0 )
+		{
+			throw new InvalidDataException( StringTable.day( -302977326 ) );
+		}
+
+		this.clusterSize = (UInt32) this.bootSector.ewg * (UInt32) this.bootSector.ewh;
+		UInt32 rootDirSectors = ( (UInt32) (this.bootSector.ewk * 32 + (this.bootSector.ewg - 1)) )/ this.bootSector.ewg;
+
+		if( this.bootSector.ewm != 0 )
+		{
+			this.fatSize = this.bootSector.ewm;
+		}
+		else
+		{
+			this.fatSize = this.bootSector.ewo;
+		}
+
+		if( this.bootSector.ewl != 0 )
+		{
+			this.totalSectors = this.bootSector.ewl;
+		}
+		else
+		{
+			this.totalSectors = this.bootSector.ewn;
+		}
+
+		if( (Int64) this.bootSector.ewi + (Int64) this.bootSector.ewj * (Int64) this.fatSize + (Int64) rootDirSectors > (Int64) this.totalSectors )
+		{
+			throw new InvalidDataException( StringTable.day( -302977326 ) );
+		}
+
+		UInt32 clusterCount = ( ( this.totalSectors - ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize + rootDirSectors ) ) / this.bootSector.ewh );
+
+		if( clusterCount < 0xFF5 )
+		{
+			this.badCluster = 0xFF7U;
+			this.clusterMask = 0xFFFU;
+			this.fatKind = FatKind.Fat12;
+		}
+		else if( clusterCount < 0xFFF5 )
+		{
+			this.badCluster = 0xFFF7U;
+			this.clusterMask = 0xFFFFU;
+			this.fatKind = FatKind.Fat16;
+		}
+		else
+		{
+			this.badCluster = 0xFFFFFF7U;
+			this.clusterMask = 0xFFFFFFFU;
+			this.fatKind = FatKind.Fat32;
+		}
+
+		this.firstDataSector = this.bootSector.ewi + this.bootSector.ewj * this.fatSize + rootDirSectors;
+		this.dataOffset = this.bootSector.ewg * this.firstDataSector;
+
+		if( this.fatKind == FatKind.Fat32 && ( this.bootSector.ewp & 0x80 ) == 0x80 )
+		{
+			Byte activeFat = (Byte) ( this.bootSector.ewp & 0xF );
+
+			stream.Seek( this.bootSector.ewg * ( this.bootSector.ewi + activeFat * this.fatSize ), SeekOrigin.Begin );
+		}
+		else
+		{
+			stream.Seek( this.bootSector.ewg *
+				this.bootSector.ewi, SeekOrigin.Begin );
+		}
+
+		Byte[] fatBytes = new Byte[ this.bootSector.ewg * this.fatSize ];
+
+		this.ReadFully( stream, fatBytes, 0, fatBytes.Length );
+
+		switch( this.fatKind )
+		{
+			case FatKind.Fat12:
+
+				this.fatTable = new UInt32[ fatBytes.Length * 2 / 3 ];
+
+				Int32 entry = 0;
+
+				for( Int32 position = 0; position + 2 < fatBytes.Length; position += 3 )
+				{
+					this.fatTable[ entry ] = fatBytes[ position ] | ( ( (UInt32) fatBytes[ position + 1 ] & (UInt32) 0xF ) << 8 );
+
+					entry++;
+
+					this.fatTable[ entry ] = ( ( (UInt32) fatBytes[ position + 1 ] & (UInt32) 0xF0 ) >> 4 ) |
+					( (UInt32) fatBytes[ position + 2 ] << 4 );
+
+					entry++;
+				}
+
+			break;
+
+			case FatKind.Fat16:
+				UInt16 [] entries16 = new UInt16[ fatBytes.Length / 2 ];
+				Buffer.BlockCopy( fatBytes, 0, entries16, 0, fatBytes.Length );
+				this.fatTable = new UInt32[ entries16.Length ];
+				Array.Copy( entries16, this.fatTable, entries16.Length );
+			break;
+
+			case FatKind.Fat32:
+				this.fatTable = new UInt32[ fatBytes.Length / 4 ];
+				Buffer.BlockCopy( fatBytes, 0, this.fatTable, 0, fatBytes.Length );
+			break;
+		}
+
+		Queue<QueuedChain> pending = new Queue<QueuedChain>();
+		ReverseCharBuffer nameBuilder = new ReverseCharBuffer( 256 );
+		Byte lastChecksum = 0;
+
+		UInt32 parentCluster = this.nextIndex++;
+
+		PooledRecord root = this.RentRecord();
+
+		root.Header = new LinkedEntry
+		{
+			tree = this,
+			Index = parentCluster,
+			ParentIndex = parentCluster,
+			Name = ContextKey(),
+			Id = -1L,
+			Flags = EntryFlags.Directory
+		};
+
+		onItem( root );
+
+		EntryCallback visitEntry = delegate( Int32 offset, out Boolean stop )
+		{
+			Boolean valid = true;
+
+			if( buffer[offset] == 0 )
+			{
+				stop = true;
+				valid = false;
+			}
+			else
+			{
+				stop = false;
+
+				if( buffer[offset] == 0xE5 )
+				{
+					valid = false;
+				}
+				else if( buffer[offset] == 5 )
+				{
+					buffer[offset] = 0xE5;
+				}
+			}
+
+			if( valid )
+			{
+				fixed( Byte * entryPointer = &buffer[offset] )
+				{
+					DirectoryRecord * record = (DirectoryRecord *) entryPointer;
+
+					if( (Byte) ( (Byte) record->ffd & 0x3F ) == 0xF )
+					{
+						if( lastChecksum != *(Byte *) ( entryPointer + 13 ) )
+						{
+							lastChecksum = *(Byte *) ( entryPointer + 13 );
+							nameBuilder.Reset();
+						}
+
+						FatReader.AppendLongNamePart( entryPointer, offset, nameBuilder );
+					}
+					else
+					{
+						String name;
+
+						if( nameBuilder.Length() > 0 )
+						{
+							Byte checksum = this.ComputeChecksum( entryPointer );
+
+							if( checksum == lastChecksum )
+							{
+								name = nameBuilder.ToString();
+							}
+							else
+							{
+								name = FatReader.ReadShortName( buffer, offset );
+							}
+
+							nameBuilder.Reset();
+						}
+						else
+						{
+							name = FatReader.ReadShortName( buffer, offset );
+						}
+
+						if( name != StringTable.day( -302985809 ) &&
+						name != StringTable.day( -302977435 ) && name != null )
+						{
+							UInt32 previous;
+							this.nextIndex = ( previous = this.nextIndex ) + 1U;
+							UInt32 index = previous;
+
+							if( (Byte) ( (Byte) record->ffd & 16 ) == 16 )
+							{
+								UInt32 firstCluster = record->ffl | ( (UInt32) record->ffi << 16 );
+								pending.Enqueue( new QueuedChain{ bze = firstCluster, bzf = index } );
+
+								PooledRecord directory = this.RentRecord();
+
+								directory.Header = new LinkedEntry
+								{
+									tree = this,
+									Index = index,
+									ParentIndex = parentCluster,
+									Name = name,
+									Id = -1L,
+									Flags = (EntryFlags) record->ffd
+								};
+
+								directory.Kind = record->ffe;
+								directory.box = record->fff;
+								directory.Top = record->ffg;
+								directory.Right = record->ffh;
+								directory.Bottom = record->ffj;
+								directory.Index = record->ffk;
+
+								onItem( directory );
+							}
+							else
+							{
+								PooledRecord file = this.RentRecord();
+
+								file.Header = new FileNode
+								{
+									tree = this,
+									Index = index,
+									ParentIndex = parentCluster,
+									Name = name,
+									Id = record->ffm,
+									Flags = (EntryFlags) record->ffd
+								};
+
+								file.Kind = record->ffe;
+								file.box = record->fff;
+								file.Top = record->ffg;
+								file.Right = record->ffh;
+								file.Bottom = record->ffj;
+								file.Index = record->ffk;
+
+								onItem( file );
+							}
+						}
+					}
+				}
+			}
+		};
+
+		if( this.fatKind == FatKind.Fat32 )
+		{
+			pending.Enqueue( new QueuedChain{ bze = this.bootSector.ewq, bzf = parentCluster } );
+		}
+		else
+		{
+			ByteRange rootRange = new ByteRange();
+			rootRange.ym = ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize ) * this.bootSector.ewg;
+			rootRange.yn = rootDirSectors * this.bootSector.ewg;
+
+			Boolean rootDone = false;
+
+			foreach( Int32 count in ReadRange( stream, buffer, rootRange ) )
+			{
+				for( Int32 position = 0; position < count && ! rootDone; position += 32 )
+				{
+					visitEntry( position, out rootDone );
+				}
+
+				if( rootDone )
+				{
+					break;
+				}
+			}
+		}
+
+		HashSet<UInt32> visitedClusters = new HashSet<UInt32>();
+
+		while( pending.Count > 0 )
+		{
+			QueuedChain chain = pending.Dequeue();
+
+			if( ! visitedClusters.Add( chain.bze ) )
+			{
+				continue;
+			}
+
+			parentCluster = chain.bzf;
+
+			Boolean done = false;
+
+			foreach( Int32 count in ReadChain( stream, buffer, chain.bze ) )
+			{
+				for( Int32 position = 0; position < count && ! done; position += 32 )
+				{
+					visitEntry( position, out done );
+				}
+
+				if( done )
+				{
+					break;
+				}
+			}
+		}
+
+		this.pool = null;
+		this.finished = true;
+	}
+
+	private unsafe Byte ComputeChecksum( Byte * entry )
+	{
+		Byte sum = 0;
+
+		for( Int16 remaining = 11; remaining != 0; remaining-- )
+		{
+			Int32 rotated = ( ( sum & 1 ) != 0 ? 128 : 0 ) + (Byte) ( sum >> 1 );
+
+			Byte * current = entry;
+			entry = current + 1;
+
+			sum = (Byte) ( rotated + *current );
+		}
+
+		return sum;
+	}
+
+	private static unsafe void AppendLongNamePart( Byte * entry, Int32 offset, ReverseCharBuffer builder )
+	{
+		Char * chars = (Char *) ( entry + 28 );
+
+		for( Int32 i = 1; i >= 0; i-- )
+		{
+			if( chars[ i ] != (Char) 0 && chars[ i ] != (Char) 0xFFFF )
+			{
+				builder.Prepend( chars[ i ] );
+			}
+		}
+
+		chars = (Char *) ( entry + 14 );
+
+		for( Int32 i = 5; i >= 0; i-- )
+		{
+			if( chars[ i ] != (Char) 0 && chars[ i ] != (Char) 0xFFFF )
+			{
+				builder.Prepend( chars[ i ] );
+			}
+		}
+
+		chars = (Char *) ( entry + 1 );
+
+		for( Int32 i = 4; i >= 0; i-- )
+		{
+			if( chars[ i ] != (Char) 0 && chars[ i ] != (Char) 0xFFFF )
+			{
+				builder.Prepend( chars[ i ] );
+			}
+		}
+	}
+
+	private static String ReadShortName( Byte [] data, Int32 offset )
+	{
+		String baseName = FatReader.ReadTrimmed( data, offset, 8 );
+
+		String extension = FatReader.ReadTrimmed( data, offset + 8, 3 );
+
+		if( String.IsNullOrEmpty( extension ) )
+		{
+			return baseName;
+		}
+		else
+		{
+			return baseName + StringTable.day( -302985809 ) + extension;
+		}
+	}
+
+	private static String ReadTrimmed( Byte [] data, Int32 offset, Int32 length )
+	{
+		Int32 start = offset;
+		Int32 end = offset + length - 1;
+
+		while( start <= end && data[ start ] == 32 )
+		{
+			start++;
+		}
+
+		while( start <= end && data[ end ] == 32 )
+		{
+			end--;
+		}
+
+		if( start <= end )
+		{
+			return Encoding.Default.GetString( data, start, end - start + 1);
+		}
+		else
+		{
+			return null;
+		}
+	}
+
+	private void ReadFully( Stream stream, Byte[] buffer, Int32 offset, Int32 count )
+	{
+		Int64 fullBlocks = count / buffer.Length;
+		Int32 tail = count % buffer.Length;
+		Int32 position = offset;
+
+		for( Int64 block = 0; block < fullBlocks; block++ )
+		{
+			Int32 read = stream.Read( buffer, position, buffer.Length );
+
+			if( read != buffer.Length )
+			{
+				throw new InvalidDataException( StringTable.day( -302977391 ) + buffer.Length + StringTable.day( -302977312 ) +
+												read + StringTable.day( -302984167 ) );
+			}
+
+			bytesRead += read;
+			position += read;
+		}
+
+		Int32 tailRead = stream.Read( buffer, position, tail );
+
+		if( tailRead != tail )
+		{
+			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
+											StringTable.day( -302984167 ) );
+		}
+
+		this.bytesRead += tailRead;
+	}
+
+	private IEnumerable<Int32> ReadChain( Stream stream, Byte[] buffer, UInt32 firstCluster )
+	{
+		foreach( ClusterRun run in this.EnumerateRuns( firstCluster ) )
+		{
+			foreach( Int32 count in this.ReadRun( stream, buffer, run ) )
+			{
+				yield return count;
+			}
+		}
+	}
+
+	private IEnumerable<Int32> ReadRun( Stream stream, Byte[] buffer, ClusterRun run )
+	{
+		stream.Seek( this.ClusterToOffset( run.euy ), SeekOrigin.Begin );
+
+		Int64 fullBlocks = ( this.clusterSize * run.euz ) / buffer.Length;
+		Int32 tail = (Int32) ( ( this.clusterSize * run.euz ) % buffer.Length );
+
+		Int64 block = 0;
+
+		while( block < fullBlocks )
+		{
+			Int32 read = stream.Read( buffer, 0, buffer.Length );
+
+			if( read != buffer.Length )
+			{
+				throw new InvalidDataException( StringTable.day( -302977391 ) +
+												buffer.Length + StringTable.day( -302977312 ) +
+												read + StringTable.day( -302984167 ) );
+			}
+
+			this.bytesRead += read;
+
+			yield return read;
+			block++;
+		}
+
+		Int32 tailRead = stream.Read( buffer, 0, tail );
+
+		if( tailRead != tail )
+		{
+			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
+			StringTable.day( -302984167 ) );
+		}
+
+		this.bytesRead += tailRead;
+
+		yield return tailRead;
+	}
+
+	private IEnumerable<Int32> ReadRange( Stream stream, Byte[] buffer, ByteRange range )
+	{
+		stream.Seek( range.ym, SeekOrigin.Begin );
+
+		Int64 fullBlocks = range.yn / buffer.Length;
+		Int32 tail = (Int32) ( range.yn % buffer.Length );
+
+		Int64 block = 0;
+
+		while( block < fullBlocks )
+		{
+			Int32 read = stream.Read( buffer, 0, buffer.Length);
+
+			if( read != buffer.Length )
+			{
+				throw new InvalidDataException( StringTable.day( -302977391 ) + buffer.Length +
+				StringTable.day( -302977312 ) + read + StringTable.day( -302984167 ) );
+			}
+
+			this.bytesRead += read;
+
+			yield return read;
+			block++;
+		}
+
+		Int32 tailRead = stream.Read( buffer, 0, tail );
+
+		if( tailRead != tail )
+		{
+			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
+			StringTable.day( -302984167 ) );
+		}
+
+		this.bytesRead += tailRead;
+
+		yield return tailRead;
+	}
+
+	private IEnumerable<ClusterRun> EnumerateRuns( UInt32 firstCluster )
+	{
+		UInt32 runStart = firstCluster;
+		UInt32 runLength = 1U;
+		UInt32 cluster = firstCluster;
+		Int64 steps = 0;
+
+		while( cluster <= this.badCluster && cluster < this.fatTable.Length )
+		{
+			if( ++steps > this.fatTable.Length )
+			{
+				yield break;
+			}
+
+			UInt32 nextCluster = this.fatTable[ cluster ] & clusterMask;
+
+			if( nextCluster > badCluster )
+			{
+				yield return new ClusterRun
+				{ euy = runStart, euz = runLength };
+
+				yield break;
+			}
+
+			if( cluster + 1 == nextCluster )
+			{
+				runLength++;
+			}
+			else
+			{
+				yield return new ClusterRun
+				{ euy = runStart, euz = runLength };
+				runStart = nextCluster;
+				runLength = 1U;
+			}
+
+			cluster = nextCluster;
+		}
+	}
+
+	private Int64 ClusterToOffset( UInt32 cluster )
+	{
+		return this.dataOffset + (Int64) ( cluster - 2U ) * (Int64) this.clusterSize;
+	}
+
+	protected override void OnFinished()
+	{
+	}
+
+	protected override void Prepare()
+	{
+	}
+
+	protected override FileNode ConvertItem( PooledRecord record )
+	{
+		FileNode node = record.Header;
+
+		node.ModifiedTime = this.ToDateTime( record.Index, record.Bottom );
+		node.CreatedTime = this.ToPreciseDateTime( record.Top, record.box, record.Kind );
+		node.AccessedTime = this.ToDate( record.Right );
+
+		record.ReturnToPool();
+
+		return node;
+	}
+
+	private DateTime ToDateTime( UInt16 date, UInt16 time )
+	{
+		try
+		{
+			Int32 year = ( date & 0xFE00 ) >> 9;
+			Int32 month = ( date & 0x1E0 ) >> 5;
+			Int32 day = ( date & 0x1F );
+			Int32 hour = ( time & 0xF800 ) >> 11;
+			Int32 minute = ( time & 0x7E0 ) >> 5;
+
+			Int32 seconds = time & 0x1F;
+
+			if( day >= 1 && day <= 31 && month >= 1 && month <= 12 && year >= 0 && year <= 127 && seconds >= 0 &&
+			seconds <= 29 && minute >= 0 && minute <= 59 && hour >= 0 && hour <= 23 )
+			{
+				return new DateTime( 1980 + year, month, day, hour, minute, seconds * 2, DateTimeKind.Local );
+			}
+
+			return DateTime.MinValue;
+		}
+		catch( Exception exception )
+		{
+			Logger.ccy( exception.ToString() );
+			return DateTime.MinValue;
+		}
+	}
+
+	private DateTime ToPreciseDateTime( UInt16 date, UInt16 time, Byte tenths )
+	{
+		try
+		{
+			Int32 year = ( date & 0xFE00 ) >> 9;
+			Int32 month = ( date & 0x1E0 ) >> 5;
+			Int32 day = ( date & 0x1F );
+			Int32 hour = ( time & 0xF800 ) >> 11;
+			Int32 minute = ( time & 0x7E0 ) >> 5;
+			Int32 seconds = time & 0x1F;
+
+			if( day >= 1 && day <= 31 && month >= 1 && month <= 12 && year >= 0 && year <= 127 && seconds >= 0 &&
+			seconds <= 29 && minute >= 0 && minute <= 59 && hour >= 0 && hour <= 23 )
+			{
+				return new DateTime( 1980 + year, month, day, hour, minute, seconds * 2 + tenths / 100,
+									tenths % 100 * 10, DateTimeKind.Local );
+			}
+
+			return DateTime.MinValue;
+		}
+		catch( Exception exception )
+		{
+			Logger.ccy( exception.ToString() );
+			return DateTime.MinValue;
+		}
+	}
+
+	private UInt32 OffsetToCluster( Int64 offset )
+	{
+		return (UInt32) ( ( offset - (Int64) (UInt64) this.dataOffset ) / (Int64) (UInt64) this.clusterSize + 2L );
+	}
+
+	private DateTime ToDate( UInt16 date )
+	{
+		try
+		{
+			Int32 year = ( date & 0xFE00 ) >> 9;
+			Int32 month = ( date & 0x1E0 ) >> 5;
+			Int32 day = ( date & 0x1F );
+
+			if( day >= 1 && day <= 31 && month >= 1 && month <= 12 && year >= 0 && year <= 127 )
+			{
+				return new DateTime( 1980 + year, month, day );
+			}
+
+			return DateTime.MinValue;
+		}
+		catch( Exception exception )
+		{
+			Logger.ccy( exception.ToString() );
+			return DateTime.MinValue;
+		}
+	}
+
+	protected override Matcher<FileNode> CreateFilter( ArchiveRequest request, SparseArray<FileNode> nodes, out Boolean handled )
+	{
+		return RuleBuilder<FileNode>.CreateRule( request, nodes, out handled );
+	}
+
+	protected override void ReadBounds( out Int64 position, out Int64 length )
+	{
+		position = Thread.VolatileRead( ref bytesRead );
+
+		if( this.finished )
+		{
+			length = -4L;
+		}
+		else
+		{
+			length = -1L;
+		}
+	}
+
+	private PooledRecord RentRecord()
+	{
+		PooledRecord record;
+
+		if( ! this.pool.bhu( out record, 0 ) )
+		{
+			record = new PooledRecord( this.pool );
+		}
+
+		return record;
+	}
+}

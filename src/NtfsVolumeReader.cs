@@ -1,0 +1,1022 @@
+using System;
+using System.IO;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+
+/// <summary>
+/// Reads the $MFT of an NTFS volume.
+/// </summary>
+public sealed class NtfsVolumeReader {
+
+	/// <summary>
+	/// Open stream to read records from.
+	/// </summary>
+	private Stream stream;
+
+	/// <summary>
+	/// Disk name, used for spitting out debug logs.
+	/// </summary>
+	private string driveName;
+
+	/// <summary>
+	/// Bytes per sector.
+	/// </summary>
+	private ushort bytesPerSector;
+
+	/// <summary>
+	/// Size of each block protected by fixup.
+	/// </summary>
+	private int fixupBlockSize;
+
+	/// <summary>
+	/// Offset to the fixup word in the first block.
+	/// </summary>
+	private int fixupOffset;
+
+	/// <summary>
+	/// Distance, in 16-bit words, between two fixup words.
+	/// </summary>
+	private int fixupStride;
+
+	/// <summary>
+	/// Sectors per cluster.
+	/// </summary>
+	private byte sectorsPerCluster;
+
+	/// <summary>
+	/// Bytes per cluster.
+	/// </summary>
+	private int bytesPerCluster;
+
+	/// <summary>
+	/// Start cluster of the $MFT.
+	/// </summary>
+	private long mftCluster;
+
+	/// <summary>
+	/// Absolute offset to the start of the MFT.
+	/// </summary>
+	private long mftOffset;
+
+	/// <summary>
+	/// Bytes per MFT file record.
+	/// </summary>
+	private int recordSize;
+
+	/// <summary>
+	/// Total size of the $MFT data, in bytes.
+	/// </summary>
+	private long mftSize;
+
+	/// <summary>
+	/// The list of data runs required to read the $MFT.  This is populated by <see cref="ReadFirstRecord"/>, which
+	/// is called at the end of the constructor.
+	/// </summary>
+	private List<RecordBatch> mftRuns;
+
+	/// <summary>
+	/// The file reference of the $MFT itself.  Extension records pointing to it carry more data runs of the $MFT.
+	/// </summary>
+	private long mftReference;
+
+	/// <summary>
+	/// How far into the $MFT we have read.  Use <see cref="GetBytesProcessed"/> to read this safely.
+	/// </summary>
+	private long bytesProcessed;
+
+	/// <summary>
+	/// Pool of reusable found-file instances.
+	/// </summary>
+	private ObjectPool<FoundFile> foundFilePool = new ObjectPool<FoundFile>();
+
+	/// <summary>
+	/// Class constructor.
+	/// </summary>
+	/// <param name="reader">Open stream to read MFT records from.</param>
+	/// <param name="driveName">Drive name, used for trace messages.</param>
+	public NtfsVolumeReader(Stream reader, string driveName) {
+		if (reader == null) {
+			throw new ArgumentNullException("reader");
+		}
+		if (!reader.CanRead) {
+			throw new ArgumentException("Stream cannot be read", "reader");
+		}
+		if (!reader.CanSeek) {
+			throw new ArgumentException("Stream cannot be seeked", "reader");
+		}
+
+		this.stream = reader;
+		this.driveName = driveName;
+
+		stream.Seek(0, SeekOrigin.Begin);
+
+		// boot sector: bytes per sector, sectors per cluster and the first cluster of the $MFT
+		byte[] bootSector = new byte[56];
+		int read = stream.Read(bootSector, 0, bootSector.Length);
+		if (read != bootSector.Length) {
+			throw new InvalidDataException("Expected to read " + bootSector.Length + " bytes, but got " + read);
+		}
+		bytesPerSector = BitConverter.ToUInt16(bootSector, 11);
+		sectorsPerCluster = bootSector[13];
+		bytesPerCluster = bytesPerSector * sectorsPerCluster;
+		mftCluster = BitConverter.ToInt64(bootSector, 48);
+		mftOffset = mftCluster * bytesPerCluster;
+
+		ReadFirstRecord();
+	}
+
+	/// <summary>
+	/// Retrieves the number of bytes which have been read through the $MFT.
+	/// </summary>
+	/// <returns>The number of bytes read.</returns>
+	public long GetBytesProcessed() {
+		return Thread.VolatileRead(ref bytesProcessed);
+	}
+
+	/// <summary>
+	/// Retrieves the total size of the $MFT.
+	/// </summary>
+	/// <returns>The total size, in bytes.</returns>
+	public long GetDataSize() {
+		return mftSize;
+	}
+
+	/// <summary>
+	/// Gets an estimate of the number of $MFT records.
+	/// </summary>
+	/// <returns>The estimated number of $MFT records.  This value can be trusted, within reason, to be either (a)
+	/// the exact number of records, or (b) some number larger - but not smaller.</returns>
+	public int GetRecordCount() {
+		long count = mftSize / recordSize + 1;
+		if (count >= int.MaxValue) {
+			return int.MaxValue;
+		} else if (count <= int.MinValue) {
+			return int.MinValue;
+		}
+		return unchecked((int)count);
+	}
+
+	/// <summary>
+	/// Performs fixup on the first record of the $MFT.  Fixup (also called Update Sequence) is a measure designed
+	/// to protect against bad storage media; each sector has a 16-bit marker value at the end of the sector, and
+	/// the true value of that 16-bit marker is stored in the fixup array.
+	/// 
+	/// This also populates the data run list for the $MFT.  Once the data run list is populated, we can determine
+	/// the absolute disk offset for any record we want to look up.
+	/// </summary>
+	private unsafe void ReadFirstRecord() {
+		byte[] buffer = new byte[65536];
+
+		fixed (byte* data = buffer) {
+			stream.Seek(mftOffset, SeekOrigin.Begin);
+			stream.Read(buffer, 0, buffer.Length);
+
+			FileRecordHeader* header = (FileRecordHeader*) data;
+			if (header->eap != 0x454C4946 || ((ushort) header->eau & 1) != 1) {
+				throw new InvalidDataException("MFT is unavailable for copying");
+			}
+
+			// the $MFT is record zero; together with its sequence number this is the $MFT's own file reference
+			header->eay = 0;
+			mftReference = header->eay | (long) header->ear << 48;
+
+			recordSize = header->eaw;
+			ushort firstAttribute = header->eat;
+			int usedSize = header->eav;
+			if (recordSize < sizeof(FileRecordHeader) || recordSize > buffer.Length || buffer.Length % recordSize != 0 || usedSize > recordSize) {
+				throw new InvalidDataException("MFT record size is invalid");
+			}
+			int offset = firstAttribute;
+			int end = usedSize;
+			ushort fixupCount = header->eaq;
+
+			fixupBlockSize = recordSize / (fixupCount - 1);
+			if (fixupBlockSize != 512) {
+				Logger.ccy(
+					"Yikes: " + driveName + " is reporting a " + fixupBlockSize + "-byte cluster size.  " +
+					"512 bytes is probably correct, but Yikes will use this size for this volume.  " +
+					"(Cluster size is not actually used by the parser, but this is working around a bug " +
+					"in the fixup routine.)");
+				fixupBlockSize = 512;
+			}
+			fixupStride = fixupBlockSize / 2;
+			fixupOffset = fixupBlockSize - 2;
+
+			Fixup(data, recordSize);
+
+			mftRuns = new List<RecordBatch>();
+			while (offset < end) {
+				if (offset + 8 > end) {
+					break;
+				}
+				AttributeHeader* attribute = (AttributeHeader*) (data + offset);
+				uint type = attribute->eyr;
+				if (attribute->eys == 0 || offset + attribute->eys > end) {
+					break;
+				}
+				if (type == 0x80) {
+					if (attribute->eyx == 0) {
+						mftSize = attribute->eyz;
+					}
+					mftRuns.Add(ParseRunList(buffer, offset));
+				} else if (type > 0x80) {
+					break;
+				}
+				offset += attribute->eys;
+			}
+
+		}
+
+	}
+
+	/// <summary>
+	/// Parses a non-resident attribute in the $MFT file record so we can read the $MFT.  This builds a data run
+	/// that defines the entire $MFT.
+	/// </summary>
+	/// <param name="data">The file record (going through fixup).</param>
+	/// <param name="attributeOffset">The absolute offset of the attribute.</param>
+	/// <returns>The data run.</returns>
+	private RecordBatch ParseRunList(byte[] data, int attributeOffset) {
+		ushort runListOffset = BitConverter.ToUInt16(data, attributeOffset + 32);
+		int position = attributeOffset + runListOffset;
+		byte header = data[position];
+		long startVcn = BitConverter.ToInt64(data, attributeOffset + 16);
+		long cluster = 0;
+
+		List<Extent2> extents = new List<Extent2>();
+		if (header != 0) {
+			do {
+				int offsetSize = (header & 0xF0) >> 4;
+				int lengthSize = header & 0xF;
+				ulong length = ReadUnsigned(data, position + 1, lengthSize);
+				long delta = ReadSigned(data, position + 1 + lengthSize, offsetSize);
+				cluster += delta;
+				extents.Add(new Extent2() { ewr = cluster * bytesPerCluster, ews = (long) length * bytesPerCluster });
+				position += 1 + offsetSize + lengthSize;
+				header = data[position];
+			} while (header != 0);
+		}
+
+		return new RecordBatch() {
+			timestamp = startVcn * bytesPerCluster,
+			items = extents,
+		};
+	}
+
+	/// <summary>
+	/// Loads a signed value from the bytes, treating it as little-endian with a non-standard width.
+	/// </summary>
+	/// <param name="data">Bytes to read.</param>
+	/// <param name="offset">First byte.</param>
+	/// <param name="size">Number of bytes in this integer.</param>
+	/// <returns>The returned number.</returns>
+	private static long ReadSigned(byte[] data, int offset, int size) {
+		long value;
+		if ((data[offset + size - 1] & 0x80) == 0x80) {
+			value = -1;
+		} else {
+			value = 0;
+		}
+
+		while (size-- > 0) {
+			value <<= 8;
+			value |= data[offset + size];
+		}
+
+		return value;
+	}
+
+	/// <summary>
+	/// Loads an unsigned value from the bytes, treating it as little-endian with a non-standard width.
+	/// </summary>
+	/// <param name="data">Bytes to read.</param>
+	/// <param name="offset">First byte.</param>
+	/// <param name="size">Number of bytes in this integer.</param>
+	/// <returns>The returned number.</returns>
+	private static ulong ReadUnsigned(byte[] data, int offset, int size) {
+		ulong value = 0;
+		while (size-- > 0) {
+			value <<= 8;
+			value |= data[offset + size];
+		}
+		return value;
+	}
+
+	/// <summary>
+	/// Returns one entry for each name of each file on the disk, with the size of its default data stream.
+	/// </summary>
+	/// <returns>The yield-return enumerator of small data record structs.</returns>
+	public IEnumerable<FileEntry> EnumerateFileEntries() {
+		Dictionary<long, RecordGroup> groups = new Dictionary<long, RecordGroup>();
+
+		foreach (MftRecord record in EnumerateNamedRecords()) {
+			long key;
+			if (record.GetLogSequenceNumber() == 0) {
+				key = record.GetFileReference();
+			} else {
+				key = record.GetLogSequenceNumber(); // extension record, grouped under its base file record
+			}
+
+			RecordGroup group;
+			if (!groups.TryGetValue(key, out group)) {
+				group = new RecordGroup();
+			}
+
+			if (record.GetLogSequenceNumber() == 0) {
+				if (group.cxx != null) {
+					throw new InvalidDataException("Multiple file records for the same file");
+				}
+				group.cxx = record;
+			}
+
+			foreach (Attribute attribute in record.GetAttributes()) {
+				switch (attribute.caf()) {
+					case 0x30:
+						FileNameAttribute nameAttribute = attribute as FileNameAttribute;
+						if (nameAttribute == null) {
+							throw new InvalidDataException("Found FileName attribute with the wrong type");
+						}
+						if ((byte) nameAttribute.cwh() == 0 || ((byte) nameAttribute.cwh() & 1) == 1) {
+							if (group.cxx != null && (group.cxz || ((ushort) group.cxx.GetFlags() & 2) == 2)) {
+								yield return new FileEntry() {
+									awj = group.cxx.GetFileReference(),
+									Name = nameAttribute.cwi(),
+									awk = nameAttribute.cwd(),
+									Id = group.cya,
+								};
+							} else {
+								group.cxy.Add(nameAttribute);
+							}
+						}
+						group.cyb++;
+						break;
+					case 0x80:
+						if (attribute.cah() != 0 || group.cxz) {
+							break;
+						}
+						ResidentAttributeData dataAttribute = attribute as ResidentAttributeData;
+						if (dataAttribute == null) {
+							NonResidentAttribute nonResident = attribute as NonResidentAttribute;
+							if (nonResident != null) {
+								if (nonResident.daf() == 0) {
+									group.cya = nonResident.dak();
+									group.cxz = true;
+								}
+							} else {
+								throw new InvalidDataException("Found $DATA attribute with the wrong type");
+							}
+						} else {
+							group.cya = dataAttribute.eur();
+							group.cxz = true;
+						}
+
+						// once the size is known, every name held back for this file can be reported
+						if (group.cxz && group.cxx != null) {
+							foreach (FileNameAttribute link in group.cxy) {
+								yield return new FileEntry() {
+									awj = group.cxx.GetFileReference(),
+									Name = link.cwi(),
+									awk = link.cwd(),
+									Id = group.cya,
+								};
+							}
+							group.cxy.Clear();
+						}
+						break;
+				}
+			}
+
+			// make sure we're not keeping data in memory longer than we need to; we can safely get rid of the
+			// information once every name has been seen and either the file is a folder so no size or we've
+			// already got the size, or when no further records of the file can follow
+			if (group.cxx != null && (group.cxz || ((ushort) group.cxx.GetFlags() & 2) == 2) && group.cyb == group.cxx.GetLinkCount()) {
+				groups.Remove(key);
+			} else if (group.cxx != null && !group.cxx.HasAttributeList()) {
+				groups.Remove(key);
+			} else if (group.cxx == null && !group.cxz && group.cyb == 0) {
+				groups.Remove(key);
+			} else {
+				groups[key] = group;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Checks how many objects from a collection match a condition.
+	/// </summary>
+	/// <typeparam name="T">The type of item in the enumerable.</typeparam>
+	/// <param name="items">The enumerable to look within.</param>
+	/// <param name="condition">The condition function.</param>
+	/// <returns>The number of items matching the condition.</returns>
+	public static int CountWhere<T>(IEnumerable<T> items, CyvoRo.Utils.FromDotNet35.Func<T, bool> condition) {
+		int count = 0;
+		foreach (T item in items) {
+			if (condition(item)) {
+				count++;
+			}
+		}
+		return count;
+	}
+
+	/// <summary>
+	/// Scans the $MFT and returns an enumerator of the individual file records parsed from it.
+	/// </summary>
+	/// <returns>A file record parsed from the $MFT.</returns>
+	public IEnumerable<MftRecord> EnumerateFileRecords() {
+		byte[] buffer = new byte[65536];
+
+		foreach (int count in StreamClusters(buffer)) {
+			for (int position = 0; position < count; position += recordSize) {
+				if (buffer[position] == 'F' &&
+						buffer[position + 1] == 'I' &&
+						buffer[position + 2] == 'L' &&
+						buffer[position + 3] == 'E' &&
+						(buffer[position + 22] & 1) == 1) {
+					yield return new MftRecord(buffer, position, recordSize, bytesPerSector);
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Scans the $MFT, reading it on a background worker, and returns the individual file records parsed from it.
+	/// </summary>
+	/// <returns>A file record parsed from the $MFT.</returns>
+	public IEnumerable<MftRecord> EnumerateNamedRecords() {
+		ObjectPool<byte[]> recordBuffers = new ObjectPool<byte[]>();
+		ObjectPool<ArraySegment<byte>> segments = new ObjectPool<ArraySegment<byte>>();
+
+		WorkerPool2.EnqueueFront(
+			new ArgumentAction<int, ObjectPool<byte[]>, ObjectPool<ArraySegment<byte>>>(ReadRunsToPool),
+			new object[] { 65536, recordBuffers, segments });
+
+		ArraySegment<byte> segment;
+		while (segments.bhu(out segment, -1)) {
+			byte[] buffer = segment.Array;
+			for (int position = 0; position < segment.Count; position += recordSize) {
+				if (buffer[position] == 'F' &&
+						buffer[position + 1] == 'I' &&
+						buffer[position + 2] == 'L' &&
+						buffer[position + 3] == 'E' &&
+						(buffer[position + 22] & 1) == 1) {
+					yield return new MftRecord(buffer, position, recordSize, bytesPerSector);
+				}
+			}
+			recordBuffers.bht(buffer);
+		}
+	}
+
+	/// <summary>
+	/// Scans the $MFT and reports every file name found in it, together with the size and the standard
+	/// information of its file.  Extension records of the $MFT itself are followed as they are read.
+	/// </summary>
+	/// <param name="tree">The <see cref="FileSystem"/> to assign to every found entry.</param>
+	/// <param name="onEntry">Invoked once each file name is found, with the parsed information.</param>
+	public void ScanRecords(FileSystem tree, Action<FoundFile> onEntry) {
+		byte[] buffer = new byte[65536];
+
+		PagedArray<ParseState> records = new PagedArray<ParseState>(this.GetRecordCount());
+		ParseState spareRecord = null;
+
+		CachedItem spareName = null;
+		List<RecordBatch> runs = new List<RecordBatch>(mftRuns);
+		uint recordIndex = 0;
+
+		CopyRuns(ref runs, buffer, delegate (int count) {
+			for (int position = 0; position < count; position += recordSize) {
+				unsafe {
+					fixed (byte* data = &buffer[position]) {
+						FileRecordHeader* header = (FileRecordHeader*) data;
+						if (header->eap == 0x454C4946 && ((ushort) header->eau & 1) == 1) {
+							if (!Fixup(data, recordSize)) {
+								Logger.ccy("Yikes!  Failed fixup on a record at " + bytesProcessed.ToString("x"));
+							}
+							header->eay = recordIndex;
+							if (header->eax == mftReference) {
+								ushort firstAttribute = header->eat;
+								int usedSize = Math.Min((int) header->eav, recordSize);
+								int relative = firstAttribute;
+								int absolute = position + firstAttribute;
+								int end = position + usedSize;
+								while (absolute < end) {
+									if (absolute + 8 > end) {
+										break;
+									}
+									AttributeHeader* attribute = (AttributeHeader*) (data + relative);
+									uint type = attribute->eyr;
+									if (attribute->eys == 0 || absolute + attribute->eys > end) {
+										break;
+									}
+									if (type == 0x80) {
+										runs.Add(ParseRunList(buffer, absolute));
+									} else if (type > 0x80) {
+										break;
+									}
+									absolute += attribute->eys;
+									relative += attribute->eys;
+								}
+							} else if (
+									header->eay >= 0xC || header->eay == 5) {
+								long recordNumber;
+								long reference;
+
+								if (header->eax == 0) {
+									recordNumber = header->eay;
+									reference = header->eay | (long) header->ear << 48;
+								} else {
+									recordNumber = header->eax & 0xFFFFFFFFFFFF;
+									reference = header->eax;
+								}
+
+								// load an existing instance if it exists (i.e. this is an extension record)
+								ParseState state;
+								if (recordNumber < records.GetCapacity()) {
+									state = records.GetItem(recordNumber);
+								} else {
+									state = null;
+								}
+								bool existing = state != null;
+
+								// reset the cache instance on a master record, or create a new instance if needed
+								if (!existing) {
+									if (spareRecord == null) {
+										state = new ParseState();
+									} else {
+										state = spareRecord;
+										state.Reset();
+										spareRecord = null;
+									}
+									state.lastOffset = reference;
+								} else {
+									if (state.lastOffset != reference) {
+										Logger.ccy("$MFT record pointed to a record with the wrong sequence number.");
+									}
+								}
+
+								if (header->eax == 0) {
+									state.isDirty = true;
+									state.isComplete = ((ushort) header->eau & 2) == 2;
+									state.flags = header->eas;
+								}
+
+								int relativeOffset = header->eat;
+								AttributeHeader* current;
+
+								for (int absoluteOffset = position + relativeOffset, endOffset = position + Math.Min((int) header->eav, recordSize);
+										absoluteOffset < endOffset;
+										absoluteOffset += current->eys, relativeOffset += current->eys) {
+									current = (AttributeHeader*) (data + relativeOffset);
+									if (absoluteOffset + 8 > endOffset || current->eys == 0 || absoluteOffset + current->eys > endOffset) {
+										break;
+									}
+									uint type = current->eyr;
+									if (type > 0x80 || (type == 0x80 && state.isLocked)) {
+										break;
+									}
+									switch (type) {
+										case 0x10:
+											if (state.hasError) {
+												throw new InvalidDataException();
+											}
+											state.hasError = true;
+											state.context = StructReader.ReadMediumRecord(buffer, absoluteOffset + current->eyw);
+											break;
+										case 0x30:
+											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->eyw);
+											if ((long) current->eyw + 0x42 <= (long) current->eys
+													&& (long) current->eyw + 0x42 + 2L * fileName->bbx <= (long) current->eys
+													&& (((byte) fileName->bby & 1) == 1 || (byte) fileName->bby == 0)) {
+												string name = new string((char*) fileName, 0x21, fileName->bbx);
+												if (state.isDirty && state.hasError && (state.isLocked || state.isComplete)) {
+													FoundFile found = RentFoundFile();
+													found.eha = reference;
+													found.ehb = fileName->bbw;
+													found.ehd = state.context.dmo;
+													found.ehc = state.context.dmn;
+													found.ehe = state.context.dmp;
+													if (state.isComplete) {
+														found.egz = new LinkedEntry();
+													} else {
+														found.egz = new FileNode();
+													}
+													found.egz.tree = tree;
+													found.egz.Name = name;
+													found.egz.Id = state.nextOffset;
+													found.egz.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+													onEntry(found);
+												} else {
+													if (state.buffer == null) {
+														state.buffer = new ItemBuffer<CachedItem>();
+													}
+													CachedItem item;
+													if (spareName == null) {
+														item = new CachedItem();
+													} else {
+														item = spareName;
+														spareName = null;
+													}
+													item.ejf = name;
+													item.ejg = fileName->bbw;
+													state.buffer.Add(item);
+												}
+											}
+											state.count++;
+											break;
+										case 0x80:
+											byte nameLength = buffer[absoluteOffset + 9];
+											if (nameLength == 0) {
+												if (current->eyt) {
+													if (current->eyx == 0) {
+														state.isLocked = true;
+														state.nextOffset = current->eyz;
+													}
+												} else {
+													state.isLocked = true;
+													state.nextOffset = current->eyv;
+												}
+											}
+											break;
+									}
+								}
+
+								if (state.hasError) {
+									if (state.isLocked || state.isComplete) {
+										if (state.buffer != null) {
+											for (int index = 0; index < state.buffer.Count; index++) {
+												spareName = state.buffer[index];
+												FoundFile pending = RentFoundFile();
+												pending.eha = reference;
+												pending.ehb = spareName.ejg;
+												pending.ehd = state.context.dmo;
+												pending.ehc = state.context.dmn;
+												pending.ehe = state.context.dmp;
+												if (state.isComplete) {
+													pending.egz = new LinkedEntry();
+												} else {
+													pending.egz = new FileNode();
+												}
+												pending.egz.tree = tree;
+												pending.egz.Name = spareName.ejf;
+												pending.egz.Id = state.nextOffset;
+												pending.egz.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+												onEntry(pending);
+											}
+											state.buffer.Clear();
+										}
+									}
+								}
+
+								// a finished or empty state is released for reuse; anything else waits for its extension records
+								if (state.isDirty && state.hasError && (state.isLocked || state.isComplete) && state.count >= state.flags
+										|| !(state.isDirty || state.hasError || state.isLocked || state.isComplete || state.count > 0)) {
+									if (existing) {
+										records.SetItem(recordNumber, null);
+									}
+									spareRecord = state;
+								} else if (!existing) {
+									records.SetItem(recordNumber, state);
+								}
+							}
+						}
+					}
+				}
+				recordIndex++;
+				this.bytesProcessed += recordSize;
+			}
+		});
+
+		for (long slot = 0; slot < records.GetCapacity(); slot++) {
+			ParseState remaining = records.GetItem(slot);
+			if (remaining != null && remaining.buffer != null) {
+				for (int index = 0; index < remaining.buffer.Count; index++) {
+					spareName = remaining.buffer[index];
+					FoundFile found = RentFoundFile();
+					found.eha = slot;
+					found.ehb = spareName.ejg;
+					found.ehd = remaining.context.dmo;
+					found.ehc = remaining.context.dmn;
+					found.ehe = remaining.context.dmp;
+					if (remaining.isComplete) {
+						found.egz = new LinkedEntry();
+					} else {
+						found.egz = new FileNode();
+					}
+					found.egz.tree = tree;
+					found.egz.Name = spareName.ejf;
+					found.egz.Id = remaining.nextOffset;
+					found.egz.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.dmq | (remaining.isComplete ? 16 : 0));
+					onEntry(found);
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Takes a <see cref="FoundFile"/> from the pool, or creates a new one belonging to the pool.
+	/// </summary>
+	/// <returns>The found-file instance to fill in.</returns>
+	private FoundFile RentFoundFile() {
+		FoundFile found;
+		if (!foundFilePool.bhu(out found, 0)) {
+			found = new FoundFile(foundFilePool);
+		}
+
+		return found;
+	}
+
+	/// <summary>
+	/// Performs fixup on a file record held in a byte array.  Every block of the record ends with a 16-bit marker
+	/// whose true value is stored in the fixup array.
+	/// </summary>
+	/// <param name="data">The bytes of data being double-checked and fixed up.</param>
+	/// <param name="offset">The offset of the record in the data.</param>
+	/// <param name="length">The number of bytes to sweep.</param>
+	/// <returns>True unless a marker did not match the expected value.</returns>
+	/// <throws><see cref="InvalidDataException"/> if we attempt to sweep outside the bounds of the data.</throws>
+	private unsafe bool FixupBuffer(byte[] data, int offset, int length) {
+		if (length < 0) {
+			throw new InvalidDataException();
+		}
+		if ((uint) offset >= data.Length) {
+			throw new InvalidDataException();
+		}
+		if ((uint) (offset + length) > data.Length) {
+			throw new InvalidDataException();
+		}
+		if (length < 8) {
+			throw new InvalidDataException();
+		}
+
+		bool valid = true;
+		fixed (byte* start = &data[offset]) {
+			byte* last = start + length - 1;
+			ushort* fixups = (ushort*) (start + 4);
+			ushort arrayOffset = *fixups++;
+			ushort fixupCount = *fixups++;
+			if (fixupCount > 0 && (long) arrayOffset + 2L * fixupCount > length) {
+				return false;
+			}
+			fixups = (ushort*) (start + arrayOffset);
+			ushort* fixupsEnd = fixups + fixupCount;
+			ushort marker = fixupCount > 0 ? *fixups++ : (ushort) 0;
+			ushort* check = (ushort*) (start + bytesPerSector - 2);
+			while (fixups < fixupsEnd && check < last) {
+				if (*check == marker) {
+					*check = *fixups++;
+				} else {
+					valid = false;
+				}
+				check += fixupStride;
+			}
+		}
+		return valid;
+	}
+
+	/// <summary>
+	/// Performs fixup on a file record in memory.  Every block of the record ends with a 16-bit marker whose true
+	/// value is stored in the fixup array; the markers are replaced with their true values.
+	/// </summary>
+	/// <param name="data">The record being double-checked and fixed up.</param>
+	/// <param name="length">The number of bytes to sweep.</param>
+	/// <returns>True unless a marker did not match the expected value.</returns>
+	private unsafe bool Fixup(byte* data, int length) {
+		bool valid = true;
+		byte* last = data + length - 1;
+		ushort* fixups = (ushort*) (data + 4);
+		ushort arrayOffset = *fixups++;
+		ushort fixupCount = *fixups++;
+		ushort* check = (ushort*) (data + fixupOffset);
+		if (fixupCount > 0) {
+			if ((long) arrayOffset + 2L * fixupCount > length) {
+				return false;
+			}
+			fixups = (ushort*) (data + arrayOffset);
+			ushort* fixupsEnd = fixups + fixupCount;
+			ushort marker = *fixups++;
+			while (check < last) {
+				if (fixups >= fixupsEnd) {
+					valid = false;
+					break;
+				}
+				if (*check != marker) {
+					valid = false;
+				}
+				*check = *fixups++;
+				check += fixupStride;
+			}
+		}
+		return valid;
+	}
+
+	/// <summary>
+	/// Walks the attributes of a record and collects the distinct 64-bit values found 16 bytes into each attribute
+	/// whose type lies within the given range.
+	/// </summary>
+	/// <param name="data">A block of data containing the record.</param>
+	/// <param name="offset">The offset of the record in the data.</param>
+	/// <param name="firstType">The lowest attribute type to collect from.</param>
+	/// <param name="lastType">The highest attribute type to collect from; the walk stops past it.</param>
+	/// <param name="excluded">A value that is never collected.</param>
+	/// <returns>The list of values.</returns>
+	private List<long> CollectAttributeValues(byte[] data, int offset, int firstType, int lastType, long excluded) {
+		ushort firstAttribute = BitConverter.ToUInt16(data, offset + 20);
+		int position = offset + firstAttribute;
+		int type = BitConverter.ToInt32(data, position);
+		List<long> values = new List<long>();
+		while (type != -1 && type <= lastType) {
+			ushort length = BitConverter.ToUInt16(data, position + 4);
+			if (type >= firstType && type <= lastType) {
+				long value = BitConverter.ToInt64(data, position + 16);
+				if (value != excluded && !values.Contains(value)) {
+					values.Add(value);
+				}
+			}
+			position += length;
+			type = BitConverter.ToInt32(data, position);
+		}
+		return values;
+	}
+
+	/// <summary>
+	/// Reads data from the MFT data stream, returning the bytes of data.
+	/// </summary>
+	/// <param name="buffer">The bytes of data.  The size of the array sets the read size.</param>
+	/// <returns>The number of bytes read into the array, returning the array as populated.</returns>
+	/// <throws><see cref="InvalidDataException"/> if we try reading off the end of the stream.</throws>
+	public IEnumerable<int> StreamClusters(byte[] buffer) {
+		Extent2[] extents = mftRuns[0].items.ToArray();
+		Array.Sort(extents, delegate (Extent2 f, Extent2 g) {
+			return f.ewr.CompareTo(g.ewr);
+		});
+
+		foreach (Extent2 extent in extents) {
+			stream.Seek(extent.ewr, SeekOrigin.Begin);
+
+			long clusterCount = extent.ews / buffer.Length;
+			int remainderBytes = (int) (extent.ews % buffer.Length);
+			for (long clusterIndex = 0; clusterIndex < clusterCount; clusterIndex++) {
+				int bytesRead = stream.Read(buffer, 0, buffer.Length);
+				if (bytesRead != buffer.Length) {
+					throw new InvalidDataException("Expected to read more bytes than were available");
+				}
+				yield return bytesRead;
+			}
+
+			int remainderRead = stream.Read(buffer, 0, remainderBytes);
+			if (remainderRead != remainderBytes) {
+				throw new InvalidDataException("Expected to read more bytes than were available");
+			}
+
+			yield return remainderRead;
+		}
+	}
+
+	/// <summary>
+	/// Reads the $MFT through its data runs, whole records at a time, handing each filled buffer to a callback.
+	/// 
+	/// The <paramref name="runs"/> will be updated to contain the next set of data runs, replacing what we are
+	/// currently processing; this allows the same code to process extended $MFT runs, as well.
+	/// </summary>
+	/// <param name="runs">The list of data runs.</param>
+	/// <param name="buffer">The buffer to read into.</param>
+	/// <param name="onRead">Invoked with the number of bytes in the buffer each time it is filled.</param>
+	public void CopyRuns(ref List<RecordBatch> runs, byte[] buffer, Action<int> onRead) {
+		long remaining = mftSize;
+
+		List<RecordBatch> pending = runs;
+		runs = new List<RecordBatch>();
+		int carry = 0;
+		while (pending.Count > 0) {
+			pending.Sort(delegate (RecordBatch f, RecordBatch g) {
+				return f.timestamp.CompareTo(g.timestamp);
+			});
+
+			foreach (Extent2 extent in pending[0].items) {
+				stream.Seek(extent.ewr, SeekOrigin.Begin);
+
+				long extentSize = Math.Min(extent.ews, remaining);
+				long toRead = extentSize;
+				if (carry > 0) {
+					int missing = recordSize - carry;
+					int read = stream.Read(buffer, carry, missing);
+					if (read != missing) {
+						throw new InvalidDataException("Expected to read more bytes than were available");
+					}
+					onRead(recordSize);
+					toRead -= missing;
+					carry = 0;
+				}
+
+				long fullBuffers = toRead / buffer.Length;
+				int lastSize = unchecked((int) (toRead % buffer.Length));
+				int partial = lastSize % recordSize;
+				if (partial > 0) {
+					lastSize -= partial;
+				}
+
+				for (long index = 0; index < fullBuffers; index++) {
+					int read = stream.Read(buffer, 0, buffer.Length);
+					if (read != buffer.Length) {
+						throw new InvalidDataException("Expected to read more bytes than were available");
+					}
+					onRead(read);
+				}
+
+				int lastRead = stream.Read(buffer, 0, lastSize);
+				if (lastRead != lastSize) {
+					throw new InvalidDataException("Expected to read more bytes than were available");
+				}
+				onRead(lastRead);
+
+				if (partial > 0) {
+					carry = partial;
+					int partialRead = stream.Read(buffer, 0, partial);
+					if (partialRead != partial) {
+						throw new InvalidDataException("Expected to read more bytes than were available");
+					}
+				}
+
+				remaining -= extentSize;
+			}
+
+			if (pending.Count == 1) {
+				pending.Clear();
+				ReferenceSwapper.coc(ref pending, ref runs);
+			} else {
+				pending.RemoveAt(0);
+				pending.AddRange(runs);
+				runs.Clear();
+			}
+		}
+
+		if (remaining != 0) {
+			Logger.ccy("Expected to read the entire MFT, but could not find " + remaining);
+		}
+	}
+
+
+	/// <summary>
+	/// Reads the whole $MFT into pooled buffers and queues each filled buffer for the record parser.
+	/// </summary>
+	/// <param name="size">The buffer-size to use to read data; sets the largest size of a specific access of memory.</param>
+	/// <param name="buffers">The pool of reusable buffers.</param>
+	/// <param name="segments">Receives the filled part of every buffer that was read.</param>
+	private void ReadRunsToPool(int size, ObjectPool<byte[]> buffers, ObjectPool<ArraySegment<byte>> segments) {
+		Extent2[] extents =
+			mftRuns[0].items.ToArray();
+		Array.Sort(extents, delegate(Extent2 f, Extent2 g) {
+			return f.ewr.CompareTo(g.ewr);
+		});
+
+		for (int index = 0; index < extents.Length; index++) {
+			Extent2 extent = extents[index];
+			stream.Seek(extent.ewr, SeekOrigin.Begin);
+
+			long fullBuffers = extent.ews / size;
+			int lastSize = (int) (extent.ews % size);
+
+			byte[] buffer;
+			for (long bufferIndex = 0; bufferIndex < fullBuffers; bufferIndex++) {
+				if (!buffers.bhu(out buffer, 0)) {
+					buffer = new byte[size];
+				}
+
+				int read = stream.Read(buffer, 0, size);
+				if (read != size) {
+					throw new InvalidDataException("Expected to read more bytes than were available");
+				}
+
+				segments.bht(new ArraySegment<byte>(buffer, 0, read));
+			}
+
+			if (!buffers.bhu(out buffer, 0)) {
+				buffer = new byte[size];
+			}
+
+			int lastRead = stream.Read(buffer, 0, lastSize);
+			if (lastRead != lastSize) {
+				throw new InvalidDataException("Expected to read more bytes than were available");
+			}
+
+			segments.bht(new ArraySegment<byte>(buffer, 0, lastRead));
+		}
+
+		segments.bhw(true);
+	}
+
+	/// <summary>
+	/// Writes the raw $MFT data read by this parser to the specified file.
+	/// </summary>
+	/// <param name="path">The file to write the data to.</param>
+	internal void SaveTo(string path) {
+		byte[] buffer = new byte[512];
+
+		using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None)) {
+			foreach (int count in StreamClusters(buffer)) {
+				output.Write(buffer, 0, count);
+			}
+		}
+	}
+
+}

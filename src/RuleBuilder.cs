@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+/// <summary>
+/// Builds one combined matcher from a request; each active condition adds one rule.
+/// </summary>
+public static class RuleBuilder<T> where T : FileNode {
+	public static Matcher<T> CreateRule(ArchiveRequest vpIn, SparseArray<T> arIn, out bool bIsMaskQueryUsed) {
+		List<Matcher<T>> list = new List<Matcher<T>>();
+		if ( !vpIn.gbd() ) {
+			list.Add(AnyRule<T>.GetInstance());
+		}
+		if ( !vpIn.gbf() ) {
+			list.Add(qx<T>.enh());
+		}
+		// A condition of type nq is skipped, so it adds no rule.
+		if ( vpIn.gbi() != null && !vpIn.gbi().GetType().Equals(typeof(nq<long>)) ) {
+			list.Add(new tj<T>(vpIn.gbi()));
+		}
+		if ( vpIn.gbj() != null && !vpIn.gbj().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new ik<T>(vpIn.gbj()));
+		}
+		if ( vpIn.gbl() != null && !vpIn.gbl().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new TimestampFilter<T>(vpIn.gbl()));
+		}
+		if ( vpIn.gbn() != null && !vpIn.gbn().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new qd<T>(vpIn.gbn()));
+		}
+		Matcher<string> gbh = vpIn.gbh();
+		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(nq<string>)) ) {
+			list.Add(new ko<T>(gbh));
+		}
+		Matcher<string>[] gba = vpIn.gba();
+		Matcher<T>[] items;
+		// True when name masks are present; the caller receives it even if no other rule is added.
+		bIsMaskQueryUsed = gba != null && gba.Length > 0;
+		if ( bIsMaskQueryUsed ) {
+			if ( vpIn.gat() ) { 
+				// Rooted queries match against the gbb matchers, other queries against the gba
+				// masks.
+				if ( IsRootedQuery(vpIn) ) {
+					Matcher<string>[] gbb = vpIn.gbb();
+					Matcher<T>[] items2 = CreatePathFilters(gbb, arIn);
+					list.Add(new ChainFilter<T>(items2, arIn));
+				}
+				else {
+					items = CreatePathFilters(gba, arIn);
+					list.Add(new ji<T>(items, arIn));
+				}
+			}
+			else {
+				if ( IsRootedQuery(vpIn) ) {
+					Matcher<string>[] gbb2 = vpIn.gbb();
+					Matcher<T>[] items3 = CreatePathFilters(gbb2, arIn);
+					list.Add(new ChainValidator<T>(items3, arIn));
+				}
+				else {
+					items = CreatePathFilters(gba, arIn);
+					list.Add(new ChainValidator<T>(items, arIn));
+				}
+			}
+		}
+		// Zero rules give nq's dvx result, one rule is returned as is, two use gf, more use ia.
+		switch ( list.Count ) {
+		case 0:
+			return nq<T>.dvx();
+		case 1:
+			return list[0];
+		case 2:
+			return new gf<T>(list[0], list[1]);
+		default:
+			return new ia<T>(list);
+		}
+	}
+
+	/// <summary>
+	/// Returns false for gar or when the query holds either table string; an exception from
+	/// IsPathRooted is logged and also gives false.
+	/// </summary>
+	private static bool IsRootedQuery(ArchiveRequest vpIn) {
+		if ( vpIn.gar() || vpIn.gan().Contains(StringTable.day(-302983707)) || vpIn.gan().Contains(StringTable.day(-302986147)) ) {
+			return false;
+		}
+		bool result;
+		try {
+			result = Path.IsPathRooted(vpIn.gan());
+		}
+		catch ( Exception ex ) {
+			Logger.ccy(ex.ToString());
+			result = false;
+		}
+		return result;
+	}
+
+	private static Matcher<T>[] CreatePathFilters(Matcher<string>[] aExtensionsIn, SparseArray<T> arIn) {
+		Matcher<T>[] array = new Matcher<T>[aExtensionsIn.Length];
+		for ( int i = 0; i < aExtensionsIn.Length; i++ ) {
+			array[i] = new CachedPathFilter<T>(aExtensionsIn[i], arIn);
+		}
+		return array;
+	}
+}

@@ -1,0 +1,120 @@
+using System.Collections;
+using System.Collections.Generic;
+
+// スレットセーフな Queue.
+public sealed class SegmentedQueue<SITEM>
+{
+  // 追加はこちらに行う。
+  private volatile se<SITEM> writeSegment;
+  // 取得はこちらから行う。
+  private volatile se<SITEM> readSegment;
+
+  // コミット待ちの処理があるか否か.
+  private volatile bool frozen;
+
+  /// <summary>
+  /// Segments are sized so one segment of references stays near 80,000 bytes; on a 64-bit process
+  /// that is 80000 / 8 = 10000 items, on 32-bit 20000.
+  /// </summary>
+  public static readonly int SegmentSize = (80 * 1000) / System.IntPtr.Size;
+
+  public SegmentedQueue()
+    : this(SegmentedQueue<SITEM>.SegmentSize)
+  {
+  }
+
+  public SegmentedQueue(int capacity)
+  {
+    // Reader and writer start on the same segment, so an item enqueued before the first segment
+    // fills is visible to the first dequeue.
+    se<SITEM> segment = new se<SITEM>(capacity);
+    writeSegment = segment;
+    readSegment = segment;
+  }
+
+  // アイテムを Queue に追加します.
+  public bool Enqueue(SITEM item)
+  {
+    // Enqueue takes no lock, so it relies on a single producer thread; two concurrent callers
+    // could each chain a new segment.
+    se<SITEM> segment = writeSegment; // ベーススレッドからのみ書き込むのでロックせずに呼び出し
+
+    bool added = segment.evo(item);
+    // When the current segment is full, a successor is obtained and the item retried there;
+    // Enqueue therefore never reports failure.
+    while (!added)
+    {
+      // 満杯なので新しいのを作る
+      segment = segment.evq();
+
+      // ここがゴミになるのは仕方がない...
+      writeSegment = segment;
+
+      added = segment.evo(item);
+    }
+    return true;
+  }
+
+  // アイテムを Queue から取り出します.
+  public bool TryDequeue(out SITEM item, int timeout)
+  {
+    se<SITEM> segment = readSegment; // ワーカスレッドのみが使用するので、見えている物を信じる.
+
+    // Once frozen, every segment the reader reaches is frozen too, including ones it moves onto
+    // later.
+    if (frozen)
+    {
+      segment.evs();
+    }
+
+    ReadResult result = segment.evp(out item, timeout);
+    while (result == ReadResult.EMPTY)
+    {
+      // 現在のブロックは空なので次のブロックに移動
+      segment = segment.evr(timeout);
+
+      // No further segment appeared within the timeout, so the dequeue fails without touching
+      // item's caller state beyond the out value.
+      if (segment == null)
+      {
+        return false;
+      }
+
+      readSegment = segment; // ロック不要
+
+      if (frozen)
+      {
+        segment.evs();
+      }
+
+      result = segment.evp(out item, timeout);
+    }
+
+    // Any result other than SUCCESS or EMPTY ends the loop and reports false.
+    return result == ReadResult.SUCCESS;
+  }
+
+  // flush
+  public void Freeze()
+  {
+    frozen = true;
+    // Only the current read segment is frozen here; later segments are frozen as TryDequeue
+    // reaches them.
+    readSegment.evs();
+  }
+
+  private System.Collections.Generic.IEnumerable<SITEM> GetItems() // Disable GS146
+  {
+    se<SITEM> segment = readSegment;
+
+    System.Collections.Generic.List<SITEM> items = new System.Collections.Generic.List<SITEM>();
+    do
+    {
+      items.AddRange(segment.evu());
+      // A zero timeout walks the chain without waiting, ending at the first segment with no
+      // successor.
+      segment = segment.evr(0);
+    } while (segment != null);
+    return items;
+  }
+}

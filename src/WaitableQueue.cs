@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+internal sealed class WaitableQueue<T0>
+{
+	private volatile int count;
+
+	private int waiting;
+
+	private Queue<T0> items = new Queue<T0>();
+
+	private AutoResetEvent itemAvailable = new AutoResetEvent(initialState: false);
+
+	public bool HasItems()
+	{
+		return CurrentCount() > 0;
+	}
+
+	public int CurrentCount()
+	{
+		return Interlocked.CompareExchange(ref count, 0, 0);
+	}
+
+	public void Enqueue(T0 item)
+	{
+		items.Enqueue(item);
+		int newCount = count + 1;
+		count = newCount;
+		if (newCount <= 0)
+		{
+			Console.WriteLine(StringTable.day(-302985900), newCount);
+		}
+		if (Interlocked.CompareExchange(ref waiting, 0, 1) == 1)
+		{
+			itemAvailable.Set();
+		}
+	}
+
+	public void WaitForItem()
+	{
+		if (HasItems())
+		{
+			return;
+		}
+		if (Interlocked.CompareExchange(ref waiting, 1, 0) == 1)
+		{
+			Console.WriteLine(StringTable.day(-302985918));
+		}
+		if (!HasItems() || Interlocked.CompareExchange(ref waiting, 0, 1) == 0)
+		{
+			itemAvailable.WaitOne();
+		}
+		int spins = 0;
+		int current;
+		while ((current = CurrentCount()) <= 0)
+		{
+			spins++;
+		}
+		if (spins > 0)
+		{
+			Console.WriteLine(StringTable.day(-302985564), spins, current);
+		}
+	}
+
+	public T0 Dequeue()
+	{
+		T0 result = items.Dequeue();
+		int newCount = count - 1;
+		count = newCount;
+		if (newCount < 0)
+		{
+			Console.WriteLine(StringTable.day(-302985900), newCount);
+		}
+		return result;
+	}
+}
