@@ -31,35 +31,35 @@ public sealed class AndRule<T> : Matcher<T>
         // the first null one.
         if (f1 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302984074));
+            throw new System.ArgumentNullException(StringTable.Get(-302984074));
         }
         if (f2 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302984092));
+            throw new System.ArgumentNullException(StringTable.Get(-302984092));
         }
         if (f3 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302984086));
+            throw new System.ArgumentNullException(StringTable.Get(-302984086));
         }
         if (f4 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302984104));
+            throw new System.ArgumentNullException(StringTable.Get(-302984104));
         }
         if (f5 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302984114));
+            throw new System.ArgumentNullException(StringTable.Get(-302984114));
         }
         if (f6 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302983748));
+            throw new System.ArgumentNullException(StringTable.Get(-302983748));
         }
         if (f7 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302983774));
+            throw new System.ArgumentNullException(StringTable.Get(-302983774));
         }
         if (f8 == null)
         {
-            throw new System.ArgumentNullException(StringTable.day(-302983792));
+            throw new System.ArgumentNullException(StringTable.Get(-302983792));
         }
         _filter1 = f1;
         _filter2 = f2;

@@ -12,23 +12,23 @@ public sealed class AndSpecification<T> : Matcher<T>
     {
         if (first == null)
         {
-            throw new ArgumentNullException(kt.day(-302984074));
+            throw new ArgumentNullException(StringTable.Get(-302984074));
         }
         if (second == null)
         {
-            throw new ArgumentNullException(kt.day(-302984092));
+            throw new ArgumentNullException(StringTable.Get(-302984092));
         }
         if (third == null)
         {
-            throw new ArgumentNullException(kt.day(-302984086));
+            throw new ArgumentNullException(StringTable.Get(-302984086));
         }
         if (fourth == null)
         {
-            throw new ArgumentNullException(kt.day(-302984104));
+            throw new ArgumentNullException(StringTable.Get(-302984104));
         }
         if (fifth == null)
         {
-            throw new ArgumentNullException(kt.day(-302984114));
+            throw new ArgumentNullException(StringTable.Get(-302984114));
         }
         this.first = first;
         this.second = second;
@@ -41,8 +41,8 @@ public sealed class AndSpecification<T> : Matcher<T>
     /// Matchers are evaluated in order and stop at the first that fails, so cheaper tests belong
     /// earlier.
     /// </summary>
-    public bool IsSatisfiedBy(T value)
+    public bool Matches(T value)
     {
-        return this.first.IsSatisfiedBy(value) && this.second.IsSatisfiedBy(value) && this.third.IsSatisfiedBy(value) && this.fourth.IsSatisfiedBy(value) && this.fifth.IsSatisfiedBy(value);
+        return this.first.Matches(value) && this.second.Matches(value) && this.third.Matches(value) && this.fourth.Matches(value) && this.fifth.Matches(value);
     }
 }

@@ -53,7 +53,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		}
 		if (this.header.blq != 256)
 		{
-			Logger.ccy("Unknown version of TTHF MFT detected: " + this.header.blq.ToString() + " (only 256 is supported)");
+			Logger.Log("Unknown version of TTHF MFT detected: " + this.header.blq.ToString() + " (only 256 is supported)");
 		}
 		if ((int)this.header.bls + (int)this.header.blt > 31)
 		{
@@ -409,7 +409,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		}
 		catch (Exception ex)
 		{
-			Logger.ccy(ex.ToString());
+			Logger.Log(ex.ToString());
 			return DateTime.MinValue;
 		}
 	}
@@ -432,7 +432,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		}
 		catch (Exception ex)
 		{
-			Logger.ccy(ex.ToString());
+			Logger.Log(ex.ToString());
 			return DateTime.MinValue;
 		}
 	}
@@ -457,7 +457,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		}
 		catch (Exception ex)
 		{
-			Logger.ccy(ex.ToString());
+			Logger.Log(ex.ToString());
 			return DateTime.MinValue;
 		}
 	}

@@ -77,7 +77,7 @@ public static class ArrayCodec<T>
         // out-of-range call allocates no handle.
         if (ofst + _size > buffer.Length)
         {
-            throw new ArgumentOutOfRangeException(StringTable.day(-302988248));
+            throw new ArgumentOutOfRangeException(StringTable.Get(-302988248));
         }
         // Pinning keeps the array from being moved by the garbage collector while raw pointer
         // writes are in progress.
@@ -130,7 +130,7 @@ public static class ArrayCodec<T>
         int num = _size * array.Length;
         if (ofst + num > bytes.Length)
         {
-            throw new ArgumentOutOfRangeException(StringTable.day(-302988248));
+            throw new ArgumentOutOfRangeException(StringTable.Get(-302988248));
         }
         var gcHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
         try

@@ -141,7 +141,7 @@ public sealed class BlockStorage : IDisposable
     public long GetLength() =>
         this.stream.Length;
 
-    public long GetUsedBytes()
+    public long GetFreeBytes()
     {
         long total = 0L;
         foreach (Extent extent in this.freeExtents)
@@ -151,8 +151,8 @@ public sealed class BlockStorage : IDisposable
         return total;
     }
 
-    public long GetFreeBytes() =>
-        (this.GetLength() - this.GetUsedBytes());
+    public long GetUsedBytes() =>
+        (this.GetLength() - this.GetFreeBytes());
 
     public long GetRoot() =>
         this.root;
@@ -261,8 +261,8 @@ public sealed class BlockStorage : IDisposable
             }
             else
             {
-                this.freeExtents.Add(item);
                 this.AddTableEntry(item);
+                this.freeExtents.Add(item);
             }
         }
         else if ((previous != null) && (next != null))

@@ -40,7 +40,7 @@ internal sealed class BufferSegment<T>
 
     /// <summary>
     /// Timeout 0 does not wait, -1 waits without limit, and any other value is milliseconds. An
-    /// empty segment is polled every 2 ms, and waiting stops with NoItem once pool.bhv() returns
+    /// empty segment is polled every 2 ms, and waiting stops with NoItem once pool.IsCompleted() returns
     /// true.
     /// </summary>
     public ReadResult TryTake(out T item, int timeout)
@@ -59,7 +59,7 @@ internal sealed class BufferSegment<T>
             // empty?
             if (index > lastIndex)
             {
-                if (timeout == 0 || pool.bhv())
+                if (timeout == 0 || pool.IsCompleted())
                 {
                     break;
                 }
@@ -106,11 +106,11 @@ internal sealed class BufferSegment<T>
     }
 
     /// <summary>
-    /// Returns the next segment, or null when the timeout passes or pool.bhv() returns true first.
+    /// Returns the next segment, or null when the timeout passes or pool.IsCompleted() returns true first.
     /// </summary>
     public BufferSegment<T> WaitForNext(int timeout)
     {
-        if (timeout != 0 && next == null && !pool.bhv())
+        if (timeout != 0 && next == null && !pool.IsCompleted())
         {
             if (timeout == -1)
             {
@@ -119,7 +119,7 @@ internal sealed class BufferSegment<T>
                     Thread.Sleep(SleepMilliseconds);
                     if (next != null)
                         break;
-                } while (!pool.bhv());
+                } while (!pool.IsCompleted());
             }
             else
             {
@@ -127,7 +127,7 @@ internal sealed class BufferSegment<T>
                 do
                 {
                     Thread.Sleep(SleepMilliseconds);
-                } while (next == null && watch.ElapsedMilliseconds < timeout && !pool.bhv());
+                } while (next == null && watch.ElapsedMilliseconds < timeout && !pool.IsCompleted());
             }
         }
 

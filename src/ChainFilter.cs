@@ -15,10 +15,10 @@ public sealed class ChainFilter<T> : Matcher<T> where T : FileNode
     public ChainFilter(Matcher<T>[] matchers, SparseArray<T> nodes)
     {
         if (matchers == null)
-            throw new ArgumentNullException(StringTable.day(-302983802));
+            throw new ArgumentNullException(StringTable.Get(-302983802));
 
         if (nodes == null)
-            throw new ArgumentNullException(StringTable.day(-302983692));
+            throw new ArgumentNullException(StringTable.Get(-302983692));
 
         this.matchers = matchers;
         this.nodes = nodes;

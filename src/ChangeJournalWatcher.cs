@@ -65,7 +65,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			}
 			catch (Exception z)
 			{
-				Logger.Write("\r\n" + z.ToString());
+				Logger.Log("\r\n" + z.ToString());
 			}
 			lastPart = new NtfsVolumeReader(volHandle, ProcessorName());
 			AddProgressBarBlocks.Invoke(lastPart.GetRecordCount());
@@ -104,7 +104,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// </summary>
 	protected override FileNode ConvertItem(FoundFile datum)
 	{
-		if (Logger.IsVerbose())
+		if (Logger.IsDetailedLogging())
 		{
 			string[] str = new string[6]
 			{
@@ -115,7 +115,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 				" ",
 				datum.Node.Name
 			};
-			Logger.Write(string.Concat(str));
+			Logger.Log(string.Concat(str));
 		}
 		FileNode node = datum.Node;
 		// Low 48 bits are the MFT record number, high 16 bits the sequence number. For example,
@@ -163,7 +163,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					Environment.NewLine,
 					str3
 				};
-				Logger.Write(string.Concat(obj));
+				Logger.Log(string.Concat(obj));
 				flag = true;
 			}
 		}
@@ -197,7 +197,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			}
 			else
 			{
-				if (Logger.IsVerbose())
+				if (Logger.IsDetailedLogging())
 				{
 					string[] obj2 = new string[6]
 					{
@@ -208,7 +208,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 						" ",
 						datum.Node.Name
 					};
-					Logger.Write(string.Concat(obj2));
+					Logger.Log(string.Concat(obj2));
 				}
 				num5 = crfIDs.GetItem(num);
 			}
@@ -236,7 +236,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		// the parent directory arrives, line 143 finds the reserved ID and fills it in.
 		if (crfIDs.GetItem(num3) == 0u)
 		{
-			if (Logger.IsVerbose())
+			if (Logger.IsDetailedLogging())
 			{
 				string[] obj3 = new string[6]
 				{
@@ -247,7 +247,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					" ",
 					datum.Node.Name
 				};
-				Logger.Write(string.Concat(obj3));
+				Logger.Log(string.Concat(obj3));
 			}
 			num6 = nextLocalID++;
 			crfIDs.SetItem(num3, num6);
@@ -294,7 +294,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					Environment.NewLine,
 					str5
 				};
-				Logger.Write(string.Concat(obj4));
+				Logger.Log(string.Concat(obj4));
 				datum.Release();
 				return null;
 			}
@@ -385,7 +385,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					bool flag = true;
 					try
 					{
-						if (Logger.IsVerbose() && !fTree.Matches(liveRecord.Name))
+						if (Logger.IsDetailedLogging() && !fTree.Matches(liveRecord.Name))
 						{
 							object[] array = new object[8]
 							{
@@ -398,7 +398,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								" ",
 								liveRecord.Record.Reason
 							};
-							Logger.Write(string.Concat(array));
+							Logger.Log(string.Concat(array));
 						}
 						long num = (long)liveRecord.Record.FileReferenceNumber & 281474976710655L;
 						ushort num2 = (ushort)(liveRecord.Record.FileReferenceNumber >> 48);
@@ -434,7 +434,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 										array2[1] = data2.GetFullPath();
 										array2[2] = sequenceNumbers.GetItem(num);
 										array2[3] = liveRecord.Name;
-										Logger.Write(string.Format(propName, array2));
+										Logger.Log(string.Format(propName, array2));
 									}
 									else
 									{
@@ -534,14 +534,14 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								// they are expected races and are not logged.
 								if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 								{
-									Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Write(ex.ToString());
+									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+									Logger.Log(ex.ToString());
 								}
 							}
 							catch (Exception ex2)
 							{
-								Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Write(ex2.ToString());
+								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+								Logger.Log(ex2.ToString());
 							}
 							if (!flag3)
 							{
@@ -568,8 +568,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								}
 								catch (Exception ex2)
 								{
-									Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Write(ex2.ToString());
+									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+									Logger.Log(ex2.ToString());
 								}
 							}
 							// Only the root is its own parent, so it takes the volume name.
@@ -597,7 +597,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								}
 								if (!flag4)
 								{
-									Logger.Write("TargetRecordIDs is EMPTY at deleting item in remote mode.");
+									Logger.Log("TargetRecordIDs is EMPTY at deleting item in remote mode.");
 								}
 							}
 						}
@@ -634,15 +634,15 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								{
 									if (ex3.GetErrorCode() != NativeError.InvalidParameter && ex3.GetErrorCode() != NativeError.DeletePending && ex3.GetErrorCode() != NativeError.FileDeleted)
 									{
-										Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Write(ex3.ToString());
+										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+										Logger.Log(ex3.ToString());
 									}
 									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
 								catch (Exception e3)
 								{
-									Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Write(e3.ToString());
+									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+									Logger.Log(e3.ToString());
 									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
 								if (!flag7)
@@ -672,8 +672,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									}
 									catch (Exception e4)
 									{
-										Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Write(e4.ToString());
+										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+										Logger.Log(e4.ToString());
 									}
 								}
 							}
@@ -695,15 +695,15 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								{
 									if (ex4.GetErrorCode() != NativeError.InvalidParameter && ex4.GetErrorCode() != NativeError.DeletePending && ex4.GetErrorCode() != NativeError.FileDeleted)
 									{
-										Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Write(ex4.ToString());
+										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+										Logger.Log(ex4.ToString());
 									}
 									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
 								catch (Exception e5)
 								{
-									Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Write(e5.ToString());
+									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+									Logger.Log(e5.ToString());
 									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
 								if (!flag7)
@@ -732,8 +732,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									}
 									catch (Exception e6)
 									{
-										Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Write(e6.ToString());
+										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+										Logger.Log(e6.ToString());
 									}
 								}
 							}
@@ -787,7 +787,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									}
 									// Reached only for a null entry before a match, because a
 									// non-null entry either continues or breaks.
-									Logger.Write(describeRecord("RenameTargetWarning ", liveRecord));
+									Logger.Log(describeRecord("RenameTargetWarning ", liveRecord));
 								}
 							}
 							// New-name half of a rename. It applies only if the old half was
@@ -820,7 +820,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 												// parent.
 												if (num3 >= crfIDs.GetCapacity() || crfIDs.GetItem(num3) == 0u)
 												{
-													Logger.Write("ErrorDetector ParentMFTRecordID " + liveRecord.Record.ParentFileReferenceNumber.ToString("d"));
+													Logger.Log("ErrorDetector ParentMFTRecordID " + liveRecord.Record.ParentFileReferenceNumber.ToString("d"));
 													num7 = nextLocalID++;
 													crfIDs.SetItem(num3, num7);
 												}
@@ -832,7 +832,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 											}
 											catch (Exception ex5)
 											{
-												Logger.Write(ex5.ToString());
+												Logger.Log(ex5.ToString());
 											}
 											list2.Add(eu5);
 											break;
@@ -848,7 +848,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							{
 								if (flag7)
 								{
-									if (Logger.IsVerbose())
+									if (Logger.IsDetailedLogging())
 									{
 										for (int k = 0; k < data.Count; k++)
 										{
@@ -868,7 +868,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 												data[k].Name,
 												"\r\n"
 											};
-											Logger.Write(string.Concat(obj));
+											Logger.Log(string.Concat(obj));
 										}
 									}
 									for (int l = 0; l < data.Count; l++)
@@ -909,19 +909,19 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 													{
 														if (ex6.GetErrorCode() != NativeError.InvalidParameter && ex6.GetErrorCode() != NativeError.DeletePending && ex6.GetErrorCode() != NativeError.FileDeleted)
 														{
-															Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Write(ex6.ToString());
+															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+															Logger.Log(ex6.ToString());
 														}
 													}
 													catch (Win32Exception ex7)
 													{
-														Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-														Logger.Write(ex7.ToString());
+														Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+														Logger.Log(ex7.ToString());
 													}
 													catch (Exception e7)
 													{
-														Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-														Logger.Write(e7.ToString());
+														Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+														Logger.Log(e7.ToString());
 													}
 												}
 												else
@@ -935,7 +935,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 														" ",
 														liveRecord.Name
 													};
-													Logger.Write(string.Concat(array11));
+													Logger.Log(string.Concat(array11));
 												}
 											}
 											else
@@ -956,7 +956,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 													data[l].Name,
 													"\r\n"
 												};
-												Logger.Write(string.Concat(array12));
+												Logger.Log(string.Concat(array12));
 											}
 										}
 									}
@@ -987,7 +987,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 															" ",
 															liveRecord.Name
 														};
-														Logger.Write(string.Concat(array13));
+														Logger.Log(string.Concat(array13));
 													}
 													else if (!hLinkDataContains(NodeTable().GetItem(list3[m]), data))
 													{
@@ -1005,19 +1005,19 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 														{
 															if (ex8.GetErrorCode() != NativeError.InvalidParameter && ex8.GetErrorCode() != NativeError.DeletePending && ex8.GetErrorCode() != NativeError.FileDeleted)
 															{
-																Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-																Logger.Write(ex8.ToString());
+																Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+																Logger.Log(ex8.ToString());
 															}
 														}
 														catch (Win32Exception ex9)
 														{
-															Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Write(ex9.ToString());
+															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+															Logger.Log(ex9.ToString());
 														}
 														catch (Exception e8)
 														{
-															Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Write(e8.ToString());
+															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+															Logger.Log(e8.ToString());
 														}
 														RemoveNode(NodeTable().GetItem(list3[m]));
 														list3.RemoveAt(m);
@@ -1045,19 +1045,19 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 										{
 											if (ex10.GetErrorCode() != NativeError.InvalidParameter && ex10.GetErrorCode() != NativeError.DeletePending && ex10.GetErrorCode() != NativeError.FileDeleted)
 											{
-												Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-												Logger.Write(ex10.ToString());
+												Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+												Logger.Log(ex10.ToString());
 											}
 										}
 										catch (Win32Exception ex11)
 										{
-											Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-											Logger.Write(ex11.ToString());
+											Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+											Logger.Log(ex11.ToString());
 										}
 										catch (Exception e9)
 										{
-											Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-											Logger.Write(e9.ToString());
+											Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+											Logger.Log(e9.ToString());
 										}
 										RemoveNode(NodeTable().GetItem(crfIDs.GetItem(num)));
 										if (list3 == null || list3.Count == 0)
@@ -1071,7 +1071,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 												" ",
 												liveRecord.Name
 											};
-											Logger.Write(string.Concat(array20));
+											Logger.Log(string.Concat(array20));
 											crfIDs.SetItem(num, 0u);
 										}
 										else
@@ -1092,7 +1092,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 										" ",
 										liveRecord.Name
 									};
-									Logger.Write(string.Concat(array14));
+									Logger.Log(string.Concat(array14));
 								}
 							}
 						}
@@ -1115,19 +1115,19 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							{
 								if (ex12.GetErrorCode() != NativeError.InvalidParameter && ex12.GetErrorCode() != NativeError.DeletePending && ex12.GetErrorCode() != NativeError.FileDeleted)
 								{
-									Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Write(ex12.ToString());
+									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+									Logger.Log(ex12.ToString());
 								}
 							}
 							catch (Win32Exception ex13)
 							{
-								Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Write(ex13.ToString());
+								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+								Logger.Log(ex13.ToString());
 							}
 							catch (Exception e10)
 							{
-								Logger.Write(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Write(e10.ToString());
+								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
+								Logger.Log(e10.ToString());
 							}
 							if (count < list2.Count)
 							{
@@ -1155,7 +1155,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		catch (Exception ex14)
 		{
 			isActive = false;
-			Logger.Write("KernelOrProcessErrorDetected " + ex14.ToString());
+			Logger.Log("KernelOrProcessErrorDetected " + ex14.ToString());
 		}
 	}
 	/// <summary>
@@ -1168,7 +1168,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		{
 			if (crfID.Value == id)
 			{
-				return (ulong)crfID.Key | ((ulong)sequenceNumbers.GetItemAt(crfID.Key) << 48);
+				return (ulong)crfID.Key | ((ulong)sequenceNumbers.GetItem(crfID.Key) << 48);
 			}
 		}
 		return 0ul;
@@ -1229,7 +1229,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	{
 		if (target == null)
 		{
-			Logger.Write("hLinkDataContains target is null");
+			Logger.Log("hLinkDataContains target is null");
 		}
 		for (int i = 0; i < hLinksData.Count; i++)
 		{
@@ -1237,18 +1237,18 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			ushort parentSeqNo = (ushort)(hLinksData[i].ParentReference >> 48);
 			if (crfIDs == null)
 			{
-				Logger.Write("hLinkDataContains error at " + target.Name);
-				Logger.Write("crfIDs is null");
+				Logger.Log("hLinkDataContains error at " + target.Name);
+				Logger.Log("crfIDs is null");
 			}
 			if (hLinksData == null)
 			{
-				Logger.Write("hLinkDataContains error at " + target.Name);
-				Logger.Write("hLinksData is null");
+				Logger.Log("hLinkDataContains error at " + target.Name);
+				Logger.Log("hLinksData is null");
 			}
 			if (sequenceNumbers == null)
 			{
-				Logger.Write("hLinkDataContains error at " + target.Name);
-				Logger.Write("sequenceNumbers is null");
+				Logger.Log("hLinkDataContains error at " + target.Name);
+				Logger.Log("sequenceNumbers is null");
 			}
 			if (parentID < crfIDs.GetCapacity() && target.ParentIndex == crfIDs.GetItem(parentID) && target.Name == hLinksData[i].Name && sequenceNumbers.GetItem(parentID) == parentSeqNo)
 			{

@@ -63,9 +63,9 @@ public sealed class CharSequence : PatternElement {
 	/// through unchanged.
 	/// </summary>
 	private static string EscapeChar(char cSource) {
-		if ( StringTable.day(-302986110).IndexOf(cSource) < 0 ) {
+		if ( StringTable.Get(-302986110).IndexOf(cSource) < 0 ) {
 			return cSource.ToString();
 		}
-		return string.Format(StringTable.day(-302985995), cSource);
+		return string.Format(StringTable.Get(-302985995), cSource);
 	}
 }

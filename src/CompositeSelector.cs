@@ -29,7 +29,7 @@ public sealed class CompositeSelector : SequenceNode
     {
         // This separator is placed between the children of this node; the text comes from the
         // string table.
-        return StringTable.day(-302980308);
+        return StringTable.Get(-302980308);
     }
 
     /// <summary>

@@ -18,6 +18,6 @@ public static class ConsoleLogger
 
     private static string FormatTiming(TimingScope scope)
     {
-        return string.Format(StringTable.day(-302987028), scope.Label(), scope.Elapsed());
+        return string.Format(StringTable.Get(-302987028), scope.Label(), scope.Elapsed());
     }
 }

@@ -41,6 +41,16 @@ internal sealed class DriveSource : ArchiveSource
         }
     }
 
+    public string GetName()
+    {
+        return DriveLetter;
+    }
+
+    public string GetContextKey()
+    {
+        return DriveName;
+    }
+
     public string DriveFormat
     {
         get

@@ -8,7 +8,7 @@ public sealed class EnumValueException : Exception
     private ErrorKind _errorKind;
 
     public EnumValueException(ErrorKind errorKind)
-        : base(string.Concat(StringTable.day(-302984484), errorKind.ToString(StringTable.day(-302984497)), StringTable.day(-302984649), errorKind.ToString()))
+        : base(string.Concat(StringTable.Get(-302984484), errorKind.ToString(StringTable.Get(-302984497)), StringTable.Get(-302984649), errorKind.ToString()))
     {
         _errorKind = errorKind;
     }

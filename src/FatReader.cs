@@ -49,7 +49,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( read != buffer.Length )
 		{
-			throw new InvalidDataException( StringTable.day( -302977326 ) );
+			throw new InvalidDataException( StringTable.Get( -302977326 ) );
 		}
 
 		fixed( Byte * bufferPointer = buffer )
@@ -61,7 +61,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( this.bootSector.ewg == 0 || this.bootSector.ewh == 0 )
 		{
-			throw new InvalidDataException( StringTable.day( -302977326 ) );
+			throw new InvalidDataException( StringTable.Get( -302977326 ) );
 		}
 
 		this.clusterSize = (UInt32) this.bootSector.ewg * (UInt32) this.bootSector.ewh;
@@ -87,7 +87,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( (Int64) this.bootSector.ewi + (Int64) this.bootSector.ewj * (Int64) this.fatSize + (Int64) rootDirSectors > (Int64) this.totalSectors )
 		{
-			throw new InvalidDataException( StringTable.day( -302977326 ) );
+			throw new InvalidDataException( StringTable.Get( -302977326 ) );
 		}
 
 		UInt32 clusterCount = ( ( this.totalSectors - ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize + rootDirSectors ) ) / this.bootSector.ewh );
@@ -248,8 +248,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 							name = FatReader.ReadShortName( buffer, offset );
 						}
 
-						if( name != StringTable.day( -302985809 ) &&
-						name != StringTable.day( -302977435 ) && name != null )
+						if( name != StringTable.Get( -302985809 ) &&
+						name != StringTable.Get( -302977435 ) && name != null )
 						{
 							UInt32 previous;
 							this.nextIndex = ( previous = this.nextIndex ) + 1U;
@@ -431,7 +431,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		}
 		else
 		{
-			return baseName + StringTable.day( -302985809 ) + extension;
+			return baseName + StringTable.Get( -302985809 ) + extension;
 		}
 	}
 
@@ -472,8 +472,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 			if( read != buffer.Length )
 			{
-				throw new InvalidDataException( StringTable.day( -302977391 ) + buffer.Length + StringTable.day( -302977312 ) +
-												read + StringTable.day( -302984167 ) );
+				throw new InvalidDataException( StringTable.Get( -302977391 ) + buffer.Length + StringTable.Get( -302977312 ) +
+												read + StringTable.Get( -302984167 ) );
 			}
 
 			bytesRead += read;
@@ -484,8 +484,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( tailRead != tail )
 		{
-			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
-											StringTable.day( -302984167 ) );
+			throw new InvalidDataException( StringTable.Get( -302977391 ) + tail + StringTable.Get( -302977312 ) + tailRead +
+											StringTable.Get( -302984167 ) );
 		}
 
 		this.bytesRead += tailRead;
@@ -517,9 +517,9 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 			if( read != buffer.Length )
 			{
-				throw new InvalidDataException( StringTable.day( -302977391 ) +
-												buffer.Length + StringTable.day( -302977312 ) +
-												read + StringTable.day( -302984167 ) );
+				throw new InvalidDataException( StringTable.Get( -302977391 ) +
+												buffer.Length + StringTable.Get( -302977312 ) +
+												read + StringTable.Get( -302984167 ) );
 			}
 
 			this.bytesRead += read;
@@ -532,8 +532,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( tailRead != tail )
 		{
-			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
-			StringTable.day( -302984167 ) );
+			throw new InvalidDataException( StringTable.Get( -302977391 ) + tail + StringTable.Get( -302977312 ) + tailRead +
+			StringTable.Get( -302984167 ) );
 		}
 
 		this.bytesRead += tailRead;
@@ -556,8 +556,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 			if( read != buffer.Length )
 			{
-				throw new InvalidDataException( StringTable.day( -302977391 ) + buffer.Length +
-				StringTable.day( -302977312 ) + read + StringTable.day( -302984167 ) );
+				throw new InvalidDataException( StringTable.Get( -302977391 ) + buffer.Length +
+				StringTable.Get( -302977312 ) + read + StringTable.Get( -302984167 ) );
 			}
 
 			this.bytesRead += read;
@@ -570,8 +570,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( tailRead != tail )
 		{
-			throw new InvalidDataException( StringTable.day( -302977391 ) + tail + StringTable.day( -302977312 ) + tailRead +
-			StringTable.day( -302984167 ) );
+			throw new InvalidDataException( StringTable.Get( -302977391 ) + tail + StringTable.Get( -302977312 ) + tailRead +
+			StringTable.Get( -302984167 ) );
 		}
 
 		this.bytesRead += tailRead;
@@ -667,7 +667,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		}
 		catch( Exception exception )
 		{
-			Logger.ccy( exception.ToString() );
+			Logger.Log( exception.ToString() );
 			return DateTime.MinValue;
 		}
 	}
@@ -694,7 +694,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		}
 		catch( Exception exception )
 		{
-			Logger.ccy( exception.ToString() );
+			Logger.Log( exception.ToString() );
 			return DateTime.MinValue;
 		}
 	}
@@ -721,7 +721,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		}
 		catch( Exception exception )
 		{
-			Logger.ccy( exception.ToString() );
+			Logger.Log( exception.ToString() );
 			return DateTime.MinValue;
 		}
 	}

@@ -90,7 +90,7 @@ public class FileNode
 
     public string GetFullPath()
     {
-        var nodes = this.tree.aqb();
+        var nodes = this.tree.NodeTable();
         // A root gives its name followed by a separator.
         if (ParentIndex == Index)
             return string.Concat(Name, Path.DirectorySeparatorChar);
@@ -99,7 +99,7 @@ public class FileNode
         // -1 means an ancestor is missing from the array, and a fixed table string is returned
         // instead of a path.
         if (parentLength == -1)
-            return StringTable.day(-302982925);
+            return StringTable.Get(-302982925);
 
         // Filled right to left. Example: root "C:", folder "Users", name "a.txt" give a parent
         // length of (1 + 5) + (1 + 2) = 9. That makes 9 + 5 = 14 chars, "C:\Users\a.txt".
@@ -130,7 +130,7 @@ public class FileNode
     /// </summary>
     private int GetParentPathLength()
     {
-        var nodes = this.tree.aqb();
+        var nodes = this.tree.NodeTable();
         
         int length = 0;
         var current = this;
@@ -153,13 +153,13 @@ public class FileNode
         // Joins only the ancestors' names, root first, without this node's name. The buffer is one
         // shorter than the parent length since no separator follows the last name. For
         // "C:\Users\a.txt" that is 9 − 1 = 8 chars, "C:\Users".
-        var nodes = this.tree.aqb();
+        var nodes = this.tree.NodeTable();
         if (ParentIndex == Index)
             return string.Empty;
 
         var parentLength = GetParentPathLength();
         if (parentLength == -1)
-            return StringTable.day(-302982925);
+            return StringTable.Get(-302982925);
 
         var buffer = new char[parentLength - 1];
         var position = buffer.Length;
@@ -209,7 +209,7 @@ public class FileNode
             return true;
         }
 
-        var nodes = this.tree.aqb();
+        var nodes = this.tree.NodeTable();
         var current = this;
         while (current.ParentIndex != current.Index)
         {
@@ -239,7 +239,7 @@ public class FileNode
                     Flags |= EntryFlags.Deleted;
                     // Clearing the slot breaks the chain for descendants, so IsDeleted reports
                     // them deleted too.
-                    tree.aqb().SetItem(Index, null);
+                    tree.NodeTable().SetItem(Index, null);
                     return true;
                 }
             }
@@ -284,8 +284,8 @@ public class FileNode
             return 1;
         }
 
-        first = first.tree.aqb().GetItem(first.ParentIndex);
-        second = second.tree.aqb().GetItem(second.ParentIndex);
+        first = first.tree.NodeTable().GetItem(first.ParentIndex);
+        second = second.tree.NodeTable().GetItem(second.ParentIndex);
         if (first == second)
             return 0;
 
@@ -347,7 +347,7 @@ public class FileNode
                 
                 do
                 {
-                    ancestor = ancestor.tree.aqb().GetItem(ancestor.ParentIndex);
+                    ancestor = ancestor.tree.NodeTable().GetItem(ancestor.ParentIndex);
                     ++steps;
                 } while (!ancestor.IsRoot());
                 
@@ -362,7 +362,7 @@ public class FileNode
 
                 do
                 {
-                    ancestor = ancestor.tree.aqb().GetItem(ancestor.ParentIndex);
+                    ancestor = ancestor.tree.NodeTable().GetItem(ancestor.ParentIndex);
                     ++steps;
                 } while (!ancestor.IsRoot());
 
@@ -371,19 +371,19 @@ public class FileNode
                 return CompareNames(ancestor, second);
             }
         }
-        var firstParent = first.tree.aqb().GetItem(first.ParentIndex);
-        var secondParent = second.tree.aqb().GetItem(second.ParentIndex);
+        var firstParent = first.tree.NodeTable().GetItem(first.ParentIndex);
+        var secondParent = second.tree.NodeTable().GetItem(second.ParentIndex);
         var result = CompareAtDepth(firstParent, secondParent, out firstSteps, out secondSteps);
 
         if (result != 0)
             return result;
         for (int i = 0; i < firstSteps; ++i)
         {
-            first = first.tree.aqb().GetItem(first.ParentIndex);
+            first = first.tree.NodeTable().GetItem(first.ParentIndex);
         }
         for (int i = 0; i < secondSteps; ++i)
         {
-            second = second.tree.aqb().GetItem(second.ParentIndex);
+            second = second.tree.NodeTable().GetItem(second.ParentIndex);
         }
         return CompareNames(first, second);
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MasterSeeker.Core;
 
 /// <summary>
 /// Implements a searchable file system factory that exposes file systems backed by a change journal.
@@ -16,7 +15,7 @@ public sealed class FileSystemFactory : ISearchableFileSystemFactory
         {
             // Only one file system name is ever yielded, so callers that enumerate this property
             // see exactly one entry; the name comes from the string table rather than a literal.
-            yield return StringTable.day(-302975801);
+            yield return StringTable.Get(-302975801);
         }
     }
 

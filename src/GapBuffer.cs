@@ -167,7 +167,7 @@ public sealed class GapBuffer<T> : IEnumerable<T>, IList<T>, ICollection<T>, IEx
     {
         if (index > this.count)
         {
-            throw new ArgumentOutOfRangeException(kt.day(-302985788));
+            throw new ArgumentOutOfRangeException(StringTable.Get(-302985788));
         }
         int newCount = this.count + 1;
         if (this.capacity < newCount)
@@ -178,7 +178,7 @@ public sealed class GapBuffer<T> : IEnumerable<T>, IList<T>, ICollection<T>, IEx
             T[] newItems = new T[newCount + 3];
             if (index != 0)
             {
-                throw new NotSupportedException(kt.day(-302985536));
+                throw new NotSupportedException(StringTable.Get(-302985536));
             }
             ArrayHelper.dnr<T>(this.items, 0, newItems, 3, this.count);
             this.items = newItems;

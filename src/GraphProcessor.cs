@@ -267,7 +267,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             Action<int> onComplete = (count) =>
             {
                 Interlocked.Exchange(ref totalCount, (long)count);
-                WorkerPool.QueueSimpleAction(ProcessPendingItems);
+                WorkerPool2.QueueBack(ProcessPendingItems);
                 loadCompleted = true;
             };
             Action<T> addNewItem = (input) => pending.Add(input);
@@ -426,7 +426,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         }
 
         FileNode ancestor = node;
-        do
+        while (ancestor.ParentIndex != ancestor.Index)
         {
             ancestor = FindNode(ancestor.ParentIndex);
             if (ancestor == null)
@@ -451,7 +451,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                 ancestor.Id = ancestor.Id == -1L ? node.Id : ancestor.Id + node.Id;
                 ancestor.SetDepth(ancestor.GetDepth() == -1 ? 1 : ancestor.GetDepth() + 1);
             }
-        } while (ancestor.ParentIndex != ancestor.Index);
+        }
     }
 
     /// <summary>
@@ -643,7 +643,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         bool completed = indexCompleted;
         if (completed || !checkAncestors || (resolvedEarly && resolved))
         {
-            if (matcher.IsMatch(node))
+            if (matcher.Matches(node))
             {
                 if (!resolvedEarly || completed)
                 {

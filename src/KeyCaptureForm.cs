@@ -109,15 +109,15 @@ public sealed class KeyCaptureForm : Form
 		// trigger the accept or cancel buttons mid-chord.
 		if (keysTextBox.Focused && pressedKeys.Count > 1)
 		{
-			if (keyData == Keys.Enter)
+			if ((keyData & Keys.KeyCode) == Keys.Enter)
 			{
 				handled = true;
 			}
-			else if (keyData == Keys.Escape)
+			else if ((keyData & Keys.KeyCode) == Keys.Escape)
 			{
 				handled = true;
 			}
-			else if (keyData == Keys.Tab)
+			else if ((keyData & Keys.KeyCode) == Keys.Tab)
 			{
 				handled = true;
 			}

@@ -17,7 +17,7 @@ public static class KeySequenceBuilder
         try {
             return BuildGroups(events).ToString();
         } catch (Exception ex) {
-            Logger.ccy("" + ex);
+            Logger.Log("" + ex);
             return DescribePlain(events);
         }
     }
@@ -31,7 +31,7 @@ public static class KeySequenceBuilder
         StringBuilder builder = new StringBuilder();
         foreach (KeyHookEventArgs keyEvent in events) {
             if (builder.Length != 0) {
-                builder.Append(StringTable.day(-302981996));
+                builder.Append(StringTable.Get(-302981996));
             }
             KeyOperation operation = KeyOperationNormalizer.Normalize(keyEvent.Operation);
             char arrow;
@@ -60,8 +60,8 @@ public static class KeySequenceBuilder
         foreach (KeyHookEventArgs keyEvent in events) {
             KeyOperation operation = KeyOperationNormalizer.Normalize(keyEvent.Operation);
             KeyShortcut shortcut = new KeyShortcut(keyEvent.Key, false);
-            if (operation != KeyOperation.KEYDOWN || !current.ebb().Contains(shortcut)) {
-                if (operation != KeyOperation.KEYUP || current.ebb().Contains(shortcut)) {
+            if (operation != KeyOperation.KEYDOWN || !current.GetChildren().Contains(shortcut)) {
+                if (operation != KeyOperation.KEYUP || current.GetChildren().Contains(shortcut)) {
                     int index;
                     KeyShortcut held;
                     if (operation != lastOperation) {
@@ -71,10 +71,10 @@ public static class KeySequenceBuilder
                             // next group.
                             groups.Add(current.etw());
                             lastOperation = operation;
-                            for (index = 0; index < current.ebb().Count; index++) {
-                                held = (KeyShortcut)current.ebb()[index];
+                            for (index = 0; index < current.GetChildren().Count; index++) {
+                                held = (KeyShortcut)current.GetChildren()[index];
                                 if (!held.IsEnabled()) {
-                                    current.ebb()[index] = new KeyShortcut(held.GetKey(), true);
+                                    current.GetChildren()[index] = new KeyShortcut(held.GetKey(), true);
                                 }
                             }
                         }
@@ -82,10 +82,10 @@ public static class KeySequenceBuilder
                     started = true;
                     switch (operation) {
                         case KeyOperation.KEYDOWN:
-                            current.ebb().Add(shortcut);
+                            current.GetChildren().Add(shortcut);
                             break;
                         case KeyOperation.KEYUP:
-                            current.ebb().Remove(shortcut);
+                            current.GetChildren().Remove(shortcut);
                             break;
                     }
                 }
@@ -96,7 +96,7 @@ public static class KeySequenceBuilder
             groups.Add(current);
         }
         {
-            KeyGroupList result = new KeyGroupList(groups);
+            CompositeSelector result = new CompositeSelector(groups);
             MergeCommonKeys(result);
             return result;
         }
@@ -107,18 +107,18 @@ public static class KeySequenceBuilder
     /// at the front and the remaining groups are nested inside, then the nested list is processed
     /// recursively.
     /// </summary>
-    private static void MergeCommonKeys(KeyGroupList list)
+    private static void MergeCommonKeys(CompositeSelector list)
     {
-        for (int start = 0; start < list.ebb().Count; start++) {
+        for (int start = 0; start < list.GetChildren().Count; start++) {
             Predicate<Binding> isCommon = null;
             {
                 int commonCount = 0;
                 List<Binding> common = null;
                 int end = -1;
-                KeyGroup group = list.ebb()[start] as KeyGroup;
+                KeyGroup group = list.GetChildren()[start] as KeyGroup;
                 if (group != null) {
-                    for (int index = 0; index < group.ebb().Count; index++) {
-                        KeyShortcut shortcut = group.ebb()[index] as KeyShortcut;
+                    for (int index = 0; index < group.GetChildren().Count; index++) {
+                        KeyShortcut shortcut = group.GetChildren()[index] as KeyShortcut;
                         if (shortcut == null) {
                             break;
                         }
@@ -129,9 +129,9 @@ public static class KeySequenceBuilder
                         }
                     }
                 }
-                for (int next = start + 1; next < list.ebb().Count; next++) {
+                for (int next = start + 1; next < list.GetChildren().Count; next++) {
                     // Non-group neighbours produce an empty set, which ends the run.
-                    List<Binding> shared = GetCommonKeys(list.ebb()[next - 1] as KeyGroup, list.ebb()[next] as KeyGroup);
+                    List<Binding> shared = GetCommonKeys(list.GetChildren()[next - 1] as KeyGroup, list.GetChildren()[next] as KeyGroup);
                     if (common != null) {
                         shared = Intersect(shared, common);
                     }
@@ -161,11 +161,11 @@ public static class KeySequenceBuilder
                 }
                 if (end > start && commonCount > 0) {
                     KeyGroup merged = new KeyGroup(new Binding[0]);
-                    KeyGroupList inner = new KeyGroupList(new Binding[0]);
-                    merged.ebb().AddRange(common);
+                    CompositeSelector inner = new CompositeSelector(new Binding[0]);
+                    merged.GetChildren().AddRange(common);
                     for (int index = start; index <= end; index++) {
-                        KeyGroup member = (KeyGroup)list.ebb()[index];
-                        List<Binding> keys = member.ebb();
+                        KeyGroup member = (KeyGroup)list.GetChildren()[index];
+                        List<Binding> keys = member.GetChildren();
                         if (isCommon == null) {
                             isCommon = (Binding binding) =>
                             {
@@ -176,12 +176,12 @@ public static class KeySequenceBuilder
                         // The predicate captures common, which does not change after the scan, so
                         // one instance serves the whole run.
                         keys.RemoveAll(isCommon);
-                        inner.ebb().Add(member);
+                        inner.GetChildren().Add(member);
                     }
-                    merged.ebb().Add(inner);
-                    list.ebb()[start] = merged;
+                    merged.GetChildren().Add(inner);
+                    list.GetChildren()[start] = merged;
                     // Removes the members that were folded into merged at index start.
-                    list.ebb().RemoveRange(start + 1, end - start);
+                    list.GetChildren().RemoveRange(start + 1, end - start);
                     MergeCommonKeys(inner);
                 }
             }
@@ -194,7 +194,7 @@ public static class KeySequenceBuilder
             // The shared empty list must never be modified by callers.
             return EmptyBindings;
         }
-        return Intersect(first.ebb(), second.ebb());
+        return Intersect(first.GetChildren(), second.GetChildren());
     }
 
     /// <summary>

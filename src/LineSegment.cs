@@ -141,10 +141,9 @@ public sealed class LineSegment : IEquatable<LineSegment>
                     return (new IntersectionResult(this.GetEnd()));
                 }
             }
-            // Otherwise collinear segments overlap only if one of this segment's endpoints falls
-            // on the other segment; the reverse case, where this segment lies inside the other, is
-            // not tested.
-            if (this.ContainsPoint(Segment_.GetStart()) || this.ContainsPoint(Segment_.GetEnd()))
+            // Otherwise collinear segments overlap if an endpoint of the other falls on this
+            // segment, or this segment lies inside the other.
+            if (this.ContainsPoint(Segment_.GetStart()) || this.ContainsPoint(Segment_.GetEnd()) || Segment_.ContainsPoint(this.GetStart()))
             {
                 return (_Result);
             }

@@ -23,11 +23,11 @@ public static class Logger
     static Logger()
     {
         // Settings are read once. Later changes take effect only on restart.
-        _logFilePath = global::MasterSeeker.Utils.Settings.Default.LogFilePath;
-        _detailedLog = global::MasterSeeker.Utils.Settings.Default.DetailedLog;
+        _logFilePath = Settings.Default.LogFilePath;
+        _detailedLog = Settings.Default.DetailedLog;
         // Without this condition no queue or thread exists, and Log silently discards every
         // message.
-        if (global::MasterSeeker.Utils.Settings.Default.LogEnabled || Debugger.IsAttached)
+        if (Settings.Default.LogEnabled || Debugger.IsAttached)
         {
             _queue = new SegmentedQueue<string>(1000);
             // As a background thread it does not keep the process alive, so queued entries can be
@@ -54,8 +54,8 @@ public static class Logger
             }
             streamWriter = OpenWriter();
             RotateIfNeeded(ref streamWriter);
-            streamWriter.Write(StringTable.day(-303000215));
-            string arg = string.Format(StringTable.day(-303000228), Assembly.GetExecutingAssembly().GetName().Version, Environment.Version);
+            streamWriter.Write(StringTable.Get(-303000215));
+            string arg = string.Format(StringTable.Get(-303000228), Assembly.GetExecutingAssembly().GetName().Version, Environment.Version);
             for (;;)
             {
                 // The first pass writes the version line in arg. Later passes write the entry just
@@ -80,7 +80,7 @@ public static class Logger
             {
                 // Fatal writer errors go to a sibling file, because the main log may be the thing
                 // that failed.
-                File.AppendAllText(_logFilePath + StringTable.day(-302999920), string.Format(StringTable.day(-302999922), DateTime.Now.ToString(StringTable.day(-302999816)), exc.ToString()), Encoding.UTF8);
+                File.AppendAllText(_logFilePath + StringTable.Get(-302999920), string.Format(StringTable.Get(-302999922), DateTime.Now.ToString(StringTable.Get(-302999816)), exc.ToString()), Encoding.UTF8);
             }
             catch (Exception)
             {
@@ -115,7 +115,7 @@ public static class Logger
 
     private static void WriteEntry(string str, int processId, ref StreamWriter writer)
     {
-        string text = string.Format(StringTable.day(-302999846), processId, DateTime.Now.ToString(StringTable.day(-302999816)), str.Replace(StringTable.day(-303000016), StringTable.day(-303000008)));
+        string text = string.Format(StringTable.Get(-302999846), processId, DateTime.Now.ToString(StringTable.Get(-302999816)), str.Replace(StringTable.Get(-303000016), StringTable.Get(-303000008)));
         // Rotation is checked before every line, so one entry at most lands past the limit.
         RotateIfNeeded(ref writer);
         writer.WriteLine(text);
@@ -212,7 +212,7 @@ public static class Logger
             }
             catch (Exception ex)
             {
-                throw new Exception(text + StringTable.day(-303000052) + full, ex);
+                throw new Exception(text + StringTable.Get(-303000052) + full, ex);
             }
         }
         Compress(_logFilePath, text);
@@ -274,7 +274,7 @@ public static class Logger
     {
         string extension = Path.GetExtension(_logFilePath);
         string withoutExtension = Path.ChangeExtension(_logFilePath, null);
-        return string.Format(StringTable.day(-302999938), withoutExtension, index, extension);
+        return string.Format(StringTable.Get(-302999938), withoutExtension, index, extension);
     }
 
     public static void Log(string msg)

@@ -8,7 +8,7 @@ public sealed class MarkupParser
     /// One pattern tokenizes tags, wrapped text, references and plain text; the group names read
     /// below must exist in it.
     /// </summary>
-    private static readonly Regex TagPattern = new Regex(kt.day(-302986917), RegexOptions.Singleline);
+    private static readonly Regex TagPattern = new Regex(StringTable.Get(-302986917), RegexOptions.Singleline);
     private Match match;
     private int position;
     private string text;
@@ -39,19 +39,19 @@ public sealed class MarkupParser
             MarkupElement element = null;
             if (this.match.Index == this.position)
             {
-                if (this.match.Groups[kt.day(-302986742)].Success)
+                if (this.match.Groups[StringTable.Get(-302986742)].Success)
                 {
-                    string tagName = this.match.Groups[kt.day(-302986742)].Value;
+                    string tagName = this.match.Groups[StringTable.Get(-302986742)].Value;
                     Dictionary<string, List<string>> attributes = new Dictionary<string, List<string>>();
                     // Names and values arrive in separate capture groups; keying them by capture
                     // index puts them back into source order so each value can be paired with the
                     // name before it.
                     SortedList<int, Segment> segments = new SortedList<int, Segment>();
-                    foreach (Capture capture in this.match.Groups[kt.day(-302986632)].Captures)
+                    foreach (Capture capture in this.match.Groups[StringTable.Get(-302986632)].Captures)
                     {
                         segments.Add(capture.Index, new Segment(capture.Value, SegmentKind.Name));
                     }
-                    foreach (Capture capture in this.match.Groups[kt.day(-302986668)].Captures)
+                    foreach (Capture capture in this.match.Groups[StringTable.Get(-302986668)].Captures)
                     {
                         segments.Add(capture.Index, new Segment(HttpUtility.HtmlDecode(capture.Value), SegmentKind.Value));
                     }
@@ -90,17 +90,17 @@ public sealed class MarkupParser
                     {
                         AddAttribute(attributes, pending.Value.exr(), null);
                     }
-                    bool isEndTag = this.match.Groups[kt.day(-302986687)].Success;
-                    bool isSelfClosing = this.match.Groups[kt.day(-302986318)].Success;
+                    bool isEndTag = this.match.Groups[StringTable.Get(-302986687)].Success;
+                    bool isSelfClosing = this.match.Groups[StringTable.Get(-302986318)].Success;
                     element = new HtmlTag(tagName, attributes, isEndTag, isSelfClosing);
                 }
-                else if (this.match.Groups[kt.day(-302986333)].Success)
+                else if (this.match.Groups[StringTable.Get(-302986333)].Success)
                 {
-                    element = new WrappedText(this.match.Groups[kt.day(-302986333)].Value);
+                    element = new WrappedText(this.match.Groups[StringTable.Get(-302986333)].Value);
                 }
-                else if (this.match.Groups[kt.day(-302986351)].Success)
+                else if (this.match.Groups[StringTable.Get(-302986351)].Success)
                 {
-                    element = new ReferenceNode(this.match.Groups[kt.day(-302986351)].Value);
+                    element = new ReferenceNode(this.match.Groups[StringTable.Get(-302986351)].Value);
                 }
                 else
                 {

@@ -83,7 +83,7 @@ public sealed class MftRecord
             return;
         }
 
-        throw new InvalidDataException(StringTable.day(-302975441));
+        throw new InvalidDataException(StringTable.Get(-302975441));
     }
 
     public uint GetNumber()
@@ -192,6 +192,6 @@ public sealed class MftRecord
 
     public override string ToString()
     {
-        return base.ToString() + StringTable.day(-302975464) + attributes.Length;
+        return base.ToString() + StringTable.Get(-302975464) + attributes.Length;
     }
 }

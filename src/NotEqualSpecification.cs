@@ -7,7 +7,7 @@ public sealed class NotEqualSpecification<T> : Matcher<T>
         this.excluded = excluded;
     }
 
-    public bool IsSatisfiedBy(T value)
+    public bool Matches(T value)
     {
         // Throws when the tested value is null, since Equals is called on it.
         return !value.Equals(this.excluded);

@@ -193,7 +193,7 @@ public sealed class NtfsVolumeReader {
 
 			fixupBlockSize = recordSize / (fixupCount - 1);
 			if (fixupBlockSize != 512) {
-				Logger.ccy(
+				Logger.Log(
 					"Yikes: " + driveName + " is reporting a " + fixupBlockSize + "-byte cluster size.  " +
 					"512 bytes is probably correct, but Yikes will use this size for this volume.  " +
 					"(Cluster size is not actually used by the parser, but this is working around a bug " +
@@ -433,7 +433,7 @@ public sealed class NtfsVolumeReader {
 						buffer[position + 2] == 'L' &&
 						buffer[position + 3] == 'E' &&
 						(buffer[position + 22] & 1) == 1) {
-					yield return new MftRecord(buffer, position, recordSize, bytesPerSector);
+					yield return new MftRecord(buffer, position, recordSize, 512);
 				}
 			}
 		}
@@ -452,7 +452,7 @@ public sealed class NtfsVolumeReader {
 			new object[] { 65536, recordBuffers, segments });
 
 		ArraySegment<byte> segment;
-		while (segments.bhu(out segment, -1)) {
+		while (segments.TryTake(out segment, -1)) {
 			byte[] buffer = segment.Array;
 			for (int position = 0; position < segment.Count; position += recordSize) {
 				if (buffer[position] == 'F' &&
@@ -460,10 +460,10 @@ public sealed class NtfsVolumeReader {
 						buffer[position + 2] == 'L' &&
 						buffer[position + 3] == 'E' &&
 						(buffer[position + 22] & 1) == 1) {
-					yield return new MftRecord(buffer, position, recordSize, bytesPerSector);
+					yield return new MftRecord(buffer, position, recordSize, 512);
 				}
 			}
-			recordBuffers.bht(buffer);
+			recordBuffers.Add(buffer);
 		}
 	}
 
@@ -490,7 +490,7 @@ public sealed class NtfsVolumeReader {
 						FileRecordHeader* header = (FileRecordHeader*) data;
 						if (header->eap == 0x454C4946 && ((ushort) header->eau & 1) == 1) {
 							if (!Fixup(data, recordSize)) {
-								Logger.ccy("Yikes!  Failed fixup on a record at " + bytesProcessed.ToString("x"));
+								Logger.Log("Yikes!  Failed fixup on a record at " + bytesProcessed.ToString("x"));
 							}
 							header->eay = recordIndex;
 							if (header->eax == mftReference) {
@@ -550,7 +550,7 @@ public sealed class NtfsVolumeReader {
 									state.lastOffset = reference;
 								} else {
 									if (state.lastOffset != reference) {
-										Logger.ccy("$MFT record pointed to a record with the wrong sequence number.");
+										Logger.Log("$MFT record pointed to a record with the wrong sequence number.");
 									}
 								}
 
@@ -590,20 +590,20 @@ public sealed class NtfsVolumeReader {
 												string name = new string((char*) fileName, 0x21, fileName->bbx);
 												if (state.isDirty && state.hasError && (state.isLocked || state.isComplete)) {
 													FoundFile found = RentFoundFile();
-													found.eha = reference;
-													found.ehb = fileName->bbw;
-													found.ehd = state.context.dmo;
-													found.ehc = state.context.dmn;
-													found.ehe = state.context.dmp;
+													found.FileReference = reference;
+													found.ParentReference = fileName->bbw;
+													found.LastWriteTime = state.context.dmo;
+													found.CreationTime = state.context.dmn;
+													found.LastAccessTime = state.context.dmp;
 													if (state.isComplete) {
-														found.egz = new LinkedEntry();
+														found.Node = new LinkedEntry();
 													} else {
-														found.egz = new FileNode();
+														found.Node = new FileNode();
 													}
-													found.egz.tree = tree;
-													found.egz.Name = name;
-													found.egz.Id = state.nextOffset;
-													found.egz.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+													found.Node.tree = tree;
+													found.Node.Name = name;
+													found.Node.Id = state.nextOffset;
+													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
 													onEntry(found);
 												} else {
 													if (state.buffer == null) {
@@ -646,20 +646,20 @@ public sealed class NtfsVolumeReader {
 											for (int index = 0; index < state.buffer.Count; index++) {
 												spareName = state.buffer[index];
 												FoundFile pending = RentFoundFile();
-												pending.eha = reference;
-												pending.ehb = spareName.ejg;
-												pending.ehd = state.context.dmo;
-												pending.ehc = state.context.dmn;
-												pending.ehe = state.context.dmp;
+												pending.FileReference = reference;
+												pending.ParentReference = spareName.ejg;
+												pending.LastWriteTime = state.context.dmo;
+												pending.CreationTime = state.context.dmn;
+												pending.LastAccessTime = state.context.dmp;
 												if (state.isComplete) {
-													pending.egz = new LinkedEntry();
+													pending.Node = new LinkedEntry();
 												} else {
-													pending.egz = new FileNode();
+													pending.Node = new FileNode();
 												}
-												pending.egz.tree = tree;
-												pending.egz.Name = spareName.ejf;
-												pending.egz.Id = state.nextOffset;
-												pending.egz.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+												pending.Node.tree = tree;
+												pending.Node.Name = spareName.ejf;
+												pending.Node.Id = state.nextOffset;
+												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
 												onEntry(pending);
 											}
 											state.buffer.Clear();
@@ -692,20 +692,20 @@ public sealed class NtfsVolumeReader {
 				for (int index = 0; index < remaining.buffer.Count; index++) {
 					spareName = remaining.buffer[index];
 					FoundFile found = RentFoundFile();
-					found.eha = slot;
-					found.ehb = spareName.ejg;
-					found.ehd = remaining.context.dmo;
-					found.ehc = remaining.context.dmn;
-					found.ehe = remaining.context.dmp;
+					found.FileReference = remaining.lastOffset;
+					found.ParentReference = spareName.ejg;
+					found.LastWriteTime = remaining.context.dmo;
+					found.CreationTime = remaining.context.dmn;
+					found.LastAccessTime = remaining.context.dmp;
 					if (remaining.isComplete) {
-						found.egz = new LinkedEntry();
+						found.Node = new LinkedEntry();
 					} else {
-						found.egz = new FileNode();
+						found.Node = new FileNode();
 					}
-					found.egz.tree = tree;
-					found.egz.Name = spareName.ejf;
-					found.egz.Id = remaining.nextOffset;
-					found.egz.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.dmq | (remaining.isComplete ? 16 : 0));
+					found.Node.tree = tree;
+					found.Node.Name = spareName.ejf;
+					found.Node.Id = remaining.nextOffset;
+					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.dmq | (remaining.isComplete ? 16 : 0));
 					onEntry(found);
 				}
 			}
@@ -718,7 +718,7 @@ public sealed class NtfsVolumeReader {
 	/// <returns>The found-file instance to fill in.</returns>
 	private FoundFile RentFoundFile() {
 		FoundFile found;
-		if (!foundFilePool.bhu(out found, 0)) {
+		if (!foundFilePool.TryTake(out found, 0)) {
 			found = new FoundFile(foundFilePool);
 		}
 
@@ -951,7 +951,7 @@ public sealed class NtfsVolumeReader {
 		}
 
 		if (remaining != 0) {
-			Logger.ccy("Expected to read the entire MFT, but could not find " + remaining);
+			Logger.Log("Expected to read the entire MFT, but could not find " + remaining);
 		}
 	}
 
@@ -978,7 +978,7 @@ public sealed class NtfsVolumeReader {
 
 			byte[] buffer;
 			for (long bufferIndex = 0; bufferIndex < fullBuffers; bufferIndex++) {
-				if (!buffers.bhu(out buffer, 0)) {
+				if (!buffers.TryTake(out buffer, 0)) {
 					buffer = new byte[size];
 				}
 
@@ -987,10 +987,10 @@ public sealed class NtfsVolumeReader {
 					throw new InvalidDataException("Expected to read more bytes than were available");
 				}
 
-				segments.bht(new ArraySegment<byte>(buffer, 0, read));
+				segments.Add(new ArraySegment<byte>(buffer, 0, read));
 			}
 
-			if (!buffers.bhu(out buffer, 0)) {
+			if (!buffers.TryTake(out buffer, 0)) {
 				buffer = new byte[size];
 			}
 
@@ -999,10 +999,10 @@ public sealed class NtfsVolumeReader {
 				throw new InvalidDataException("Expected to read more bytes than were available");
 			}
 
-			segments.bht(new ArraySegment<byte>(buffer, 0, lastRead));
+			segments.Add(new ArraySegment<byte>(buffer, 0, lastRead));
 		}
 
-		segments.bhw(true);
+		segments.Complete(true);
 	}
 
 	/// <summary>

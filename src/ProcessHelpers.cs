@@ -22,12 +22,12 @@ public static partial class ProcessHelpers
             {
                 var previous = process.PriorityClass;
                 process.PriorityClass = ProcessPriorityClass.Normal;
-                Logger.ccy(StringTable.day(-302976678) + previous + StringTable.day(-302976330));
+                Logger.Log(StringTable.Get(-302976678) + previous + StringTable.Get(-302976330));
             }
             catch (Exception exception)
             {
                 // A refused priority change is only logged, so the boost below is still set.
-                Logger.ccy(exception.ToString());
+                Logger.Log(exception.ToString());
             }
         }
         process.PriorityBoostEnabled = true;
@@ -62,7 +62,7 @@ public static partial class ProcessHelpers
                 // When both an application name and a command line are given, CreateProcessAsUser
                 // treats the command line as the whole line. So the path is put in front of the
                 // arguments again.
-                var created = Win32Process.CreateProcessAsUserOut(token, path, StringTable.day(-302987021) + path.Replace(StringTable.day(-302987021), StringTable.day(-302988226)) + StringTable.day(-302976364) + arguments, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, null, ref startupInfo, out processInfo);
+                var created = Win32Process.CreateProcessAsUserOut(token, path, StringTable.Get(-302987021) + path.Replace(StringTable.Get(-302987021), StringTable.Get(-302988226)) + StringTable.Get(-302976364) + arguments, IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, null, ref startupInfo, out processInfo);
                 if (!created)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -111,7 +111,7 @@ public static partial class ProcessHelpers
             var succeeded = Win32Process.DuplicateTokenEx(currentToken, (int)0x10000000, ref attributes, 1, 1, ref duplicateToken);
             if (!succeeded)
             {
-                throw new ApplicationException(StringTable.day(-302976355));
+                throw new ApplicationException(StringTable.Get(-302976355));
             }
 
             var startupInfo = new Win32Process.StartupInfo();
@@ -121,7 +121,7 @@ public static partial class ProcessHelpers
             if (!succeeded)
             {
                 var error = Marshal.GetLastWin32Error();
-                var message = string.Format(StringTable.day(-302976269), error);
+                var message = string.Format(StringTable.Get(-302976269), error);
                 throw new ApplicationException(message);
             }
         }
@@ -166,7 +166,7 @@ public static partial class ProcessHelpers
             catch (Exception exception)
             {
                 isOwn = true;
-                Logger.ccy(exception.ToString());
+                Logger.Log(exception.ToString());
             }
 
             if (isOwn)
@@ -193,7 +193,7 @@ public static partial class ProcessHelpers
 
     public static IEnumerable<Process> GetUserProcesses()
     {
-        var processes = Process.GetProcessesByName(StringTable.day(-302976296));
+        var processes = Process.GetProcessesByName(StringTable.Get(-302976296));
         return WrapProcesses(processes);
     }
 

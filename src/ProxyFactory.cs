@@ -194,9 +194,13 @@ public static class ProxyFactory {
 
         AddEventInvoke(meth.Statements, meth);
 
-        // The forwarding call is emitted as a plain expression statement, so its result is never
-        // returned; a non-void method would fail to compile.
-        meth.Statements.Add(GetReturnInvoke(meth));
+        // A void method forwards the call as a plain statement; any other returns its result.
+        if (mInfo.ReturnType == typeof(void)) {
+            meth.Statements.Add(GetReturnInvoke(meth));
+        }
+        else {
+            meth.Statements.Add(new CodeMethodReturnStatement(GetReturnInvoke(meth)));
+        }
 
         return meth;
     }

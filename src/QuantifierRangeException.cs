@@ -21,11 +21,11 @@ public sealed class QuantifierRangeException : RegexFragment
   {
     if (first < 0)
     {
-      throw new ArgumentOutOfRangeException(StringTable.day(-302986180));
+      throw new ArgumentOutOfRangeException(StringTable.Get(-302986180));
     }
     if (second < 0)
     {
-      throw new ArgumentOutOfRangeException(StringTable.day(-302986195));
+      throw new ArgumentOutOfRangeException(StringTable.Get(-302986195));
     }
 
     // Bounds given in either order are stored smallest first, so {5,2} becomes minimum 2, maximum
@@ -53,15 +53,15 @@ public sealed class QuantifierRangeException : RegexFragment
     // Three forms: open-ended, exact count when both bounds are equal, and a min-max range.
     if (maximum == -1)
     {
-      return string.Format(StringTable.day(-302986210), minimum);
+      return string.Format(StringTable.Get(-302986210), minimum);
     }
     else if (minimum == maximum)
     {
-      return string.Format(StringTable.day(-302986237), minimum);
+      return string.Format(StringTable.Get(-302986237), minimum);
     }
     else
     {
-      return string.Format(StringTable.day(-302986121), minimum, maximum);
+      return string.Format(StringTable.Get(-302986121), minimum, maximum);
     }
   }
 }

@@ -22,6 +22,6 @@ public sealed class RecordData
 
     public void Release()
     {
-        pool.bht(this);
+        pool.Add(this);
     }
 }

@@ -15,7 +15,7 @@ public abstract class RegexFragment : RegexToken
     protected RegexFragment(Token token, TokenKind kind)
     {
         if (token == null)
-            throw new ArgumentNullException(StringTable.day(-302986137));
+            throw new ArgumentNullException(StringTable.Get(-302986137));
 
         mToken = token;
         mKind = kind;
@@ -27,10 +27,10 @@ public abstract class RegexFragment : RegexToken
                 mSuffix = string.Empty;
                 break;
             case TokenKind.Optional:
-                mSuffix = StringTable.day(-302986147);
+                mSuffix = StringTable.Get(-302986147);
                 break;
             case TokenKind.Repeated:
-                mSuffix = StringTable.day(-302986171);
+                mSuffix = StringTable.Get(-302986171);
                 break;
         }
     }
@@ -51,9 +51,9 @@ public abstract class RegexFragment : RegexToken
         // Single and composite tokens use different format strings; both receive the token text,
         // the body and the suffix as arguments 0, 1 and 2.
         if (mToken.IsSingleToken)
-            format = StringTable.day(-302986163);
+            format = StringTable.Get(-302986163);
         else
-            format = StringTable.day(-302985795);
+            format = StringTable.Get(-302985795);
 
         return string.Format(format, GetToken().ToString(), GetBody(), mSuffix);
     }

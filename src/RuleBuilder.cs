@@ -79,7 +79,7 @@ public static class RuleBuilder<T> where T : FileNode {
 	/// IsPathRooted is logged and also gives false.
 	/// </summary>
 	private static bool IsRootedQuery(ArchiveRequest vpIn) {
-		if ( vpIn.gar() || vpIn.gan().Contains(StringTable.day(-302983707)) || vpIn.gan().Contains(StringTable.day(-302986147)) ) {
+		if ( vpIn.gar() || vpIn.gan().Contains(StringTable.Get(-302983707)) || vpIn.gan().Contains(StringTable.Get(-302986147)) ) {
 			return false;
 		}
 		bool result;
@@ -87,7 +87,7 @@ public static class RuleBuilder<T> where T : FileNode {
 			result = Path.IsPathRooted(vpIn.gan());
 		}
 		catch ( Exception ex ) {
-			Logger.ccy(ex.ToString());
+			Logger.Log(ex.ToString());
 			result = false;
 		}
 		return result;

@@ -79,7 +79,7 @@ public static class SecureRandom
 
     public static int NextIntInRange(Range<int> range)
     {
-        return NextIntInRange(range.gdu(), range.gdw());
+        return NextIntInRange(range.GetStart(), range.GetEnd());
     }
 
     public static void FillBytes(byte[] buffer)

@@ -1,9 +1,9 @@
 public sealed class SegmentedBuffer<SITEM>
 {
   // 追加はこちらに行う。
-  private volatile ii<SITEM> writeSegment;
+  private volatile se<SITEM> writeSegment;
   // 取得はこちらから行う。
-  private volatile ii<SITEM> readSegment;
+  private volatile se<SITEM> readSegment;
 
   // コミット待ちの処理があるか否か.
   private volatile bool sealedFlag;
@@ -17,7 +17,7 @@ public sealed class SegmentedBuffer<SITEM>
 
   public SegmentedBuffer(int capacity)
   {
-    ii<SITEM> segment = new ii<SITEM>(capacity);
+    se<SITEM> segment = new se<SITEM>(capacity);
     writeSegment = segment;
     readSegment = segment;
   }
@@ -27,12 +27,12 @@ public sealed class SegmentedBuffer<SITEM>
   {
     // Unlike SegmentedQueue, the volatile field is reread on every step rather than copied once,
     // which still assumes a single writer thread.
-    bool added = writeSegment.cnl(item);
+    bool added = writeSegment.evo(item);
     while (!added)
     {
       // 満杯なので新しいのを作る
-      writeSegment = writeSegment.cnn();
-      added = writeSegment.cnl(item);
+      writeSegment = writeSegment.evq();
+      added = writeSegment.evo(item);
     }
     return true;
   }
@@ -40,20 +40,20 @@ public sealed class SegmentedBuffer<SITEM>
   // アイテムを Queue から取り出します.
   public bool TryTake(out SITEM item, int timeout)
   {
-    ii<SITEM> segment = readSegment;
+    se<SITEM> segment = readSegment;
 
-    ReadResult result = segment.cnm(out item, timeout);
-    while (result == ReadResult.EMPTY)
+    ReadResult result = segment.evp(out item, timeout);
+    while (result == ReadResult.EndOfSegment)
     {
       // Here the sealed segment is sealed only after it is found empty, before moving on, in
       // addition to sealing the next one.
       if (sealedFlag)
       {
-        segment.cnp();
+        segment.evs();
       }
 
       // 現在のブロックは空なので次のブロックに移動
-      segment = segment.cno(timeout);
+      segment = segment.evr(timeout);
 
       if (segment == null)
       {
@@ -65,13 +65,13 @@ public sealed class SegmentedBuffer<SITEM>
 
       if (sealedFlag)
       {
-        segment.cnp();
+        segment.evs();
       }
 
-      result = segment.cnm(out item, timeout);
+      result = segment.evp(out item, timeout);
     }
 
-    return result == ReadResult.SUCCESS;
+    return result == ReadResult.Taken;
   }
 
   // flush
@@ -79,6 +79,6 @@ public sealed class SegmentedBuffer<SITEM>
   {
     sealedFlag = true;
     // Sealing covers the current read segment; later segments are sealed as TryTake reaches them.
-    readSegment.cnp();
+    readSegment.evs();
   }
 }

@@ -68,7 +68,7 @@ public sealed class SegmentedQueue<SITEM>
     }
 
     ReadResult result = segment.evp(out item, timeout);
-    while (result == ReadResult.EMPTY)
+    while (result == ReadResult.EndOfSegment)
     {
       // 現在のブロックは空なので次のブロックに移動
       segment = segment.evr(timeout);
@@ -90,8 +90,8 @@ public sealed class SegmentedQueue<SITEM>
       result = segment.evp(out item, timeout);
     }
 
-    // Any result other than SUCCESS or EMPTY ends the loop and reports false.
-    return result == ReadResult.SUCCESS;
+    // Any result other than Taken or EndOfSegment ends the loop and reports false.
+    return result == ReadResult.Taken;
   }
 
   // flush

@@ -134,33 +134,33 @@ public sealed class SignedLicense
         XmlDocument document = LicenseXmlWriter.bzs(this);
         // The two signature elements are removed first so that neither is part of the data it
         // signs.
-        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.day(-302980330)]);
-        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.day(-302980236)]);
+        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.Get(-302980330)]);
+        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.Get(-302980236)]);
         // This snapshot is taken before the further removals below, so the current signature
         // covers more fields than the legacy one.
         data = Encoding.UTF8.GetBytes(document.OuterXml);
-        XmlElement activationElement = document.DocumentElement[StringTable.day(-302980241)];
+        XmlElement activationElement = document.DocumentElement[StringTable.Get(-302980241)];
         // The same child element is stripped from the activation and from every feature, giving
         // the legacy layout.
-        activationElement.RemoveChild(activationElement[StringTable.day(-302980283)]);
-        XmlNodeList featureNodes = document.DocumentElement[StringTable.day(-302973776)].GetElementsByTagName(StringTable.day(-302973781));
+        activationElement.RemoveChild(activationElement[StringTable.Get(-302980283)]);
+        XmlNodeList featureNodes = document.DocumentElement[StringTable.Get(-302973776)].GetElementsByTagName(StringTable.Get(-302973781));
         for (int i = 0; i < featureNodes.Count; i++)
         {
             XmlElement featureElement = (XmlElement) featureNodes[i];
-            featureElement.RemoveChild(featureElement[StringTable.day(-302980283)]);
+            featureElement.RemoveChild(featureElement[StringTable.Get(-302980283)]);
         }
         // These two removals apply only to the legacy image, because the current image was already
         // serialized above.
-        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.day(-302973811)]);
-        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.day(-302973702)]);
+        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.Get(-302973811)]);
+        document.DocumentElement.RemoveChild(document.DocumentElement[StringTable.Get(-302973702)]);
         legacyData = Encoding.UTF8.GetBytes(document.OuterXml);
         using (RSACryptoServiceProvider provider = new RSACryptoServiceProvider())
         {
             // The public key comes from the string table, so only verification can happen here,
             // never signing.
-            provider.FromXmlString(StringTable.day(-302973740));
+            provider.FromXmlString(StringTable.Get(-302973740));
             // A match on the current signature is the only path that sets verified to true.
-            if (provider.VerifyData(data, CryptoConfig.MapNameToOID(StringTable.day(-302973458)), this.GetSignature()))
+            if (provider.VerifyData(data, CryptoConfig.MapNameToOID(StringTable.Get(-302973458)), this.GetSignature()))
             {
                 this.verified = true;
                 return true;
@@ -168,7 +168,7 @@ public sealed class SignedLicense
             // A license accepted only through the legacy signature still returns true, but
             // IsVerified then reports false.
             this.verified = false;
-            return provider.VerifyData(legacyData, CryptoConfig.MapNameToOID(StringTable.day(-302973458)), this.GetLegacySignature());
+            return provider.VerifyData(legacyData, CryptoConfig.MapNameToOID(StringTable.Get(-302973458)), this.GetLegacySignature());
         }
     }
 }

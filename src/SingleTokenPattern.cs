@@ -18,6 +18,6 @@ public sealed class SingleTokenPattern : RegexToken
 
     public override string ToRegexString()
     {
-        return StringTable.day(-302985809);
+        return StringTable.Get(-302985809);
     }
 }

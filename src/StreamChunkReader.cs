@@ -23,15 +23,15 @@ public sealed class StreamChunkReader
     public StreamChunkReader(Stream stream, int bufferSize) : this(stream, new byte[bufferSize])
     {
         if (bufferSize < 1)
-            throw new ArgumentOutOfRangeException(StringTable.day(-302987868));
+            throw new ArgumentOutOfRangeException(StringTable.Get(-302987868));
     }
 
     public StreamChunkReader(Stream stream, byte[] buffer)
     {
         if (stream == null)
-            throw new ArgumentNullException(StringTable.day(-302986437));
+            throw new ArgumentNullException(StringTable.Get(-302986437));
         if (buffer == null)
-            throw new ArgumentNullException(StringTable.day(-302987881));
+            throw new ArgumentNullException(StringTable.Get(-302987881));
 
         this.stream = stream;
         this.buffer = buffer;

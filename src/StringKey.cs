@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Equals compares Value against the other object itself, not against its Value.
+/// Two keys are equal when their Values are.
 /// </summary>
 public sealed class StringKey {
 	public string Value;
@@ -11,6 +11,6 @@ public sealed class StringKey {
 	}
 
 	public override bool Equals(object obj) {
-		return object.Equals(Value, obj);
+		return obj is StringKey && object.Equals(Value, ((StringKey) obj).Value);
 	}
 }

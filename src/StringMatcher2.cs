@@ -1,5 +1,5 @@
 /// <summary>
-/// Matches through PatternMatching.emp with the stored pattern.
+/// Matches through PatternMatching.IsMatch with the stored pattern.
 /// </summary>
 public sealed class StringMatcher2 : Matcher<string> {
 	private string pattern;
@@ -8,6 +8,6 @@ public sealed class StringMatcher2 : Matcher<string> {
 	}
 
 	public bool Matches(string sSource) {
-		return PatternMatching.emp(sSource, pattern);
+		return PatternMatching.IsMatch(sSource, pattern);
 	}
 }

@@ -12,6 +12,6 @@ public sealed class StringMatcher4 : Matcher<string>
   /// </summary>
   public bool Matches(string value)
   {
-    return PatternMatching.ems(value, pattern);
+    return PatternMatching.IsMatch(value, pattern);
   }
 }

@@ -26,11 +26,11 @@ public static class StructReaderFactory
         Type type = types[i];
         if (!type.IsValueType)
         {
-          throw new NotSupportedException(StringTable.day(-302988839) + type.FullName + StringTable.day(-302989019));
+          throw new NotSupportedException(StringTable.Get(-302988839) + type.FullName + StringTable.Get(-302989019));
         }
         if (type.IsGenericType)
         {
-          throw new NotSupportedException(StringTable.day(-302989027) + type.FullName + StringTable.day(-302988958));
+          throw new NotSupportedException(StringTable.Get(-302989027) + type.FullName + StringTable.Get(-302988958));
         }
         if (readers.ContainsKey(type))
         {
@@ -64,19 +64,19 @@ public static class StructReaderFactory
 
       for (int i = 0; i < newTypes.Length; ++i)
       {
-        string marker = StringTable.day(-302988963);
+        string marker = StringTable.Get(-302988963);
         // Each source gets a fresh Guid appended to its marker so the generated type names do not
         // collide within one assembly or across calls.
         sources[i] = sourceTemplate
-          .Replace(marker, marker + Guid.NewGuid().ToString(StringTable.day(-302985435)))
-          .Replace(StringTable.day(-302988609), newTypes[i].FullName);
+          .Replace(marker, marker + Guid.NewGuid().ToString(StringTable.Get(-302985435)))
+          .Replace(StringTable.Get(-302988609), newTypes[i].FullName);
       }
 
       Microsoft.CSharp.CSharpCodeProvider provider = new Microsoft.CSharp.CSharpCodeProvider();
       System.CodeDom.Compiler.CompilerParameters parameters = new System.CodeDom.Compiler.CompilerParameters();
       parameters.GenerateInMemory = true;
       parameters.GenerateExecutable = false;
-      parameters.CompilerOptions = StringTable.day(-302988638);
+      parameters.CompilerOptions = StringTable.Get(-302988638);
       parameters.IncludeDebugInformation = false;
       parameters.TempFiles.KeepFiles = false; // Change this for debugging.
 
@@ -121,7 +121,7 @@ public static class StructReaderFactory
           // generic interface's single argument names the struct it reads.
           if (interfaces == null || interfaces.Length != 2)
           {
-            throw new InvalidDataException(StringTable.day(-302988646));
+            throw new InvalidDataException(StringTable.Get(-302988646));
           }
 
           Type readerInterface;
@@ -137,7 +137,7 @@ public static class StructReaderFactory
           Type[] arguments = readerInterface.GetGenericArguments();
           if (arguments == null || arguments.Length != 1)
           {
-            throw new InvalidDataException(StringTable.day(-302988571));
+            throw new InvalidDataException(StringTable.Get(-302988571));
           }
 
           Type valueType = arguments[0];
@@ -145,7 +145,7 @@ public static class StructReaderFactory
           System.Reflection.ConstructorInfo constructor = compiledType.GetConstructor(constructorSignature);
           if (constructor == null)
           {
-            throw new InvalidOperationException(StringTable.day(-302988593));
+            throw new InvalidOperationException(StringTable.Get(-302988593));
           }
 
           // The delegate built from the Stream constructor has type Func<Stream,
@@ -216,7 +216,7 @@ public static class StructReaderFactory
           // returned.
           if (!found)
           {
-            Console.WriteLine(StringTable.day(-302988800));
+            Console.WriteLine(StringTable.Get(-302988800));
           }
         }
       }

@@ -24,7 +24,7 @@ public sealed class ThreadOwnershipLock : IDisposable {
         // Releases only when the current thread owns the lock; otherwise it stays held and this
         // throws.
         if (Interlocked.CompareExchange(ref ownerThread, null, Thread.CurrentThread) != Thread.CurrentThread) {
-            throw new InvalidOperationException(StringTable.day(-302988492));
+            throw new InvalidOperationException(StringTable.Get(-302988492));
         }
     }
 }

@@ -123,8 +123,8 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
     }
 
     /// <summary>
-    /// If the synchronizer needs marshalling, the handlers run on its thread. If it exists but no
-    /// marshalling is needed, nothing runs in this branch.
+    /// If the synchronizer needs marshalling, the handlers run on its thread; otherwise they run
+    /// here.
     /// </summary>
     public static void InvokeHandlers(EventHandler<T> handlers, object sender, T args, ISynchronizeInvoke synchronizer, bool asynchronous)
     {
@@ -135,8 +135,6 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
             {
                 try
                 {
-                    // When InvokeRequired is false, invokeHere stays false and the handlers are
-                    // not called at all.
                     if (synchronizer.InvokeRequired)
                     {
                         if (asynchronous)
@@ -147,6 +145,10 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
                         {
                             synchronizer.Invoke(handlers, new object[] { sender, args });
                         }
+                    }
+                    else
+                    {
+                        invokeHere = true;
                     }
                 }
                 catch (ObjectDisposedException)

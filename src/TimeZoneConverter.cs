@@ -20,7 +20,9 @@ public static class TimeZoneConverter
 		System.DateTime reference = new System.DateTime(2010, 1, 1);
 		System.DateTime localReference = reference.ToLocalTime();
 		DaylightTime daylightChanges = System.TimeZone.CurrentTimeZone.GetDaylightChanges(2010);
-		if (reference >= daylightChanges.Start && reference < daylightChanges.End - daylightChanges.Delta)
+		// Where daylight saving starts after it ends (southern hemisphere) it spans the new year.
+		bool startsFirst = daylightChanges.Start <= daylightChanges.End;
+		if (startsFirst ? reference >= daylightChanges.Start && reference < daylightChanges.End - daylightChanges.Delta : reference >= daylightChanges.Start || reference < daylightChanges.End - daylightChanges.Delta)
 		{
 			utcOffset = localReference.Subtract(reference).Ticks - daylightChanges.Delta.Ticks;
 			fileTimeOffset = utcOffset + 504911232000000000L;
@@ -42,10 +44,10 @@ public static class TimeZoneConverter
 		}
 		catch (System.Exception ex)
 		{
-			Logger.ccy(ex.ToString());
-			Logger.ccy(StringTable.day(-303000106) + daylightChanges.Start);
-			Logger.ccy(StringTable.day(-303000123) + daylightChanges.End);
-			Logger.ccy(StringTable.day(-303000118) + daylightChanges.Delta);
+			Logger.Log(ex.ToString());
+			Logger.Log(StringTable.Get(-303000106) + daylightChanges.Start);
+			Logger.Log(StringTable.Get(-303000123) + daylightChanges.End);
+			Logger.Log(StringTable.Get(-303000118) + daylightChanges.Delta);
 			rulesAvailable = false;
 		}
 	}
@@ -78,18 +80,18 @@ public static class TimeZoneConverter
 					};
 					yearRules[year] = rule;
 				}
-				if (fileTime >= rule.bgn && fileTime < rule.bgm)
+				if (rule.bgn <= rule.bgm ? fileTime >= rule.bgn && fileTime < rule.bgm : fileTime >= rule.bgn || fileTime < rule.bgm)
 				{
 					return new System.DateTime(fileTime + rule.bgo, DateTimeKind.Local);
 				}
 				return new System.DateTime(fileTime + fileTimeOffset, DateTimeKind.Local);
 			}
-			Logger.ccy(StringTable.day(-303000263) + fileTime.ToString(StringTable.day(-302973356)) + StringTable.day(-303000292) + year);
+			Logger.Log(StringTable.Get(-303000263) + fileTime.ToString(StringTable.Get(-302973356)) + StringTable.Get(-303000292) + year);
 			return new System.DateTime(fileTime + fileTimeOffset, DateTimeKind.Local);
 		}
 		catch (System.Exception ex)
 		{
-			Logger.ccy(StringTable.day(-303000318) + fileTime.ToString(StringTable.day(-302973356)) + StringTable.day(-302984649) + ex);
+			Logger.Log(StringTable.Get(-303000318) + fileTime.ToString(StringTable.Get(-302973356)) + StringTable.Get(-302984649) + ex);
 			return System.DateTime.MinValue;
 		}
 	}
@@ -117,7 +119,7 @@ public static class TimeZoneConverter
 		}
 		catch (System.Exception ex)
 		{
-			Logger.ccy(StringTable.day(-303000195) + value + StringTable.day(-302984649) + ex);
+			Logger.Log(StringTable.Get(-303000195) + value + StringTable.Get(-302984649) + ex);
 			return System.DateTime.MinValue;
 		}
 	}

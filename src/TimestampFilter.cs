@@ -10,7 +10,7 @@ public sealed class TimestampFilter<T> : Matcher<T> where T : FileNode
     public TimestampFilter(Matcher<DateTime> matcher)
     {
         if (matcher == null)
-            throw new ArgumentNullException(StringTable.day(-302984191));
+            throw new ArgumentNullException(StringTable.Get(-302984191));
 
         timeMatcher = matcher;
     }

@@ -20,7 +20,7 @@ public sealed class TokenSequence : RegexToken {
 	/// </summary>
 	public TokenSequence(System.Collections.ObjectModel.ReadOnlyCollection<Token> readOnlyCollection) {
 		if ( readOnlyCollection == null ) {
-			throw new ArgumentNullException(StringTable.day(-302985992));
+			throw new ArgumentNullException(StringTable.Get(-302985992));
 		}
 		tokens = readOnlyCollection;
 	}

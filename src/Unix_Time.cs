@@ -11,7 +11,7 @@ public static class RelativeTimeHelper
     /// <summary>
     /// 10,000,000 ticks make one second. An int covers about 68 years from the base.
     /// </summary>
-    private static readonly int baseSeconds = (int) (baseDate.Ticks / 10000000L);
+    private static readonly long baseSeconds = baseDate.Ticks / 10000000L;
 
     public static long GetBaseTicks() =>
         baseTicks;

@@ -12,6 +12,6 @@ public sealed class UpperBoundFilter<T> : Matcher<T> where T : IComparable
         this.limit = limit;
     }
 
-    public bool IsAtMost(T value) =>
+    public bool Matches(T value) =>
         (value.CompareTo(this.limit) <= 0);
 }

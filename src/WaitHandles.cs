@@ -12,7 +12,7 @@ public static class WaitHandles {
 		int num = -1;
 		while  ( true ) {
 			for ( int i = 0; i < aReadyCheckerArraySource.Length && num == -1; i++ ) {
-				if ( aReadyCheckerArraySource[i].bns() ) {
+				if ( aReadyCheckerArraySource[i].IsSet() ) {
 					num = i;
 				}
 			}
@@ -37,7 +37,7 @@ public static class WaitHandles {
 			flag = true;
 			for ( int i = 0; i < aReadyCheckerArraySource.Length; i++ ) {
 				ref bool reference = ref array[i];
-				reference = (reference | aReadyCheckerArraySource[i].bns());
+				reference = (reference | aReadyCheckerArraySource[i].IsSet());
 				flag &= array[i];
 			}
 			if ( !flag ) {

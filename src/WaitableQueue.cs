@@ -29,7 +29,7 @@ internal sealed class WaitableQueue<T0>
 		count = newCount;
 		if (newCount <= 0)
 		{
-			Console.WriteLine(StringTable.day(-302985900), newCount);
+			Console.WriteLine(StringTable.Get(-302985900), newCount);
 		}
 		if (Interlocked.CompareExchange(ref waiting, 0, 1) == 1)
 		{
@@ -45,7 +45,7 @@ internal sealed class WaitableQueue<T0>
 		}
 		if (Interlocked.CompareExchange(ref waiting, 1, 0) == 1)
 		{
-			Console.WriteLine(StringTable.day(-302985918));
+			Console.WriteLine(StringTable.Get(-302985918));
 		}
 		if (!HasItems() || Interlocked.CompareExchange(ref waiting, 0, 1) == 0)
 		{
@@ -59,7 +59,7 @@ internal sealed class WaitableQueue<T0>
 		}
 		if (spins > 0)
 		{
-			Console.WriteLine(StringTable.day(-302985564), spins, current);
+			Console.WriteLine(StringTable.Get(-302985564), spins, current);
 		}
 	}
 
@@ -70,7 +70,7 @@ internal sealed class WaitableQueue<T0>
 		count = newCount;
 		if (newCount < 0)
 		{
-			Console.WriteLine(StringTable.day(-302985900), newCount);
+			Console.WriteLine(StringTable.Get(-302985900), newCount);
 		}
 		return result;
 	}

@@ -17,13 +17,13 @@ public sealed class WrappedText : MarkupElement
   public override string ToString()
   {
     // The text is wrapped between two fixed delimiters; AppendTo writes the same three parts.
-    return StringTable.day(-302986898) + text + StringTable.day(-302986927);
+    return StringTable.Get(-302986898) + text + StringTable.Get(-302986927);
   }
 
   public void AppendTo(StringBuilder sb)
   {
-    sb.Append(StringTable.day(-302986898));
+    sb.Append(StringTable.Get(-302986898));
     sb.Append(text);
-    sb.Append(StringTable.day(-302986927));
+    sb.Append(StringTable.Get(-302986927));
   }
 }

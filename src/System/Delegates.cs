@@ -1,4 +1,4 @@
-namespace System
+namespace CyvoRo.Utils.FromDotNet35
 {
 	/// <summary>
 	/// .NET Framework 2.0 ships only Action&lt;T&gt;, so these add the other shapes.

@@ -1,0 +1,16 @@
+/// <summary>
+/// A file name held back until the rest of its file's information is known.
+/// </summary>
+internal sealed class CachedItem {
+
+	/// <summary>
+	/// The name.
+	/// </summary>
+	public string ejf;
+
+	/// <summary>
+	/// File reference of the parent folder.
+	/// </summary>
+	public long ejg;
+
+}

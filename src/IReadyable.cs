@@ -1,0 +1,7 @@
+/// <summary>
+/// Something a polling wait can ask whether it is ready.
+/// </summary>
+public interface IReadyable
+{
+    bool IsSet();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Hands a worker its next call, waiting until there is one.
+/// </summary>
+public interface IWorkQueue
+{
+    Record Take();
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+public class ItemBuffer<T> : List<T>
+{
+    public ItemBuffer()
+    {
+    }
+
+    public ItemBuffer(int capacity)
+        : base(capacity)
+    {
+    }
+}

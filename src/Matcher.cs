@@ -1,0 +1,4 @@
+public interface Matcher<T>
+{
+    bool Matches(T item);
+}

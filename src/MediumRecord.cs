@@ -1,0 +1,33 @@
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// The start of a $STANDARD_INFORMATION attribute value (the part every NTFS version has).
+/// </summary>
+[StructLayout(LayoutKind.Explicit, Size = 36)]
+public struct MediumRecord {
+
+	/// <summary>
+	/// Creation time (FILETIME).
+	/// </summary>
+	[FieldOffset(0)]
+	public long dmn;
+
+	/// <summary>
+	/// Modification time (FILETIME).
+	/// </summary>
+	[FieldOffset(8)]
+	public long dmo;
+
+	/// <summary>
+	/// Access time (FILETIME).
+	/// </summary>
+	[FieldOffset(24)]
+	public long dmp;
+
+	/// <summary>
+	/// File attributes.
+	/// </summary>
+	[FieldOffset(32)]
+	public uint dmq;
+
+}

@@ -1,0 +1,4 @@
+public abstract class PatternElement
+{
+    public abstract string ToRegexString();
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// What <see cref="NtfsVolumeReader.EnumerateFileEntries"/> has gathered so far about one file from its records.
+/// </summary>
+internal sealed class RecordGroup
+{
+    /// <summary>
+    /// The base record, once read.
+    /// </summary>
+    public MftRecord cxx;
+
+    /// <summary>
+    /// Names held back until the file's size is known.
+    /// </summary>
+    public List<FileNameAttribute> cxy = new List<FileNameAttribute>();
+
+    /// <summary>
+    /// Whether the size is known.
+    /// </summary>
+    public bool cxz;
+
+    /// <summary>
+    /// The size of the unnamed data stream.
+    /// </summary>
+    public long cya;
+
+    /// <summary>
+    /// The number of names seen.
+    /// </summary>
+    public int cyb;
+}

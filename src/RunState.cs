@@ -1,0 +1,5 @@
+public enum RunState
+{
+    Idle,
+    Running
+}

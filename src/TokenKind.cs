@@ -1,0 +1,6 @@
+public enum TokenKind
+{
+    None,
+    Optional,
+    Repeated
+}

@@ -1,0 +1,19 @@
+/// <summary>
+/// Matches when both matchers match; the second is asked only when the first matched.
+/// </summary>
+public sealed class gf<T> : Matcher<T>
+{
+    private readonly Matcher<T> first;
+    private readonly Matcher<T> second;
+
+    public gf(Matcher<T> first, Matcher<T> second)
+    {
+        this.first = first;
+        this.second = second;
+    }
+
+    public bool Matches(T item)
+    {
+        return first.Matches(item) && second.Matches(item);
+    }
+}
