@@ -578,6 +578,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								eu.Name = ContextKey();
 							}
 							PublishNode(eu);
+							list2.Add(eu);
 						}
 						else if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_DELETE) == DeviceTypes.UsnReason.FILE_DELETE)
 						{
@@ -900,6 +901,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 													}
 													linkIDs.Add(eu6.Index);
 													PublishNode(eu6);
+													list2.Add(eu6);
 													try
 													{
 														IEnumerable<FileNode> extendedInfo = GetExtendedInfo(safeFileHandle, data[l].ParentReference);
