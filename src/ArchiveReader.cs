@@ -29,7 +29,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 	protected override void BeginLoad(Action<int> reportCapacity, Action<RecordData> onEntry)
 	{
 		reportCapacity(131072);
-		using (FileStream stream = AppServices.csb().aqi(this.ProcessorName()))
+		using (FileStream stream = AppServices.GetInstance().OpenVolumeStream(this.ProcessorName()))
 		{
 			this.ReadStream(stream, onEntry);
 		}
@@ -481,7 +481,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 	private RecordData RentRecord()
 	{
 		RecordData record;
-		if (!this.recordPool.bhu(out record, 0))
+		if (!this.recordPool.TryTake(out record, 0))
 		{
 			record = new RecordData(this.recordPool);
 		}

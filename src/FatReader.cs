@@ -34,7 +34,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 	{
 		reportSize( 131072 );
 
-		using( FileStream stream = AppServices.csb().aqi( ProcessorName() ) )
+		using( FileStream stream = AppServices.GetInstance().OpenVolumeStream( ProcessorName() ) )
 		{
 			this.ParseVolume( stream, onItem );
 		}
@@ -749,7 +749,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 	{
 		PooledRecord record;
 
-		if( ! this.pool.bhu( out record, 0 ) )
+		if( ! this.pool.TryTake( out record, 0 ) )
 		{
 			record = new PooledRecord( this.pool );
 		}

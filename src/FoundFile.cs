@@ -21,7 +21,6 @@ public sealed class FoundFile
 
     public void Release()
     {
-        Node = null;
         pool.Add(this);
     }
 }

@@ -12,17 +12,31 @@ using Xunit;
 public static class TestImage
 {
     /// <summary>
-    /// Unpacks the volume to a new temporary file and returns its path; the caller deletes the file.
+    /// Unpacks the volume to a new file and returns its path. The files of a test run stay in one
+    /// temporary folder until the next run begins.
     /// </summary>
     public static string Unpack()
     {
-        string path = Path.GetTempFileName();
+        string path = Path.Combine(Folder, Guid.NewGuid() + ".img");
         using (Stream packed = new GZipStream(File.OpenRead(Path.Combine(DataFolder(), "ntfs.img.gz")), CompressionMode.Decompress))
         using (Stream image = File.Create(path))
         {
             packed.CopyTo(image);
         }
         return path;
+    }
+
+    private static readonly string Folder = NewFolder();
+
+    private static string NewFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "filesearch-tests");
+        if (Directory.Exists(folder))
+        {
+            Directory.Delete(folder, true);
+        }
+        Directory.CreateDirectory(folder);
+        return folder;
     }
 
     private static string DataFolder([CallerFilePath] string thisFile = "")
