@@ -71,6 +71,12 @@ public sealed class BlockingItemPool<T>
                         item = this.queue.Dequeue();
                         found = true;
                     }
+                    // Sets made before anyone woke count once, so a taker that leaves items behind
+                    // wakes the next one.
+                    if (found && this.stack.Count + this.queue.Count > 0)
+                    {
+                        this.itemAvailable.Set();
+                    }
                 }
                 finally
                 {

@@ -30,6 +30,18 @@ public sealed class ObjectPool<T>
     /// </summary>
     public bool TryTake(out T item, int timeout)
     {
+        // Items added before the pool was completed are seen once the completion is seen, so a
+        // take that ends on the completion looks once more.
+        bool wasCompleted = completed;
+        if (Take(out item, timeout))
+        {
+            return true;
+        }
+        return !wasCompleted && completed && Take(out item, 0);
+    }
+
+    private bool Take(out T item, int timeout)
+    {
         ReadResult result = readSegment.TryTake(out item, timeout);
         while (result == ReadResult.EndOfSegment)
         {

@@ -122,6 +122,21 @@ public class UtilitiesPartTwoTests
     }
 
     [Fact]
+    public void BlockingItemPool_ItemsAddedTogetherWakeEveryWaitingTaker()
+    {
+        for (int round = 0; round < 20; round++)
+        {
+            BlockingItemPool<int> pool = new BlockingItemPool<int>();
+            Task<int> first = Task.Run(() => pool.Take());
+            Task<int> second = Task.Run(() => pool.Take());
+            Thread.Sleep(20);
+            pool.Enqueue(1);
+            pool.Enqueue(2);
+            Assert.Equal(3, EndsWith(first) + EndsWith(second));
+        }
+    }
+
+    [Fact]
     public void MultiValueDictionary_LinkedChain_Pair_KeepWhatIsPutIn()
     {
         MultiValueDictionary<string, int> lists = new MultiValueDictionary<string, int>();
