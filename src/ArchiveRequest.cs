@@ -34,39 +34,99 @@ public sealed class ArchiveRequest
         this.accessed = accessed;
     }
 
-    /// <summary>The query text.</summary>
-    public string gan() { return query; }
+    /// <summary>
+    /// The query text.
+    /// </summary>
+    public string gan()
+    {
+        return query;
+    }
 
-    /// <summary>Whether the query is taken as not rooted whatever its text.</summary>
-    public bool gar() { return notRooted; }
+    /// <summary>
+    /// Whether the query is taken as not rooted whatever its text.
+    /// </summary>
+    public bool gar()
+    {
+        return notRooted;
+    }
 
-    /// <summary>Whether the query names a path.</summary>
-    public bool gat() { return pathQuery; }
+    /// <summary>
+    /// Whether the query names a path.
+    /// </summary>
+    public bool gat()
+    {
+        return pathQuery;
+    }
 
-    /// <summary>The folder masks.</summary>
-    public Matcher<string>[] gba() { return masks; }
+    /// <summary>
+    /// The folder masks.
+    /// </summary>
+    public Matcher<string>[] gba()
+    {
+        return masks;
+    }
 
-    /// <summary>The folder masks of a rooted query.</summary>
-    public Matcher<string>[] gbb() { return rootedMasks; }
+    /// <summary>
+    /// The folder masks of a rooted query.
+    /// </summary>
+    public Matcher<string>[] gbb()
+    {
+        return rootedMasks;
+    }
 
-    /// <summary>Whether files are included; false finds folders only.</summary>
-    public bool gbd() { return includeFiles; }
+    /// <summary>
+    /// Whether files are included; false finds folders only.
+    /// </summary>
+    public bool gbd()
+    {
+        return includeFiles;
+    }
 
-    /// <summary>Whether folders are included; false finds files only.</summary>
-    public bool gbf() { return includeFolders; }
+    /// <summary>
+    /// Whether folders are included; false finds files only.
+    /// </summary>
+    public bool gbf()
+    {
+        return includeFolders;
+    }
 
-    /// <summary>The condition on the name.</summary>
-    public Matcher<string> gbh() { return name; }
+    /// <summary>
+    /// The condition on the name.
+    /// </summary>
+    public Matcher<string> gbh()
+    {
+        return name;
+    }
 
-    /// <summary>The condition on the size.</summary>
-    public Matcher<long> gbi() { return size; }
+    /// <summary>
+    /// The condition on the size.
+    /// </summary>
+    public Matcher<long> gbi()
+    {
+        return size;
+    }
 
-    /// <summary>The condition on the modified time.</summary>
-    public Matcher<DateTime> gbj() { return modified; }
+    /// <summary>
+    /// The condition on the modified time.
+    /// </summary>
+    public Matcher<DateTime> gbj()
+    {
+        return modified;
+    }
 
-    /// <summary>The condition on the created time.</summary>
-    public Matcher<DateTime> gbl() { return created; }
+    /// <summary>
+    /// The condition on the created time.
+    /// </summary>
+    public Matcher<DateTime> gbl()
+    {
+        return created;
+    }
 
-    /// <summary>The condition on the accessed time.</summary>
-    public Matcher<DateTime> gbn() { return accessed; }
+    /// <summary>
+    /// The condition on the accessed time.
+    /// </summary>
+    public Matcher<DateTime> gbn()
+    {
+        return accessed;
+    }
 }

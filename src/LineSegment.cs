@@ -153,8 +153,8 @@ public sealed class LineSegment : IEquatable<LineSegment>
     }
 
     /// <summary>
-    /// Intersects the two infinite lines. All arithmetic uses Int32, so coordinates are rounded
-    /// toward zero and large coordinates can overflow.
+    /// Intersects the two infinite lines. Coordinates are rounded toward zero, and coordinates
+    /// beyond about 20,000 can overflow Int32.
     /// </summary>
     public IntersectionResult IntersectLine(LineSegment Segment_)
     {
@@ -179,7 +179,7 @@ public sealed class LineSegment : IEquatable<LineSegment>
         }
         Int32 _X, _Y;
         // X is the line intersection cut to an integer by integer division.
-        _X = (_X1 * (_X4 * (_Y1 - _Y3) + _X3 * (_Y3 - _Y1) + _X4 * (_Y2 - _Y1) + _X3 * (_Y1 - _Y2) + _X3 * (_Y4 - _Y3)) + _X2 * (_X3 * (_Y1 - _Y3 - _Y4 + _Y3) + _X4 * (_Y3 - _Y1))) / _denominator;
+        _X = (Int32)(((Int64)_X1 * (_X4 * (_Y1 - _Y3) + _X3 * (_Y3 - _Y1) + _X4 * (_Y2 - _Y1) + _X3 * (_Y1 - _Y2) + _X3 * (_Y4 - _Y3)) + (Int64)_X2 * (_X3 * (_Y1 - _Y3 - _Y4 + _Y3) + _X4 * (_Y3 - _Y1))) / _denominator);
         Int32 _DeltaX1 = _X2 - _X1;
         // Y is taken from whichever line is not vertical so that no division by zero happens.
         if (_DeltaX1 != 0)

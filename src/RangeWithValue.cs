@@ -75,7 +75,6 @@ public sealed class RangeWithValue<T0, T1> : Range<T0>, IEquatable<RangeWithValu
 
     public override String ToString()
     {
-        // Throws when value is null, including when no value was ever set for a reference type.
-        return String.Format(StringTable.Get(-302989228), base.ToString(), value.ToString());
+        return String.Format(StringTable.Get(-302989228), base.ToString(), value);
     }
 }

@@ -107,8 +107,8 @@ public static class SecureRandom
 
     public static string NextString(int length, CharSet2 charSet)
     {
-        // Capacity and max capacity equal length, so appending beyond length throws.
-        StringBuilder builder = new StringBuilder(length, length);
+        // Max capacity is length, but at least 1, the least that StringBuilder takes.
+        StringBuilder builder = new StringBuilder(length, Math.Max(length, 1));
         AppendChars(builder, length, charSet);
         return builder.ToString();
     }

@@ -27,7 +27,7 @@ public sealed class WorkerPump
                 WorkItem item;
                 Action<Exception> onError;
                 Action<WorkItem> onCompleted;
-                while (this.queue.eoc(out item, this.timeout))
+                while (this.queue.TryTake(out item, this.timeout))
                 {
                     try
                     {

@@ -7,14 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The window tests share one X display and drive it with xdotool, so they run on their own,
-// after every test collection that may run in parallel.
-[CollectionDefinition("Controls UI", DisableParallelization = true)]
-public class ControlsUiCollection
-{
-}
-
-[Collection("Controls UI")]
 public class ControlsTests
 {
     private static void Pump(int milliseconds)

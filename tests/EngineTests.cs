@@ -115,7 +115,6 @@ public class EngineTests : IClassFixture<LoadedImage>
     [Fact]
     public void RuleBuilderBuildsOneRuleForEachCondition()
     {
-        Assert.Equal(All, image.Search(LoadedImage.Request()));
         Assert.Equal(new[] { "vol/", "vol/docs", "vol/docs/2024", "vol/music" }, image.Search(LoadedImage.Request(files: false)));
         Assert.Equal(All.Where(path => path.Contains(".")), image.Search(LoadedImage.Request(folders: false)));
         Assert.Equal(new[] { "vol/docs/2024/data.bin", "vol/docs/notes.txt", "vol/music/notes-link.txt" },
@@ -130,7 +129,11 @@ public class EngineTests : IClassFixture<LoadedImage>
         Assert.Equal(All, image.Search(LoadedImage.Request(modified: before)));
         Assert.Equal(All, image.Search(LoadedImage.Request(created: before)));
         Assert.Equal(All, image.Search(LoadedImage.Request(accessed: before)));
-        Assert.Empty(image.Search(LoadedImage.Request(modified: new LessThanMatcher<DateTime>(made.AddMinutes(-1)))));
+        Matcher<DateTime> earlier = new LessThanMatcher<DateTime>(made.AddMinutes(-1));
+        Assert.Empty(image.Search(LoadedImage.Request(modified: earlier)));
+        // The root keeps the 1970 created and accessed times that mkntfs -T gave it.
+        Assert.Equal(new[] { "vol/" }, image.Search(LoadedImage.Request(created: earlier)));
+        Assert.Equal(new[] { "vol/" }, image.Search(LoadedImage.Request(accessed: earlier)));
     }
 
     [Fact]

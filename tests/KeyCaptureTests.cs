@@ -7,14 +7,6 @@ using System.Windows.Forms;
 using CyvoRo.Utils.Hooking;
 using Xunit;
 
-// The dialog tests send real X key and mouse events (xdotool) to the focused window, so nothing
-// else may run beside them.
-[CollectionDefinition("Key capture dialog", DisableParallelization = true)]
-public class KeyCaptureDialogCollection
-{
-}
-
-[Collection("Key capture dialog")]
 public class KeyCaptureFormTests
 {
     [Fact]

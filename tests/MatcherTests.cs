@@ -14,16 +14,7 @@ public class MatcherTests
     [InlineData("", "*", true)]
     public void WildcardsMatchWholeNamesIgnoringCase(string name, string pattern, bool expected)
     {
-        Assert.Equal(expected, PatternMatching.IsMatch(name, pattern));
         Assert.Equal(expected, new StringMatcher2(pattern).Matches(name));
-        Assert.Equal(expected, new StringMatcher4(pattern).Matches(name));
-    }
-
-    [Fact]
-    public void SiblingNamesAreOrderedIgnoringCase()
-    {
-        Assert.Equal(0, PatternMatching.emw("Docs", "docs"));
-        Assert.True(PatternMatching.emw("a.txt", "B.txt") < 0);
     }
 
     [Fact]

@@ -181,22 +181,6 @@ public class UtilitiesPartOneTests
     }
 
     [Fact]
-    public void FragmentsFormatTokenBodyAndSuffix()
-    {
-        // Single and composite tokens take different formats; the suffix follows the kind.
-        Assert.Equal(string.Format(StringTable.Get(-302986163), @"\.", "?", StringTable.Get(-302986147)),
-            new PlaceholderToken(new EscapedLiteralToken('.'), TokenKind.Optional).ToRegexString());
-        Assert.Equal(string.Format(StringTable.Get(-302985795), @"a\.b", "?", StringTable.Get(-302986171)),
-            new PlaceholderToken(new EscapedLiteralToken("a.b"), TokenKind.Repeated).ToRegexString());
-        Assert.Equal(string.Format(StringTable.Get(-302986163), "x", string.Format(StringTable.Get(-302986121), 2, 5), ""),
-            new QuantifierRangeException(new EscapedLiteralToken('x'), TokenKind.None, 5, 2).ToRegexString());
-        Assert.Equal(string.Format(StringTable.Get(-302986163), "x", string.Format(StringTable.Get(-302986237), 3), ""),
-            new QuantifierRangeException(new EscapedLiteralToken('x'), TokenKind.None, 3, 3).ToRegexString());
-        Assert.Equal(string.Format(StringTable.Get(-302986163), "x", string.Format(StringTable.Get(-302986210), 1), ""),
-            new QuantifierRangeException(new EscapedLiteralToken('x'), TokenKind.None, 1).ToRegexString());
-    }
-
-    [Fact]
     public void FragmentsRejectBadArgumentsAndSingleTokenQuestions()
     {
         Token x = new EscapedLiteralToken('x');

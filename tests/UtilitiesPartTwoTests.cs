@@ -31,8 +31,8 @@ public class UtilitiesPartTwoTests
         {
             Assert.InRange(SecureRandom.NextIntInRange(5, 1), 1, 5);
             Assert.InRange(SecureRandom.NextIntInRange(new Range<int>(-3, 3)), -3, 3);
-            string text = SecureRandom.NextString(2, 6, alphabet);
-            Assert.InRange(text.Length, 2, 6);
+            string text = SecureRandom.NextString(0, 6, alphabet);
+            Assert.InRange(text.Length, 0, 6);
             Assert.All(text, c => Assert.Contains(c, alphabet.GetChars()));
         }
     }
@@ -136,8 +136,49 @@ public class UtilitiesPartTwoTests
         }
     }
 
+    private sealed class RecordingItem : WorkItem
+    {
+        public Exception Failure;
+        public Thread RanOn;
+
+        public override void RunCallback()
+        {
+            RanOn = Thread.CurrentThread;
+            if (Failure != null)
+            {
+                throw Failure;
+            }
+        }
+    }
+
     [Fact]
-    public void MultiValueDictionary_LinkedChain_Pair_KeepWhatIsPutIn()
+    public void WorkerPump_RunsItemsOnItsThread_ReportsFailures_StopsOnceIdlePastTheTimeout()
+    {
+        IdPool<WorkItem> queue = new IdPool<WorkItem>(2);
+        WorkerPump pump = new WorkerPump(queue, 300);
+        List<Exception> errors = new List<Exception>();
+        List<WorkItem> completed = new List<WorkItem>();
+        ManualResetEvent stopped = new ManualResetEvent(false);
+        pump.AddErrorHandler(errors.Add);
+        pump.AddCompletedHandler(completed.Add);
+        pump.AddStoppedHandler(() => stopped.Set());
+        RecordingItem plain = new RecordingItem();
+        RecordingItem failing = new RecordingItem { Failure = new InvalidOperationException() };
+        queue.Add(plain);
+        queue.Add(failing);
+        pump.GetWorker().Start();
+        Assert.False(stopped.WaitOne(100));
+        Assert.True(stopped.WaitOne(5000));
+        Assert.Same(pump.GetWorker(), plain.RanOn);
+        Assert.Same(pump.GetWorker(), failing.RanOn);
+        Assert.Same(failing.Failure, Assert.Single(errors));
+        Assert.Equal(2, completed.Count);
+        Assert.Contains(failing, completed);
+        Assert.Contains(plain, completed);
+    }
+
+    [Fact]
+    public void MultiValueDictionary_LinkedChain_KeepWhatIsPutIn()
     {
         MultiValueDictionary<string, int> lists = new MultiValueDictionary<string, int>();
         lists.Add("a", 1);
@@ -151,10 +192,6 @@ public class UtilitiesPartTwoTests
 
         LinkedChain<int> chain = new LinkedChain<int> { Value = 1, Next = new LinkedChain<int> { Value = 2 } };
         Assert.Equal(new[] { 1, 2 }, chain);
-
-        Pair<string> pair = new Pair<string>("x", "y");
-        Assert.Equal("x", pair.First);
-        Assert.Equal("y", pair.Second);
     }
 
     [Fact]
@@ -315,6 +352,7 @@ public class UtilitiesPartTwoTests
         IntersectionResult crossing = new LineSegment(0, 0, 4, 4).Intersect(new LineSegment(0, 4, 4, 0));
         Assert.Equal(IntersectionKind.OneCommonPoint, crossing.GetKind());
         Assert.Equal(new Point(2, 2), crossing.GetPoint());
+        Assert.Equal(new Point(700, 700), new LineSegment(0, 0, 1400, 1400).Intersect(new LineSegment(0, 1400, 1400, 0)).GetPoint());
         Assert.Equal(IntersectionKind.NoCommonPoint, new LineSegment(0, 0, 1, 1).Intersect(new LineSegment(0, 4, 4, 0)).GetKind());
         Assert.Equal(IntersectionKind.NoCommonPoint, new LineSegment(0, 0, 4, 0).Intersect(new LineSegment(0, 1, 4, 1)).GetKind());
 

@@ -5,14 +5,29 @@ namespace CyvoRo.Utils.Hooking
 {
     public sealed class KeyHookEventArgs : EventArgs
     {
+        private Keys key;
+        private KeyOperation operation;
+
         public KeyHookEventArgs(Keys key, KeyOperation operation)
         {
-            this.Key = key;
-            this.Operation = operation;
+            this.key = key;
+            this.operation = operation;
         }
 
-        public Keys Key { get; private set; }
+        public Keys Key
+        {
+            get
+            {
+                return this.key;
+            }
+        }
 
-        public KeyOperation Operation { get; private set; }
+        public KeyOperation Operation
+        {
+            get
+            {
+                return this.operation;
+            }
+        }
     }
 }
