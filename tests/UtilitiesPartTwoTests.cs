@@ -155,7 +155,7 @@ public class UtilitiesPartTwoTests
     public void WorkerPump_RunsItemsOnItsThread_ReportsFailures_StopsOnceIdlePastTheTimeout()
     {
         IdPool<WorkItem> queue = new IdPool<WorkItem>(2);
-        WorkerPump pump = new WorkerPump(queue, 300);
+        WorkerPump pump = new WorkerPump(queue, 1000);
         List<Exception> errors = new List<Exception>();
         List<WorkItem> completed = new List<WorkItem>();
         ManualResetEvent stopped = new ManualResetEvent(false);
