@@ -259,8 +259,8 @@ public class ForwardingPanel : Panel, System.ComponentModel.IExtenderProvider
 
     #region IExtenderProvider Members
     /// <summary>
-    /// The extender properties are offered only for controls somewhere below this panel, however
-    /// deeply nested.
+    /// The extender properties are offered only for the panel's direct children, the controls whose
+    /// events it hooks.
     /// </summary>
     public bool CanExtend(object e)
     {
@@ -268,7 +268,7 @@ public class ForwardingPanel : Panel, System.ComponentModel.IExtenderProvider
         if (c == null)
             return false;
 
-        return CollectChild(this.Controls, c);
+        return this.Controls.Contains(c);
     }
     /// <summary>
     /// Depth-first search through nested control collections; it stops at the first match.

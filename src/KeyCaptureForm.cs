@@ -23,11 +23,13 @@ public sealed class KeyCaptureForm : Form
 
 	public static List<KeyHookEventArgs> CaptureKeys(String title)
 	{
-		KeyCaptureForm form = new KeyCaptureForm();
-		form.Text = title;
-		if (form.ShowDialog() == DialogResult.OK)
+		using (KeyCaptureForm form = new KeyCaptureForm())
 		{
-			return form.GetRecordedEvents();
+			form.Text = title;
+			if (form.ShowDialog() == DialogResult.OK)
+			{
+				return form.GetRecordedEvents();
+			}
 		}
 		return null;
 	}

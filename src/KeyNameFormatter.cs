@@ -9,9 +9,8 @@ using System.Drawing.Imaging;
 public static class KeyNameFormatter
 {
     /// <summary>
-    /// Every named case returns text with a leading ", " so callers can append keys one after
-    /// another; the default branch returns the bare enum name without that prefix, so a caller
-    /// concatenating results gets no separator for unlisted keys.
+    /// Every case returns text with a leading ", " so callers can append keys one after
+    /// another.
     /// </summary>
     public static String KeyName(Keys KeyCode_)
     {
@@ -479,10 +478,9 @@ public static class KeyNameFormatter
                 {
                     return ", BrowserFavorites";
                 }
-            // BrowserHome shares the label ", Home" with the Home key.
             case Keys.BrowserHome:
                 {
-                    return ", Home";
+                    return ", BrowserHome";
                 }
             case Keys.VolumeMute:
                 {
@@ -532,11 +530,9 @@ public static class KeyNameFormatter
                 {
                     return ", OemSemicolon";
                 }
-            // Oemplus, OemMinus and OemPeriod reuse the keypad labels, so they display as "Numpad
-            // +", "Numpad -" and "Numpad .".
             case Keys.Oemplus:
                 {
-                    return ", Numpad +";
+                    return ", Oemplus";
                 }
             case Keys.Oemcomma:
                 {
@@ -544,11 +540,11 @@ public static class KeyNameFormatter
                 }
             case Keys.OemMinus:
                 {
-                    return ", Numpad -";
+                    return ", OemMinus";
                 }
             case Keys.OemPeriod:
                 {
-                    return ", Numpad .";
+                    return ", OemPeriod";
                 }
             case Keys.OemQuestion:
                 {
@@ -574,10 +570,9 @@ public static class KeyNameFormatter
                 {
                     return ", OemQuotes";
                 }
-            // OemBackslash shares the label ", OemPipe" with the OemPipe key.
             case Keys.OemBackslash:
                 {
-                    return ", OemPipe";
+                    return ", OemBackslash";
                 }
             case Keys.ProcessKey:
                 {
@@ -600,8 +595,8 @@ public static class KeyNameFormatter
             default:
                 {
                     // Names keys not listed above, and combined flag values, through the enum's
-                    // ToString output, without the ", " prefix.
-                    return _Key.ToString();
+                    // ToString output, with the same ", " prefix.
+                    return ", " + _Key.ToString();
                 }
         }
     }

@@ -109,6 +109,11 @@ public class ControlsTests
         panel.SetForwardClickEvents(off, false);
         panel.SetForwardMouseClickEvents(off, false);
         panel.SetForwardMouseMoveEvents(off, false);
+        // The flags are offered only for the children whose events the panel hooks.
+        Label nested = new Label();
+        off.Controls.Add(nested);
+        Assert.True(panel.CanExtend(off));
+        Assert.False(panel.CanExtend(nested));
         List<string> events = new List<string>();
         panel.Click += (sender, e) => events.Add("Click");
         panel.MouseClick += (sender, e) => events.Add("MouseClick " + e.Location);

@@ -124,6 +124,9 @@ public class KeySequenceBuilderTests
     {
         Assert.Equal(", Ctrl+, Shift+, K", KeySequenceBuilder.Describe(new[] {
             Down(Keys.ControlKey), Down(Keys.ShiftKey), Down(Keys.K), Up(Keys.K), Up(Keys.ShiftKey), Up(Keys.ControlKey) }));
+        // Main-keyboard symbol keys are named as themselves, not as keypad keys or their neighbours.
+        Assert.Equal(", Oemplus+, OemMinus+, OemPeriod+, OemBackslash", KeySequenceBuilder.Describe(new[] {
+            Down(Keys.Oemplus), Down(Keys.OemMinus), Down(Keys.OemPeriod), Down(Keys.OemBackslash) }));
     }
 
     [Fact]
