@@ -25,9 +25,10 @@ public sealed class CharRange : PatternElement
 
     public override string ToRegexString()
     {
-        // Characters are put in as they are, so a bound such as "]" or "\" is not escaped in the
-        // resulting regex text.
-        return (String.Format("[{0}-{1}]", _MinChar, _MaxChar));
+        // A bound that means something inside a character class ("\", "]", "[", "^") gets a
+        // backslash in front; "-" needs none as the first or last character of a range.
+        string special = @"\][^";
+        return (String.Format("[{0}{1}-{2}{3}]", special.IndexOf(_MinChar) < 0 ? "" : @"\", _MinChar, special.IndexOf(_MaxChar) < 0 ? "" : @"\", _MaxChar));
     }
 
     public Char LowerBound()

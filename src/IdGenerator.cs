@@ -22,6 +22,6 @@ public static class IdGenerator
 
 	public static String GenerateUrlSafeId()
 	{
-		return GenerateId().Replace('/', '!');
+		return GenerateId().Replace('/', '!').Replace('+', '-');
 	}
 }

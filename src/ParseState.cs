@@ -16,9 +16,7 @@ internal sealed class ParseState
 
     internal void Reset()
     {
-        // Reset sets lastOffset to -1, but a fresh instance starts with 0, so the two starting
-        // states differ.
-        this.lastOffset = -1L;
+        this.lastOffset = 0L;
         this.nextOffset = -1L;
         this.isComplete = false;
         this.isDirty = false;

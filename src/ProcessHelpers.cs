@@ -217,12 +217,13 @@ public static partial class ProcessHelpers
             public int XCountChars;
             public int YCountChars;
             public int FillAttribute;
-            public short Flags;
+            public int Flags;
             public short ShowWindow;
+            public short Reserved2Size;
+            public IntPtr Reserved2;
             public IntPtr StdInput;
             public IntPtr StdOutput;
             public IntPtr StdError;
-            public IntPtr Reserved2;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Text;
 using System.CodeDom;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
@@ -90,14 +91,15 @@ public static class ProxyFactory {
         }
 
         // For an interface BaseType is null, so this loop normally runs once, and GetInterfaces
-        // already returns all inherited interfaces.
+        // already returns all inherited interfaces; a generic interface's type arguments are
+        // named too.
         do {
             curLoc = interfaceType.Assembly.Location;
             if (!referencedAssemblies.Contains(curLoc)) {
                 referencedAssemblies.Add(curLoc);
             }
 
-            foreach (Type item in interfaceType.GetInterfaces()) {
+            foreach (Type item in interfaceType.GetInterfaces().Concat(interfaceType.GetGenericArguments())) {
                 curLoc = item.Assembly.Location;
                 if (!referencedAssemblies.Contains(curLoc)) {
                     referencedAssemblies.Add(curLoc);
@@ -125,8 +127,8 @@ public static class ProxyFactory {
     private static CodeTypeDeclaration GetInterfaceCtorType(Type interfaceType) {
 
         // The class name derives from the interface name, so an interface named IFoo yields
-        // IFooWrapperController.
-        CodeTypeDeclaration decl = new CodeTypeDeclaration(interfaceType.Name + "WrapperController");
+        // IFooWrapperController; a generic one drops its arity suffix (IFoo`1 gives the same).
+        CodeTypeDeclaration decl = new CodeTypeDeclaration(interfaceType.Name.Split('`')[0] + "WrapperController");
         decl.BaseTypes.Add(typeof(IWrapperController));
         decl.BaseTypes.Add(interfaceType);
         decl.Attributes = MemberAttributes.Public;

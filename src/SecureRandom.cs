@@ -71,9 +71,8 @@ public static class SecureRandom
         byte[] buffer = GetIntBuffer();
         GetProvider().GetBytes(buffer);
         uint value = BitConverter.ToUInt32(buffer, 0);
-        // The span is int arithmetic: min=0, max=int.MaxValue gives int.MaxValue + 1, which
-        // overflows to negative before it is converted to uint.
-        int result = (int)(value % (max - min + 1) + min);
+        // The span is long arithmetic, so even the full int range (2^32 values) fits.
+        int result = (int)(value % ((long)max - min + 1) + min);
         return result;
     }
 

@@ -44,7 +44,7 @@ public static class StructReaderFactory
     }
 
     // Compilation happens outside readersLock, so another thread may compile the same type
-    // meanwhile; readers.Add would then throw on the duplicate key.
+    // meanwhile; the reader stored last then replaces the other.
     if (newCount > 0)
     {
       Type[] newTypes = new Type[newCount];
@@ -154,7 +154,7 @@ public static class StructReaderFactory
             typeof(Stream),
             typeof(IStructReaderWriter<>).MakeGenericType(valueType));
           Delegate reader = qj.ekj(constructor, delegateType);
-          readers.Add(valueType, reader);
+          readers[valueType] = reader;
         }
       }
     }

@@ -16,13 +16,13 @@ public static class TypeNameComparer {
 		int num = x.LastIndexOf('.');
 		int num2 = y.LastIndexOf('.');
 		if ( num == -1 ) {
-			num = x.Length;
+			num = 0;
 		}
 		else {
 			num++;
 		}
 		if ( num2 == -1 ) {
-			num2 = y.Length;
+			num2 = 0;
 		}
 		else {
 			num2++;

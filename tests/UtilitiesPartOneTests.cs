@@ -157,6 +157,10 @@ public class UtilitiesPartOneTests
         Assert.Equal(5, total);
         Assert.Equal(new string[] { "Add", "TryGetTotal" }, names);
         Assert.Throws<ArgumentException>(() => ProxyFactory.CreateProxy<Counter>(counter, out controller));
+
+        // A generic interface over a type of another assembly (System.dll).
+        IEqualityComparer<Uri> uris = ProxyFactory.CreateProxy<IEqualityComparer<Uri>>(EqualityComparer<Uri>.Default, out controller);
+        Assert.True(uris.Equals(new Uri("http://a/b"), new Uri("http://a/b")));
     }
 
     [Fact]

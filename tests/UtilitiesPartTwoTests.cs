@@ -263,6 +263,7 @@ public class UtilitiesPartTwoTests
             string id = IdGenerator.GenerateUrlSafeId();
             Assert.Equal(21, id.Length);
             Assert.DoesNotContain('/', id);
+            Assert.DoesNotContain('+', id);
             Assert.True(ids.Add(id));
         }
     }
@@ -296,6 +297,8 @@ public class UtilitiesPartTwoTests
         Assert.Equal(0, TypeNameComparer.CompareTypeNames("Some.Name", "Other.Name"));
         Assert.True(TypeNameComparer.CompareTypeNames("B.Ab", "A.Abc") < 0);
         Assert.True(TypeNameComparer.CompareTypeNames(null, "A") < 0);
+        Assert.True(TypeNameComparer.CompareTypeNames("Alpha", "Beta") < 0);
+        Assert.True(TypeNameComparer.CompareTypeNames("Beta", "A.Alpha") > 0);
     }
 
     [Fact]
