@@ -273,6 +273,8 @@ public sealed class BlockStorage : IDisposable
             next.SetStart(0L);
             this.WriteEntryLength(previous);
             this.WriteEntryLength(next);
+            this.freeEntries.Enqueue(next.GetStep());
+            this.freeExtents.Remove(next);
         }
         else if (previous != null)
         {
@@ -283,6 +285,8 @@ public sealed class BlockStorage : IDisposable
                 // becomes an unused slot.
                 this.stream.SetLength(this.stream.Length - previous.GetStart());
                 previous.SetStart(0L);
+                this.freeEntries.Enqueue(previous.GetStep());
+                this.freeExtents.Remove(previous);
             }
             this.WriteEntryLength(previous);
         }

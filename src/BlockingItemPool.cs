@@ -41,7 +41,7 @@ public sealed class BlockingItemPool<T>
         Monitor.Enter(syncObject = this.syncRoot);
         try
         {
-            return this.stack.Count;
+            return this.stack.Count + this.queue.Count;
         }
         finally
         {

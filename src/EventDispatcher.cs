@@ -222,6 +222,7 @@ public sealed class EventDispatcher<T> where T : EventArgs
         if (invokeEventHandler != null)
         {
             bool invokeStandard = false;
+            bool handlersCalled = false;
 
             if (syncObj != null)
             {
@@ -241,7 +242,7 @@ public sealed class EventDispatcher<T> where T : EventArgs
                         {
                             // Invoke blocks until the handlers finish on the synchronizer's
                             // thread, and any exception they throw reaches this caller.
-                            syncObj.Invoke(invokeEventHandler, new[] { targetObj, data });
+                            syncObj.Invoke(new EventHandler<T>((s, e) => { handlersCalled = true; invokeEventHandler(s, e); }), new[] { targetObj, data });
                         }
                     }
                     else
@@ -249,7 +250,7 @@ public sealed class EventDispatcher<T> where T : EventArgs
                         invokeStandard = true;
                     }
                 }
-                catch (ObjectDisposedException)
+                catch (ObjectDisposedException) when (!handlersCalled)
                 {
                     // The synchronizer may already be disposed; the event is then raised directly.
                     invokeStandard = true;

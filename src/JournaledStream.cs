@@ -130,12 +130,12 @@ public sealed class JournaledStream : System.IO.Stream
 
 	public override Boolean CanRead
 	{
-		get { return target.CanRead; }
+		get { return false; }
 	}
 
 	public override Boolean CanSeek
 	{
-		get { return target.CanSeek; }
+		get { return false; }
 	}
 
 	public override Boolean CanWrite
@@ -195,7 +195,7 @@ public sealed class JournaledStream : System.IO.Stream
 		BlockEntry entry = default(BlockEntry);
 		entry.Offset = position;
 		entry.Length = count;
-		journalMap.Add(offset, offset + count - 1, journal.Position);
+		journalMap.Add(position, position + count - 1, journal.Position);
 		codec.Write(entry);
 		journal.Write(buffer, offset, count);
 		// Writes are sequential from 0, because the stream has no seek.

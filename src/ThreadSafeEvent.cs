@@ -131,6 +131,7 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
         if (handlers != null)
         {
             bool invokeHere = false;
+            bool handlersCalled = false;
             if (synchronizer != null)
             {
                 try
@@ -143,7 +144,7 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
                         }
                         else
                         {
-                            synchronizer.Invoke(handlers, new object[] { sender, args });
+                            synchronizer.Invoke(new EventHandler<T>((s, e) => { handlersCalled = true; handlers(s, e); }), new object[] { sender, args });
                         }
                     }
                     else
@@ -151,7 +152,7 @@ public sealed class ThreadSafeEvent<T> where T : EventArgs
                         invokeHere = true;
                     }
                 }
-                catch (ObjectDisposedException)
+                catch (ObjectDisposedException) when (!handlersCalled)
                 {
                     invokeHere = true;
                 }

@@ -11,7 +11,7 @@ public sealed class TrieSet : TrieBase<int, TrieCursor>
     }
 
     /// <summary>
-    /// Begin commits and End rolls back on the session.
+    /// Begin commits earlier work on the session and End commits the update.
     /// </summary>
     public void BeginUpdate()
     {
@@ -20,7 +20,7 @@ public sealed class TrieSet : TrieBase<int, TrieCursor>
 
     public void EndUpdate()
     {
-        session.RollbackTransaction();
+        session.CommitTransaction();
     }
 
     /// <summary>

@@ -24,9 +24,11 @@ internal sealed class WaitableQueue<T0>
 
 	public void Enqueue(T0 item)
 	{
-		items.Enqueue(item);
-		int newCount = count + 1;
-		count = newCount;
+		lock (items)
+		{
+			items.Enqueue(item);
+		}
+		int newCount = Interlocked.Increment(ref count);
 		if (newCount <= 0)
 		{
 			Console.WriteLine(StringTable.Get(-302985900), newCount);
@@ -65,9 +67,12 @@ internal sealed class WaitableQueue<T0>
 
 	public T0 Dequeue()
 	{
-		T0 result = items.Dequeue();
-		int newCount = count - 1;
-		count = newCount;
+		T0 result;
+		lock (items)
+		{
+			result = items.Dequeue();
+		}
+		int newCount = Interlocked.Decrement(ref count);
 		if (newCount < 0)
 		{
 			Console.WriteLine(StringTable.Get(-302985900), newCount);

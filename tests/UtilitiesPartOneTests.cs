@@ -110,6 +110,25 @@ public class UtilitiesPartOneTests
         Assert.Equal(data, storage.Read(b, 50));
         Assert.Equal(40L, storage.GetFreeBytes());
         Assert.Equal(length - 40L, storage.GetUsedBytes());
+
+        // Freeing x, which has no free neighbour, moves the full table: neither the table nor its new
+        // entry may land on x's old place or on z.
+        storage = new BlockStorage(new MemoryStream());
+        long x = storage.Allocate(100);
+        storage.Allocate(20);
+        long y = storage.Allocate(10);
+        storage.Allocate(20);
+        storage.Free(y, 10);
+        long z = storage.Allocate(30);
+        byte[] xData = new byte[100];
+        byte[] zData = new byte[30];
+        new Random(1).NextBytes(xData);
+        new Random(2).NextBytes(zData);
+        storage.Write(x, xData);
+        storage.Write(z, zData);
+        storage.Resize(ref x, 100, 120, true);
+        Assert.Equal(xData, storage.Read(x, 100));
+        Assert.Equal(zData, storage.Read(z, 30));
     }
 
     [Fact]

@@ -103,6 +103,26 @@ public class UtilitiesPartTwoTests
         Assert.Equal("a", queue.Dequeue());
         Assert.Equal("b", queue.Dequeue());
         Assert.False(queue.HasItems());
+
+        // Two producers at once lose neither items nor counts.
+        WaitableQueue<int> numbers = new WaitableQueue<int>();
+        Barrier start = new Barrier(2);
+        Task[] producers = Enumerable.Range(0, 2).Select(p => Task.Run(() =>
+        {
+            start.SignalAndWait();
+            for (int i = 0; i < 1000000; i++)
+            {
+                numbers.Enqueue(p * 1000000 + i);
+            }
+        })).ToArray();
+        Array.ForEach(producers, Ends);
+        Assert.Equal(2000000, numbers.CurrentCount());
+        HashSet<int> taken = new HashSet<int>();
+        while (numbers.HasItems())
+        {
+            taken.Add(numbers.Dequeue());
+        }
+        Assert.Equal(2000000, taken.Count);
     }
 
     [Fact]
@@ -118,6 +138,7 @@ public class UtilitiesPartTwoTests
         pool.Enqueue(2);
         pool.Push(3);
         pool.Push(4);
+        Assert.Equal(3, pool.GetCount());
         Assert.Equal(new[] { 4, 3, 2 }, new[] { pool.Take(), pool.Take(), pool.Take() });
     }
 
