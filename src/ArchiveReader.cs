@@ -571,7 +571,8 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 							this.nameBuffer.Write(this.buffer, offset + 2, (int)(chunkChars * 2));
 							this.remainingChars -= chunkChars;
 							this.pendingRecords -= 1;
-							if (this.remainingChars == 0 && this.pendingRecords == 0)
+							// the name entries come right after the stream entry; other secondary entries may follow them
+							if (this.remainingChars == 0)
 							{
 								byte[] nameBytes = this.nameBuffer.GetBuffer();
 								fixed (byte* namePointer = nameBytes)

@@ -421,6 +421,11 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									{
 										flag2 = true;
 									}
+									else if (data == null)
+									{
+										// A folder whose slot a scanned child reserved has no node yet.
+										flag2 = false;
+									}
 								}
 								else if (sequenceNumbers.GetItem(num) < num2)
 								{

@@ -202,10 +202,6 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 				{
 					valid = false;
 				}
-				else if( buffer[offset] == 5 )
-				{
-					buffer[offset] = 0xE5;
-				}
 			}
 
 			if( valid )
@@ -421,6 +417,12 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 	private static String ReadShortName( Byte [] data, Int32 offset )
 	{
+		// a name that begins with 0xE5 is stored with 0x05 (the long name's checksum covers the stored byte)
+		if( data[offset] == 5 )
+		{
+			data[offset] = 0xE5;
+		}
+
 		String baseName = FatReader.ReadTrimmed( data, offset, 8 );
 
 		String extension = FatReader.ReadTrimmed( data, offset + 8, 3 );

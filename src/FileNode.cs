@@ -349,11 +349,11 @@ public class FileNode
                 {
                     ancestor = ancestor.tree.NodeTable().GetItem(ancestor.ParentIndex);
                     ++steps;
-                } while (!ancestor.IsRoot());
+                } while (ancestor != null && !ancestor.IsRoot());
                 
                 firstSteps = 0;
                 secondSteps = steps;
-                return CompareNames(first, ancestor);
+                return ancestor == null ? 1 : CompareNames(first, ancestor);
             }
             else
             {
@@ -364,11 +364,11 @@ public class FileNode
                 {
                     ancestor = ancestor.tree.NodeTable().GetItem(ancestor.ParentIndex);
                     ++steps;
-                } while (!ancestor.IsRoot());
+                } while (ancestor != null && !ancestor.IsRoot());
 
                 firstSteps = steps;
                 secondSteps = 0;
-                return CompareNames(ancestor, second);
+                return ancestor == null ? -1 : CompareNames(ancestor, second);
             }
         }
         var firstParent = first.tree.NodeTable().GetItem(first.ParentIndex);

@@ -227,7 +227,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         var currentRegistered = registeredArrays;
         if (currentRegistered != null)
         {
-            registeredArrays.SetItem(newHandle, arrayWatcher);
+            currentRegistered.SetItem(newHandle, arrayWatcher);
             // The table may be cleared by the loader between the check and the store; -1 then
             // tells the caller the queue will never be completed.
             if (registeredArrays == null)
@@ -250,7 +250,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             var currentRegistered = registeredArrays;
             if (currentRegistered != null)
             {
-                registeredArrays.SetItem(handle, null);
+                currentRegistered.SetItem(handle, null);
                 arrayHandles.Add(handle);
             }
         }
@@ -533,7 +533,17 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                 T item;
                 while (pending.TryTake(out item, -1))
                 {
-                    FileNode node = ConvertItem(item);
+                    // An item that fails to convert is left out; the others are still converted.
+                    FileNode node;
+                    try
+                    {
+                        node = ConvertItem(item);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log(e.ToString());
+                        continue;
+                    }
                     if (node != null)
                     {
                         node.Flags = (EntryFlags)((ushort)node.Flags & 0x7FFF);
@@ -798,20 +808,21 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                     if (more && (node.Index >= visited.Length || !visited[node.Index]))
                     {
                         EvaluateNode(matcher, node, ref orphans, run, checkAncestors);
-                        // When a folder arrives, entries held back for it are evaluated again.
-                        if (orphans != null && node.IsDirectory() && node.Index < orphans.GetCapacity())
+                    }
+                    // When a folder arrives, entries held back for it are evaluated again, also when
+                    // the scan has already visited the folder itself.
+                    if (more && orphans != null && node.IsDirectory() && node.Index < orphans.GetCapacity())
+                    {
+                        List<FileNode> waiting = orphans.GetItem(node.Index);
+                        if (waiting != null)
                         {
-                            List<FileNode> waiting = orphans.GetItem(node.Index);
-                            if (waiting != null)
+                            orphans.SetItem(node.Index, null);
+                            for (int i = 0; i < waiting.Count; i++)
                             {
-                                orphans.SetItem(node.Index, null);
-                                for (int i = 0; i < waiting.Count; i++)
+                                EvaluateNode(matcher, waiting[i], ref orphans, run, checkAncestors);
+                                if (!run.IsRunning())
                                 {
-                                    EvaluateNode(matcher, waiting[i], ref orphans, run, checkAncestors);
-                                    if (!run.IsRunning())
-                                    {
-                                        break;
-                                    }
+                                    break;
                                 }
                             }
                         }

@@ -161,13 +161,14 @@ public sealed class MftRecord
         byte checkLow = data[position++];
         byte checkHigh = data[position++];
         // The count is never decremented; the loop stops only when offset reaches offset + length.
-        // One saved word is consumed per sector.
+        // One saved word is consumed per sector, also for a sector whose check bytes don't match.
         for (; updateSequenceCount > 0 && offset < end; offset += sectorSize) {
             if (data[offset + sectorSize - 2] == checkLow && data[offset + sectorSize - 1] == checkHigh) {
                 data[offset + sectorSize - 2] = data[position++];
                 data[offset + sectorSize - 1] = data[position++];
             } else {
                 valid = false;
+                position += 2;
             }
         }
 

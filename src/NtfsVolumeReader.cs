@@ -760,7 +760,7 @@ public sealed class NtfsVolumeReader {
 			fixups = (ushort*) (start + arrayOffset);
 			ushort* fixupsEnd = fixups + fixupCount;
 			ushort marker = fixupCount > 0 ? *fixups++ : (ushort) 0;
-			ushort* check = (ushort*) (start + bytesPerSector - 2);
+			ushort* check = (ushort*) (start + fixupOffset);
 			while (fixups < fixupsEnd && check < last) {
 				if (*check == marker) {
 					*check = *fixups++;
@@ -845,10 +845,8 @@ public sealed class NtfsVolumeReader {
 	/// <returns>The number of bytes read into the array, returning the array as populated.</returns>
 	/// <throws><see cref="InvalidDataException"/> if we try reading off the end of the stream.</throws>
 	public IEnumerable<int> StreamClusters(byte[] buffer) {
+		// in the order of the run list, which is the order of the data
 		Extent2[] extents = mftRuns[0].items.ToArray();
-		Array.Sort(extents, delegate (Extent2 f, Extent2 g) {
-			return f.ewr.CompareTo(g.ewr);
-		});
 
 		foreach (Extent2 extent in extents) {
 			stream.Seek(extent.ewr, SeekOrigin.Begin);
@@ -963,46 +961,49 @@ public sealed class NtfsVolumeReader {
 	/// <param name="buffers">The pool of reusable buffers.</param>
 	/// <param name="segments">Receives the filled part of every buffer that was read.</param>
 	private void ReadRunsToPool(int size, ObjectPool<byte[]> buffers, ObjectPool<ArraySegment<byte>> segments) {
-		Extent2[] extents =
-			mftRuns[0].items.ToArray();
-		Array.Sort(extents, delegate(Extent2 f, Extent2 g) {
-			return f.ewr.CompareTo(g.ewr);
-		});
+		try {
+			Extent2[] extents =
+				mftRuns[0].items.ToArray();
+			Array.Sort(extents, delegate(Extent2 f, Extent2 g) {
+				return f.ewr.CompareTo(g.ewr);
+			});
 
-		for (int index = 0; index < extents.Length; index++) {
-			Extent2 extent = extents[index];
-			stream.Seek(extent.ewr, SeekOrigin.Begin);
+			for (int index = 0; index < extents.Length; index++) {
+				Extent2 extent = extents[index];
+				stream.Seek(extent.ewr, SeekOrigin.Begin);
 
-			long fullBuffers = extent.ews / size;
-			int lastSize = (int) (extent.ews % size);
+				long fullBuffers = extent.ews / size;
+				int lastSize = (int) (extent.ews % size);
 
-			byte[] buffer;
-			for (long bufferIndex = 0; bufferIndex < fullBuffers; bufferIndex++) {
+				byte[] buffer;
+				for (long bufferIndex = 0; bufferIndex < fullBuffers; bufferIndex++) {
+					if (!buffers.TryTake(out buffer, 0)) {
+						buffer = new byte[size];
+					}
+
+					int read = stream.Read(buffer, 0, size);
+					if (read != size) {
+						throw new InvalidDataException("Expected to read more bytes than were available");
+					}
+
+					segments.Add(new ArraySegment<byte>(buffer, 0, read));
+				}
+
 				if (!buffers.TryTake(out buffer, 0)) {
 					buffer = new byte[size];
 				}
 
-				int read = stream.Read(buffer, 0, size);
-				if (read != size) {
+				int lastRead = stream.Read(buffer, 0, lastSize);
+				if (lastRead != lastSize) {
 					throw new InvalidDataException("Expected to read more bytes than were available");
 				}
 
-				segments.Add(new ArraySegment<byte>(buffer, 0, read));
+				segments.Add(new ArraySegment<byte>(buffer, 0, lastRead));
 			}
-
-			if (!buffers.TryTake(out buffer, 0)) {
-				buffer = new byte[size];
-			}
-
-			int lastRead = stream.Read(buffer, 0, lastSize);
-			if (lastRead != lastSize) {
-				throw new InvalidDataException("Expected to read more bytes than were available");
-			}
-
-			segments.Add(new ArraySegment<byte>(buffer, 0, lastRead));
+		} finally {
+			// also after a failed read, so the reader of the segments does not wait for ever
+			segments.Complete(true);
 		}
-
-		segments.Complete(true);
 	}
 
 	/// <summary>

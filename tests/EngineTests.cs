@@ -172,6 +172,132 @@ public class EngineTests : IClassFixture<LoadedImage>
         Assert.False(run.TryTakeMatch(out node, 10000));
         Assert.True(watch.ElapsedMilliseconds < 5000);
     }
+
+    [Fact]
+    public void PathsStillCompareWhenAFolderAboveWasDeleted()
+    {
+        FileSystem fileSystem = LoadedImage.Open();
+        RunHandle run = fileSystem.CreateRun(LoadedImage.Request(), false);
+        run.Start();
+        fileSystem.Start();
+        SortedDictionary<string, FileNode> found = LoadedImage.Take(run);
+        ((ChangeJournalWatcher)fileSystem).RemoveNode(found["vol/docs"]);
+        // What lies under the deleted folder sorts first, as a missing folder does.
+        Assert.Equal(1, FileNode.ComparePaths(found["vol/"], found["vol/docs/2024/small.txt"]));
+        Assert.Equal(-1, FileNode.ComparePaths(found["vol/docs/2024/small.txt"], found["vol/readme.txt"]));
+    }
+
+    [Fact]
+    public void ARunWhileLoadingFindsEntriesHeldBackForAFolderItScanned()
+    {
+        // "child" waits for folder 4, which is loaded while the run is at "wait", before it scans index 4.
+        HandLoaded fileSystem = new HandLoaded(HandLoaded.Node(0, 0, "vol", true), HandLoaded.Node(1, 4, "child", false), HandLoaded.Node(3, 0, "wait", false), null, HandLoaded.Node(4, 0, "folder", true));
+        new Thread(fileSystem.Start).Start();
+        Assert.True(SpinWait.SpinUntil(() => fileSystem.NodeTable() != null && fileSystem.NodeTable().GetItem(3) != null, 5000));
+        Assert.Equal(new[] { "child", "folder", "vol", "wait" }, HandLoaded.Names(fileSystem));
+    }
+
+    [Fact]
+    public void AnEntryThatFailsToConvertLeavesTheOthersLoaded()
+    {
+        HandLoaded fileSystem = new HandLoaded(HandLoaded.Node(0, 0, "vol", true), HandLoaded.Node(1, 0, "bad", false), HandLoaded.Node(2, 0, "file", false));
+        fileSystem.Start();
+        Assert.Equal(new[] { "file", "vol" }, HandLoaded.Names(fileSystem));
+    }
+
+    /// <summary>
+    /// A file system loaded from nodes made by hand: the loader waits at a null until the run matches
+    /// "wait" (which then waits for index 4), and "bad" fails to convert.
+    /// </summary>
+    private sealed class HandLoaded : GraphProcessor<FileNode>, Matcher<FileNode>
+    {
+        private readonly ManualResetEvent resume = new ManualResetEvent(false);
+        private readonly FileNode[] items;
+
+        public HandLoaded(params FileNode[] items) : base(new VolumeImage("", "vol"))
+        {
+            this.items = items;
+        }
+
+        public static FileNode Node(uint index, uint parent, string name, bool folder)
+        {
+            FileNode node = folder ? new LinkedEntry() : new FileNode();
+            node.Index = index;
+            node.ParentIndex = parent;
+            node.Name = name;
+            node.Flags = folder ? EntryFlags.Directory : 0;
+            return node;
+        }
+
+        public static List<string> Names(FileSystem fileSystem)
+        {
+            RunHandle run = fileSystem.CreateRun(LoadedImage.Request(), false);
+            run.Start();
+            List<string> names = new List<string>();
+            FileNode node;
+            while (run.TryTakeMatch(out node, -1))
+            {
+                names.Add(node.Name);
+            }
+            names.Sort(StringComparer.Ordinal);
+            return names;
+        }
+
+        protected override void BeginLoad(Action<int> completeCallback, Action<FileNode> makeEntryCallback)
+        {
+            completeCallback(5);
+            foreach (FileNode item in items)
+            {
+                if (item == null)
+                {
+                    resume.WaitOne();
+                }
+                else
+                {
+                    makeEntryCallback(item);
+                }
+            }
+        }
+
+        protected override FileNode ConvertItem(FileNode input)
+        {
+            if (input.Name == "bad")
+            {
+                throw new InvalidDataException();
+            }
+            input.tree = this;
+            return input;
+        }
+
+        public bool Matches(FileNode node)
+        {
+            if (node.Name == "wait")
+            {
+                resume.Set();
+                SpinWait.SpinUntil(() => NodeTable().GetItem(4) != null, 5000);
+            }
+            return true;
+        }
+
+        protected override Matcher<FileNode> CreateFilter(ArchiveRequest request, SparseArray<FileNode> entries, out bool checkAncestors)
+        {
+            checkAncestors = true;
+            return this;
+        }
+
+        protected override void OnFinished()
+        {
+        }
+
+        protected override void Prepare()
+        {
+        }
+
+        protected override void ReadBounds(out long totalSize, out long currentSize)
+        {
+            totalSize = currentSize = 0;
+        }
+    }
 }
 
 public class LoggerTests

@@ -23,8 +23,12 @@ public sealed class LiveImage
     private readonly string volume = TestImage.Unpack();
     private readonly AutoResetEvent completed = new AutoResetEvent(false);
 
-    public LiveImage()
+    public LiveImage(Action<string> change = null)
     {
+        if (change != null)
+        {
+            change(volume);
+        }
         FileSystem = new FileSystemFactory().GetFileSystem(new VolumeImage(volume, "vol"));
         ChangeJournalWatcher watcher = (ChangeJournalWatcher)FileSystem;
         watcher.AddCompleted(() => completed.Set());
@@ -125,6 +129,23 @@ public class JournalTests
         found = image.Find();
         Assert.Equal(7, found["vol/docs/again.txt"].Id);
         Assert.Equal(75017, found["vol/docs"].Id);
+    }
+
+    [Fact]
+    public void AFolderCreatedDuringTheScanGetsItsNodeFromTheJournal()
+    {
+        // The scan misses /music (record 66, its in-use flag cleared), so its hard link reserves the folder's slot.
+        LiveImage late = new LiveImage(volume =>
+        {
+            using (FileStream stream = File.OpenWrite(volume))
+            {
+                stream.Position = 326 * 4096 + 22;
+                stream.WriteByte(0);
+            }
+        });
+        Assert.DoesNotContain("vol/music/notes-link.txt", late.Find().Keys);
+        Assert.True(late.Apply(Create, LiveImage.Music, LiveImage.Root, "music", attributes: FileAttributes.Directory));
+        Assert.Contains("vol/music/notes-link.txt", late.Find().Keys);
     }
 
     [Fact]

@@ -106,4 +106,39 @@ public class NtfsTests
         // $Quota (record 24, sequence 1) has no data stream, so its name is only given out after the last record
         Assert.Equal(24L | 1L << 48, references["$Quota"]);
     }
+
+    [Fact]
+    public void StreamClustersReadsTheMftInTheOrderOfItsRuns()
+    {
+        // 1024-byte clusters; the $MFT's first record lies in cluster 8, its second run is cluster 4
+        byte[] volume = new byte[9 * 1024];
+        Action<int, long, int> put = (offset, value, size) => Array.Copy(BitConverter.GetBytes(value), 0, volume, offset, size);
+        put(11, 512, 2);
+        volume[13] = 2;
+        put(48, 8, 8);
+        int record = 8 * 1024, data = record + 56;
+        put(record, 0x454C4946, 4);
+        put(record + 4, 48, 2);
+        put(record + 6, 3, 2);
+        put(record + 20, 56, 2);
+        put(record + 22, 1, 2);
+        put(record + 24, 136, 4);
+        put(record + 28, 1024, 4);
+        put(data, 0x80, 4);
+        put(data + 4, 72, 4);
+        volume[data + 8] = 1;
+        put(data + 32, 64, 2);
+        put(data + 48, 2048, 8);
+        new byte[] { 0x11, 1, 8, 0x11, 1, 0xFC }.CopyTo(volume, data + 64);
+        put(data + 72, 0xFFFFFFFF, 4);
+        volume[4 * 1024] = 0xAB;
+
+        byte[] buffer = new byte[1024];
+        List<byte> read = new List<byte>();
+        foreach (int count in new NtfsVolumeReader(new MemoryStream(volume), "test").StreamClusters(buffer))
+        {
+            read.AddRange(buffer.Take(count));
+        }
+        Assert.Equal(volume.Skip(8 * 1024).Take(1024).Concat(volume.Skip(4 * 1024).Take(1024)), read);
+    }
 }
