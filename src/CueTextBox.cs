@@ -7,7 +7,7 @@ using System.Windows.Forms;
 /// Shows cueText in cueColor while unfocused with no user text; userText holds the real value, so
 /// Text may be the cue and must not be read as input.
 /// </summary>
-public class CueTextBox : TextControlBase {
+public class CueTextBox : TextBox {
     private ToolTip toolTip;
     private Form parentForm;
     private bool suppressShowToolTip;

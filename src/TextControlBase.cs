@@ -1,5 +1,0 @@
-using System.Windows.Forms;
-
-public class TextControlBase : TextBox
-{
-}
