@@ -13,7 +13,7 @@ public sealed class WrapPanel : Panel
   public override LayoutEngine LayoutEngine
   {
     // A new engine instance is returned on every access rather than one cached per panel.
-    get { return new ig(); }
+    get { return new WrapLayoutEngine(); }
   }
 
   // This helps resizing of items.

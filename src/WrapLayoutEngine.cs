@@ -8,7 +8,7 @@ using System.Windows.Forms.Layout;
 /// minimum width no longer fits (a lone over-wide child keeps its row), rows as tall as their
 /// tallest child; the same rows WrapPanel.GetPreferredSize counts.
 /// </summary>
-public sealed class ig : LayoutEngine
+public sealed class WrapLayoutEngine : LayoutEngine
 {
   public override bool Layout(object container, LayoutEventArgs layoutEventArgs)
   {
