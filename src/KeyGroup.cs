@@ -20,7 +20,7 @@ public sealed class KeyGroup : SequenceNode
     /// <summary>
     /// A copy with its own child list, so later changes to this group do not reach it.
     /// </summary>
-    public KeyGroup etw()
+    public KeyGroup Copy()
     {
         return new KeyGroup(this.GetChildren().ToArray());
     }

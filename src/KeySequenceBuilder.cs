@@ -69,7 +69,7 @@ public static class KeySequenceBuilder
                             // Snapshots the held keys before the phase changes. Keys still held
                             // are then marked, so they can be told apart from keys pressed in the
                             // next group.
-                            groups.Add(current.etw());
+                            groups.Add(current.Copy());
                             lastOperation = operation;
                             for (index = 0; index < current.GetChildren().Count; index++) {
                                 held = (KeyShortcut)current.GetChildren()[index];
