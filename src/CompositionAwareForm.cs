@@ -20,7 +20,7 @@ public class CompositionAwareForm : global::System.Windows.Forms.Form
             // one, still reaches base.WndProc.
             if (e.Msg == _compositionChangedMessage)
             {
-                OnCompositionChanged(CompositionState.ddy());
+                OnCompositionChanged(CompositionState.IsCompositionEnabled());
             }
             base.WndProc(ref e);
         }

@@ -1,8 +1,8 @@
 // Stand-in for the desktop composition query (the Windows Desktop Window Manager). Composition
-// is never on here, so ddy() answers false.
+// is never on here, so IsCompositionEnabled() answers false.
 public static class CompositionState
 {
-    public static bool ddy()
+    public static bool IsCompositionEnabled()
     {
         return false;
     }

@@ -242,7 +242,7 @@ public class ControlsTests
             form.Deliver(0x31F);
             Assert.Empty(form.States);
             form.Deliver(0x31E);
-            Assert.Equal(new[] { CompositionState.ddy() }, form.States);
+            Assert.Equal(new[] { CompositionState.IsCompositionEnabled() }, form.States);
         }
     }
 }
