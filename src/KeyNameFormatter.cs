@@ -12,10 +12,9 @@ public static class KeyNameFormatter
     /// Every case returns text with a leading ", " so callers can append keys one after
     /// another.
     /// </summary>
-    public static String KeyName(Keys KeyCode_)
+    public static String KeyName(Keys key)
     {
-        Keys _Key = KeyCode_;
-        switch (_Key)
+        switch (key)
         {
             // Each case returns a fixed label, and a key not listed here falls through to the
             // enum's own name.
@@ -596,7 +595,7 @@ public static class KeyNameFormatter
                 {
                     // Names keys not listed above, and combined flag values, through the enum's
                     // ToString output, with the same ", " prefix.
-                    return ", " + _Key.ToString();
+                    return ", " + key.ToString();
                 }
         }
     }
