@@ -78,7 +78,7 @@ public sealed class WrapPanel : Panel
       int top = 0;
       int bottom = 0;
 
-      IEnumerator<Control> enumerator = (IEnumerator<Control>)controls.GetEnumerator();
+      IEnumerator<Control> enumerator = controls.GetEnumerator();
       foreach (int count in rowCounts)
       {
         for (int i = 0; i < count; ++i)
