@@ -1,9 +1,9 @@
 public sealed class SegmentedBuffer<SITEM>
 {
   // 追加はこちらに行う。
-  private volatile se<SITEM> writeSegment;
+  private volatile QueueSegment<SITEM> writeSegment;
   // 取得はこちらから行う。
-  private volatile se<SITEM> readSegment;
+  private volatile QueueSegment<SITEM> readSegment;
 
   // コミット待ちの処理があるか否か.
   private volatile bool sealedFlag;
@@ -17,7 +17,7 @@ public sealed class SegmentedBuffer<SITEM>
 
   public SegmentedBuffer(int capacity)
   {
-    se<SITEM> segment = new se<SITEM>(capacity);
+    QueueSegment<SITEM> segment = new QueueSegment<SITEM>(capacity);
     writeSegment = segment;
     readSegment = segment;
   }
@@ -27,12 +27,12 @@ public sealed class SegmentedBuffer<SITEM>
   {
     // Unlike SegmentedQueue, the volatile field is reread on every step rather than copied once,
     // which still assumes a single writer thread.
-    bool added = writeSegment.evo(item);
+    bool added = writeSegment.TryAdd(item);
     while (!added)
     {
       // 満杯なので新しいのを作る
-      writeSegment = writeSegment.evq();
-      added = writeSegment.evo(item);
+      writeSegment = writeSegment.Extend();
+      added = writeSegment.TryAdd(item);
     }
     return true;
   }
@@ -40,20 +40,20 @@ public sealed class SegmentedBuffer<SITEM>
   // アイテムを Queue から取り出します.
   public bool TryTake(out SITEM item, int timeout)
   {
-    se<SITEM> segment = readSegment;
+    QueueSegment<SITEM> segment = readSegment;
 
-    ReadResult result = segment.evp(out item, timeout);
+    ReadResult result = segment.TryTake(out item, timeout);
     while (result == ReadResult.EndOfSegment)
     {
       // Here the sealed segment is sealed only after it is found empty, before moving on, in
       // addition to sealing the next one.
       if (sealedFlag)
       {
-        segment.evs();
+        segment.Freeze();
       }
 
       // 現在のブロックは空なので次のブロックに移動
-      segment = segment.evr(timeout);
+      segment = segment.WaitForNext(timeout);
 
       if (segment == null)
       {
@@ -65,10 +65,10 @@ public sealed class SegmentedBuffer<SITEM>
 
       if (sealedFlag)
       {
-        segment.evs();
+        segment.Freeze();
       }
 
-      result = segment.evp(out item, timeout);
+      result = segment.TryTake(out item, timeout);
     }
 
     return result == ReadResult.Taken;
@@ -79,6 +79,6 @@ public sealed class SegmentedBuffer<SITEM>
   {
     sealedFlag = true;
     // Sealing covers the current read segment; later segments are sealed as TryTake reaches them.
-    readSegment.evs();
+    readSegment.Freeze();
   }
 }

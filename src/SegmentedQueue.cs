@@ -5,9 +5,9 @@ using System.Collections.Generic;
 public sealed class SegmentedQueue<SITEM>
 {
   // 追加はこちらに行う。
-  private volatile se<SITEM> writeSegment;
+  private volatile QueueSegment<SITEM> writeSegment;
   // 取得はこちらから行う。
-  private volatile se<SITEM> readSegment;
+  private volatile QueueSegment<SITEM> readSegment;
 
   // コミット待ちの処理があるか否か.
   private volatile bool frozen;
@@ -27,7 +27,7 @@ public sealed class SegmentedQueue<SITEM>
   {
     // Reader and writer start on the same segment, so an item enqueued before the first segment
     // fills is visible to the first dequeue.
-    se<SITEM> segment = new se<SITEM>(capacity);
+    QueueSegment<SITEM> segment = new QueueSegment<SITEM>(capacity);
     writeSegment = segment;
     readSegment = segment;
   }
@@ -37,20 +37,20 @@ public sealed class SegmentedQueue<SITEM>
   {
     // Enqueue takes no lock, so it relies on a single producer thread; two concurrent callers
     // could each chain a new segment.
-    se<SITEM> segment = writeSegment; // ベーススレッドからのみ書き込むのでロックせずに呼び出し
+    QueueSegment<SITEM> segment = writeSegment; // ベーススレッドからのみ書き込むのでロックせずに呼び出し
 
-    bool added = segment.evo(item);
+    bool added = segment.TryAdd(item);
     // When the current segment is full, a successor is obtained and the item retried there;
     // Enqueue therefore never reports failure.
     while (!added)
     {
       // 満杯なので新しいのを作る
-      segment = segment.evq();
+      segment = segment.Extend();
 
       // ここがゴミになるのは仕方がない...
       writeSegment = segment;
 
-      added = segment.evo(item);
+      added = segment.TryAdd(item);
     }
     return true;
   }
@@ -58,20 +58,20 @@ public sealed class SegmentedQueue<SITEM>
   // アイテムを Queue から取り出します.
   public bool TryDequeue(out SITEM item, int timeout)
   {
-    se<SITEM> segment = readSegment; // ワーカスレッドのみが使用するので、見えている物を信じる.
+    QueueSegment<SITEM> segment = readSegment; // ワーカスレッドのみが使用するので、見えている物を信じる.
 
     // Once frozen, every segment the reader reaches is frozen too, including ones it moves onto
     // later.
     if (frozen)
     {
-      segment.evs();
+      segment.Freeze();
     }
 
-    ReadResult result = segment.evp(out item, timeout);
+    ReadResult result = segment.TryTake(out item, timeout);
     while (result == ReadResult.EndOfSegment)
     {
       // 現在のブロックは空なので次のブロックに移動
-      segment = segment.evr(timeout);
+      segment = segment.WaitForNext(timeout);
 
       // No further segment appeared within the timeout, so the dequeue fails without touching
       // item's caller state beyond the out value.
@@ -84,10 +84,10 @@ public sealed class SegmentedQueue<SITEM>
 
       if (frozen)
       {
-        segment.evs();
+        segment.Freeze();
       }
 
-      result = segment.evp(out item, timeout);
+      result = segment.TryTake(out item, timeout);
     }
 
     // Any result other than Taken or EndOfSegment ends the loop and reports false.
@@ -100,20 +100,20 @@ public sealed class SegmentedQueue<SITEM>
     frozen = true;
     // Only the current read segment is frozen here; later segments are frozen as TryDequeue
     // reaches them.
-    readSegment.evs();
+    readSegment.Freeze();
   }
 
   private System.Collections.Generic.IEnumerable<SITEM> GetItems() // Disable GS146
   {
-    se<SITEM> segment = readSegment;
+    QueueSegment<SITEM> segment = readSegment;
 
     System.Collections.Generic.List<SITEM> items = new System.Collections.Generic.List<SITEM>();
     do
     {
-      items.AddRange(segment.evu());
+      items.AddRange(segment.GetRemainingItems());
       // A zero timeout walks the chain without waiting, ending at the first segment with no
       // successor.
-      segment = segment.evr(0);
+      segment = segment.WaitForNext(0);
     } while (segment != null);
     return items;
   }

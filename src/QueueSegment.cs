@@ -6,22 +6,22 @@ using System.Threading;
 /// One fixed-size segment of a queue's chain, like BufferSegment but ended by its own freeze
 /// instead of a pool. Only one thread may add to a segment at a time.
 /// </summary>
-public sealed class se<T>
+public sealed class QueueSegment<T>
 {
     private const int SleepMilliseconds = 2;
 
     private volatile int lastIndex = -1;
     private volatile int readIndex = 0;
     private readonly T[] items;
-    private volatile se<T> next;
+    private volatile QueueSegment<T> next;
     private volatile bool frozen;
 
-    public se(int capacity)
+    public QueueSegment(int capacity)
     {
         items = new T[capacity];
     }
 
-    public bool evo(T item)
+    public bool TryAdd(T item)
     {
         int index = lastIndex + 1;
         if (index >= items.Length)
@@ -33,16 +33,16 @@ public sealed class se<T>
         return true;
     }
 
-    public se<T> evq()
+    public QueueSegment<T> Extend()
     {
-        next = new se<T>(items.Length);
+        next = new QueueSegment<T>(items.Length);
         return next;
     }
 
     /// <summary>
     /// Timeout 0 does not wait, -1 waits until an item arrives or the segment is frozen.
     /// </summary>
-    public ReadResult evp(out T item, int timeout)
+    public ReadResult TryTake(out T item, int timeout)
     {
         Stopwatch watch = null;
         for (;;)
@@ -84,7 +84,7 @@ public sealed class se<T>
     /// <summary>
     /// Returns the next segment, or null when the timeout passes or the segment is frozen first.
     /// </summary>
-    public se<T> evr(int timeout)
+    public QueueSegment<T> WaitForNext(int timeout)
     {
         Stopwatch watch = Stopwatch.StartNew();
         while (next == null && timeout != 0 && !frozen && (timeout == -1 || watch.ElapsedMilliseconds < timeout))
@@ -94,12 +94,12 @@ public sealed class se<T>
         return next;
     }
 
-    public void evs()
+    public void Freeze()
     {
         frozen = true;
     }
 
-    public IEnumerable<T> evu()
+    public IEnumerable<T> GetRemainingItems()
     {
         List<T> left = new List<T>();
         for (int i = readIndex; i <= lastIndex; i++)
