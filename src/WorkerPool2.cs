@@ -32,9 +32,9 @@ public static class WorkerPool2 {
 		// Exactly one high-priority thread, so high-priority items run one at a time.
 		for ( int i = 0; i < 1; i++ ) {
 			WorkerThread item = new WorkerThread(highPriorityWorkQueue);
-			item.fbf().SetApartmentState(ApartmentState.STA);
-			item.fbf().IsBackground = true;
-			item.fbf().Start();
+			item.GetThread().SetApartmentState(ApartmentState.STA);
+			item.GetThread().IsBackground = true;
+			item.GetThread().Start();
 			highPriorityWorkers.Add(item);
 		}
 		queue = new BlockingItemPool<Record>();
@@ -94,9 +94,9 @@ public static class WorkerPool2 {
 		}
 		// The thread is started outside the lock to keep the critical section short.
 		if ( worker != null ) {
-			worker.fbd(OnWorkerIdle);
-			worker.fbf().IsBackground = true;
-			worker.fbf().Start();
+			worker.SetIdleCallback(OnWorkerIdle);
+			worker.GetThread().IsBackground = true;
+			worker.GetThread().Start();
 		}
 	}
 

@@ -16,7 +16,7 @@ public sealed class WorkerThread
         thread = new Thread(Run);
     }
 
-    public Thread fbf()
+    public Thread GetThread()
     {
         return thread;
     }
@@ -24,7 +24,7 @@ public sealed class WorkerThread
     /// <summary>
     /// Sets what is called each time the worker has finished a call.
     /// </summary>
-    public void fbd(CyvoRo.Utils.FromDotNet35.Action callback)
+    public void SetIdleCallback(CyvoRo.Utils.FromDotNet35.Action callback)
     {
         idle = callback;
     }
