@@ -96,16 +96,16 @@ public sealed class BlockStorage : IDisposable
                 }
                 for (int j = 0; j < read; j += 0x10)
                 {
-                    long offset = BitConverter.ToInt64(buffer, j);
-                    long length = BitConverter.ToInt64(buffer, j + 8);
-                    // Step is the entry's offset from the table start. After the first chunk
+                    long size = BitConverter.ToInt64(buffer, j);
+                    long position = BitConverter.ToInt64(buffer, j + 8);
+                    // The entry offset is counted from the table start. After the first chunk
                     // Position minus tableOffset is 1024, so j=16 gives 1024-(1024-16)=16.
-                    Extent item = new Extent(offset, length, (this.stream.Position - this.tableOffset) - (read - j));
+                    Extent item = new Extent(size, position, (this.stream.Position - this.tableOffset) - (read - j));
                     // Slots whose first long is zero are queued for reuse instead of being treated
                     // as free space.
-                    if (offset == 0L)
+                    if (size == 0L)
                     {
-                        this.freeEntries.Enqueue(item.GetStep());
+                        this.freeEntries.Enqueue(item.GetEntryOffset());
                     }
                     else
                     {
@@ -120,12 +120,12 @@ public sealed class BlockStorage : IDisposable
             }
             for (int k = 0; k < read; k += 0x10)
             {
-                long entryOffset = BitConverter.ToInt64(buffer, k);
-                long entryLength = BitConverter.ToInt64(buffer, k + 8);
-                Extent extent = new Extent(entryOffset, entryLength, (this.stream.Position - this.tableOffset) - (read - k));
-                if (entryOffset == 0L)
+                long entrySize = BitConverter.ToInt64(buffer, k);
+                long entryPosition = BitConverter.ToInt64(buffer, k + 8);
+                Extent extent = new Extent(entrySize, entryPosition, (this.stream.Position - this.tableOffset) - (read - k));
+                if (entrySize == 0L)
                 {
-                    this.freeEntries.Enqueue(extent.GetStep());
+                    this.freeEntries.Enqueue(extent.GetEntryOffset());
                 }
                 else
                 {
@@ -146,7 +146,7 @@ public sealed class BlockStorage : IDisposable
         long total = 0L;
         foreach (Extent extent in this.freeExtents)
         {
-            total += extent.GetStart();
+            total += extent.GetSize();
         }
         return total;
     }
@@ -167,10 +167,10 @@ public sealed class BlockStorage : IDisposable
     public long Allocate(int size)
     {
         // The list is resorted on every call because TryExtend and Free sort it by other keys.
-        this.freeExtents.Sort(new Comparison<Extent>(Extent.CompareStarts));
+        this.freeExtents.Sort(new Comparison<Extent>(Extent.CompareSizes));
         // UpperBound finds an entry keyed on the requested size. A result of -1 means none was
         // found, and the file is grown instead.
-        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent((long) size, 0L, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareStarts));
+        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent((long) size, 0L, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareSizes));
         long position;
         if (index == -1)
         {
@@ -178,23 +178,23 @@ public sealed class BlockStorage : IDisposable
             this.stream.SetLength(this.stream.Length + size);
             return position;
         }
-        if (this.freeExtents[index].GetStart() < size)
+        if (this.freeExtents[index].GetSize() < size)
         {
-            Console.WriteLine("WTF {0} {1}", this.freeExtents[index].GetStart(), size);
+            Console.WriteLine("WTF {0} {1}", this.freeExtents[index].GetSize(), size);
         }
         // Space is taken from the front of the entry: the returned position is its second field,
         // which then moves forward by size while the first field shrinks.
-        position = this.freeExtents[index].GetLength();
+        position = this.freeExtents[index].GetPosition();
         Extent extent = this.freeExtents[index];
-        extent.SetStart(extent.GetStart() - size);
+        extent.SetSize(extent.GetSize() - size);
         Extent extent2 = this.freeExtents[index];
-        extent2.SetLength(extent2.GetLength() + size);
+        extent2.SetPosition(extent2.GetPosition() + size);
         this.WriteEntry(this.freeExtents[index]);
         // An entry used up completely has its slot queued for reuse. The slot keeps its zero first
         // field on disk because WriteEntry ran just before.
-        if (this.freeExtents[index].GetStart() == 0L)
+        if (this.freeExtents[index].GetSize() == 0L)
         {
-            this.freeEntries.Enqueue(this.freeExtents[index].GetStep());
+            this.freeEntries.Enqueue(this.freeExtents[index].GetEntryOffset());
             this.freeExtents.RemoveAt(index);
         }
         return position;
@@ -208,22 +208,22 @@ public sealed class BlockStorage : IDisposable
             this.stream.SetLength(this.stream.Length + size);
             return true;
         }
-        this.freeExtents.Sort(new Comparison<Extent>(Extent.CompareLengths));
-        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent(0L, position, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareLengths));
+        this.freeExtents.Sort(new Comparison<Extent>(Extent.ComparePositions));
+        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent(0L, position, 0L), new KeyComparer<Extent, Extent, int>(Extent.ComparePositions));
         // The block grows only if a free entry starts exactly at position and its first field is
         // at least size.
-        if (((index == -1) || (this.freeExtents[index].GetLength() != position)) || (this.freeExtents[index].GetStart() < size))
+        if (((index == -1) || (this.freeExtents[index].GetPosition() != position)) || (this.freeExtents[index].GetSize() < size))
         {
             return false;
         }
         Extent extent = this.freeExtents[index];
-        extent.SetStart(extent.GetStart() - size);
+        extent.SetSize(extent.GetSize() - size);
         Extent extent2 = this.freeExtents[index];
-        extent2.SetLength(extent2.GetLength() + size);
+        extent2.SetPosition(extent2.GetPosition() + size);
         this.WriteEntry(this.freeExtents[index]);
-        if (this.freeExtents[index].GetStart() == 0L)
+        if (this.freeExtents[index].GetSize() == 0L)
         {
-            this.freeEntries.Enqueue(this.freeExtents[index].GetStep());
+            this.freeEntries.Enqueue(this.freeExtents[index].GetEntryOffset());
             this.freeExtents.RemoveAt(index);
         }
         return true;
@@ -245,9 +245,9 @@ public sealed class BlockStorage : IDisposable
         }
         // The second lookup needs the list sorted by the other key, so the sort has to come
         // between the two searches.
-        this.freeExtents.Sort(new Comparison<Extent>(Extent.CompareLengths));
-        index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent(0L, position + size, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareLengths));
-        if ((index != -1) && (this.freeExtents[index].GetLength() == (position + size)))
+        this.freeExtents.Sort(new Comparison<Extent>(Extent.ComparePositions));
+        index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent(0L, position + size, 0L), new KeyComparer<Extent, Extent, int>(Extent.ComparePositions));
+        if ((index != -1) && (this.freeExtents[index].GetPosition() == (position + size)))
         {
             next = this.freeExtents[index];
         }
@@ -257,7 +257,7 @@ public sealed class BlockStorage : IDisposable
             // A range at the end of the file is trimmed away instead of being recorded.
             if (item.GetEnd() == this.stream.Length)
             {
-                this.stream.SetLength(this.stream.Length - item.GetStart());
+                this.stream.SetLength(this.stream.Length - item.GetSize());
             }
             else
             {
@@ -269,32 +269,32 @@ public sealed class BlockStorage : IDisposable
         {
             // When both neighbours exist, everything is folded into previous. Next gets a zero
             // first field, which marks its slot unused on disk.
-            previous.SetStart((previous.GetStart() + size) + next.GetStart());
-            next.SetStart(0L);
-            this.WriteEntryLength(previous);
-            this.WriteEntryLength(next);
-            this.freeEntries.Enqueue(next.GetStep());
+            previous.SetSize((previous.GetSize() + size) + next.GetSize());
+            next.SetSize(0L);
+            this.WriteEntrySize(previous);
+            this.WriteEntrySize(next);
+            this.freeEntries.Enqueue(next.GetEntryOffset());
             this.freeExtents.Remove(next);
         }
         else if (previous != null)
         {
-            previous.SetStart(previous.GetStart() + size);
+            previous.SetSize(previous.GetSize() + size);
             if (previous.GetEnd() == this.stream.Length)
             {
                 // If the merged range reaches the end of file, the file shrinks and the entry
                 // becomes an unused slot.
-                this.stream.SetLength(this.stream.Length - previous.GetStart());
-                previous.SetStart(0L);
-                this.freeEntries.Enqueue(previous.GetStep());
+                this.stream.SetLength(this.stream.Length - previous.GetSize());
+                previous.SetSize(0L);
+                this.freeEntries.Enqueue(previous.GetEntryOffset());
                 this.freeExtents.Remove(previous);
             }
-            this.WriteEntryLength(previous);
+            this.WriteEntrySize(previous);
         }
         else
         {
-            next.SetStart(next.GetStart() + size);
+            next.SetSize(next.GetSize() + size);
             // Next grows backwards, so its second field moves down to position.
-            next.SetLength(next.GetLength() - size);
+            next.SetPosition(next.GetPosition() - size);
             this.WriteEntry(next);
         }
     }
@@ -343,7 +343,7 @@ public sealed class BlockStorage : IDisposable
     {
         if (this.freeEntries.Count > 0)
         {
-            extent.SetStep(this.freeEntries.Dequeue());
+            extent.SetEntryOffset(this.freeEntries.Dequeue());
             this.WriteEntry(extent);
         }
         else
@@ -354,7 +354,7 @@ public sealed class BlockStorage : IDisposable
                 // header offset 8.
                 if (this.TryExtend(this.tableOffset + this.tableLength, 0x10))
                 {
-                    extent.SetStep((long) this.tableLength);
+                    extent.SetEntryOffset((long) this.tableLength);
                     this.WriteEntry(extent);
                     this.tableLength += 0x10;
                     this.stream.Seek(8L, SeekOrigin.Begin);
@@ -387,7 +387,7 @@ public sealed class BlockStorage : IDisposable
                     this.stream.Seek(0L, SeekOrigin.Begin);
                     this.longWriter.Write(this.tableOffset);
                     this.intWriter.Write(this.tableLength);
-                    extent.SetStep((long) oldTableLength);
+                    extent.SetEntryOffset((long) oldTableLength);
                     this.WriteEntry(extent);
                     this.ClearEntry(oldTableLength + 0x10);
                     this.freeEntries.Enqueue((long) (oldTableLength + 0x10));
@@ -400,7 +400,7 @@ public sealed class BlockStorage : IDisposable
                 // The first entry ever creates a one-slot table and records it in the header.
                 this.tableOffset = this.Allocate(0x10);
                 this.tableLength = 0x10;
-                extent.SetStep(0L);
+                extent.SetEntryOffset(0L);
                 this.WriteEntry(extent);
                 this.stream.Seek(0L, SeekOrigin.Begin);
                 this.longWriter.Write(this.tableOffset);
@@ -411,9 +411,9 @@ public sealed class BlockStorage : IDisposable
 
     private void WriteEntry(Extent extent)
     {
-        this.stream.Seek(this.tableOffset + extent.GetStep(), SeekOrigin.Begin);
-        this.longWriter.Write(extent.GetStart());
-        this.longWriter.Write(extent.GetLength());
+        this.stream.Seek(this.tableOffset + extent.GetEntryOffset(), SeekOrigin.Begin);
+        this.longWriter.Write(extent.GetSize());
+        this.longWriter.Write(extent.GetPosition());
     }
 
     private void ClearEntry(int entryOffset)
@@ -425,10 +425,10 @@ public sealed class BlockStorage : IDisposable
     /// <summary>
     /// Writes only the first long of the entry. This is enough when only that field changed.
     /// </summary>
-    private void WriteEntryLength(Extent extent)
+    private void WriteEntrySize(Extent extent)
     {
-        this.stream.Seek(this.tableOffset + extent.GetStep(), SeekOrigin.Begin);
-        this.longWriter.Write(extent.GetStart());
+        this.stream.Seek(this.tableOffset + extent.GetEntryOffset(), SeekOrigin.Begin);
+        this.longWriter.Write(extent.GetSize());
     }
 
     public bool TryRead(long position, byte[] buffer)
@@ -466,9 +466,9 @@ public sealed class BlockStorage : IDisposable
         {
             // Overwrites each free range with zeros in 64 KB pieces, starting at the entry's
             // second field.
-            this.stream.Seek(extent.GetLength(), SeekOrigin.Begin);
+            this.stream.Seek(extent.GetPosition(), SeekOrigin.Begin);
             long end = extent.GetEnd();
-            for (long i = extent.GetLength(); i < end; i += 0x10000L)
+            for (long i = extent.GetPosition(); i < end; i += 0x10000L)
             {
                 int count = Math.Min(0x10000, (int) (end - i));
                 this.stream.Write(buffer, 0, count);

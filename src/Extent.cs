@@ -1,82 +1,82 @@
 /// <summary>
-/// A range given by start, length and step; the end is start plus length, so start 10 and length 5
-/// give end 15, which is one past the last covered position.
+/// A range given by size, position and the offset of its table entry; the end is position plus
+/// size, so size 5 at position 10 gives end 15, which is one past the last covered position.
 /// </summary>
 public sealed class Extent
 {
-    private long start;
-    private long length;
-    private long step;
+    private long size;
+    private long position;
+    private long entryOffset;
 
     public Extent()
     {
     }
 
-    public Extent(long start, long length, long step)
+    public Extent(long size, long position, long entryOffset)
     {
-        this.SetStart(start);
-        this.SetLength(length);
-        this.SetStep(step);
+        this.SetSize(size);
+        this.SetPosition(position);
+        this.SetEntryOffset(entryOffset);
     }
 
-    public long GetStart()
+    public long GetSize()
     {
-        return this.start;
+        return this.size;
     }
 
-    public void SetStart(long value)
+    public void SetSize(long value)
     {
-        this.start = value;
+        this.size = value;
     }
 
-    public long GetLength()
+    public long GetPosition()
     {
-        return this.length;
+        return this.position;
     }
 
-    public void SetLength(long value)
+    public void SetPosition(long value)
     {
-        this.length = value;
+        this.position = value;
     }
 
-    public long GetStep()
+    public long GetEntryOffset()
     {
-        return this.step;
+        return this.entryOffset;
     }
 
-    public void SetStep(long value)
+    public void SetEntryOffset(long value)
     {
-        this.step = value;
+        this.entryOffset = value;
     }
 
     public long GetEnd()
     {
-        // Overflows silently when start plus length exceeds the long range.
-        return this.GetLength() + this.GetStart();
+        // Overflows silently when position plus size exceeds the long range.
+        return this.GetPosition() + this.GetSize();
     }
 
     /// <summary>
     /// The static comparers below take two extents or an extent and a raw value, which fits sorting
     /// and binary search by a single field.
     /// </summary>
-    public int CompareStart(Extent other)
+    public int CompareSize(Extent other)
     {
-        return this.GetStart().CompareTo(other.GetStart());
+        return this.GetSize().CompareTo(other.GetSize());
     }
 
-    public static int CompareStarts(Extent first, Extent second)
+    public static int CompareSizes(Extent first, Extent second)
     {
-        return first.GetStart().CompareTo(second.GetStart());
+        return first.GetSize().CompareTo(second.GetSize());
     }
 
-    public static int CompareLengths(Extent first, Extent second)
+    public static int ComparePositions(Extent first, Extent second)
     {
-        return first.GetLength().CompareTo(second.GetLength());
+        return first.GetPosition().CompareTo(second.GetPosition());
     }
 
-    public static int CompareSteps(Extent first, Extent second)
+    public static int CompareEntryOffsets(Extent first, Extent second)
     {
-        return first.GetStep().CompareTo(second.GetStep());
+        return first.GetEntryOffset().CompareTo(second.GetEntryOffset());
     }
 
     public static int CompareEnds(Extent first, Extent second)
@@ -84,18 +84,18 @@ public sealed class Extent
         return first.GetEnd().CompareTo(second.GetEnd());
     }
 
-    public static int CompareStartTo(Extent extent, long value)
+    public static int CompareSizeTo(Extent extent, long value)
     {
-        return extent.GetStart().CompareTo(value);
+        return extent.GetSize().CompareTo(value);
     }
 
-    public static int CompareLengthTo(Extent extent, long value)
+    public static int ComparePositionTo(Extent extent, long value)
     {
-        return extent.GetLength().CompareTo(value);
+        return extent.GetPosition().CompareTo(value);
     }
 
-    public static int CompareStepTo(Extent extent, long value)
+    public static int CompareEntryOffsetTo(Extent extent, long value)
     {
-        return extent.GetStep().CompareTo(value);
+        return extent.GetEntryOffset().CompareTo(value);
     }
 }
