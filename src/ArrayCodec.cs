@@ -140,7 +140,7 @@ public static class ArrayCodec<T>
             foreach (var s in array)
             {
                 Marshal.StructureToPtr(s, intPtr, false);
-                intPtr = new IntPtr(intPtr.ToInt64() + (long)_size);
+                intPtr = new IntPtr(intPtr.ToInt64() + _size);
             }
         }
         finally
@@ -188,7 +188,7 @@ public static class ArrayCodec<T>
             for (int i = 0; i < array.Length; i++)
             {
                 array[i] = (T) Marshal.PtrToStructure(intPtr, typeof(T));
-                intPtr = new IntPtr(intPtr.ToInt64() + (long)_size);
+                intPtr = new IntPtr(intPtr.ToInt64() + _size);
             }
             return array;
         }

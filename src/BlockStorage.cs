@@ -170,7 +170,7 @@ public sealed class BlockStorage : IDisposable
         this.freeExtents.Sort(new Comparison<Extent>(Extent.CompareSizes));
         // UpperBound finds an entry keyed on the requested size. A result of -1 means none was
         // found, and the file is grown instead.
-        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent((long) size, 0L, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareSizes));
+        int index = SortedSearch.UpperBound<Extent, Extent>(this.freeExtents, new Extent(size, 0L, 0L), new KeyComparer<Extent, Extent, int>(Extent.CompareSizes));
         long position;
         if (index == -1)
         {
@@ -253,7 +253,7 @@ public sealed class BlockStorage : IDisposable
         }
         if ((previous == null) && (next == null))
         {
-            Extent item = new Extent((long) size, position, (long) this.tableLength);
+            Extent item = new Extent(size, position, this.tableLength);
             // A range at the end of the file is trimmed away instead of being recorded.
             if (item.GetEnd() == this.stream.Length)
             {
@@ -354,7 +354,7 @@ public sealed class BlockStorage : IDisposable
                 // header offset 8.
                 if (this.TryExtend(this.tableOffset + this.tableLength, 0x10))
                 {
-                    extent.SetEntryOffset((long) this.tableLength);
+                    extent.SetEntryOffset(this.tableLength);
                     this.WriteEntry(extent);
                     this.tableLength += 0x10;
                     this.stream.Seek(8L, SeekOrigin.Begin);
@@ -387,10 +387,10 @@ public sealed class BlockStorage : IDisposable
                     this.stream.Seek(0L, SeekOrigin.Begin);
                     this.longWriter.Write(this.tableOffset);
                     this.intWriter.Write(this.tableLength);
-                    extent.SetEntryOffset((long) oldTableLength);
+                    extent.SetEntryOffset(oldTableLength);
                     this.WriteEntry(extent);
                     this.ClearEntry(oldTableLength + 0x10);
-                    this.freeEntries.Enqueue((long) (oldTableLength + 0x10));
+                    this.freeEntries.Enqueue(oldTableLength + 0x10);
                     // The old table area is released last, once nothing refers to it.
                     this.Free(oldTableOffset, oldTableLength);
                 }

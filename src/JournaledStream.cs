@@ -80,7 +80,7 @@ public sealed class JournaledStream : System.IO.Stream
 		// repeated.
 		state = JournalState.Committing;
 		journal.Seek(0, SeekOrigin.Begin);
-		journal.WriteByte((Byte)1);
+		journal.WriteByte(1);
 		journal.Flush();
 		Boolean reading = true;
 		while (reading)
@@ -121,7 +121,7 @@ public sealed class JournaledStream : System.IO.Stream
 	public void ResetJournal()
 	{
 		journal.Seek(0, SeekOrigin.Begin);
-		journal.WriteByte((Byte)0);
+		journal.WriteByte(0);
 		journal.Flush();
 		// Truncates to the single state byte, dropping all records.
 		journal.SetLength(1);
@@ -190,7 +190,7 @@ public sealed class JournaledStream : System.IO.Stream
 		}
 		// Records are always appended at the journal's end.
 		journal.Seek(0L, SeekOrigin.End);
-		journal.WriteByte((Byte)0);
+		journal.WriteByte(0);
 
 		BlockEntry entry = default(BlockEntry);
 		entry.Offset = position;

@@ -33,7 +33,7 @@ public static class PooledPoster<T0, T1, T2, T3> {
 	/// Clears the delegate and arguments before pooling so a pooled item holds no references.
 	/// </summary>
 	private static void Recycle(WorkItem amIn) {
-		FourArgWorkItem<T0, T1, T2, T3> tbVarSource = (FourArgWorkItem<T0, T1, T2, T3>)(object)amIn;
+		FourArgWorkItem<T0, T1, T2, T3> tbVarSource = (FourArgWorkItem<T0, T1, T2, T3>)amIn;
 		tbVarSource.fad(null);
 		tbVarSource.faf(default(T0));
 		tbVarSource.fah(default(T1));

@@ -221,6 +221,6 @@ public static class StructReaderFactory
         }
       }
     }
-    return (CyvoRo.Utils.FromDotNet35.Func<Stream, IStructReaderWriter<TValue>>)(object)reader;
+    return (CyvoRo.Utils.FromDotNet35.Func<Stream, IStructReaderWriter<TValue>>)reader;
   }
 }

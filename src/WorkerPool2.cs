@@ -48,21 +48,21 @@ public static class WorkerPool2 {
 	/// normal queue.
 	/// </summary>
 	public static void QueueFront(ThreadStart tsSource) {
-		EnqueueFront((Delegate)tsSource, new object[0]);
+		EnqueueFront(tsSource, new object[0]);
 	}
 
 	public static void QueueFrontWithState(ParameterizedThreadStart tsSource, object state) {
-		EnqueueFront((Delegate)tsSource, new object[1] {
+		EnqueueFront(tsSource, new object[1] {
 			state
 		});
 	}
 
 	public static void QueueBack(ThreadStart tsSource) {
-		EnqueueBack((Delegate)tsSource, new object[0]);
+		EnqueueBack(tsSource, new object[0]);
 	}
 
 	public static void QueueBackWithState(ParameterizedThreadStart tsSource, object state) {
-		EnqueueBack((Delegate)tsSource, new object[1] {
+		EnqueueBack(tsSource, new object[1] {
 			state
 		});
 	}
