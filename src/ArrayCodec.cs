@@ -107,10 +107,10 @@ public static class ArrayCodec<T>
     {
         // Layout is a 4-byte element count followed by the elements. Example: 3 elements of 8
         // bytes give 28 bytes, with the count at bytes 0 to 3 and the data from byte 4.
-        var array2 = new byte[GetByteCount(array.Length) + 4];
-        ArrayCodec<int>.WriteTo(array.Length, array2, 0);
-        WriteArrayTo(array, array2, 4);
-        return array2;
+        var bytes = new byte[GetByteCount(array.Length) + 4];
+        ArrayCodec<int>.WriteTo(array.Length, bytes, 0);
+        WriteArrayTo(array, bytes, 4);
+        return bytes;
     }
 
     /// <summary>
@@ -127,8 +127,8 @@ public static class ArrayCodec<T>
     public static void WriteArrayTo(T[] array, byte[] bytes, int ofst)
     {
         // Elements are packed back to back, each exactly the cached size apart.
-        int num = _size * array.Length;
-        if (ofst + num > bytes.Length)
+        int byteCount = _size * array.Length;
+        if (ofst + byteCount > bytes.Length)
         {
             throw new ArgumentOutOfRangeException(StringTable.Get(-302988248));
         }

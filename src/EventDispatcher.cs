@@ -301,13 +301,13 @@ public sealed class EventDispatcher<T> where T : EventArgs
     /// <summary>
     /// Calls the specified event handler asynchronously.
     /// </summary>
-    /// <param name="e">The event handler to call.</param>
+    /// <param name="handler">The event handler to call.</param>
     /// <param name="targetObj">The sender to use when calling the delegate.</param>
     /// <param name="data">The event data.</param>
-    private static void BeginCallHandler(EventHandler<T> e, object targetObj, T data)
+    private static void BeginCallHandler(EventHandler<T> handler, object targetObj, T data)
     {
         // No callback is given and EndInvoke is never called, so the handler's result and any
         // exception it throws are not seen here.
-        e.BeginInvoke(targetObj, data, null, null);
+        handler.BeginInvoke(targetObj, data, null, null);
     }
 }

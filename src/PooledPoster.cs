@@ -13,32 +13,32 @@ public static class PooledPoster<T0, T1, T2, T3> {
 		recycleAction = Recycle;
 	}
 
-	public static void Post(FourArgAction<T0, T1, T2, T3> oeInputSource, T0 t0InputSource, T1 t1InputSource, T2 t2InputSource, T3 t3InputSource) {
-		FourArgWorkItem<T0, T1, T2, T3> tbOut;
-		if ( !pool.eoc(out tbOut, 0) ) {
-			tbOut = new FourArgWorkItem<T0, T1, T2, T3>();
+	public static void Post(FourArgAction<T0, T1, T2, T3> action, T0 arg0, T1 arg1, T2 arg2, T3 arg3) {
+		FourArgWorkItem<T0, T1, T2, T3> item;
+		if ( !pool.eoc(out item, 0) ) {
+			item = new FourArgWorkItem<T0, T1, T2, T3>();
 			// The recycle callback is attached only when the item is created, and pooled items
 			// keep it.
-			tbOut.akt(recycleAction);
+			item.akt(recycleAction);
 		}
-		tbOut.fad(oeInputSource);
-		tbOut.faf(t0InputSource);
-		tbOut.fah(t1InputSource);
-		tbOut.faj(t2InputSource);
-		tbOut.fal(t3InputSource);
-		WorkerPool.Enqueue(tbOut);
+		item.fad(action);
+		item.faf(arg0);
+		item.fah(arg1);
+		item.faj(arg2);
+		item.fal(arg3);
+		WorkerPool.Enqueue(item);
 	}
 
 	/// <summary>
 	/// Clears the delegate and arguments before pooling so a pooled item holds no references.
 	/// </summary>
-	private static void Recycle(WorkItem amIn) {
-		FourArgWorkItem<T0, T1, T2, T3> tbVarSource = (FourArgWorkItem<T0, T1, T2, T3>)amIn;
-		tbVarSource.fad(null);
-		tbVarSource.faf(default(T0));
-		tbVarSource.fah(default(T1));
-		tbVarSource.faj(default(T2));
-		tbVarSource.fal(default(T3));
-		pool.eob(tbVarSource);
+	private static void Recycle(WorkItem workItem) {
+		FourArgWorkItem<T0, T1, T2, T3> item = (FourArgWorkItem<T0, T1, T2, T3>)workItem;
+		item.fad(null);
+		item.faf(default(T0));
+		item.fah(default(T1));
+		item.faj(default(T2));
+		item.fal(default(T3));
+		pool.eob(item);
 	}
 }

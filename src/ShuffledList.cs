@@ -7,10 +7,10 @@ public sealed partial class ShuffledList<T> {
 	/// <summary>
 	/// The array is held as given, not copied.
 	/// </summary>
-	public ShuffledList(T[] aItemsIn, KeyComparer<bool, T, T> hComparerIn) {
-		items = aItemsIn;
+	public ShuffledList(T[] values, KeyComparer<bool, T, T> valueComparer) {
+		items = values;
 		count = items.Length;
-		comparer = hComparerIn;
+		comparer = valueComparer;
 		order = bxq();
 	}
 }

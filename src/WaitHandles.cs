@@ -8,42 +8,42 @@ public static class WaitHandles {
 	/// <summary>
 	/// Returns the lowest index that is ready in a pass; with an empty array it never returns.
 	/// </summary>
-	public static int WaitAny(IReadyable[] aReadyCheckerArraySource) {
-		int num = -1;
+	public static int WaitAny(IReadyable[] checkers) {
+		int readyIndex = -1;
 		while  ( true ) {
-			for ( int i = 0; i < aReadyCheckerArraySource.Length && num == -1; i++ ) {
-				if ( aReadyCheckerArraySource[i].IsSet() ) {
-					num = i;
+			for ( int i = 0; i < checkers.Length && readyIndex == -1; i++ ) {
+				if ( checkers[i].IsSet() ) {
+					readyIndex = i;
 				}
 			}
-			if ( num == -1 ) {
+			if ( readyIndex == -1 ) {
 				Thread.Sleep(2);
 			}
 			else {
 				break;
 			}
 		}
-		return num;
+		return readyIndex;
 	}
 
 	/// <summary>
 	/// Remembers each checker once it has been seen ready, so a checker that later turns unready
 	/// still counts.
 	/// </summary>
-	public static void WaitAll(IReadyable[] aReadyCheckerArraySource) {
-		bool[] array = new bool[aReadyCheckerArraySource.Length];
-		bool flag;
+	public static void WaitAll(IReadyable[] checkers) {
+		bool[] seenReady = new bool[checkers.Length];
+		bool allReady;
 		do {
-			flag = true;
-			for ( int i = 0; i < aReadyCheckerArraySource.Length; i++ ) {
-				ref bool reference = ref array[i];
-				reference = (reference | aReadyCheckerArraySource[i].IsSet());
-				flag &= array[i];
+			allReady = true;
+			for ( int i = 0; i < checkers.Length; i++ ) {
+				ref bool seen = ref seenReady[i];
+				seen = (seen | checkers[i].IsSet());
+				allReady &= seenReady[i];
 			}
-			if ( !flag ) {
+			if ( !allReady ) {
 				Thread.Sleep(2);
 			}
 		}
-		while  ( !flag );
+		while  ( !allReady );
 	}
 }

@@ -23,9 +23,9 @@ public static class WorkerPool2 {
 	/// </summary>
 	static WorkerPool2() {
 		maxWorkers = Environment.ProcessorCount*40;
-		int num = Environment.ProcessorCount*100;
-		ThreadPool.SetMaxThreads(num, num);
-		ThreadPool.SetMinThreads(num, num);
+		int threadLimit = Environment.ProcessorCount*100;
+		ThreadPool.SetMaxThreads(threadLimit, threadLimit);
+		ThreadPool.SetMinThreads(threadLimit, threadLimit);
 		highPriorityQueue = new BlockingItemPool<Record>();
 		IWorkQueue highPriorityWorkQueue = new WorkQueueAdapter(highPriorityQueue);
 		highPriorityWorkers = new List<WorkerThread>();
@@ -47,33 +47,33 @@ public static class WorkerPool2 {
 	/// Front variants push ahead of queued items, back variants append behind them; both go to the
 	/// normal queue.
 	/// </summary>
-	public static void QueueFront(ThreadStart tsSource) {
-		EnqueueFront(tsSource, new object[0]);
+	public static void QueueFront(ThreadStart callback) {
+		EnqueueFront(callback, new object[0]);
 	}
 
-	public static void QueueFrontWithState(ParameterizedThreadStart tsSource, object state) {
-		EnqueueFront(tsSource, new object[1] {
+	public static void QueueFrontWithState(ParameterizedThreadStart callback, object state) {
+		EnqueueFront(callback, new object[1] {
 			state
 		});
 	}
 
-	public static void QueueBack(ThreadStart tsSource) {
-		EnqueueBack(tsSource, new object[0]);
+	public static void QueueBack(ThreadStart callback) {
+		EnqueueBack(callback, new object[0]);
 	}
 
-	public static void QueueBackWithState(ParameterizedThreadStart tsSource, object state) {
-		EnqueueBack(tsSource, new object[1] {
+	public static void QueueBackWithState(ParameterizedThreadStart callback, object state) {
+		EnqueueBack(callback, new object[1] {
 			state
 		});
 	}
 
-	public static void EnqueueFront(Delegate dgInput, object[] aobArgsInput) {
-		queue.Push(new Record(dgInput, aobArgsInput));
+	public static void EnqueueFront(Delegate callback, object[] arguments) {
+		queue.Push(new Record(callback, arguments));
 		EnsureWorker();
 	}
 
-	public static void EnqueueBack(Delegate dgInput, object[] aobArgsInput) {
-		queue.Enqueue(new Record(dgInput, aobArgsInput));
+	public static void EnqueueBack(Delegate callback, object[] arguments) {
+		queue.Enqueue(new Record(callback, arguments));
 		EnsureWorker();
 	}
 
@@ -107,11 +107,11 @@ public static class WorkerPool2 {
 	/// <summary>
 	/// High and low both feed the single STA queue; high pushes to the front, low appends.
 	/// </summary>
-	public static void EnqueueHigh(Delegate dgInput, object[] aobArgsInput) {
-		highPriorityQueue.Push(new Record(dgInput, aobArgsInput));
+	public static void EnqueueHigh(Delegate callback, object[] arguments) {
+		highPriorityQueue.Push(new Record(callback, arguments));
 	}
 
-	public static void EnqueueLow(Delegate dgInput, object[] aobArgsInput) {
-		highPriorityQueue.Enqueue(new Record(dgInput, aobArgsInput));
+	public static void EnqueueLow(Delegate callback, object[] arguments) {
+		highPriorityQueue.Enqueue(new Record(callback, arguments));
 	}
 }
