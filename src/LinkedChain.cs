@@ -1,25 +1,25 @@
 using System.Collections;
 using System.Collections.Generic;
 
-public sealed class LinkedChain<T0> : IEnumerable<T0>, IEnumerable
+public sealed class LinkedChain<T> : IEnumerable<T>, IEnumerable
 {
-	public LinkedChain<T0> Next;
+	public LinkedChain<T> Next;
 
-	public T0 Value;
+	public T Value;
 
 	IEnumerator IEnumerable.GetEnumerator()
 	{
 		yield return Value;
-		for (LinkedChain<T0> cursor = Next; cursor != null; cursor = cursor.Next)
+		for (LinkedChain<T> cursor = Next; cursor != null; cursor = cursor.Next)
 		{
 			yield return cursor.Value;
 		}
 	}
 
-	public IEnumerator<T0> GetEnumerator()
+	public IEnumerator<T> GetEnumerator()
 	{
 		yield return Value;
-		for (LinkedChain<T0> cursor = Next; cursor != null; cursor = cursor.Next)
+		for (LinkedChain<T> cursor = Next; cursor != null; cursor = cursor.Next)
 		{
 			yield return cursor.Value;
 		}

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-internal sealed class WaitableQueue<T0>
+internal sealed class WaitableQueue<T>
 {
 	private volatile int count;
 
 	private int waiting;
 
-	private Queue<T0> items = new Queue<T0>();
+	private Queue<T> items = new Queue<T>();
 
 	private AutoResetEvent itemAvailable = new AutoResetEvent(initialState: false);
 
@@ -22,7 +22,7 @@ internal sealed class WaitableQueue<T0>
 		return Interlocked.CompareExchange(ref count, 0, 0);
 	}
 
-	public void Enqueue(T0 item)
+	public void Enqueue(T item)
 	{
 		lock (items)
 		{
@@ -65,9 +65,9 @@ internal sealed class WaitableQueue<T0>
 		}
 	}
 
-	public T0 Dequeue()
+	public T Dequeue()
 	{
-		T0 result;
+		T result;
 		lock (items)
 		{
 			result = items.Dequeue();
