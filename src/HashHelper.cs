@@ -8,12 +8,12 @@ public sealed class HashHelper
     /// <summary>
     /// The ordinal hash of the string, matching ordinal equality; null gives 0.
     /// </summary>
-    public static int bcr(string value)
+    public static int HashString(string value)
     {
         return value == null ? 0 : value.GetHashCode();
     }
 
-    public static HashHelper bcl()
+    public static HashHelper GetInstance()
     {
         return instance;
     }
@@ -21,7 +21,7 @@ public sealed class HashHelper
     /// <summary>
     /// Copies length chars from the pointer into a new string.
     /// </summary>
-    public unsafe string bcm(char* chars, int length)
+    public unsafe string CreateString(char* chars, int length)
     {
         return new string(chars, 0, length);
     }

@@ -60,7 +60,7 @@ public sealed class ReverseCharBuffer {
 		string result;
 		fixed ( char* ptr = &buffer[position + 1] )
 		{
-			result = HashHelper.bcl().bcm(ptr, Length());
+			result = HashHelper.GetInstance().CreateString(ptr, Length());
 		}
 		return result;
 	}

@@ -7,7 +7,7 @@ public sealed class StringKey {
 	public string Value;
 
 	public override int GetHashCode() {
-		return HashHelper.bcr(Value);
+		return HashHelper.HashString(Value);
 	}
 
 	public override bool Equals(object obj) {
