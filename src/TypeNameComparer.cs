@@ -13,34 +13,34 @@ public static class TypeNameComparer {
 		if ( y == null ) {
 			return 1;
 		}
-		int num = x.LastIndexOf('.');
-		int num2 = y.LastIndexOf('.');
-		if ( num == -1 ) {
-			num = 0;
+		int xIndex = x.LastIndexOf('.');
+		int yIndex = y.LastIndexOf('.');
+		if ( xIndex == -1 ) {
+			xIndex = 0;
 		}
 		else {
-			num++;
+			xIndex++;
 		}
-		if ( num2 == -1 ) {
-			num2 = 0;
+		if ( yIndex == -1 ) {
+			yIndex = 0;
 		}
 		else {
-			num2++;
+			yIndex++;
 		}
-		while ( num < x.Length && num2 < y.Length ) {
-			// Each char goes through the cnc mapping before subtraction, so the sign and size come
+		while ( xIndex < x.Length && yIndex < y.Length ) {
+			// Each char goes through CharOrder before subtraction, so the sign and size come
 			// from mapped values.
-			int num3 = ih.cnb().cnc(x[num]) - ih.cnb().cnc(y[num2]);
-			if ( num3 != 0 ) {
-				return num3;
+			int difference = CharOrder.GetInstance().GetOrder(x[xIndex]) - CharOrder.GetInstance().GetOrder(y[yIndex]);
+			if ( difference != 0 ) {
+				return difference;
 			}
-			num++;
-			num2++;
+			xIndex++;
+			yIndex++;
 		}
-		if ( num >= x.Length && num2 >= y.Length ) {
+		if ( xIndex >= x.Length && yIndex >= y.Length ) {
 			return 0;
 		}
-		if ( num >= x.Length ) {
+		if ( xIndex >= x.Length ) {
 			return -1;
 		}
 		return 1;

@@ -1,11 +1,11 @@
 /// <summary>
 /// Character order for TypeNameComparer.
 /// </summary>
-public sealed class ih
+public sealed class CharOrder
 {
-    private static readonly ih instance = new ih();
+    private static readonly CharOrder instance = new CharOrder();
 
-    public static ih cnb()
+    public static CharOrder GetInstance()
     {
         return instance;
     }
@@ -13,7 +13,7 @@ public sealed class ih
     /// <summary>
     /// The order of a character is its code, so names compare ordinally.
     /// </summary>
-    public int cnc(char character)
+    public int GetOrder(char character)
     {
         return character;
     }
