@@ -64,20 +64,20 @@ public sealed class MarkupParser
                         {
                             // Two names in a row mean the first attribute had no value, so it is
                             // recorded with null.
-                            if (segment.Value.exs() == SegmentKind.Name)
+                            if (segment.Value.GetKind() == SegmentKind.Name)
                             {
-                                AddAttribute(attributes, pending.Value.exr(), null);
+                                AddAttribute(attributes, pending.Value.GetText(), null);
                                 pending = segment;
                             }
                             else
                             {
-                                AddAttribute(attributes, pending.Value.exr(), segment.Value.exr());
+                                AddAttribute(attributes, pending.Value.GetText(), segment.Value.GetText());
                                 hasPending = false;
                             }
                         }
                         else
                         {
-                            if (segment.Value.exs() == SegmentKind.Value)
+                            if (segment.Value.GetKind() == SegmentKind.Value)
                             {
                                 // A value with no preceding name cannot be attributed and is
                                 // treated as malformed input.
@@ -89,7 +89,7 @@ public sealed class MarkupParser
                     }
                     if (hasPending)
                     {
-                        AddAttribute(attributes, pending.Value.exr(), null);
+                        AddAttribute(attributes, pending.Value.GetText(), null);
                     }
                     bool isEndTag = this.match.Groups[StringTable.Get(-302986687)].Success;
                     bool isSelfClosing = this.match.Groups[StringTable.Get(-302986318)].Success;
