@@ -160,7 +160,7 @@ public static partial class ProcessHelpers
             bool isOwn = false;
             try
             {
-                owner = ProcessPath.dnb(process);
+                owner = ProcessPath.GetOwner(process);
                 isOwn = IsUserExecutable(owner, Environment.UserDomainName, Environment.UserName);
             }
             catch (Exception exception)
