@@ -7,20 +7,20 @@ using System.Web;
 /// </summary>
 public sealed class HtmlTag : MarkupElement {
 
-    private string tFName;
+    private string tagName;
     private Dictionary<string, List<string>> attrToVals;
     private bool isClosedTag;
     private bool isSelfClosingTag;
 
-    public HtmlTag(string tFName, Dictionary<string, List<string>> attrToVals, bool isClosedTag, bool isSelfClosingTag) {
-        this.tFName = tFName;
+    public HtmlTag(string tagName, Dictionary<string, List<string>> attrToVals, bool isClosedTag, bool isSelfClosingTag) {
+        this.tagName = tagName;
         this.attrToVals = attrToVals;
         this.isClosedTag = isClosedTag;
         this.isSelfClosingTag = isSelfClosingTag;
     }
 
     public string GetTagName() {
-        return this.tFName;
+        return this.tagName;
     }
 
     public Dictionary<string, List<string>> GetAttributes() {
@@ -42,7 +42,7 @@ public sealed class HtmlTag : MarkupElement {
         if (this.isClosedTag) {
             sB.Append('/');
         }
-        sB.Append(this.tFName);
+        sB.Append(this.tagName);
 
         // Each value in an attribute's list produces its own repeat of the attribute, and a null
         // value produces the bare attribute name without "=".

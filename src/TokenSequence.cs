@@ -8,11 +8,11 @@ using System.Text;
 public sealed class TokenSequence : RegexToken {
 	private System.Collections.ObjectModel.ReadOnlyCollection<Token> tokens;
 	private string regexString;
-	public TokenSequence(Token[] eaTokensIn) : this(Array.AsReadOnly<Token>(eaTokensIn)) {
+	public TokenSequence(Token[] tokens) : this(Array.AsReadOnly<Token>(tokens)) {
 	}
 
-	public TokenSequence(IList<Token> eaTokensIn)
-        : this(new System.Collections.ObjectModel.ReadOnlyCollection<Token>(eaTokensIn)) {
+	public TokenSequence(IList<Token> tokens)
+        : this(new System.Collections.ObjectModel.ReadOnlyCollection<Token>(tokens)) {
 	}
 
 	/// <summary>
