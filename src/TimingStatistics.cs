@@ -14,7 +14,7 @@ public sealed class TimingStatistics
     {
         // Min starts at long.MaxValue so the first sample always replaces it. GetMin returns that
         // value until something is recorded.
-        this.min = 0x7fffffffffffffffL;
+        this.min = long.MaxValue;
     }
 
     public void Record(TimeSpan duration)

@@ -11,7 +11,7 @@ public static class RelativeTimeHelper
     /// <summary>
     /// 10,000,000 ticks make one second. An int covers about 68 years from the base.
     /// </summary>
-    private static readonly long baseSeconds = baseDate.Ticks / 10000000L;
+    private static readonly long baseSeconds = baseDate.Ticks / TimeSpan.TicksPerSecond;
 
     public static long GetBaseTicks() =>
         baseTicks;
@@ -26,7 +26,7 @@ public static class RelativeTimeHelper
     /// The tick input is measured against the base, so one base-plus-one-day returns 86400.
     /// </summary>
     public static int TicksToSeconds(long ticks) =>
-        ((int) ((ticks - baseTicks) / 10000000L));
+        ((int) ((ticks - baseTicks) / TimeSpan.TicksPerSecond));
 
     /// <summary>
     /// Times before the base give negative values. The cast drops fractions of a second.
