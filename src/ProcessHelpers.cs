@@ -108,7 +108,7 @@ public static partial class ProcessHelpers
             attributes.Length = Marshal.SizeOf(attributes);
             // The same attributes struct, with no security descriptor, serves for the token and
             // later for the process and thread.
-            var succeeded = Win32Process.DuplicateTokenEx(currentToken, (int)0x10000000, ref attributes, 1, 1, ref duplicateToken);
+            var succeeded = Win32Process.DuplicateTokenEx(currentToken, 0x10000000, ref attributes, 1, 1, ref duplicateToken);
             if (!succeeded)
             {
                 throw new ApplicationException(StringTable.Get(-302976355));

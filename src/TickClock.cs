@@ -19,7 +19,7 @@ public static class TickClock
 
     public static void ResetStart()
     {
-        Interlocked.Exchange(ref startTicks, (long) Environment.TickCount);
+        Interlocked.Exchange(ref startTicks, Environment.TickCount);
     }
 
     public static bool IsAtOrAfterStart(long ticks)
@@ -33,11 +33,11 @@ public static class TickClock
     /// within that span.
     /// </summary>
     public static long GetTicks() =>
-        ((long) Environment.TickCount);
+        Environment.TickCount;
 
     /// <summary>
     /// Elapsed time turns negative if TickCount wraps after the start mark.
     /// </summary>
     public static long GetElapsed() =>
-        (((long) Environment.TickCount) - Interlocked.Read(ref startTicks));
+        (Environment.TickCount - Interlocked.Read(ref startTicks));
 }

@@ -17,7 +17,7 @@ public static class RelativeTimeHelper
         baseTicks;
 
     public static long GetBaseSeconds() =>
-        (long) baseSeconds;
+        baseSeconds;
 
     public static DateTime GetBaseDate() =>
         baseDate;
@@ -35,7 +35,7 @@ public static class RelativeTimeHelper
         ((int) date.Subtract(baseDate).TotalSeconds);
 
     public static DateTime SecondsToDate(int seconds) =>
-        baseDate.AddSeconds((double) seconds);
+        baseDate.AddSeconds(seconds);
 
     public static string SecondsToString(int seconds) =>
         SecondsToDate(seconds).ToString();
