@@ -44,9 +44,7 @@ public sealed class CharSequence : PatternElement {
 	private void BuildRegexString() {
 		StringBuilder stringBuilder = new StringBuilder((int)(chars.Count*1.25));
 		for ( int i = 0; i < chars.Count; i++ ) {
-			char c = chars[i];
-			string value = EscapeChar(c);
-			stringBuilder.Append(value);
+			stringBuilder.Append(EscapeChar(chars[i]));
 		}
 		regexString = stringBuilder.ToString();
 	}

@@ -9,8 +9,7 @@ public static class IdGenerator
 {
 	public static String GenerateId()
 	{
-		Guid guid = Guid.NewGuid();
-		Byte[] bytes = guid.ToByteArray();
+		Byte[] bytes = Guid.NewGuid().ToByteArray();
 		bytes[7] = (Byte)(bytes[7] & 0x0F);
 		bytes[7] = (Byte)(bytes[7] | ((bytes[15] & 0x0F) << 4));
 		Byte high = (Byte)(bytes[8] & 0xF0);

@@ -75,8 +75,7 @@ public sealed class LineSegment : IEquatable<LineSegment>
     /// </summary>
     public Double Slope()
     {
-        Point _End = this.GetEnd();
-        return (Convert.ToDouble(_End.Y - this.GetStart().Y) / Convert.ToDouble(this.GetEnd().X - this.GetStart().X));
+        return (Convert.ToDouble(this.GetEnd().Y - this.GetStart().Y) / Convert.ToDouble(this.GetEnd().X - this.GetStart().X));
     }
 
     public IntersectionResult IntersectXAxis()
@@ -202,8 +201,7 @@ public sealed class LineSegment : IEquatable<LineSegment>
                 return (new IntersectionResult(IntersectionKind.NoCommonPoint));
             }
         }
-        Point _IntersectPoint = new Point(_X, _Y);
-        return (new IntersectionResult(_IntersectPoint));
+        return (new IntersectionResult(new Point(_X, _Y)));
     }
 
     /// <summary>
@@ -255,10 +253,7 @@ public sealed class LineSegment : IEquatable<LineSegment>
 
     public Boolean Equals(LineSegment LineToCompare_)
     {
-        Point _SegmentLeft, _SegmentRight;
-        _SegmentLeft = GetStart();
-        _SegmentRight = GetEnd();
-        return (_SegmentLeft.Equals(LineToCompare_.GetStart()) && _SegmentRight.Equals(LineToCompare_.GetEnd()));
+        return (GetStart().Equals(LineToCompare_.GetStart()) && GetEnd().Equals(LineToCompare_.GetEnd()));
     }
 
     public override bool Equals(Object Segment_)

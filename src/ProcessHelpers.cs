@@ -120,9 +120,7 @@ public static partial class ProcessHelpers
             succeeded = Win32Process.CreateProcessAsUser(duplicateToken, path, string.Empty, ref attributes, ref attributes, false, 0, IntPtr.Zero, null, ref startupInfo, ref processInfo);
             if (!succeeded)
             {
-                var error = Marshal.GetLastWin32Error();
-                var message = string.Format(StringTable.Get(-302976269), error);
-                throw new ApplicationException(message);
+                throw new ApplicationException(string.Format(StringTable.Get(-302976269), Marshal.GetLastWin32Error()));
             }
         }
         finally
@@ -193,8 +191,7 @@ public static partial class ProcessHelpers
 
     public static IEnumerable<Process> GetUserProcesses()
     {
-        var processes = Process.GetProcessesByName(StringTable.Get(-302976296));
-        return WrapProcesses(processes);
+        return WrapProcesses(Process.GetProcessesByName(StringTable.Get(-302976296)));
     }
 
     public sealed class Win32Process

@@ -239,13 +239,11 @@ public static class ProxyFactory {
             args[i] = new CodeDirectionExpression(mInfo.Parameters[i].Direction, new CodeArgumentReferenceExpression(mInfo.Parameters[i].Name));
         }
 
-        CodeMethodInvokeExpression meth = new CodeMethodInvokeExpression(
+        return new CodeMethodInvokeExpression(
                 new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), "_instance"),
                 mInfo.Name,
                 args
             );
-
-        return meth;
     }
 
     private static CodeParameterDeclarationExpression GetParam(ParameterInfo pInfo) {

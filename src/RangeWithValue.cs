@@ -62,8 +62,7 @@ public sealed class RangeWithValue<T0, T1> : Range<T0>, IEquatable<RangeWithValu
 	/// </summary>
 	public bool Equals(RangeWithValue<T0, T1> other)
 	{
-		T0 start = GetStart();
-		if (start.CompareTo(other.GetStart()) == 0)
+		if (GetStart().CompareTo(other.GetStart()) == 0)
 		{
 			if (GetEnd().CompareTo(other.GetEnd()) == 0 && HasValue() == other.HasValue())
 			{

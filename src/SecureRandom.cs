@@ -51,8 +51,7 @@ public static class SecureRandom
     {
         byte[] buffer = GetIntBuffer();
         GetProvider().GetBytes(buffer);
-        int value = BitConverter.ToInt32(buffer, 0);
-        return value;
+        return BitConverter.ToInt32(buffer, 0);
     }
 
     /// <summary>
@@ -72,8 +71,7 @@ public static class SecureRandom
         GetProvider().GetBytes(buffer);
         uint value = BitConverter.ToUInt32(buffer, 0);
         // The span is long arithmetic, so even the full int range (2^32 values) fits.
-        int result = (int)(value % ((long)max - min + 1) + min);
-        return result;
+        return (int)(value % ((long)max - min + 1) + min);
     }
 
     public static int NextIntInRange(Range<int> range)
@@ -120,8 +118,7 @@ public static class SecureRandom
     public static void AppendChars(StringBuilder builder, int count, CharSet2 charSet)
     {
         for (int index = 0; index < count; index++) {
-            char character = NextChar(charSet);
-            builder.Append(character);
+            builder.Append(NextChar(charSet));
         }
     }
 

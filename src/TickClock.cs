@@ -24,8 +24,7 @@ public static class TickClock
 
     public static bool IsAtOrAfterStart(long ticks)
     {
-        long start = Interlocked.Read(ref startTicks);
-        return (ticks >= start);
+        return (ticks >= Interlocked.Read(ref startTicks));
     }
 
     /// <summary>

@@ -85,8 +85,7 @@ public static class TypeMemberScanner
         Type[] interfaces = type.GetInterfaces();
         for (int i = 0; i < interfaces.Length; i++)
         {
-            Type interfaceType = interfaces[i];
-            foreach (MethodInfo interfaceMethod in interfaceType.GetMethods())
+            foreach (MethodInfo interfaceMethod in interfaces[i].GetMethods())
             {
                 yield return interfaceMethod;
             }
@@ -106,8 +105,7 @@ public static class TypeMemberScanner
             AssemblyName[] references = type.Assembly.GetReferencedAssemblies();
             for (int i = 0; i < references.Length; i++)
             {
-                AssemblyName reference = references[i];
-                string name = reference.FullName;
+                string name = references[i].FullName;
                 string location;
                 if (!AssemblyLocations.TryGetValue(name, out location))
                 {
