@@ -11,42 +11,42 @@ public struct AttributeHeader {
 	/// Attribute type; 0xFFFFFFFF ends the list.
 	/// </summary>
 	[FieldOffset(0)]
-	public uint eyr;
+	public uint Type;
 
 	/// <summary>
 	/// Length of the whole attribute.
 	/// </summary>
 	[FieldOffset(4)]
-	public int eys;
+	public int Length;
 
 	/// <summary>
 	/// Whether the value lies outside the record.
 	/// </summary>
 	[FieldOffset(8)]
-	public bool eyt;
+	public bool NonResident;
 
 	/// <summary>
 	/// Resident: length of the value.
 	/// </summary>
 	[FieldOffset(16)]
-	public uint eyv;
+	public uint ValueLength;
 
 	/// <summary>
 	/// Resident: offset of the value from the start of the attribute.
 	/// </summary>
 	[FieldOffset(20)]
-	public ushort eyw;
+	public ushort ValueOffset;
 
 	/// <summary>
 	/// Non-resident: first cluster of the value that these runs describe (starting VCN).
 	/// </summary>
 	[FieldOffset(16)]
-	public long eyx;
+	public long StartingVcn;
 
 	/// <summary>
 	/// Non-resident: size of the value in bytes.
 	/// </summary>
 	[FieldOffset(48)]
-	public long eyz;
+	public long DataSize;
 
 }

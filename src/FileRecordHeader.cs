@@ -10,60 +10,60 @@ public struct FileRecordHeader {
 	/// Signature, "FILE".
 	/// </summary>
 	[FieldOffset(0)]
-	public uint eap;
+	public uint Signature;
 
 	/// <summary>
 	/// Number of words in the update sequence (fixup) array, the check value included.
 	/// </summary>
 	[FieldOffset(6)]
-	public ushort eaq;
+	public ushort UpdateSequenceCount;
 
 	/// <summary>
 	/// Sequence number of the record.
 	/// </summary>
 	[FieldOffset(16)]
-	public ushort ear;
+	public ushort SequenceNumber;
 
 	/// <summary>
 	/// Number of hard links.
 	/// </summary>
 	[FieldOffset(18)]
-	public ushort eas;
+	public ushort LinkCount;
 
 	/// <summary>
 	/// Offset of the first attribute.
 	/// </summary>
 	[FieldOffset(20)]
-	public ushort eat;
+	public ushort FirstAttributeOffset;
 
 	/// <summary>
 	/// Flags: 1 in use, 2 directory.
 	/// </summary>
 	[FieldOffset(22)]
-	public ushort eau;
+	public ushort Flags;
 
 	/// <summary>
 	/// Bytes of the record in use.
 	/// </summary>
 	[FieldOffset(24)]
-	public int eav;
+	public int BytesInUse;
 
 	/// <summary>
 	/// Size of the record.
 	/// </summary>
 	[FieldOffset(28)]
-	public int eaw;
+	public int BytesAllocated;
 
 	/// <summary>
 	/// File reference of the base record; zero for a base record itself.
 	/// </summary>
 	[FieldOffset(32)]
-	public long eax;
+	public long BaseRecord;
 
 	/// <summary>
 	/// Number of this record.
 	/// </summary>
 	[FieldOffset(44)]
-	public uint eay;
+	public uint RecordNumber;
 
 }

@@ -173,23 +173,23 @@ public sealed class NtfsVolumeReader {
 			stream.Read(buffer, 0, buffer.Length);
 
 			FileRecordHeader* header = (FileRecordHeader*) data;
-			if (header->eap != 0x454C4946 || ((ushort) header->eau & 1) != 1) {
+			if (header->Signature != 0x454C4946 || ((ushort) header->Flags & 1) != 1) {
 				throw new InvalidDataException("MFT is unavailable for copying");
 			}
 
 			// the $MFT is record zero; together with its sequence number this is the $MFT's own file reference
-			header->eay = 0;
-			mftReference = header->eay | (long) header->ear << 48;
+			header->RecordNumber = 0;
+			mftReference = header->RecordNumber | (long) header->SequenceNumber << 48;
 
-			recordSize = header->eaw;
-			ushort firstAttribute = header->eat;
-			int usedSize = header->eav;
+			recordSize = header->BytesAllocated;
+			ushort firstAttribute = header->FirstAttributeOffset;
+			int usedSize = header->BytesInUse;
 			if (recordSize < sizeof(FileRecordHeader) || recordSize > buffer.Length || buffer.Length % recordSize != 0 || usedSize > recordSize) {
 				throw new InvalidDataException("MFT record size is invalid");
 			}
 			int offset = firstAttribute;
 			int end = usedSize;
-			ushort fixupCount = header->eaq;
+			ushort fixupCount = header->UpdateSequenceCount;
 
 			fixupBlockSize = recordSize / (fixupCount - 1);
 			if (fixupBlockSize != 512) {
@@ -211,19 +211,19 @@ public sealed class NtfsVolumeReader {
 					break;
 				}
 				AttributeHeader* attribute = (AttributeHeader*) (data + offset);
-				uint type = attribute->eyr;
-				if (attribute->eys == 0 || offset + attribute->eys > end) {
+				uint type = attribute->Type;
+				if (attribute->Length == 0 || offset + attribute->Length > end) {
 					break;
 				}
 				if (type == 0x80) {
-					if (attribute->eyx == 0) {
-						mftSize = attribute->eyz;
+					if (attribute->StartingVcn == 0) {
+						mftSize = attribute->DataSize;
 					}
 					mftRuns.Add(ParseRunList(buffer, offset));
 				} else if (type > 0x80) {
 					break;
 				}
-				offset += attribute->eys;
+				offset += attribute->Length;
 			}
 
 		}
@@ -488,14 +488,14 @@ public sealed class NtfsVolumeReader {
 				unsafe {
 					fixed (byte* data = &buffer[position]) {
 						FileRecordHeader* header = (FileRecordHeader*) data;
-						if (header->eap == 0x454C4946 && ((ushort) header->eau & 1) == 1) {
+						if (header->Signature == 0x454C4946 && ((ushort) header->Flags & 1) == 1) {
 							if (!Fixup(data, recordSize)) {
 								Logger.Log("Yikes!  Failed fixup on a record at " + bytesProcessed.ToString("x"));
 							}
-							header->eay = recordIndex;
-							if (header->eax == mftReference) {
-								ushort firstAttribute = header->eat;
-								int usedSize = Math.Min((int) header->eav, recordSize);
+							header->RecordNumber = recordIndex;
+							if (header->BaseRecord == mftReference) {
+								ushort firstAttribute = header->FirstAttributeOffset;
+								int usedSize = Math.Min((int) header->BytesInUse, recordSize);
 								int relative = firstAttribute;
 								int absolute = position + firstAttribute;
 								int end = position + usedSize;
@@ -504,8 +504,8 @@ public sealed class NtfsVolumeReader {
 										break;
 									}
 									AttributeHeader* attribute = (AttributeHeader*) (data + relative);
-									uint type = attribute->eyr;
-									if (attribute->eys == 0 || absolute + attribute->eys > end) {
+									uint type = attribute->Type;
+									if (attribute->Length == 0 || absolute + attribute->Length > end) {
 										break;
 									}
 									if (type == 0x80) {
@@ -513,20 +513,20 @@ public sealed class NtfsVolumeReader {
 									} else if (type > 0x80) {
 										break;
 									}
-									absolute += attribute->eys;
-									relative += attribute->eys;
+									absolute += attribute->Length;
+									relative += attribute->Length;
 								}
 							} else if (
-									header->eay >= 0xC || header->eay == 5) {
+									header->RecordNumber >= 0xC || header->RecordNumber == 5) {
 								long recordNumber;
 								long reference;
 
-								if (header->eax == 0) {
-									recordNumber = header->eay;
-									reference = header->eay | (long) header->ear << 48;
+								if (header->BaseRecord == 0) {
+									recordNumber = header->RecordNumber;
+									reference = header->RecordNumber | (long) header->SequenceNumber << 48;
 								} else {
-									recordNumber = header->eax & 0xFFFFFFFFFFFF;
-									reference = header->eax;
+									recordNumber = header->BaseRecord & 0xFFFFFFFFFFFF;
+									reference = header->BaseRecord;
 								}
 
 								// load an existing instance if it exists (i.e. this is an extension record)
@@ -554,23 +554,23 @@ public sealed class NtfsVolumeReader {
 									}
 								}
 
-								if (header->eax == 0) {
+								if (header->BaseRecord == 0) {
 									state.isDirty = true;
-									state.isComplete = ((ushort) header->eau & 2) == 2;
-									state.flags = header->eas;
+									state.isComplete = ((ushort) header->Flags & 2) == 2;
+									state.flags = header->LinkCount;
 								}
 
-								int relativeOffset = header->eat;
+								int relativeOffset = header->FirstAttributeOffset;
 								AttributeHeader* current;
 
-								for (int absoluteOffset = position + relativeOffset, endOffset = position + Math.Min((int) header->eav, recordSize);
+								for (int absoluteOffset = position + relativeOffset, endOffset = position + Math.Min((int) header->BytesInUse, recordSize);
 										absoluteOffset < endOffset;
-										absoluteOffset += current->eys, relativeOffset += current->eys) {
+										absoluteOffset += current->Length, relativeOffset += current->Length) {
 									current = (AttributeHeader*) (data + relativeOffset);
-									if (absoluteOffset + 8 > endOffset || current->eys == 0 || absoluteOffset + current->eys > endOffset) {
+									if (absoluteOffset + 8 > endOffset || current->Length == 0 || absoluteOffset + current->Length > endOffset) {
 										break;
 									}
-									uint type = current->eyr;
+									uint type = current->Type;
 									if (type > 0x80 || (type == 0x80 && state.isLocked)) {
 										break;
 									}
@@ -580,12 +580,12 @@ public sealed class NtfsVolumeReader {
 												throw new InvalidDataException();
 											}
 											state.hasError = true;
-											state.context = StructReader.ReadMediumRecord(buffer, absoluteOffset + current->eyw);
+											state.context = StructReader.ReadMediumRecord(buffer, absoluteOffset + current->ValueOffset);
 											break;
 										case 0x30:
-											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->eyw);
-											if ((long) current->eyw + 0x42 <= (long) current->eys
-													&& (long) current->eyw + 0x42 + 2L * fileName->bbx <= (long) current->eys
+											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->ValueOffset);
+											if ((long) current->ValueOffset + 0x42 <= (long) current->Length
+													&& (long) current->ValueOffset + 0x42 + 2L * fileName->bbx <= (long) current->Length
 													&& (((byte) fileName->bby & 1) == 1 || (byte) fileName->bby == 0)) {
 												string name = new string((char*) fileName, 0x21, fileName->bbx);
 												if (state.isDirty && state.hasError && (state.isLocked || state.isComplete)) {
@@ -626,14 +626,14 @@ public sealed class NtfsVolumeReader {
 										case 0x80:
 											byte nameLength = buffer[absoluteOffset + 9];
 											if (nameLength == 0) {
-												if (current->eyt) {
-													if (current->eyx == 0) {
+												if (current->NonResident) {
+													if (current->StartingVcn == 0) {
 														state.isLocked = true;
-														state.nextOffset = current->eyz;
+														state.nextOffset = current->DataSize;
 													}
 												} else {
 													state.isLocked = true;
-													state.nextOffset = current->eyv;
+													state.nextOffset = current->ValueLength;
 												}
 											}
 											break;
