@@ -10,18 +10,18 @@ public struct ExtendedRecord {
 	/// File reference of the parent folder.
 	/// </summary>
 	[FieldOffset(0)]
-	public long bbw;
+	public long ParentReference;
 
 	/// <summary>
 	/// Length of the name, in characters.
 	/// </summary>
 	[FieldOffset(64)]
-	public byte bbx;
+	public byte NameLength;
 
 	/// <summary>
 	/// Namespace of the name: 0 POSIX, 1 Win32, 2 DOS, 3 Win32 and DOS.
 	/// </summary>
 	[FieldOffset(65)]
-	public byte bby;
+	public byte Namespace;
 
 }

@@ -10,24 +10,24 @@ public struct MediumRecord {
 	/// Creation time (FILETIME).
 	/// </summary>
 	[FieldOffset(0)]
-	public long dmn;
+	public long CreationTime;
 
 	/// <summary>
 	/// Modification time (FILETIME).
 	/// </summary>
 	[FieldOffset(8)]
-	public long dmo;
+	public long LastWriteTime;
 
 	/// <summary>
 	/// Access time (FILETIME).
 	/// </summary>
 	[FieldOffset(24)]
-	public long dmp;
+	public long LastAccessTime;
 
 	/// <summary>
 	/// File attributes.
 	/// </summary>
 	[FieldOffset(32)]
-	public uint dmq;
+	public uint FileAttributes;
 
 }

@@ -585,16 +585,16 @@ public sealed class NtfsVolumeReader {
 										case 0x30:
 											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->ValueOffset);
 											if ((long) current->ValueOffset + 0x42 <= (long) current->Length
-													&& (long) current->ValueOffset + 0x42 + 2L * fileName->bbx <= (long) current->Length
-													&& (((byte) fileName->bby & 1) == 1 || (byte) fileName->bby == 0)) {
-												string name = new string((char*) fileName, 0x21, fileName->bbx);
+													&& (long) current->ValueOffset + 0x42 + 2L * fileName->NameLength <= (long) current->Length
+													&& (((byte) fileName->Namespace & 1) == 1 || (byte) fileName->Namespace == 0)) {
+												string name = new string((char*) fileName, 0x21, fileName->NameLength);
 												if (state.isDirty && state.hasError && (state.isLocked || state.isComplete)) {
 													FoundFile found = RentFoundFile();
 													found.FileReference = reference;
-													found.ParentReference = fileName->bbw;
-													found.LastWriteTime = state.context.dmo;
-													found.CreationTime = state.context.dmn;
-													found.LastAccessTime = state.context.dmp;
+													found.ParentReference = fileName->ParentReference;
+													found.LastWriteTime = state.context.LastWriteTime;
+													found.CreationTime = state.context.CreationTime;
+													found.LastAccessTime = state.context.LastAccessTime;
 													if (state.isComplete) {
 														found.Node = new LinkedEntry();
 													} else {
@@ -603,7 +603,7 @@ public sealed class NtfsVolumeReader {
 													found.Node.tree = tree;
 													found.Node.Name = name;
 													found.Node.Id = state.nextOffset;
-													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.FileAttributes | (state.isComplete ? 16 : 0));
 													onEntry(found);
 												} else {
 													if (state.buffer == null) {
@@ -617,7 +617,7 @@ public sealed class NtfsVolumeReader {
 														spareName = null;
 													}
 													item.ejf = name;
-													item.ejg = fileName->bbw;
+													item.ejg = fileName->ParentReference;
 													state.buffer.Add(item);
 												}
 											}
@@ -648,9 +648,9 @@ public sealed class NtfsVolumeReader {
 												FoundFile pending = RentFoundFile();
 												pending.FileReference = reference;
 												pending.ParentReference = spareName.ejg;
-												pending.LastWriteTime = state.context.dmo;
-												pending.CreationTime = state.context.dmn;
-												pending.LastAccessTime = state.context.dmp;
+												pending.LastWriteTime = state.context.LastWriteTime;
+												pending.CreationTime = state.context.CreationTime;
+												pending.LastAccessTime = state.context.LastAccessTime;
 												if (state.isComplete) {
 													pending.Node = new LinkedEntry();
 												} else {
@@ -659,7 +659,7 @@ public sealed class NtfsVolumeReader {
 												pending.Node.tree = tree;
 												pending.Node.Name = spareName.ejf;
 												pending.Node.Id = state.nextOffset;
-												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.dmq | (state.isComplete ? 16 : 0));
+												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.FileAttributes | (state.isComplete ? 16 : 0));
 												onEntry(pending);
 											}
 											state.buffer.Clear();
@@ -694,9 +694,9 @@ public sealed class NtfsVolumeReader {
 					FoundFile found = RentFoundFile();
 					found.FileReference = remaining.lastOffset;
 					found.ParentReference = spareName.ejg;
-					found.LastWriteTime = remaining.context.dmo;
-					found.CreationTime = remaining.context.dmn;
-					found.LastAccessTime = remaining.context.dmp;
+					found.LastWriteTime = remaining.context.LastWriteTime;
+					found.CreationTime = remaining.context.CreationTime;
+					found.LastAccessTime = remaining.context.LastAccessTime;
 					if (remaining.isComplete) {
 						found.Node = new LinkedEntry();
 					} else {
@@ -705,7 +705,7 @@ public sealed class NtfsVolumeReader {
 					found.Node.tree = tree;
 					found.Node.Name = spareName.ejf;
 					found.Node.Id = remaining.nextOffset;
-					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.dmq | (remaining.isComplete ? 16 : 0));
+					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.FileAttributes | (remaining.isComplete ? 16 : 0));
 					onEntry(found);
 				}
 			}
