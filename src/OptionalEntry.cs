@@ -1,12 +1,12 @@
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// A 10-byte record read by <see cref="StructReader"/>; <see cref="dkc"/> is -1 when the data is too short to hold it.
+/// A 10-byte record read by <see cref="StructReader"/>; <see cref="Value"/> is -1 when the data is too short to hold it.
 /// </summary>
 [StructLayout(LayoutKind.Explicit, Size = 10)]
 public struct OptionalEntry {
 
 	[FieldOffset(0)]
-	public int dkc;
+	public int Value;
 
 }

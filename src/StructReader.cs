@@ -19,9 +19,9 @@ public static class StructReader  {
    }
    public static unsafe OptionalEntry ReadOptionalEntry(byte[] data,int offset)  {
       if((uint)offset>=(uint)data.Length)throw new ArgumentOutOfRangeException();
-      // A short tail is not an error here: it returns an entry with dkc set to -1 as the absent
+      // A short tail is not an error here: it returns an entry with Value set to -1 as the absent
       // marker.
-      if(data.Length-offset<10)return new OptionalEntry{dkc=-1};
+      if(data.Length-offset<10)return new OptionalEntry{Value=-1};
       fixed(byte*source=&data[offset]){
          return *(OptionalEntry*)source;
       }
