@@ -6,11 +6,11 @@ public struct Extent2 {
 	/// <summary>
 	/// Offset on the volume.
 	/// </summary>
-	public long ewr;
+	public long offset;
 
 	/// <summary>
-	/// Length.
+	/// Length, in bytes.
 	/// </summary>
-	public long ews;
+	public long size;
 
 }

@@ -252,14 +252,14 @@ public sealed class NtfsVolumeReader {
 				ulong length = ReadUnsigned(data, position + 1, lengthSize);
 				long delta = ReadSigned(data, position + 1 + lengthSize, offsetSize);
 				cluster += delta;
-				extents.Add(new Extent2() { ewr = cluster * bytesPerCluster, ews = (long) length * bytesPerCluster });
+				extents.Add(new Extent2() { offset = cluster * bytesPerCluster, size = (long) length * bytesPerCluster });
 				position += 1 + offsetSize + lengthSize;
 				header = data[position];
 			} while (header != 0);
 		}
 
 		return new RecordBatch() {
-			timestamp = startVcn * bytesPerCluster,
+			start = startVcn * bytesPerCluster,
 			items = extents,
 		};
 	}
@@ -849,10 +849,10 @@ public sealed class NtfsVolumeReader {
 		Extent2[] extents = mftRuns[0].items.ToArray();
 
 		foreach (Extent2 extent in extents) {
-			stream.Seek(extent.ewr, SeekOrigin.Begin);
+			stream.Seek(extent.offset, SeekOrigin.Begin);
 
-			long clusterCount = extent.ews / buffer.Length;
-			int remainderBytes = (int) (extent.ews % buffer.Length);
+			long clusterCount = extent.size / buffer.Length;
+			int remainderBytes = (int) (extent.size % buffer.Length);
 			for (long clusterIndex = 0; clusterIndex < clusterCount; clusterIndex++) {
 				int bytesRead = stream.Read(buffer, 0, buffer.Length);
 				if (bytesRead != buffer.Length) {
@@ -887,13 +887,13 @@ public sealed class NtfsVolumeReader {
 		int carry = 0;
 		while (pending.Count > 0) {
 			pending.Sort(delegate (RecordBatch f, RecordBatch g) {
-				return f.timestamp.CompareTo(g.timestamp);
+				return f.start.CompareTo(g.start);
 			});
 
 			foreach (Extent2 extent in pending[0].items) {
-				stream.Seek(extent.ewr, SeekOrigin.Begin);
+				stream.Seek(extent.offset, SeekOrigin.Begin);
 
-				long extentSize = Math.Min(extent.ews, remaining);
+				long extentSize = Math.Min(extent.size, remaining);
 				long toRead = extentSize;
 				if (carry > 0) {
 					int missing = recordSize - carry;
@@ -965,15 +965,15 @@ public sealed class NtfsVolumeReader {
 			Extent2[] extents =
 				mftRuns[0].items.ToArray();
 			Array.Sort(extents, delegate(Extent2 f, Extent2 g) {
-				return f.ewr.CompareTo(g.ewr);
+				return f.offset.CompareTo(g.offset);
 			});
 
 			for (int index = 0; index < extents.Length; index++) {
 				Extent2 extent = extents[index];
-				stream.Seek(extent.ewr, SeekOrigin.Begin);
+				stream.Seek(extent.offset, SeekOrigin.Begin);
 
-				long fullBuffers = extent.ews / size;
-				int lastSize = (int) (extent.ews % size);
+				long fullBuffers = extent.size / size;
+				int lastSize = (int) (extent.size % size);
 
 				byte[] buffer;
 				for (long bufferIndex = 0; bufferIndex < fullBuffers; bufferIndex++) {

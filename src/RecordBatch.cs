@@ -8,7 +8,7 @@ public sealed class RecordBatch {
 	/// <summary>
 	/// Where in the $MFT data these runs start, in bytes (starting VCN times the cluster size).
 	/// </summary>
-	public long timestamp;
+	public long start;
 
 	/// <summary>
 	/// The runs, in order.
