@@ -20,7 +20,7 @@ public abstract class Attribute
     /// <summary>
     /// The attribute type, for example 0x30 for $FILE_NAME or 0x80 for $DATA.
     /// </summary>
-    public uint caf()
+    public uint GetAttributeType()
     {
         return type;
     }
@@ -28,7 +28,7 @@ public abstract class Attribute
     /// <summary>
     /// The length of the whole attribute in the record.
     /// </summary>
-    public int cag()
+    public int GetLength()
     {
         return length;
     }
@@ -36,7 +36,7 @@ public abstract class Attribute
     /// <summary>
     /// The length of the attribute's name, in characters; zero for the unnamed attribute.
     /// </summary>
-    public byte cah()
+    public byte GetNameLength()
     {
         return nameLength;
     }

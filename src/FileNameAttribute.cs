@@ -22,7 +22,7 @@ public sealed class FileNameAttribute : Attribute
     /// <summary>
     /// The file reference of the parent folder.
     /// </summary>
-    public long cwd()
+    public long GetParentReference()
     {
         return parentReference;
     }
@@ -30,7 +30,7 @@ public sealed class FileNameAttribute : Attribute
     /// <summary>
     /// The namespace of the name: 0 POSIX, 1 Win32, 2 DOS, 3 Win32 and DOS.
     /// </summary>
-    public byte cwh()
+    public byte GetNamespace()
     {
         return nameSpace;
     }
@@ -38,7 +38,7 @@ public sealed class FileNameAttribute : Attribute
     /// <summary>
     /// The name.
     /// </summary>
-    public string cwi()
+    public string GetName()
     {
         return name;
     }

@@ -66,18 +66,18 @@ public sealed class MftRecord
             // Walks attributes back to back. A null from the reader ends the walk early, so a
             // malformed tail is silently dropped.
             while (attributeStart < attributeEnd) {
-                Attribute attribute = RecordReader.dff(data, attributeStart);
+                Attribute attribute = RecordReader.ReadAttribute(data, attributeStart);
                 if (attribute == null) {
                     break;
                 }
 
                 // Type 32 is the attribute list, meaning some attributes live in other records.
-                if (attribute.caf() == 32) {
+                if (attribute.GetAttributeType() == 32) {
                     hasAttributeList = true;
                 }
                 attributeList.Add(attribute);
                 // A zero length would loop forever at the same position.
-                attributeStart += attribute.cag();
+                attributeStart += attribute.GetLength();
             }
             attributes = attributeList.ToArray();
             return;

@@ -18,7 +18,7 @@ public sealed class NonResidentAttribute : Attribute
     /// <summary>
     /// The first cluster of the value that this attribute's runs describe; zero for the first part of a value.
     /// </summary>
-    public long daf()
+    public long GetStartingVcn()
     {
         return startingVcn;
     }
@@ -26,7 +26,7 @@ public sealed class NonResidentAttribute : Attribute
     /// <summary>
     /// The size of the value, in bytes.
     /// </summary>
-    public long dak()
+    public long GetDataSize()
     {
         return dataSize;
     }

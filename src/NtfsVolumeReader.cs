@@ -331,18 +331,18 @@ public sealed class NtfsVolumeReader {
 			}
 
 			foreach (Attribute attribute in record.GetAttributes()) {
-				switch (attribute.caf()) {
+				switch (attribute.GetAttributeType()) {
 					case 0x30:
 						FileNameAttribute nameAttribute = attribute as FileNameAttribute;
 						if (nameAttribute == null) {
 							throw new InvalidDataException("Found FileName attribute with the wrong type");
 						}
-						if ((byte) nameAttribute.cwh() == 0 || ((byte) nameAttribute.cwh() & 1) == 1) {
+						if ((byte) nameAttribute.GetNamespace() == 0 || ((byte) nameAttribute.GetNamespace() & 1) == 1) {
 							if (group.cxx != null && (group.cxz || ((ushort) group.cxx.GetFlags() & 2) == 2)) {
 								yield return new FileEntry() {
 									awj = group.cxx.GetFileReference(),
-									Name = nameAttribute.cwi(),
-									awk = nameAttribute.cwd(),
+									Name = nameAttribute.GetName(),
+									awk = nameAttribute.GetParentReference(),
 									Id = group.cya,
 								};
 							} else {
@@ -352,22 +352,22 @@ public sealed class NtfsVolumeReader {
 						group.cyb++;
 						break;
 					case 0x80:
-						if (attribute.cah() != 0 || group.cxz) {
+						if (attribute.GetNameLength() != 0 || group.cxz) {
 							break;
 						}
 						ResidentAttributeData dataAttribute = attribute as ResidentAttributeData;
 						if (dataAttribute == null) {
 							NonResidentAttribute nonResident = attribute as NonResidentAttribute;
 							if (nonResident != null) {
-								if (nonResident.daf() == 0) {
-									group.cya = nonResident.dak();
+								if (nonResident.GetStartingVcn() == 0) {
+									group.cya = nonResident.GetDataSize();
 									group.cxz = true;
 								}
 							} else {
 								throw new InvalidDataException("Found $DATA attribute with the wrong type");
 							}
 						} else {
-							group.cya = dataAttribute.eur();
+							group.cya = dataAttribute.GetValueLength();
 							group.cxz = true;
 						}
 
@@ -376,8 +376,8 @@ public sealed class NtfsVolumeReader {
 							foreach (FileNameAttribute link in group.cxy) {
 								yield return new FileEntry() {
 									awj = group.cxx.GetFileReference(),
-									Name = link.cwi(),
-									awk = link.cwd(),
+									Name = link.GetName(),
+									awk = link.GetParentReference(),
 									Id = group.cya,
 								};
 							}

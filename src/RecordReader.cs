@@ -11,7 +11,7 @@ internal static class RecordReader
     /// </summary>
     /// <returns>The attribute, or null at the end marker or when the attribute does not fit in the data or is too
     /// short for its kind.</returns>
-    public static Attribute dff(byte[] data, int offset)
+    public static Attribute ReadAttribute(byte[] data, int offset)
     {
         if (offset < 0 || offset > data.Length - 16)
         {

@@ -16,7 +16,7 @@ public sealed class ResidentAttributeData : Attribute
     /// <summary>
     /// The length of the value, in bytes.
     /// </summary>
-    public uint eur()
+    public uint GetValueLength()
     {
         return valueLength;
     }
