@@ -6,14 +6,14 @@ public struct FileEntry
     /// <summary>
     /// The file reference of the file.
     /// </summary>
-    public long awj;
+    public long FileReference;
 
     public string Name;
 
     /// <summary>
     /// The file reference of the folder the name is in.
     /// </summary>
-    public long awk;
+    public long ParentReference;
 
     /// <summary>
     /// The size of the file's unnamed data stream; zero for a folder.

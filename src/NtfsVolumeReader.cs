@@ -324,10 +324,10 @@ public sealed class NtfsVolumeReader {
 			}
 
 			if (record.GetLogSequenceNumber() == 0) {
-				if (group.cxx != null) {
+				if (group.baseRecord != null) {
 					throw new InvalidDataException("Multiple file records for the same file");
 				}
-				group.cxx = record;
+				group.baseRecord = record;
 			}
 
 			foreach (Attribute attribute in record.GetAttributes()) {
@@ -338,21 +338,21 @@ public sealed class NtfsVolumeReader {
 							throw new InvalidDataException("Found FileName attribute with the wrong type");
 						}
 						if ((byte) nameAttribute.GetNamespace() == 0 || ((byte) nameAttribute.GetNamespace() & 1) == 1) {
-							if (group.cxx != null && (group.cxz || ((ushort) group.cxx.GetFlags() & 2) == 2)) {
+							if (group.baseRecord != null && (group.hasSize || ((ushort) group.baseRecord.GetFlags() & 2) == 2)) {
 								yield return new FileEntry() {
-									awj = group.cxx.GetFileReference(),
+									FileReference = group.baseRecord.GetFileReference(),
 									Name = nameAttribute.GetName(),
-									awk = nameAttribute.GetParentReference(),
-									Id = group.cya,
+									ParentReference = nameAttribute.GetParentReference(),
+									Id = group.size,
 								};
 							} else {
-								group.cxy.Add(nameAttribute);
+								group.heldNames.Add(nameAttribute);
 							}
 						}
-						group.cyb++;
+						group.nameCount++;
 						break;
 					case 0x80:
-						if (attribute.GetNameLength() != 0 || group.cxz) {
+						if (attribute.GetNameLength() != 0 || group.hasSize) {
 							break;
 						}
 						ResidentAttributeData dataAttribute = attribute as ResidentAttributeData;
@@ -360,28 +360,28 @@ public sealed class NtfsVolumeReader {
 							NonResidentAttribute nonResident = attribute as NonResidentAttribute;
 							if (nonResident != null) {
 								if (nonResident.GetStartingVcn() == 0) {
-									group.cya = nonResident.GetDataSize();
-									group.cxz = true;
+									group.size = nonResident.GetDataSize();
+									group.hasSize = true;
 								}
 							} else {
 								throw new InvalidDataException("Found $DATA attribute with the wrong type");
 							}
 						} else {
-							group.cya = dataAttribute.GetValueLength();
-							group.cxz = true;
+							group.size = dataAttribute.GetValueLength();
+							group.hasSize = true;
 						}
 
 						// once the size is known, every name held back for this file can be reported
-						if (group.cxz && group.cxx != null) {
-							foreach (FileNameAttribute link in group.cxy) {
+						if (group.hasSize && group.baseRecord != null) {
+							foreach (FileNameAttribute link in group.heldNames) {
 								yield return new FileEntry() {
-									awj = group.cxx.GetFileReference(),
+									FileReference = group.baseRecord.GetFileReference(),
 									Name = link.GetName(),
-									awk = link.GetParentReference(),
-									Id = group.cya,
+									ParentReference = link.GetParentReference(),
+									Id = group.size,
 								};
 							}
-							group.cxy.Clear();
+							group.heldNames.Clear();
 						}
 						break;
 				}
@@ -390,11 +390,11 @@ public sealed class NtfsVolumeReader {
 			// make sure we're not keeping data in memory longer than we need to; we can safely get rid of the
 			// information once every name has been seen and either the file is a folder so no size or we've
 			// already got the size, or when no further records of the file can follow
-			if (group.cxx != null && (group.cxz || ((ushort) group.cxx.GetFlags() & 2) == 2) && group.cyb == group.cxx.GetLinkCount()) {
+			if (group.baseRecord != null && (group.hasSize || ((ushort) group.baseRecord.GetFlags() & 2) == 2) && group.nameCount == group.baseRecord.GetLinkCount()) {
 				groups.Remove(key);
-			} else if (group.cxx != null && !group.cxx.HasAttributeList()) {
+			} else if (group.baseRecord != null && !group.baseRecord.HasAttributeList()) {
 				groups.Remove(key);
-			} else if (group.cxx == null && !group.cxz && group.cyb == 0) {
+			} else if (group.baseRecord == null && !group.hasSize && group.nameCount == 0) {
 				groups.Remove(key);
 			} else {
 				groups[key] = group;

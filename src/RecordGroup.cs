@@ -8,25 +8,25 @@ internal sealed class RecordGroup
     /// <summary>
     /// The base record, once read.
     /// </summary>
-    public MftRecord cxx;
+    public MftRecord baseRecord;
 
     /// <summary>
     /// Names held back until the file's size is known.
     /// </summary>
-    public List<FileNameAttribute> cxy = new List<FileNameAttribute>();
+    public List<FileNameAttribute> heldNames = new List<FileNameAttribute>();
 
     /// <summary>
     /// Whether the size is known.
     /// </summary>
-    public bool cxz;
+    public bool hasSize;
 
     /// <summary>
     /// The size of the unnamed data stream.
     /// </summary>
-    public long cya;
+    public long size;
 
     /// <summary>
     /// The number of names seen.
     /// </summary>
-    public int cyb;
+    public int nameCount;
 }

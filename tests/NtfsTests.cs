@@ -65,10 +65,10 @@ public class NtfsTests
         }
 
         // the path of each name, through the parent links up to the root (the folder that is its own parent)
-        Dictionary<long, FileEntry> byReference = entries.GroupBy(e => e.awj).ToDictionary(g => g.Key, g => g.First());
+        Dictionary<long, FileEntry> byReference = entries.GroupBy(e => e.FileReference).ToDictionary(g => g.Key, g => g.First());
         Func<FileEntry, string> pathOf = null;
-        pathOf = e => e.awk == e.awj ? "" : pathOf(byReference[e.awk]) + "/" + e.Name;
-        string[] found = entries.Where(e => e.awk != e.awj).Select(e => pathOf(e) + " " + e.Id)
+        pathOf = e => e.ParentReference == e.FileReference ? "" : pathOf(byReference[e.ParentReference]) + "/" + e.Name;
+        string[] found = entries.Where(e => e.ParentReference != e.FileReference).Select(e => pathOf(e) + " " + e.Id)
             .Where(p => !p.StartsWith("/$")).OrderBy(p => p, StringComparer.Ordinal).ToArray();
 
         string[] expected = {
@@ -83,7 +83,7 @@ public class NtfsTests
             "/music/notes-link.txt 5000",
         };
         Assert.Equal(expected.OrderBy(p => p, StringComparer.Ordinal).ToArray(), found);
-        Assert.Equal(entries.Single(e => e.Name == "notes.txt").awj, entries.Single(e => e.Name == "notes-link.txt").awj);
+        Assert.Equal(entries.Single(e => e.Name == "notes.txt").FileReference, entries.Single(e => e.Name == "notes-link.txt").FileReference);
     }
 
     [Fact]
