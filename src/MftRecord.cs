@@ -18,7 +18,7 @@ public sealed class MftRecord
     private ushort attributeOffset;
     private int attributeStart;
     private int attributeEnd;
-    private long logSequenceNumber;
+    private long baseRecordReference;
     private Attribute[] attributes;
     private bool hasAttributeList;
 
@@ -36,7 +36,7 @@ public sealed class MftRecord
         attributeOffset = other.attributeOffset;
         attributeStart = other.attributeStart;
         attributeEnd = other.attributeEnd;
-        logSequenceNumber = other.logSequenceNumber;
+        baseRecordReference = other.baseRecordReference;
         attributes = other.attributes;
         hasAttributeList = other.hasAttributeList;
     }
@@ -55,7 +55,7 @@ public sealed class MftRecord
             flags = (RecordFlags)BitConverter.ToUInt16(data, offset + 22);
             bytesInUse = BitConverter.ToInt32(data, offset + 24);
             attributeOffset = BitConverter.ToUInt16(data, offset + 20);
-            logSequenceNumber = BitConverter.ToInt64(data, offset + 32);
+            baseRecordReference = BitConverter.ToInt64(data, offset + 32);
             // The file reference packs the record number in the low bits and the sequence number
             // in the top 16. For example, number 5 with sequence 3 gives 0x0003000000000005.
             fileReference = number | ((long)sequenceNumber << 48);
@@ -131,9 +131,9 @@ public sealed class MftRecord
         return attributeEnd;
     }
 
-    public long GetLogSequenceNumber()
+    public long GetBaseRecordReference()
     {
-        return logSequenceNumber;
+        return baseRecordReference;
     }
 
     public Attribute[] GetAttributes()

@@ -312,10 +312,10 @@ public sealed class NtfsVolumeReader {
 
 		foreach (MftRecord record in EnumerateNamedRecords()) {
 			long key;
-			if (record.GetLogSequenceNumber() == 0) {
+			if (record.GetBaseRecordReference() == 0) {
 				key = record.GetFileReference();
 			} else {
-				key = record.GetLogSequenceNumber(); // extension record, grouped under its base file record
+				key = record.GetBaseRecordReference(); // extension record, grouped under its base file record
 			}
 
 			RecordGroup group;
@@ -323,7 +323,7 @@ public sealed class NtfsVolumeReader {
 				group = new RecordGroup();
 			}
 
-			if (record.GetLogSequenceNumber() == 0) {
+			if (record.GetBaseRecordReference() == 0) {
 				if (group.baseRecord != null) {
 					throw new InvalidDataException("Multiple file records for the same file");
 				}
