@@ -6,11 +6,11 @@ internal sealed class CachedItem {
 	/// <summary>
 	/// The name.
 	/// </summary>
-	public string ejf;
+	public string name;
 
 	/// <summary>
 	/// File reference of the parent folder.
 	/// </summary>
-	public long ejg;
+	public long parentReference;
 
 }

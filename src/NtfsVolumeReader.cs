@@ -616,8 +616,8 @@ public sealed class NtfsVolumeReader {
 														item = spareName;
 														spareName = null;
 													}
-													item.ejf = name;
-													item.ejg = fileName->ParentReference;
+													item.name = name;
+													item.parentReference = fileName->ParentReference;
 													state.buffer.Add(item);
 												}
 											}
@@ -647,7 +647,7 @@ public sealed class NtfsVolumeReader {
 												spareName = state.buffer[index];
 												FoundFile pending = RentFoundFile();
 												pending.FileReference = reference;
-												pending.ParentReference = spareName.ejg;
+												pending.ParentReference = spareName.parentReference;
 												pending.LastWriteTime = state.context.LastWriteTime;
 												pending.CreationTime = state.context.CreationTime;
 												pending.LastAccessTime = state.context.LastAccessTime;
@@ -657,7 +657,7 @@ public sealed class NtfsVolumeReader {
 													pending.Node = new FileNode();
 												}
 												pending.Node.tree = tree;
-												pending.Node.Name = spareName.ejf;
+												pending.Node.Name = spareName.name;
 												pending.Node.Id = state.nextOffset;
 												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.FileAttributes | (state.isComplete ? 16 : 0));
 												onEntry(pending);
@@ -693,7 +693,7 @@ public sealed class NtfsVolumeReader {
 					spareName = remaining.buffer[index];
 					FoundFile found = RentFoundFile();
 					found.FileReference = remaining.lastOffset;
-					found.ParentReference = spareName.ejg;
+					found.ParentReference = spareName.parentReference;
 					found.LastWriteTime = remaining.context.LastWriteTime;
 					found.CreationTime = remaining.context.CreationTime;
 					found.LastAccessTime = remaining.context.LastAccessTime;
@@ -703,7 +703,7 @@ public sealed class NtfsVolumeReader {
 						found.Node = new FileNode();
 					}
 					found.Node.tree = tree;
-					found.Node.Name = spareName.ejf;
+					found.Node.Name = spareName.name;
 					found.Node.Id = remaining.nextOffset;
 					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.FileAttributes | (remaining.isComplete ? 16 : 0));
 					onEntry(found);
