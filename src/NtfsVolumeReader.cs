@@ -940,7 +940,7 @@ public sealed class NtfsVolumeReader {
 
 			if (pending.Count == 1) {
 				pending.Clear();
-				ReferenceSwapper.coc(ref pending, ref runs);
+				ReferenceSwapper.Swap(ref pending, ref runs);
 			} else {
 				pending.RemoveAt(0);
 				pending.AddRange(runs);

@@ -3,7 +3,7 @@
 /// </summary>
 public static class ReferenceSwapper {
 
-	public static void coc<T>(ref T first, ref T second) {
+	public static void Swap<T>(ref T first, ref T second) {
 		T swap = first;
 		first = second;
 		second = swap;
