@@ -547,17 +547,17 @@ public sealed class NtfsVolumeReader {
 										state.Reset();
 										spareRecord = null;
 									}
-									state.lastOffset = reference;
+									state.fileReference = reference;
 								} else {
-									if (state.lastOffset != reference) {
+									if (state.fileReference != reference) {
 										Logger.Log("$MFT record pointed to a record with the wrong sequence number.");
 									}
 								}
 
 								if (header->BaseRecord == 0) {
-									state.isDirty = true;
-									state.isComplete = ((ushort) header->Flags & 2) == 2;
-									state.flags = header->LinkCount;
+									state.hasBaseRecord = true;
+									state.isDirectory = ((ushort) header->Flags & 2) == 2;
+									state.linkCount = header->LinkCount;
 								}
 
 								int relativeOffset = header->FirstAttributeOffset;
@@ -571,16 +571,16 @@ public sealed class NtfsVolumeReader {
 										break;
 									}
 									uint type = current->Type;
-									if (type > 0x80 || (type == 0x80 && state.isLocked)) {
+									if (type > 0x80 || (type == 0x80 && state.hasSize)) {
 										break;
 									}
 									switch (type) {
 										case 0x10:
-											if (state.hasError) {
+											if (state.hasStandardInformation) {
 												throw new InvalidDataException();
 											}
-											state.hasError = true;
-											state.context = StructReader.ReadMediumRecord(buffer, absoluteOffset + current->ValueOffset);
+											state.hasStandardInformation = true;
+											state.standardInformation = StructReader.ReadMediumRecord(buffer, absoluteOffset + current->ValueOffset);
 											break;
 										case 0x30:
 											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->ValueOffset);
@@ -588,26 +588,26 @@ public sealed class NtfsVolumeReader {
 													&& (long) current->ValueOffset + 0x42 + 2L * fileName->NameLength <= (long) current->Length
 													&& (((byte) fileName->Namespace & 1) == 1 || (byte) fileName->Namespace == 0)) {
 												string name = new string((char*) fileName, 0x21, fileName->NameLength);
-												if (state.isDirty && state.hasError && (state.isLocked || state.isComplete)) {
+												if (state.hasBaseRecord && state.hasStandardInformation && (state.hasSize || state.isDirectory)) {
 													FoundFile found = RentFoundFile();
 													found.FileReference = reference;
 													found.ParentReference = fileName->ParentReference;
-													found.LastWriteTime = state.context.LastWriteTime;
-													found.CreationTime = state.context.CreationTime;
-													found.LastAccessTime = state.context.LastAccessTime;
-													if (state.isComplete) {
+													found.LastWriteTime = state.standardInformation.LastWriteTime;
+													found.CreationTime = state.standardInformation.CreationTime;
+													found.LastAccessTime = state.standardInformation.LastAccessTime;
+													if (state.isDirectory) {
 														found.Node = new LinkedEntry();
 													} else {
 														found.Node = new FileNode();
 													}
 													found.Node.tree = tree;
 													found.Node.Name = name;
-													found.Node.Id = state.nextOffset;
-													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.FileAttributes | (state.isComplete ? 16 : 0));
+													found.Node.Id = state.size;
+													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? 16 : 0));
 													onEntry(found);
 												} else {
-													if (state.buffer == null) {
-														state.buffer = new ItemBuffer<CachedItem>();
+													if (state.heldNames == null) {
+														state.heldNames = new ItemBuffer<CachedItem>();
 													}
 													CachedItem item;
 													if (spareName == null) {
@@ -618,58 +618,58 @@ public sealed class NtfsVolumeReader {
 													}
 													item.name = name;
 													item.parentReference = fileName->ParentReference;
-													state.buffer.Add(item);
+													state.heldNames.Add(item);
 												}
 											}
-											state.count++;
+											state.nameCount++;
 											break;
 										case 0x80:
 											byte nameLength = buffer[absoluteOffset + 9];
 											if (nameLength == 0) {
 												if (current->NonResident) {
 													if (current->StartingVcn == 0) {
-														state.isLocked = true;
-														state.nextOffset = current->DataSize;
+														state.hasSize = true;
+														state.size = current->DataSize;
 													}
 												} else {
-													state.isLocked = true;
-													state.nextOffset = current->ValueLength;
+													state.hasSize = true;
+													state.size = current->ValueLength;
 												}
 											}
 											break;
 									}
 								}
 
-								if (state.hasError) {
-									if (state.isLocked || state.isComplete) {
-										if (state.buffer != null) {
-											for (int index = 0; index < state.buffer.Count; index++) {
-												spareName = state.buffer[index];
+								if (state.hasStandardInformation) {
+									if (state.hasSize || state.isDirectory) {
+										if (state.heldNames != null) {
+											for (int index = 0; index < state.heldNames.Count; index++) {
+												spareName = state.heldNames[index];
 												FoundFile pending = RentFoundFile();
 												pending.FileReference = reference;
 												pending.ParentReference = spareName.parentReference;
-												pending.LastWriteTime = state.context.LastWriteTime;
-												pending.CreationTime = state.context.CreationTime;
-												pending.LastAccessTime = state.context.LastAccessTime;
-												if (state.isComplete) {
+												pending.LastWriteTime = state.standardInformation.LastWriteTime;
+												pending.CreationTime = state.standardInformation.CreationTime;
+												pending.LastAccessTime = state.standardInformation.LastAccessTime;
+												if (state.isDirectory) {
 													pending.Node = new LinkedEntry();
 												} else {
 													pending.Node = new FileNode();
 												}
 												pending.Node.tree = tree;
 												pending.Node.Name = spareName.name;
-												pending.Node.Id = state.nextOffset;
-												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.context.FileAttributes | (state.isComplete ? 16 : 0));
+												pending.Node.Id = state.size;
+												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? 16 : 0));
 												onEntry(pending);
 											}
-											state.buffer.Clear();
+											state.heldNames.Clear();
 										}
 									}
 								}
 
 								// a finished or empty state is released for reuse; anything else waits for its extension records
-								if (state.isDirty && state.hasError && (state.isLocked || state.isComplete) && state.count >= state.flags
-										|| !(state.isDirty || state.hasError || state.isLocked || state.isComplete || state.count > 0)) {
+								if (state.hasBaseRecord && state.hasStandardInformation && (state.hasSize || state.isDirectory) && state.nameCount >= state.linkCount
+										|| !(state.hasBaseRecord || state.hasStandardInformation || state.hasSize || state.isDirectory || state.nameCount > 0)) {
 									if (existing) {
 										records.SetItem(recordNumber, null);
 									}
@@ -688,24 +688,24 @@ public sealed class NtfsVolumeReader {
 
 		for (long slot = 0; slot < records.GetCapacity(); slot++) {
 			ParseState remaining = records.GetItem(slot);
-			if (remaining != null && remaining.buffer != null) {
-				for (int index = 0; index < remaining.buffer.Count; index++) {
-					spareName = remaining.buffer[index];
+			if (remaining != null && remaining.heldNames != null) {
+				for (int index = 0; index < remaining.heldNames.Count; index++) {
+					spareName = remaining.heldNames[index];
 					FoundFile found = RentFoundFile();
-					found.FileReference = remaining.lastOffset;
+					found.FileReference = remaining.fileReference;
 					found.ParentReference = spareName.parentReference;
-					found.LastWriteTime = remaining.context.LastWriteTime;
-					found.CreationTime = remaining.context.CreationTime;
-					found.LastAccessTime = remaining.context.LastAccessTime;
-					if (remaining.isComplete) {
+					found.LastWriteTime = remaining.standardInformation.LastWriteTime;
+					found.CreationTime = remaining.standardInformation.CreationTime;
+					found.LastAccessTime = remaining.standardInformation.LastAccessTime;
+					if (remaining.isDirectory) {
 						found.Node = new LinkedEntry();
 					} else {
 						found.Node = new FileNode();
 					}
 					found.Node.tree = tree;
 					found.Node.Name = spareName.name;
-					found.Node.Id = remaining.nextOffset;
-					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.context.FileAttributes | (remaining.isComplete ? 16 : 0));
+					found.Node.Id = remaining.size;
+					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.standardInformation.FileAttributes | (remaining.isDirectory ? 16 : 0));
 					onEntry(found);
 				}
 			}

@@ -1,33 +1,34 @@
 /// <summary>
-/// Per-parse cursor state. Reset returns it to its initial values.
+/// What <see cref="NtfsVolumeReader.ScanRecords"/> has gathered so far about one file from its records.
+/// Reset returns it to its initial values.
 /// </summary>
 internal sealed class ParseState
 {
-    public long lastOffset;
-    public long nextOffset = -1L;
-    public bool isComplete;
-    public bool isDirty;
-    public bool hasError;
-    public bool isLocked;
-    public ushort flags;
-    public int count;
-    public ItemBuffer<CachedItem> buffer;
-    public MediumRecord context;
+    public long fileReference;
+    public long size = -1L;
+    public bool isDirectory;
+    public bool hasBaseRecord;
+    public bool hasStandardInformation;
+    public bool hasSize;
+    public ushort linkCount;
+    public int nameCount;
+    public ItemBuffer<CachedItem> heldNames;
+    public MediumRecord standardInformation;
 
     internal void Reset()
     {
-        this.lastOffset = 0L;
-        this.nextOffset = -1L;
-        this.isComplete = false;
-        this.isDirty = false;
-        this.hasError = false;
-        this.isLocked = false;
-        this.flags = 0;
-        this.count = 0;
-        // The buffer is optional. When present it is cleared and kept for reuse.
-        if (this.buffer != null)
+        this.fileReference = 0L;
+        this.size = -1L;
+        this.isDirectory = false;
+        this.hasBaseRecord = false;
+        this.hasStandardInformation = false;
+        this.hasSize = false;
+        this.linkCount = 0;
+        this.nameCount = 0;
+        // The list of held names is optional. When present it is cleared and kept for reuse.
+        if (this.heldNames != null)
         {
-            this.buffer.Clear();
+            this.heldNames.Clear();
         }
     }
 }
