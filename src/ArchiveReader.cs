@@ -77,7 +77,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		parser.nameBuffer = new MemoryStream(256);
 		parser.currentId = this.nextIndex++;
 		RecordData rootRecord = this.RentRecord();
-		rootRecord.info = new LinkedEntry
+		rootRecord.node = new LinkedEntry
 		{
 			tree = this,
 			Index = parser.currentId,
@@ -346,10 +346,10 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	protected override FileNode ConvertItem(RecordData record)
 	{
-		FileNode node = record.info;
-		node.ModifiedTime = this.DecodePreciseTimestampWithOffset(record.secondValue, record.secondByte, record.secondSignedByte);
-		node.CreatedTime = this.DecodePreciseTimestampWithOffset(record.firstValue, record.firstByte, record.firstSignedByte);
-		node.AccessedTime = this.DecodeTimestampWithOffset(record.thirdValue, record.thirdSignedByte);
+		FileNode node = record.node;
+		node.ModifiedTime = this.DecodePreciseTimestampWithOffset(record.modifiedTimestamp, record.modifiedHundredths, record.modifiedUtcOffset);
+		node.CreatedTime = this.DecodePreciseTimestampWithOffset(record.createdTimestamp, record.createdHundredths, record.createdUtcOffset);
+		node.AccessedTime = this.DecodeTimestampWithOffset(record.accessedTimestamp, record.accessedUtcOffset);
 		record.Release();
 		return node;
 	}
@@ -526,15 +526,15 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 							node = new FileNode();
 						}
 						this.pendingRecords = (*fileRecord).bxa;
-						this.currentEntry.firstValue = (*fileRecord).bxd;
-						this.currentEntry.secondValue = (*fileRecord).bxe;
-						this.currentEntry.thirdValue = (*fileRecord).bxf;
-						this.currentEntry.firstByte = (*fileRecord).bxg;
-						this.currentEntry.secondByte = (*fileRecord).bxh;
-						this.currentEntry.firstSignedByte = (*fileRecord).bxi;
-						this.currentEntry.secondSignedByte = (*fileRecord).bxj;
-						this.currentEntry.thirdSignedByte = (*fileRecord).bxk;
-						this.currentEntry.info = node;
+						this.currentEntry.createdTimestamp = (*fileRecord).bxd;
+						this.currentEntry.modifiedTimestamp = (*fileRecord).bxe;
+						this.currentEntry.accessedTimestamp = (*fileRecord).bxf;
+						this.currentEntry.createdHundredths = (*fileRecord).bxg;
+						this.currentEntry.modifiedHundredths = (*fileRecord).bxh;
+						this.currentEntry.createdUtcOffset = (*fileRecord).bxi;
+						this.currentEntry.modifiedUtcOffset = (*fileRecord).bxj;
+						this.currentEntry.accessedUtcOffset = (*fileRecord).bxk;
+						this.currentEntry.node = node;
 						node.tree = this.owner;
 						node.Index = this.owner.nextIndex++;
 						node.ParentIndex = this.currentId;
@@ -546,19 +546,19 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 						if (this.currentEntry != null)
 						{
 							RecordHeader* streamRecord = (RecordHeader*)recordPointer;
-							if (this.currentEntry.info.IsDirectory())
+							if (this.currentEntry.node.IsDirectory())
 							{
 								this.pending.Enqueue(new ChunkWork
 								{
 									aqv = streamRecord->ecw,
-									aqw = this.currentEntry.info.Index,
+									aqw = this.currentEntry.node.Index,
 									aqx = ((streamRecord->ecu & 2) == 2),
 									aqy = (long)((ulong)streamRecord->ecx)
 								});
 							}
 							else
 							{
-								this.currentEntry.info.Id = (long)((ulong)streamRecord->ecx);
+								this.currentEntry.node.Id = (long)((ulong)streamRecord->ecx);
 							}
 							this.remainingChars = streamRecord->ecv;
 							this.pendingRecords -= 1;
@@ -578,7 +578,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 								fixed (byte* namePointer = nameBytes)
 								{
 									char* chars = (char*)namePointer;
-									this.currentEntry.info.Name = new string(chars, 0, (int)(this.nameBuffer.Length / 2L));
+									this.currentEntry.node.Name = new string(chars, 0, (int)(this.nameBuffer.Length / 2L));
 								}
 								this.nameBuffer.SetLength(0L);
 								this.onEntry(this.currentEntry);

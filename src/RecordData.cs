@@ -5,15 +5,15 @@
 public sealed class RecordData
 {
     private ObjectPool<RecordData> pool;
-    public FileNode info;
-    public uint firstValue;
-    public uint secondValue;
-    public uint thirdValue;
-    public byte firstByte;
-    public byte secondByte;
-    public sbyte firstSignedByte;
-    public sbyte secondSignedByte;
-    public sbyte thirdSignedByte;
+    public FileNode node;
+    public uint createdTimestamp;
+    public uint modifiedTimestamp;
+    public uint accessedTimestamp;
+    public byte createdHundredths;
+    public byte modifiedHundredths;
+    public sbyte createdUtcOffset;
+    public sbyte modifiedUtcOffset;
+    public sbyte accessedUtcOffset;
 
     public RecordData(ObjectPool<RecordData> pool)
     {
