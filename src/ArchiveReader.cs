@@ -51,28 +51,28 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			ArchiveHeader* headerPointer = (ArchiveHeader*)bufferPointer;
 			this.header = *headerPointer;
 		}
-		if (this.header.blq != 256)
+		if (this.header.FileSystemRevision != 256)
 		{
-			Logger.Log("Unknown version of TTHF MFT detected: " + this.header.blq.ToString() + " (only 256 is supported)");
+			Logger.Log("Unknown version of TTHF MFT detected: " + this.header.FileSystemRevision.ToString() + " (only 256 is supported)");
 		}
-		if ((int)this.header.bls + (int)this.header.blt > 31)
+		if ((int)this.header.BytesPerSectorShift + (int)this.header.SectorsPerClusterShift > 31)
 		{
 			throw new InvalidDataException("Broken TTHF MFT node.");
 		}
-		this.clusterSize = (uint)(1 << (int)this.header.bls) * (uint)(1 << (int)this.header.blt);
-		byte activeFat = (byte)(this.header.blr & 1);
-		long fatLength = (long)this.header.blm << (int)this.header.bls;
-		long heapOffset = (long)this.header.bln << (int)this.header.bls;
+		this.clusterSize = (uint)(1 << (int)this.header.BytesPerSectorShift) * (uint)(1 << (int)this.header.SectorsPerClusterShift);
+		byte activeFat = (byte)(this.header.VolumeFlags & 1);
+		long fatLength = (long)this.header.FatLength << (int)this.header.BytesPerSectorShift;
+		long heapOffset = (long)this.header.ClusterHeapOffset << (int)this.header.BytesPerSectorShift;
 		if (fatLength > (long)int.MaxValue || heapOffset > (long)uint.MaxValue)
 		{
 			throw new InvalidDataException("Broken TTHF MFT node.");
 		}
-		stream.Seek(((long)this.header.bll << (int)this.header.bls) + (long)activeFat * fatLength, SeekOrigin.Begin);
+		stream.Seek(((long)this.header.FatOffset << (int)this.header.BytesPerSectorShift) + (long)activeFat * fatLength, SeekOrigin.Begin);
 		byte[] fatBytes = new byte[fatLength];
 		this.ReadFully(stream, fatBytes, 0, fatBytes.Length);
 		this.fatTable = new uint[fatBytes.Length / 4];
 		Buffer.BlockCopy(fatBytes, 0, this.fatTable, 0, fatBytes.Length);
-		this.clusterHeapOffset = this.header.bln << (int)this.header.bls;
+		this.clusterHeapOffset = this.header.ClusterHeapOffset << (int)this.header.BytesPerSectorShift;
 		parser.pending = new Queue<ChunkWork>();
 		parser.nameBuffer = new MemoryStream(256);
 		parser.currentId = this.nextIndex++;
@@ -93,22 +93,22 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		ArchiveReader.ChunkCallback parseRecord = new ArchiveReader.ChunkCallback(parser.ParseRecord);
 		parser.pending.Enqueue(new ChunkWork
 		{
-			aqv = this.header.blp,
-			aqw = parser.currentId,
-			aqx = false,
-			aqy = 9223372036854775807L
+			FirstCluster = this.header.FirstClusterOfRootDirectory,
+			ParentIndex = parser.currentId,
+			Contiguous = false,
+			Length = 9223372036854775807L
 		});
 		HashSet<uint> visitedClusters = new HashSet<uint>();
 		while (parser.pending.Count > 0)
 		{
 			ChunkWork work = parser.pending.Dequeue();
-			if (!visitedClusters.Add(work.aqv))
+			if (!visitedClusters.Add(work.FirstCluster))
 			{
 				continue;
 			}
-			parser.currentId = work.aqw;
+			parser.currentId = work.ParentIndex;
 			bool stop = false;
-			foreach (int count in this.ReadChain(stream, parser.buffer, work.aqv, work.aqx, work.aqy))
+			foreach (int count in this.ReadChain(stream, parser.buffer, work.FirstCluster, work.Contiguous, work.Length))
 			{
 				for (int offset = 0; offset < count && !stop; offset += 32)
 				{
@@ -227,8 +227,8 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		if (contiguous)
 		{
 			ClusterRun firstRun = default(ClusterRun);
-			firstRun.euy = firstCluster;
-			firstRun.euz = (uint)((remaining - 1L) / this.clusterSize + 1L);
+			firstRun.FirstCluster = firstCluster;
+			firstRun.ClusterCount = (uint)((remaining - 1L) / this.clusterSize + 1L);
 			foreach (int count in this.ReadRun(stream, buffer, firstRun, remaining))
 			{
 				remaining -= (long)count;
@@ -250,8 +250,8 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	private IEnumerable<int> ReadRun(Stream stream, byte[] buffer, ClusterRun run, long length)
 	{
-		stream.Seek(this.GetClusterOffset(run.euy), SeekOrigin.Begin);
-		long readLength = Math.Min(length, (long)this.clusterSize * run.euz);
+		stream.Seek(this.GetClusterOffset(run.FirstCluster), SeekOrigin.Begin);
+		long readLength = Math.Min(length, (long)this.clusterSize * run.ClusterCount);
 		long fullChunks = readLength / (long)buffer.Length;
 		int tailLength = (int)(readLength % (long)buffer.Length);
 		for (long chunkIndex = 0L; chunkIndex < fullChunks; chunkIndex += 1L)
@@ -275,9 +275,9 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	private IEnumerable<int> ReadRange(Stream stream, byte[] buffer, ByteRange range)
 	{
-		stream.Seek(range.ym, SeekOrigin.Begin);
-		long fullChunks = range.yn / (long)buffer.Length;
-		int tailLength = (int)(range.yn % (long)buffer.Length);
+		stream.Seek(range.Offset, SeekOrigin.Begin);
+		long fullChunks = range.Length / (long)buffer.Length;
+		int tailLength = (int)(range.Length % (long)buffer.Length);
 		for (long chunkIndex = 0L; chunkIndex < fullChunks; chunkIndex += 1L)
 		{
 			int fullRead = stream.Read(buffer, 0, buffer.Length);
@@ -310,8 +310,8 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			if (next > 4294967286u)
 			{
 				ClusterRun lastRun = default(ClusterRun);
-				lastRun.euy = runStart;
-				lastRun.euz = runLength;
+				lastRun.FirstCluster = runStart;
+				lastRun.ClusterCount = runLength;
 				yield return lastRun;
 			}
 			else if (cluster + 1u == next)
@@ -321,8 +321,8 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			else
 			{
 				ClusterRun run = default(ClusterRun);
-				run.euy = runStart;
-				run.euz = runLength;
+				run.FirstCluster = runStart;
+				run.ClusterCount = runLength;
 				yield return run;
 				runStart = next;
 				runLength = 1u;
@@ -517,7 +517,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 						RawRecord* fileRecord = (RawRecord*)recordPointer;
 						this.currentEntry = this.owner.RentRecord();
 						FileNode node;
-						if (((*fileRecord).bxc & 16) == 16)
+						if (((*fileRecord).FileAttributes & 16) == 16)
 						{
 							node = new LinkedEntry();
 						}
@@ -525,21 +525,21 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 						{
 							node = new FileNode();
 						}
-						this.pendingRecords = (*fileRecord).bxa;
-						this.currentEntry.createdTimestamp = (*fileRecord).bxd;
-						this.currentEntry.modifiedTimestamp = (*fileRecord).bxe;
-						this.currentEntry.accessedTimestamp = (*fileRecord).bxf;
-						this.currentEntry.createdHundredths = (*fileRecord).bxg;
-						this.currentEntry.modifiedHundredths = (*fileRecord).bxh;
-						this.currentEntry.createdUtcOffset = (*fileRecord).bxi;
-						this.currentEntry.modifiedUtcOffset = (*fileRecord).bxj;
-						this.currentEntry.accessedUtcOffset = (*fileRecord).bxk;
+						this.pendingRecords = (*fileRecord).SecondaryCount;
+						this.currentEntry.createdTimestamp = (*fileRecord).CreateTimestamp;
+						this.currentEntry.modifiedTimestamp = (*fileRecord).LastModifiedTimestamp;
+						this.currentEntry.accessedTimestamp = (*fileRecord).LastAccessedTimestamp;
+						this.currentEntry.createdHundredths = (*fileRecord).Create10msIncrement;
+						this.currentEntry.modifiedHundredths = (*fileRecord).LastModified10msIncrement;
+						this.currentEntry.createdUtcOffset = (*fileRecord).CreateUtcOffset;
+						this.currentEntry.modifiedUtcOffset = (*fileRecord).LastModifiedUtcOffset;
+						this.currentEntry.accessedUtcOffset = (*fileRecord).LastAccessedUtcOffset;
 						this.currentEntry.node = node;
 						node.tree = this.owner;
 						node.Index = this.owner.nextIndex++;
 						node.ParentIndex = this.currentId;
 						node.Id = -1L;
-						node.Flags = (EntryFlags)(*fileRecord).bxc;
+						node.Flags = (EntryFlags)(*fileRecord).FileAttributes;
 						break;
 					}
 					case 192:
@@ -550,17 +550,17 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 							{
 								this.pending.Enqueue(new ChunkWork
 								{
-									aqv = streamRecord->ecw,
-									aqw = this.currentEntry.node.Index,
-									aqx = ((streamRecord->ecu & 2) == 2),
-									aqy = (long)((ulong)streamRecord->ecx)
+									FirstCluster = streamRecord->FirstCluster,
+									ParentIndex = this.currentEntry.node.Index,
+									Contiguous = ((streamRecord->GeneralSecondaryFlags & 2) == 2),
+									Length = (long)((ulong)streamRecord->DataLength)
 								});
 							}
 							else
 							{
-								this.currentEntry.node.Id = (long)((ulong)streamRecord->ecx);
+								this.currentEntry.node.Id = (long)((ulong)streamRecord->DataLength);
 							}
-							this.remainingChars = streamRecord->ecv;
+							this.remainingChars = streamRecord->NameLength;
 							this.pendingRecords -= 1;
 						}
 						break;

@@ -313,8 +313,8 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		else
 		{
 			ByteRange rootRange = new ByteRange();
-			rootRange.ym = ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize ) * this.bootSector.ewg;
-			rootRange.yn = rootDirSectors * this.bootSector.ewg;
+			rootRange.Offset = ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize ) * this.bootSector.ewg;
+			rootRange.Length = rootDirSectors * this.bootSector.ewg;
 
 			Boolean rootDone = false;
 
@@ -506,10 +506,10 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 	private IEnumerable<Int32> ReadRun( Stream stream, Byte[] buffer, ClusterRun run )
 	{
-		stream.Seek( this.ClusterToOffset( run.euy ), SeekOrigin.Begin );
+		stream.Seek( this.ClusterToOffset( run.FirstCluster ), SeekOrigin.Begin );
 
-		Int64 fullBlocks = ( this.clusterSize * run.euz ) / buffer.Length;
-		Int32 tail = (Int32) ( ( this.clusterSize * run.euz ) % buffer.Length );
+		Int64 fullBlocks = ( this.clusterSize * run.ClusterCount ) / buffer.Length;
+		Int32 tail = (Int32) ( ( this.clusterSize * run.ClusterCount ) % buffer.Length );
 
 		Int64 block = 0;
 
@@ -545,10 +545,10 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 	private IEnumerable<Int32> ReadRange( Stream stream, Byte[] buffer, ByteRange range )
 	{
-		stream.Seek( range.ym, SeekOrigin.Begin );
+		stream.Seek( range.Offset, SeekOrigin.Begin );
 
-		Int64 fullBlocks = range.yn / buffer.Length;
-		Int32 tail = (Int32) ( range.yn % buffer.Length );
+		Int64 fullBlocks = range.Length / buffer.Length;
+		Int32 tail = (Int32) ( range.Length % buffer.Length );
 
 		Int64 block = 0;
 
@@ -600,7 +600,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 			if( nextCluster > badCluster )
 			{
 				yield return new ClusterRun
-				{ euy = runStart, euz = runLength };
+				{ FirstCluster = runStart, ClusterCount = runLength };
 
 				yield break;
 			}
@@ -612,7 +612,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 			else
 			{
 				yield return new ClusterRun
-				{ euy = runStart, euz = runLength };
+				{ FirstCluster = runStart, ClusterCount = runLength };
 				runStart = nextCluster;
 				runLength = 1U;
 			}
