@@ -59,38 +59,38 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 			this.bootSector = * sector;
 		}
 
-		if( this.bootSector.ewg == 0 || this.bootSector.ewh == 0 )
+		if( this.bootSector.BytesPerSector == 0 || this.bootSector.SectorsPerCluster == 0 )
 		{
 			throw new InvalidDataException( StringTable.Get( -302977326 ) );
 		}
 
-		this.clusterSize = (UInt32) this.bootSector.ewg * (UInt32) this.bootSector.ewh;
-		UInt32 rootDirSectors = ( (UInt32) (this.bootSector.ewk * 32 + (this.bootSector.ewg - 1)) )/ this.bootSector.ewg;
+		this.clusterSize = (UInt32) this.bootSector.BytesPerSector * (UInt32) this.bootSector.SectorsPerCluster;
+		UInt32 rootDirSectors = ( (UInt32) (this.bootSector.RootEntryCount * 32 + (this.bootSector.BytesPerSector - 1)) )/ this.bootSector.BytesPerSector;
 
-		if( this.bootSector.ewm != 0 )
+		if( this.bootSector.FatSize16 != 0 )
 		{
-			this.fatSize = this.bootSector.ewm;
+			this.fatSize = this.bootSector.FatSize16;
 		}
 		else
 		{
-			this.fatSize = this.bootSector.ewo;
+			this.fatSize = this.bootSector.FatSize32;
 		}
 
-		if( this.bootSector.ewl != 0 )
+		if( this.bootSector.TotalSectors16 != 0 )
 		{
-			this.totalSectors = this.bootSector.ewl;
+			this.totalSectors = this.bootSector.TotalSectors16;
 		}
 		else
 		{
-			this.totalSectors = this.bootSector.ewn;
+			this.totalSectors = this.bootSector.TotalSectors32;
 		}
 
-		if( (Int64) this.bootSector.ewi + (Int64) this.bootSector.ewj * (Int64) this.fatSize + (Int64) rootDirSectors > (Int64) this.totalSectors )
+		if( (Int64) this.bootSector.ReservedSectorCount + (Int64) this.bootSector.NumberOfFats * (Int64) this.fatSize + (Int64) rootDirSectors > (Int64) this.totalSectors )
 		{
 			throw new InvalidDataException( StringTable.Get( -302977326 ) );
 		}
 
-		UInt32 clusterCount = ( ( this.totalSectors - ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize + rootDirSectors ) ) / this.bootSector.ewh );
+		UInt32 clusterCount = ( ( this.totalSectors - ( this.bootSector.ReservedSectorCount + this.bootSector.NumberOfFats * this.fatSize + rootDirSectors ) ) / this.bootSector.SectorsPerCluster );
 
 		if( clusterCount < 0xFF5 )
 		{
@@ -111,22 +111,22 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 			this.fatKind = FatKind.Fat32;
 		}
 
-		this.firstDataSector = this.bootSector.ewi + this.bootSector.ewj * this.fatSize + rootDirSectors;
-		this.dataOffset = this.bootSector.ewg * this.firstDataSector;
+		this.firstDataSector = this.bootSector.ReservedSectorCount + this.bootSector.NumberOfFats * this.fatSize + rootDirSectors;
+		this.dataOffset = this.bootSector.BytesPerSector * this.firstDataSector;
 
-		if( this.fatKind == FatKind.Fat32 && ( this.bootSector.ewp & 0x80 ) == 0x80 )
+		if( this.fatKind == FatKind.Fat32 && ( this.bootSector.ExtendedFlags & 0x80 ) == 0x80 )
 		{
-			Byte activeFat = (Byte) ( this.bootSector.ewp & 0xF );
+			Byte activeFat = (Byte) ( this.bootSector.ExtendedFlags & 0xF );
 
-			stream.Seek( this.bootSector.ewg * ( this.bootSector.ewi + activeFat * this.fatSize ), SeekOrigin.Begin );
+			stream.Seek( this.bootSector.BytesPerSector * ( this.bootSector.ReservedSectorCount + activeFat * this.fatSize ), SeekOrigin.Begin );
 		}
 		else
 		{
-			stream.Seek( this.bootSector.ewg *
-				this.bootSector.ewi, SeekOrigin.Begin );
+			stream.Seek( this.bootSector.BytesPerSector *
+				this.bootSector.ReservedSectorCount, SeekOrigin.Begin );
 		}
 
-		Byte[] fatBytes = new Byte[ this.bootSector.ewg * this.fatSize ];
+		Byte[] fatBytes = new Byte[ this.bootSector.BytesPerSector * this.fatSize ];
 
 		this.ReadFully( stream, fatBytes, 0, fatBytes.Length );
 
@@ -173,7 +173,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		PooledRecord root = this.RentRecord();
 
-		root.Header = new LinkedEntry
+		root.Node = new LinkedEntry
 		{
 			tree = this,
 			Index = parentCluster,
@@ -210,7 +210,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 				{
 					DirectoryRecord * record = (DirectoryRecord *) entryPointer;
 
-					if( (Byte) ( (Byte) record->ffd & 0x3F ) == 0xF )
+					if( (Byte) ( (Byte) record->Attributes & 0x3F ) == 0xF )
 					{
 						if( lastChecksum != *(Byte *) ( entryPointer + 13 ) )
 						{
@@ -251,29 +251,29 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 							this.nextIndex = ( previous = this.nextIndex ) + 1U;
 							UInt32 index = previous;
 
-							if( (Byte) ( (Byte) record->ffd & 16 ) == 16 )
+							if( (Byte) ( (Byte) record->Attributes & 16 ) == 16 )
 							{
-								UInt32 firstCluster = record->ffl | ( (UInt32) record->ffi << 16 );
-								pending.Enqueue( new QueuedChain{ bze = firstCluster, bzf = index } );
+								UInt32 firstCluster = record->FirstClusterLow | ( (UInt32) record->FirstClusterHigh << 16 );
+								pending.Enqueue( new QueuedChain{ FirstCluster = firstCluster, ParentIndex = index } );
 
 								PooledRecord directory = this.RentRecord();
 
-								directory.Header = new LinkedEntry
+								directory.Node = new LinkedEntry
 								{
 									tree = this,
 									Index = index,
 									ParentIndex = parentCluster,
 									Name = name,
 									Id = -1L,
-									Flags = (EntryFlags) record->ffd
+									Flags = (EntryFlags) record->Attributes
 								};
 
-								directory.Kind = record->ffe;
-								directory.box = record->fff;
-								directory.Top = record->ffg;
-								directory.Right = record->ffh;
-								directory.Bottom = record->ffj;
-								directory.Index = record->ffk;
+								directory.CreationTimeTenth = record->CreationTimeTenth;
+								directory.CreationTime = record->CreationTime;
+								directory.CreationDate = record->CreationDate;
+								directory.LastAccessDate = record->LastAccessDate;
+								directory.WriteTime = record->WriteTime;
+								directory.WriteDate = record->WriteDate;
 
 								onItem( directory );
 							}
@@ -281,22 +281,22 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 							{
 								PooledRecord file = this.RentRecord();
 
-								file.Header = new FileNode
+								file.Node = new FileNode
 								{
 									tree = this,
 									Index = index,
 									ParentIndex = parentCluster,
 									Name = name,
-									Id = record->ffm,
-									Flags = (EntryFlags) record->ffd
+									Id = record->FileSize,
+									Flags = (EntryFlags) record->Attributes
 								};
 
-								file.Kind = record->ffe;
-								file.box = record->fff;
-								file.Top = record->ffg;
-								file.Right = record->ffh;
-								file.Bottom = record->ffj;
-								file.Index = record->ffk;
+								file.CreationTimeTenth = record->CreationTimeTenth;
+								file.CreationTime = record->CreationTime;
+								file.CreationDate = record->CreationDate;
+								file.LastAccessDate = record->LastAccessDate;
+								file.WriteTime = record->WriteTime;
+								file.WriteDate = record->WriteDate;
 
 								onItem( file );
 							}
@@ -308,13 +308,13 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 		if( this.fatKind == FatKind.Fat32 )
 		{
-			pending.Enqueue( new QueuedChain{ bze = this.bootSector.ewq, bzf = parentCluster } );
+			pending.Enqueue( new QueuedChain{ FirstCluster = this.bootSector.RootCluster, ParentIndex = parentCluster } );
 		}
 		else
 		{
 			ByteRange rootRange = new ByteRange();
-			rootRange.Offset = ( this.bootSector.ewi + this.bootSector.ewj * this.fatSize ) * this.bootSector.ewg;
-			rootRange.Length = rootDirSectors * this.bootSector.ewg;
+			rootRange.Offset = ( this.bootSector.ReservedSectorCount + this.bootSector.NumberOfFats * this.fatSize ) * this.bootSector.BytesPerSector;
+			rootRange.Length = rootDirSectors * this.bootSector.BytesPerSector;
 
 			Boolean rootDone = false;
 
@@ -338,16 +338,16 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 		{
 			QueuedChain chain = pending.Dequeue();
 
-			if( ! visitedClusters.Add( chain.bze ) )
+			if( ! visitedClusters.Add( chain.FirstCluster ) )
 			{
 				continue;
 			}
 
-			parentCluster = chain.bzf;
+			parentCluster = chain.ParentIndex;
 
 			Boolean done = false;
 
-			foreach( Int32 count in ReadChain( stream, buffer, chain.bze ) )
+			foreach( Int32 count in ReadChain( stream, buffer, chain.FirstCluster ) )
 			{
 				for( Int32 position = 0; position < count && ! done; position += 32 )
 				{
@@ -636,11 +636,11 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 	protected override FileNode ConvertItem( PooledRecord record )
 	{
-		FileNode node = record.Header;
+		FileNode node = record.Node;
 
-		node.ModifiedTime = this.ToDateTime( record.Index, record.Bottom );
-		node.CreatedTime = this.ToPreciseDateTime( record.Top, record.box, record.Kind );
-		node.AccessedTime = this.ToDate( record.Right );
+		node.ModifiedTime = this.ToDateTime( record.WriteDate, record.WriteTime );
+		node.CreatedTime = this.ToPreciseDateTime( record.CreationDate, record.CreationTime, record.CreationTimeTenth );
+		node.AccessedTime = this.ToDate( record.LastAccessDate );
 
 		record.ReturnToPool();
 
