@@ -173,7 +173,7 @@ public sealed class NtfsVolumeReader {
 			stream.Read(buffer, 0, buffer.Length);
 
 			FileRecordHeader* header = (FileRecordHeader*) data;
-			if (header->Signature != 0x454C4946 || ((ushort) header->Flags & 1) != 1) {
+			if (header->Signature != 0x454C4946 || (header->Flags & 1) != 1) {
 				throw new InvalidDataException("MFT is unavailable for copying");
 			}
 
@@ -337,7 +337,7 @@ public sealed class NtfsVolumeReader {
 						if (nameAttribute == null) {
 							throw new InvalidDataException("Found FileName attribute with the wrong type");
 						}
-						if ((byte) nameAttribute.GetNamespace() == 0 || ((byte) nameAttribute.GetNamespace() & 1) == 1) {
+						if (nameAttribute.GetNamespace() == 0 || (nameAttribute.GetNamespace() & 1) == 1) {
 							if (group.baseRecord != null && (group.hasSize || ((ushort) group.baseRecord.GetFlags() & 2) == 2)) {
 								yield return new FileEntry() {
 									FileReference = group.baseRecord.GetFileReference(),
@@ -488,14 +488,14 @@ public sealed class NtfsVolumeReader {
 				unsafe {
 					fixed (byte* data = &buffer[position]) {
 						FileRecordHeader* header = (FileRecordHeader*) data;
-						if (header->Signature == 0x454C4946 && ((ushort) header->Flags & 1) == 1) {
+						if (header->Signature == 0x454C4946 && (header->Flags & 1) == 1) {
 							if (!Fixup(data, recordSize)) {
 								Logger.Log("Yikes!  Failed fixup on a record at " + bytesProcessed.ToString("x"));
 							}
 							header->RecordNumber = recordIndex;
 							if (header->BaseRecord == mftReference) {
 								ushort firstAttribute = header->FirstAttributeOffset;
-								int usedSize = Math.Min((int) header->BytesInUse, recordSize);
+								int usedSize = Math.Min(header->BytesInUse, recordSize);
 								int relative = firstAttribute;
 								int absolute = position + firstAttribute;
 								int end = position + usedSize;
@@ -556,14 +556,14 @@ public sealed class NtfsVolumeReader {
 
 								if (header->BaseRecord == 0) {
 									state.hasBaseRecord = true;
-									state.isDirectory = ((ushort) header->Flags & 2) == 2;
+									state.isDirectory = (header->Flags & 2) == 2;
 									state.linkCount = header->LinkCount;
 								}
 
 								int relativeOffset = header->FirstAttributeOffset;
 								AttributeHeader* current;
 
-								for (int absoluteOffset = position + relativeOffset, endOffset = position + Math.Min((int) header->BytesInUse, recordSize);
+								for (int absoluteOffset = position + relativeOffset, endOffset = position + Math.Min(header->BytesInUse, recordSize);
 										absoluteOffset < endOffset;
 										absoluteOffset += current->Length, relativeOffset += current->Length) {
 									current = (AttributeHeader*) (data + relativeOffset);
@@ -584,9 +584,9 @@ public sealed class NtfsVolumeReader {
 											break;
 										case 0x30:
 											ExtendedRecord* fileName = (ExtendedRecord*) (data + relativeOffset + current->ValueOffset);
-											if ((long) current->ValueOffset + 0x42 <= (long) current->Length
-													&& (long) current->ValueOffset + 0x42 + 2L * fileName->NameLength <= (long) current->Length
-													&& (((byte) fileName->Namespace & 1) == 1 || (byte) fileName->Namespace == 0)) {
+											if ((long) current->ValueOffset + 0x42 <= current->Length
+													&& (long) current->ValueOffset + 0x42 + 2L * fileName->NameLength <= current->Length
+													&& ((fileName->Namespace & 1) == 1 || fileName->Namespace == 0)) {
 												string name = new string((char*) fileName, 0x21, fileName->NameLength);
 												if (state.hasBaseRecord && state.hasStandardInformation && (state.hasSize || state.isDirectory)) {
 													FoundFile found = RentFoundFile();
