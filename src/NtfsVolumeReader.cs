@@ -603,7 +603,7 @@ public sealed class NtfsVolumeReader {
 													found.Node.tree = tree;
 													found.Node.Name = name;
 													found.Node.Id = state.size;
-													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? 16 : 0));
+													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? (int) EntryFlags.Directory : 0));
 													onEntry(found);
 												} else {
 													if (state.heldNames == null) {
@@ -659,7 +659,7 @@ public sealed class NtfsVolumeReader {
 												pending.Node.tree = tree;
 												pending.Node.Name = spareName.name;
 												pending.Node.Id = state.size;
-												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? 16 : 0));
+												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? (int) EntryFlags.Directory : 0));
 												onEntry(pending);
 											}
 											state.heldNames.Clear();
@@ -705,7 +705,7 @@ public sealed class NtfsVolumeReader {
 					found.Node.tree = tree;
 					found.Node.Name = spareName.name;
 					found.Node.Id = remaining.size;
-					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.standardInformation.FileAttributes | (remaining.isDirectory ? 16 : 0));
+					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.standardInformation.FileAttributes | (remaining.isDirectory ? (int) EntryFlags.Directory : 0));
 					onEntry(found);
 				}
 			}
