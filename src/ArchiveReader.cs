@@ -96,7 +96,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			FirstCluster = this.header.FirstClusterOfRootDirectory,
 			ParentIndex = parser.currentId,
 			Contiguous = false,
-			Length = 9223372036854775807L
+			Length = long.MaxValue
 		});
 		HashSet<uint> visitedClusters = new HashSet<uint>();
 		while (parser.pending.Count > 0)
@@ -139,7 +139,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	private unsafe static void AppendLongNameChars(byte* entry, int sequence, ReverseCharBuffer target)
 	{
-		char* chars = (char*)((byte*)entry + 28);
+		char* chars = (char*)(entry + 28);
 		for (int i = 1; i >= 0; i--)
 		{
 			if (chars[i] != '\0' && chars[i] != '\uffff')
@@ -147,7 +147,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 				target.Prepend(chars[i]);
 			}
 		}
-		chars = (char*)((byte*)entry + 14);
+		chars = (char*)(entry + 14);
 		for (int j = 5; j >= 0; j--)
 		{
 			if (chars[j] != '\0' && chars[j] != '\uffff')
@@ -155,7 +155,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 				target.Prepend(chars[j]);
 			}
 		}
-		chars = (char*)((byte*)entry + 1);
+		chars = (char*)(entry + 1);
 		for (int k = 4; k >= 0; k--)
 		{
 			if (chars[k] != '\0' && chars[k] != '\uffff')
@@ -211,7 +211,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			{
 				throw new InvalidDataException("Cannot read from stream " + buffer.Length.ToString() + " bytes through " + read.ToString() + " bytes at stream position ");
 			}
-			this.bytesRead += (long)read;
+			this.bytesRead += read;
 			position += read;
 		}
 		int tailRead = stream.Read(buffer, position, tailLength);
@@ -219,7 +219,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		{
 			throw new InvalidDataException("Cannot read from stream " + tailLength.ToString() + " bytes through " + tailRead.ToString() + " bytes at stream position ");
 		}
-		this.bytesRead += (long)tailRead;
+		this.bytesRead += tailRead;
 	}
 
 	private IEnumerable<int> ReadChain(Stream stream, byte[] buffer, uint firstCluster, bool contiguous, long remaining)
@@ -231,7 +231,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			firstRun.ClusterCount = (uint)((remaining - 1L) / this.clusterSize + 1L);
 			foreach (int count in this.ReadRun(stream, buffer, firstRun, remaining))
 			{
-				remaining -= (long)count;
+				remaining -= count;
 				yield return count;
 			}
 		}
@@ -241,7 +241,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			{
 				foreach (int count in this.ReadRun(stream, buffer, run, remaining))
 				{
-					remaining -= (long)count;
+					remaining -= count;
 					yield return count;
 				}
 			}
@@ -261,7 +261,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			{
 				throw new InvalidDataException("Cannot read from stream " + buffer.Length.ToString() + " bytes through " + fullRead.ToString() + " bytes at stream position ");
 			}
-			this.bytesRead += (long)fullRead;
+			this.bytesRead += fullRead;
 			yield return fullRead;
 		}
 		int tailRead = stream.Read(buffer, 0, tailLength);
@@ -269,7 +269,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		{
 			throw new InvalidDataException("Cannot read from stream " + tailLength.ToString() + " bytes through " + tailRead.ToString() + " bytes at stream position ");
 		}
-		this.bytesRead += (long)tailRead;
+		this.bytesRead += tailRead;
 		yield return tailRead;
 	}
 
@@ -285,7 +285,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			{
 				throw new InvalidDataException("Cannot read from stream " + buffer.Length.ToString() + " bytes through " + fullRead.ToString() + " bytes at stream position ");
 			}
-			this.bytesRead += (long)fullRead;
+			this.bytesRead += fullRead;
 			yield return fullRead;
 		}
 		int tailRead = stream.Read(buffer, 0, tailLength);
@@ -293,7 +293,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		{
 			throw new InvalidDataException("Cannot read from stream " + tailLength.ToString() + " bytes through " + tailRead.ToString() + " bytes at stream position ");
 		}
-		this.bytesRead += (long)tailRead;
+		this.bytesRead += tailRead;
 		yield return tailRead;
 	}
 
@@ -303,7 +303,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 		uint runLength = 1u;
 		uint cluster = firstCluster;
 		long steps = 0L;
-		while (cluster <= 4294967286u && (long)((ulong)cluster) < (long)this.fatTable.Length && steps < (long)this.fatTable.Length)
+		while (cluster <= 4294967286u && (long)cluster < (long)this.fatTable.Length && steps < (long)this.fatTable.Length)
 		{
 			steps += 1L;
 			uint next = this.fatTable[cluster];
@@ -333,7 +333,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	private long GetClusterOffset(uint cluster)
 	{
-		return (long)this.clusterHeapOffset + ((long)((ulong)(cluster - 2u)) * (long)((ulong)this.clusterSize));
+		return (long)this.clusterHeapOffset + ((long)(cluster - 2u) * (long)this.clusterSize);
 	}
 
 	protected override void OnFinished()
@@ -388,7 +388,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			quarters -= 128;
 		}
 		int offsetMinutes = 15 * quarters;
-		return TimeZoneConverter.ApplyOffset(value.AddMinutes((double)(-(double)offsetMinutes)));
+		return TimeZoneConverter.ApplyOffset(value.AddMinutes(-offsetMinutes));
 	}
 
 	private DateTime DecodeDosDateTime(ushort date, ushort time)
@@ -439,7 +439,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 
 	private uint GetClusterIndex(long offset)
 	{
-		return (uint)((offset - (long)((ulong)this.clusterHeapOffset)) / (long)((ulong)this.clusterSize) + 2L);
+		return (uint)((offset - (long)this.clusterHeapOffset) / (long)this.clusterSize + 2L);
 	}
 
 	private DateTime DecodeDosDate(ushort date)
@@ -553,12 +553,12 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 									FirstCluster = streamRecord->FirstCluster,
 									ParentIndex = this.currentEntry.node.Index,
 									Contiguous = ((streamRecord->GeneralSecondaryFlags & 2) == 2),
-									Length = (long)((ulong)streamRecord->DataLength)
+									Length = (long)streamRecord->DataLength
 								});
 							}
 							else
 							{
-								this.currentEntry.node.Id = (long)((ulong)streamRecord->DataLength);
+								this.currentEntry.node.Id = (long)streamRecord->DataLength;
 							}
 							this.remainingChars = streamRecord->NameLength;
 							this.pendingRecords -= 1;
