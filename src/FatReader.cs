@@ -212,9 +212,9 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 					if( (Byte) ( (Byte) record->Attributes & 0x3F ) == 0xF )
 					{
-						if( lastChecksum != *(Byte *) ( entryPointer + 13 ) )
+						if( lastChecksum != *( entryPointer + 13 ) )
 						{
-							lastChecksum = *(Byte *) ( entryPointer + 13 );
+							lastChecksum = *( entryPointer + 13 );
 							nameBuilder.Reset();
 						}
 
@@ -703,7 +703,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 
 	private UInt32 OffsetToCluster( Int64 offset )
 	{
-		return (UInt32) ( ( offset - (Int64) (UInt64) this.dataOffset ) / (Int64) (UInt64) this.clusterSize + 2L );
+		return (UInt32) ( ( offset - (Int64) this.dataOffset ) / (Int64) this.clusterSize + 2L );
 	}
 
 	private DateTime ToDate( UInt16 date )
