@@ -37,7 +37,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The query text.
     /// </summary>
-    public string gan()
+    public string GetQuery()
     {
         return query;
     }
@@ -45,7 +45,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// Whether the query is taken as not rooted whatever its text.
     /// </summary>
-    public bool gar()
+    public bool IsNotRooted()
     {
         return notRooted;
     }
@@ -53,7 +53,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// Whether the query names a path.
     /// </summary>
-    public bool gat()
+    public bool IsPathQuery()
     {
         return pathQuery;
     }
@@ -61,7 +61,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The folder masks.
     /// </summary>
-    public Matcher<string>[] gba()
+    public Matcher<string>[] GetMasks()
     {
         return masks;
     }
@@ -69,7 +69,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The folder masks of a rooted query.
     /// </summary>
-    public Matcher<string>[] gbb()
+    public Matcher<string>[] GetRootedMasks()
     {
         return rootedMasks;
     }
@@ -77,7 +77,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// Whether files are included; false finds folders only.
     /// </summary>
-    public bool gbd()
+    public bool IncludesFiles()
     {
         return includeFiles;
     }
@@ -85,7 +85,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// Whether folders are included; false finds files only.
     /// </summary>
-    public bool gbf()
+    public bool IncludesFolders()
     {
         return includeFolders;
     }
@@ -93,7 +93,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The condition on the name.
     /// </summary>
-    public Matcher<string> gbh()
+    public Matcher<string> GetNameCondition()
     {
         return name;
     }
@@ -101,7 +101,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The condition on the size.
     /// </summary>
-    public Matcher<long> gbi()
+    public Matcher<long> GetSizeCondition()
     {
         return size;
     }
@@ -109,7 +109,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The condition on the modified time.
     /// </summary>
-    public Matcher<DateTime> gbj()
+    public Matcher<DateTime> GetModifiedCondition()
     {
         return modified;
     }
@@ -117,7 +117,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The condition on the created time.
     /// </summary>
-    public Matcher<DateTime> gbl()
+    public Matcher<DateTime> GetCreatedCondition()
     {
         return created;
     }
@@ -125,7 +125,7 @@ public sealed class ArchiveRequest
     /// <summary>
     /// The condition on the accessed time.
     /// </summary>
-    public Matcher<DateTime> gbn()
+    public Matcher<DateTime> GetAccessedCondition()
     {
         return accessed;
     }

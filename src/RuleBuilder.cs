@@ -8,39 +8,39 @@ using System.IO;
 public static class RuleBuilder<T> where T : FileNode {
 	public static Matcher<T> CreateRule(ArchiveRequest vpIn, SparseArray<T> arIn, out bool bIsMaskQueryUsed) {
 		List<Matcher<T>> list = new List<Matcher<T>>();
-		if ( !vpIn.gbd() ) {
+		if ( !vpIn.IncludesFiles() ) {
 			list.Add(AnyRule<T>.GetInstance());
 		}
-		if ( !vpIn.gbf() ) {
+		if ( !vpIn.IncludesFolders() ) {
 			list.Add(qx<T>.enh());
 		}
 		// A condition of type nq is skipped, so it adds no rule.
-		if ( vpIn.gbi() != null && !vpIn.gbi().GetType().Equals(typeof(nq<long>)) ) {
-			list.Add(new tj<T>(vpIn.gbi()));
+		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(nq<long>)) ) {
+			list.Add(new tj<T>(vpIn.GetSizeCondition()));
 		}
-		if ( vpIn.gbj() != null && !vpIn.gbj().GetType().Equals(typeof(nq<DateTime>)) ) {
-			list.Add(new ik<T>(vpIn.gbj()));
+		if ( vpIn.GetModifiedCondition() != null && !vpIn.GetModifiedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new ik<T>(vpIn.GetModifiedCondition()));
 		}
-		if ( vpIn.gbl() != null && !vpIn.gbl().GetType().Equals(typeof(nq<DateTime>)) ) {
-			list.Add(new TimestampFilter<T>(vpIn.gbl()));
+		if ( vpIn.GetCreatedCondition() != null && !vpIn.GetCreatedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new TimestampFilter<T>(vpIn.GetCreatedCondition()));
 		}
-		if ( vpIn.gbn() != null && !vpIn.gbn().GetType().Equals(typeof(nq<DateTime>)) ) {
-			list.Add(new qd<T>(vpIn.gbn()));
+		if ( vpIn.GetAccessedCondition() != null && !vpIn.GetAccessedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+			list.Add(new qd<T>(vpIn.GetAccessedCondition()));
 		}
-		Matcher<string> gbh = vpIn.gbh();
+		Matcher<string> gbh = vpIn.GetNameCondition();
 		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(nq<string>)) ) {
 			list.Add(new ko<T>(gbh));
 		}
-		Matcher<string>[] gba = vpIn.gba();
+		Matcher<string>[] gba = vpIn.GetMasks();
 		Matcher<T>[] items;
 		// True when name masks are present; the caller receives it even if no other rule is added.
 		bIsMaskQueryUsed = gba != null && gba.Length > 0;
 		if ( bIsMaskQueryUsed ) {
-			if ( vpIn.gat() ) { 
-				// Rooted queries match against the gbb matchers, other queries against the gba
-				// masks.
+			if ( vpIn.IsPathQuery() ) { 
+				// Rooted queries match against the GetRootedMasks matchers, other queries against
+				// the GetMasks masks.
 				if ( IsRootedQuery(vpIn) ) {
-					Matcher<string>[] gbb = vpIn.gbb();
+					Matcher<string>[] gbb = vpIn.GetRootedMasks();
 					Matcher<T>[] items2 = CreatePathFilters(gbb, arIn);
 					list.Add(new ChainFilter<T>(items2, arIn));
 				}
@@ -51,7 +51,7 @@ public static class RuleBuilder<T> where T : FileNode {
 			}
 			else {
 				if ( IsRootedQuery(vpIn) ) {
-					Matcher<string>[] gbb2 = vpIn.gbb();
+					Matcher<string>[] gbb2 = vpIn.GetRootedMasks();
 					Matcher<T>[] items3 = CreatePathFilters(gbb2, arIn);
 					list.Add(new ChainValidator<T>(items3, arIn));
 				}
@@ -75,16 +75,16 @@ public static class RuleBuilder<T> where T : FileNode {
 	}
 
 	/// <summary>
-	/// Returns false for gar or when the query holds either table string; an exception from
+	/// Returns false for IsNotRooted or when the query holds either table string; an exception from
 	/// IsPathRooted is logged and also gives false.
 	/// </summary>
 	private static bool IsRootedQuery(ArchiveRequest vpIn) {
-		if ( vpIn.gar() || vpIn.gan().Contains(StringTable.Get(-302983707)) || vpIn.gan().Contains(StringTable.Get(-302986147)) ) {
+		if ( vpIn.IsNotRooted() || vpIn.GetQuery().Contains(StringTable.Get(-302983707)) || vpIn.GetQuery().Contains(StringTable.Get(-302986147)) ) {
 			return false;
 		}
 		bool result;
 		try {
-			result = Path.IsPathRooted(vpIn.gan());
+			result = Path.IsPathRooted(vpIn.GetQuery());
 		}
 		catch ( Exception ex ) {
 			Logger.Log(ex.ToString());
