@@ -315,7 +315,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// </summary>
 	private bool equaler(FileNode source, FileNode target)
 	{
-		return source.AccessedTime == target.AccessedTime && source.ModifiedTime == target.ModifiedTime && source.Flags == target.Flags && source.CreatedTime == target.CreatedTime && source.GetOffset() == target.GetOffset() && source.Index == target.Index && source.GetDepth() == target.GetDepth() && source.Name == target.Name && source.ParentIndex == target.ParentIndex && source.Id == target.Id;
+		return source.AccessedTime == target.AccessedTime && source.ModifiedTime == target.ModifiedTime && source.Flags == target.Flags && source.CreatedTime == target.CreatedTime && source.GetFolderCount() == target.GetFolderCount() && source.Index == target.Index && source.GetFileCount() == target.GetFileCount() && source.Name == target.Name && source.ParentIndex == target.ParentIndex && source.Id == target.Id;
 	}
 	protected override Matcher<FileNode> CreateFilter(ArchiveRequest title, SparseArray<FileNode> newTable, out bool isloop)
 	{
@@ -467,8 +467,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							if ((liveRecord.Record.FileAttributes & FileAttributes.Directory) == FileAttributes.Directory)
 							{
 								LinkedEntry entry = new LinkedEntry();
-								entry.primaryIndex = 0;
-								entry.secondaryIndex = 0;
+								entry.fileCount = 0;
+								entry.folderCount = 0;
 								eu = entry;
 							}
 							else

@@ -37,42 +37,42 @@ public class FileNode
     }
 
     /// <summary>
-    /// Depth and offset live only on LinkedEntry. For other nodes the getters return -1 and the
-    /// setters throw.
+    /// The file and folder counts live only on LinkedEntry. For other nodes the getters return -1
+    /// and the setters throw.
     /// </summary>
-    public int GetDepth()
+    public int GetFileCount()
     {
         if (this is LinkedEntry)
         {
-            return ((LinkedEntry)this).primaryIndex;
+            return ((LinkedEntry)this).fileCount;
         }
         return -1;
     }
 
-    public void SetDepth(int value)
+    public void SetFileCount(int value)
     {
         if (this is LinkedEntry)
         {
-            ((LinkedEntry)this).primaryIndex = value;
+            ((LinkedEntry)this).fileCount = value;
             return;
         }
         throw new NotSupportedException();
     }
 
-    public int GetOffset()
+    public int GetFolderCount()
     {
         if (this is LinkedEntry)
         {
-            return ((LinkedEntry)this).secondaryIndex;
+            return ((LinkedEntry)this).folderCount;
         }
         return -1;
     }
 
-    public void SetOffset(int value)
+    public void SetFolderCount(int value)
     {
         if (this is LinkedEntry)
         {
-            ((LinkedEntry)this).secondaryIndex = value;
+            ((LinkedEntry)this).folderCount = value;
             return;
         }
         throw new NotSupportedException();
@@ -83,7 +83,7 @@ public class FileNode
         if (this is LinkedEntry)
         {
             var entry = ((LinkedEntry)this);
-            return (entry.secondaryIndex + entry.primaryIndex);
+            return (entry.folderCount + entry.fileCount);
         }
         return -1;
     }

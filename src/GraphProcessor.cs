@@ -415,13 +415,13 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             {
                 node.Id = 0L;
             }
-            if (node.GetDepth() == -1)
+            if (node.GetFileCount() == -1)
             {
-                node.SetDepth(0);
+                node.SetFileCount(0);
             }
-            if (node.GetOffset() == -1)
+            if (node.GetFolderCount() == -1)
             {
-                node.SetOffset(0);
+                node.SetFolderCount(0);
             }
         }
 
@@ -444,12 +444,12 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             // it 15 and 3.
             if (isDirectory)
             {
-                ancestor.SetOffset(ancestor.GetOffset() == -1 ? 1 : ancestor.GetOffset() + 1);
+                ancestor.SetFolderCount(ancestor.GetFolderCount() == -1 ? 1 : ancestor.GetFolderCount() + 1);
             }
             else
             {
                 ancestor.Id = ancestor.Id == -1L ? node.Id : ancestor.Id + node.Id;
-                ancestor.SetDepth(ancestor.GetDepth() == -1 ? 1 : ancestor.GetDepth() + 1);
+                ancestor.SetFileCount(ancestor.GetFileCount() == -1 ? 1 : ancestor.GetFileCount() + 1);
             }
         }
     }
@@ -487,7 +487,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
 
             if (isDirectory)
             {
-                if (ancestor.GetOffset() == -1 || node.GetOffset() == -1)
+                if (ancestor.GetFolderCount() == -1 || node.GetFolderCount() == -1)
                 {
                     Logger.Log(StringTable.Get(-302982512));
                 }
@@ -495,18 +495,18 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                 {
                     // A folder moves its own subfolder count plus itself: with 2 subfolders and
                     // sign -1, each ancestor loses 3.
-                    ancestor.SetOffset(ancestor.GetOffset() + sign * (node.GetOffset() + 1));
+                    ancestor.SetFolderCount(ancestor.GetFolderCount() + sign * (node.GetFolderCount() + 1));
                 }
             }
 
-            if (ancestor.GetDepth() == -1 || (isDirectory && node.GetDepth() == -1))
+            if (ancestor.GetFileCount() == -1 || (isDirectory && node.GetFileCount() == -1))
             {
                 Logger.Log(StringTable.Get(-302982414));
             }
             else
             {
                 // A folder moves its whole file count, a file moves only itself.
-                ancestor.SetDepth(ancestor.GetDepth() + sign * (isDirectory ? node.GetDepth() : 1));
+                ancestor.SetFileCount(ancestor.GetFileCount() + sign * (isDirectory ? node.GetFileCount() : 1));
             }
         } while (ancestor.ParentIndex != ancestor.Index);
     }

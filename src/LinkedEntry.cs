@@ -1,6 +1,6 @@
 public sealed class LinkedEntry : FileNode
 {
-	public int primaryIndex = -1;
+	public int fileCount = -1;
 
-	public int secondaryIndex = -1;
+	public int folderCount = -1;
 }

@@ -94,8 +94,8 @@ public class EngineTests : IClassFixture<LoadedImage>
             { "vol/music", 5000 }, { "vol/music/notes-link.txt", 5000 }, { "vol/readme.txt", 1000 }
         }, found.Where(pair => pair.Key != "vol/").ToDictionary(pair => pair.Key, pair => pair.Value.Id));
         // The folder's totals: 5000 + 70000 + 100 + 10 bytes in four files and one folder.
-        Assert.Equal(4, found["vol/docs"].GetDepth());
-        Assert.Equal(1, found["vol/docs"].GetOffset());
+        Assert.Equal(4, found["vol/docs"].GetFileCount());
+        Assert.Equal(1, found["vol/docs"].GetFolderCount());
     }
 
     [Fact]
@@ -109,7 +109,7 @@ public class EngineTests : IClassFixture<LoadedImage>
         {
             folders.Add(node);
         }
-        Assert.Equal(folders.Count - 1, folders.Single(folder => folder.IsRoot()).GetOffset());
+        Assert.Equal(folders.Count - 1, folders.Single(folder => folder.IsRoot()).GetFolderCount());
     }
 
     [Fact]

@@ -78,8 +78,8 @@ public class JournalTests
     {
         FileNode root = image.Find()["vol/"];
         long size = root.Id;
-        int files = root.GetDepth();
-        int folders = root.GetOffset();
+        int files = root.GetFileCount();
+        int folders = root.GetFolderCount();
 
         Assert.True(image.Apply(Create, 100 | 1UL << 48, LiveImage.Root, "new.txt", 1234));
         Assert.True(image.Apply(Create, 101 | 1UL << 48, LiveImage.Root, "new", attributes: FileAttributes.Directory));
@@ -93,8 +93,8 @@ public class JournalTests
         Assert.Equal(new DateTime(2025, 6, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime(), found["vol/new.txt"].ModifiedTime);
         Assert.Equal(new[] { "new.txt", "new", "readme-link.txt" }, image.Announced.Select(node => node.Name));
         Assert.Equal(size + 1234 + 1000, root.Id);
-        Assert.Equal(files + 2, root.GetDepth());
-        Assert.Equal(folders + 1, root.GetOffset());
+        Assert.Equal(files + 2, root.GetFileCount());
+        Assert.Equal(folders + 1, root.GetFolderCount());
     }
 
     [Fact]
@@ -111,7 +111,7 @@ public class JournalTests
         Assert.Contains("vol/music/data.bin", found.Keys);
         Assert.DoesNotContain("vol/docs/2024/data.bin", found.Keys);
         Assert.Equal(new long[] { 5110, 3, 75000, 2 },
-            new long[] { found["vol/docs"].Id, found["vol/docs"].GetDepth(), found["vol/music"].Id, found["vol/music"].GetDepth() });
+            new long[] { found["vol/docs"].Id, found["vol/docs"].GetFileCount(), found["vol/music"].Id, found["vol/music"].GetFileCount() });
     }
 
     [Fact]
@@ -121,7 +121,7 @@ public class JournalTests
         SortedDictionary<string, FileNode> found = image.Find();
         Assert.DoesNotContain("vol/docs/2024/small.txt", found.Keys);
         Assert.Equal(75010, found["vol/docs"].Id);
-        Assert.Equal(3, found["vol/docs"].GetDepth());
+        Assert.Equal(3, found["vol/docs"].GetFileCount());
 
         // The record comes back with the next sequence number; a late delete of the old one is ignored.
         Assert.True(image.Apply(Create, 70 | 2UL << 48, LiveImage.Docs, "again.txt", 7));
