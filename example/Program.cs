@@ -24,7 +24,7 @@ internal static class Program
         FileNode node;
         while (run.TryTakeMatch(out node, -1))
         {
-            Console.WriteLine("{0}\t{1}\t{2:yyyy-MM-dd HH:mm:ss}", node.GetFullPath(), node.Id, node.ModifiedTime);
+            Console.WriteLine("{0}\t{1}\t{2:yyyy-MM-dd HH:mm:ss}", node.GetFullPath(), node.Size, node.ModifiedTime);
         }
         return 0;
     }

@@ -83,7 +83,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 			Index = parser.currentId,
 			ParentIndex = parser.currentId,
 			Name = this.ContextKey(),
-			Id = -1L,
+			Size = -1L,
 			Flags = EntryFlags.Directory
 		};
 		parser.onEntry(rootRecord);
@@ -538,7 +538,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 						node.tree = this.owner;
 						node.Index = this.owner.nextIndex++;
 						node.ParentIndex = this.currentId;
-						node.Id = -1L;
+						node.Size = -1L;
 						node.Flags = (EntryFlags)(*fileRecord).FileAttributes;
 						break;
 					}
@@ -558,7 +558,7 @@ public sealed class ArchiveReader : GraphProcessor<RecordData>
 							}
 							else
 							{
-								this.currentEntry.node.Id = (long)streamRecord->DataLength;
+								this.currentEntry.node.Size = (long)streamRecord->DataLength;
 							}
 							this.remainingChars = streamRecord->NameLength;
 							this.pendingRecords -= 1;

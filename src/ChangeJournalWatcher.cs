@@ -311,11 +311,11 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		return node;
 	}
 	/// <summary>
-	/// Field-by-field node comparison; Id carries the file size.
+	/// Field-by-field node comparison; Size carries the file size.
 	/// </summary>
 	private bool equaler(FileNode source, FileNode target)
 	{
-		return source.AccessedTime == target.AccessedTime && source.ModifiedTime == target.ModifiedTime && source.Flags == target.Flags && source.CreatedTime == target.CreatedTime && source.GetFolderCount() == target.GetFolderCount() && source.Index == target.Index && source.GetFileCount() == target.GetFileCount() && source.Name == target.Name && source.ParentIndex == target.ParentIndex && source.Id == target.Id;
+		return source.AccessedTime == target.AccessedTime && source.ModifiedTime == target.ModifiedTime && source.Flags == target.Flags && source.CreatedTime == target.CreatedTime && source.GetFolderCount() == target.GetFolderCount() && source.Index == target.Index && source.GetFileCount() == target.GetFileCount() && source.Name == target.Name && source.ParentIndex == target.ParentIndex && source.Size == target.Size;
 	}
 	protected override Matcher<FileNode> CreateFilter(ArchiveRequest title, SparseArray<FileNode> newTable, out bool isloop)
 	{
@@ -526,7 +526,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								}
 								else
 								{
-									eu.Id = NativeFileInfo.QueryStandardInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION);
+									eu.Size = NativeFileInfo.QueryStandardInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION);
 								}
 								eu.CreatedTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION.CreationTime);
 								eu.ModifiedTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION.LastWriteTime);
@@ -565,7 +565,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 										eu.CreatedTime = fileInfo.CreationTime;
 										eu.ModifiedTime = fileInfo.LastWriteTime;
 										eu.AccessedTime = fileInfo.LastAccessTime;
-										eu.Id = fileInfo.Length;
+										eu.Size = fileInfo.Length;
 									}
 								}
 								catch (FileNotFoundException)
@@ -765,8 +765,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 											// folder totals stay consistent. For example, a file
 											// going from 100 to 250 bytes adds 150 to each
 											// ancestor.
-											long offset = num9 - eu2.Id;
-											eu2.Id = num9;
+											long offset = num9 - eu2.Size;
+											eu2.Size = num9;
 											AddWeightToAncestors(eu2, offset);
 										}
 										eu2.CreatedTime = dateTime;

@@ -179,7 +179,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 			Index = parentCluster,
 			ParentIndex = parentCluster,
 			Name = ContextKey(),
-			Id = -1L,
+			Size = -1L,
 			Flags = EntryFlags.Directory
 		};
 
@@ -264,7 +264,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 									Index = index,
 									ParentIndex = parentCluster,
 									Name = name,
-									Id = -1L,
+									Size = -1L,
 									Flags = (EntryFlags) record->Attributes
 								};
 
@@ -287,7 +287,7 @@ public sealed class FatReader : GraphProcessor<PooledRecord>
 									Index = index,
 									ParentIndex = parentCluster,
 									Name = name,
-									Id = record->FileSize,
+									Size = record->FileSize,
 									Flags = (EntryFlags) record->Attributes
 								};
 

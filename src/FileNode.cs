@@ -9,7 +9,7 @@ using System.Linq;
 /// </summary>
 public class FileNode
 {
-    public long Id;
+    public long Size;
 
     public DateTime CreatedTime;
     public DateTime ModifiedTime;

@@ -316,7 +316,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             {
                 // The exchange writes the folder's size back through a full memory barrier so
                 // other threads read the current value.
-                Interlocked.Exchange(ref node.Id, node.Id);
+                Interlocked.Exchange(ref node.Size, node.Size);
             }
         }
         catch (Exception e)
@@ -356,13 +356,13 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                 return;
             }
 
-            if (ancestor.Id == -1L)
+            if (ancestor.Size == -1L)
             {
                 Logger.Log(StringTable.Get(-302982887));
             }
             else
             {
-                ancestor.Id += weight;
+                ancestor.Size += weight;
             }
         } while (ancestor.ParentIndex != ancestor.Index);
     }
@@ -411,9 +411,9 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         bool isDirectory = node.IsDirectory();
         if (isDirectory)
         {
-            if (node.Id == -1L)
+            if (node.Size == -1L)
             {
-                node.Id = 0L;
+                node.Size = 0L;
             }
             if (node.GetFileCount() == -1)
             {
@@ -448,7 +448,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             }
             else
             {
-                ancestor.Id = ancestor.Id == -1L ? node.Id : ancestor.Id + node.Id;
+                ancestor.Size = ancestor.Size == -1L ? node.Size : ancestor.Size + node.Size;
                 ancestor.SetFileCount(ancestor.GetFileCount() == -1 ? 1 : ancestor.GetFileCount() + 1);
             }
         }
@@ -476,13 +476,13 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
 
             // A -1 on either side marks an unknown total; it is logged and left unchanged rather
             // than shifting by a wrong amount.
-            if (ancestor.Id == -1L || (isDirectory && node.Id == -1L))
+            if (ancestor.Size == -1L || (isDirectory && node.Size == -1L))
             {
                 Logger.Log(StringTable.Get(-302982470));
             }
             else
             {
-                ancestor.Id += sign * node.Id;
+                ancestor.Size += sign * node.Size;
             }
 
             if (isDirectory)

@@ -602,7 +602,7 @@ public sealed class NtfsVolumeReader {
 													}
 													found.Node.tree = tree;
 													found.Node.Name = name;
-													found.Node.Id = state.size;
+													found.Node.Size = state.size;
 													found.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? (int) EntryFlags.Directory : 0));
 													onEntry(found);
 												} else {
@@ -658,7 +658,7 @@ public sealed class NtfsVolumeReader {
 												}
 												pending.Node.tree = tree;
 												pending.Node.Name = spareName.name;
-												pending.Node.Id = state.size;
+												pending.Node.Size = state.size;
 												pending.Node.Flags = (EntryFlags) (ushort) ((ushort) state.standardInformation.FileAttributes | (state.isDirectory ? (int) EntryFlags.Directory : 0));
 												onEntry(pending);
 											}
@@ -704,7 +704,7 @@ public sealed class NtfsVolumeReader {
 					}
 					found.Node.tree = tree;
 					found.Node.Name = spareName.name;
-					found.Node.Id = remaining.size;
+					found.Node.Size = remaining.size;
 					found.Node.Flags = (EntryFlags) (ushort) ((ushort) remaining.standardInformation.FileAttributes | (remaining.isDirectory ? (int) EntryFlags.Directory : 0));
 					onEntry(found);
 				}

@@ -12,6 +12,6 @@ public sealed class tj<T> : Matcher<T> where T : FileNode
 
     public bool Matches(T node)
     {
-        return matcher.Matches(node.Id);
+        return matcher.Matches(node.Size);
     }
 }

@@ -92,7 +92,7 @@ public class EngineTests : IClassFixture<LoadedImage>
             { "vol/docs", 75110 }, { "vol/docs/2024", 70110 }, { "vol/docs/2024/data.bin", 70000 },
             { "vol/docs/2024/" + LongName, 10 }, { "vol/docs/2024/small.txt", 100 }, { "vol/docs/notes.txt", 5000 },
             { "vol/music", 5000 }, { "vol/music/notes-link.txt", 5000 }, { "vol/readme.txt", 1000 }
-        }, found.Where(pair => pair.Key != "vol/").ToDictionary(pair => pair.Key, pair => pair.Value.Id));
+        }, found.Where(pair => pair.Key != "vol/").ToDictionary(pair => pair.Key, pair => pair.Value.Size));
         // The folder's totals: 5000 + 70000 + 100 + 10 bytes in four files and one folder.
         Assert.Equal(4, found["vol/docs"].GetFileCount());
         Assert.Equal(1, found["vol/docs"].GetFolderCount());

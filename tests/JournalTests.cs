@@ -77,7 +77,7 @@ public class JournalTests
     public void CreatedFilesFoldersAndLinksAreFoundAnnouncedAndCounted()
     {
         FileNode root = image.Find()["vol/"];
-        long size = root.Id;
+        long size = root.Size;
         int files = root.GetFileCount();
         int folders = root.GetFolderCount();
 
@@ -87,12 +87,12 @@ public class JournalTests
             new FileRef { ParentReference = LiveImage.Root, Name = "readme.txt" }, new FileRef { ParentReference = LiveImage.Music, Name = "readme-link.txt" }));
 
         SortedDictionary<string, FileNode> found = image.Find();
-        Assert.Equal(1234, found["vol/new.txt"].Id);
+        Assert.Equal(1234, found["vol/new.txt"].Size);
         Assert.True(found["vol/new"].IsDirectory());
-        Assert.Equal(1000, found["vol/music/readme-link.txt"].Id);
+        Assert.Equal(1000, found["vol/music/readme-link.txt"].Size);
         Assert.Equal(new DateTime(2025, 6, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime(), found["vol/new.txt"].ModifiedTime);
         Assert.Equal(new[] { "new.txt", "new", "readme-link.txt" }, image.Announced.Select(node => node.Name));
-        Assert.Equal(size + 1234 + 1000, root.Id);
+        Assert.Equal(size + 1234 + 1000, root.Size);
         Assert.Equal(files + 2, root.GetFileCount());
         Assert.Equal(folders + 1, root.GetFolderCount());
     }
@@ -111,7 +111,7 @@ public class JournalTests
         Assert.Contains("vol/music/data.bin", found.Keys);
         Assert.DoesNotContain("vol/docs/2024/data.bin", found.Keys);
         Assert.Equal(new long[] { 5110, 3, 75000, 2 },
-            new long[] { found["vol/docs"].Id, found["vol/docs"].GetFileCount(), found["vol/music"].Id, found["vol/music"].GetFileCount() });
+            new long[] { found["vol/docs"].Size, found["vol/docs"].GetFileCount(), found["vol/music"].Size, found["vol/music"].GetFileCount() });
     }
 
     [Fact]
@@ -120,15 +120,15 @@ public class JournalTests
         Assert.True(image.Apply(Delete, LiveImage.Small, LiveImage.Year, "small.txt"));
         SortedDictionary<string, FileNode> found = image.Find();
         Assert.DoesNotContain("vol/docs/2024/small.txt", found.Keys);
-        Assert.Equal(75010, found["vol/docs"].Id);
+        Assert.Equal(75010, found["vol/docs"].Size);
         Assert.Equal(3, found["vol/docs"].GetFileCount());
 
         // The record comes back with the next sequence number; a late delete of the old one is ignored.
         Assert.True(image.Apply(Create, 70 | 2UL << 48, LiveImage.Docs, "again.txt", 7));
         Assert.True(image.Apply(Delete, LiveImage.Small, LiveImage.Year, "small.txt"));
         found = image.Find();
-        Assert.Equal(7, found["vol/docs/again.txt"].Id);
-        Assert.Equal(75017, found["vol/docs"].Id);
+        Assert.Equal(7, found["vol/docs/again.txt"].Size);
+        Assert.Equal(75017, found["vol/docs"].Size);
     }
 
     [Fact]
