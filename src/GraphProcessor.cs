@@ -302,12 +302,12 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     }
 
     /// <summary>
-    /// Adds a single entry after loading; the top bit of the flags is cleared before it is stored
+    /// Adds a single entry after loading; the deleted flag is cleared before it is stored
     /// and the entry is counted into its folders at once.
     /// </summary>
     protected void PublishNode(FileNode node)
     {
-        node.Flags = (EntryFlags)((ushort)node.Flags & 0x7FFF);
+        node.Flags = node.Flags & ~EntryFlags.Deleted;
         nodes.SetItem(node.Index, node);
         try
         {
@@ -546,7 +546,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                     }
                     if (node != null)
                     {
-                        node.Flags = (EntryFlags)((ushort)node.Flags & 0x7FFF);
+                        node.Flags = node.Flags & ~EntryFlags.Deleted;
                         nodes.SetItem(node.Index, node);
 
                         for (int i = 0; i < registeredArrays.GetLongLength(); i++)
