@@ -1305,17 +1305,17 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// While scanning, reports the reader's progress. Afterwards it reports the full size as both
 	/// done and total.
 	/// </summary>
-	protected override void ReadBounds(out long last, out long total)
+	protected override void ReadBounds(out long currentSize, out long totalSize)
 	{
 		NtfsVolumeReader journalPart = lastPart;
 		if (journalPart != null)
 		{
-			total = journalPart.GetDataSize();
-			last = journalPart.GetBytesProcessed();
+			totalSize = journalPart.GetDataSize();
+			currentSize = journalPart.GetBytesProcessed();
 			return;
 		}
-		last = parsedBlocks;
-		total = parsedBlocks;
+		currentSize = parsedBlocks;
+		totalSize = parsedBlocks;
 	}
 	/// <summary>
 	/// Only stops the journal loop; the thread leaves at its next stop check.

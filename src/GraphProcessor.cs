@@ -90,7 +90,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
 
     protected abstract Matcher<FileNode> CreateFilter(ArchiveRequest request, SparseArray<FileNode> entries, out bool checkAncestors);
 
-    protected abstract void ReadBounds(out long totalSize, out long currentSize);
+    protected abstract void ReadBounds(out long currentSize, out long totalSize);
     #endregion
 
     #region Properties
@@ -892,17 +892,17 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         return new ProcessorRun(this, request, flag);
     }
 
-    public void GetBounds(out long totalSize, out long currentSize)
+    public void GetBounds(out long currentSize, out long totalSize)
     {
         // After a failed load the bounds are fixed marker values instead of what ReadBounds would
         // give.
         if (parseFailed)
         {
-            totalSize = -1L;
-            currentSize = -5L;
+            currentSize = -1L;
+            totalSize = -5L;
             return;
         }
-        ReadBounds(out totalSize, out currentSize);
+        ReadBounds(out currentSize, out totalSize);
     }
 
     protected void InvokeCompleted()

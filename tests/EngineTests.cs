@@ -293,9 +293,9 @@ public class EngineTests : IClassFixture<LoadedImage>
         {
         }
 
-        protected override void ReadBounds(out long totalSize, out long currentSize)
+        protected override void ReadBounds(out long currentSize, out long totalSize)
         {
-            totalSize = currentSize = 0;
+            currentSize = totalSize = 0;
         }
     }
 }
