@@ -266,7 +266,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             // start; totalCount stays -1 until this runs.
             Action<int> onComplete = (count) =>
             {
-                Interlocked.Exchange(ref totalCount, (long)count);
+                Interlocked.Exchange(ref totalCount, count);
                 WorkerPool2.QueueBack(ProcessPendingItems);
                 loadCompleted = true;
             };
