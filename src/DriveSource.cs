@@ -16,7 +16,7 @@ internal sealed class DriveSource : ArchiveSource
             throw new ArgumentNullException("Drive_");
         }
         _Drive = Drive_;
-        // Sizes_ may be null; MappedValues then returns null instead of an empty array.
+        // Sizes_ may be null; ClusterSizes then returns null instead of an empty array.
         _Clusters = Sizes_;
     }
 
@@ -59,8 +59,7 @@ internal sealed class DriveSource : ArchiveSource
             // removable drive, so the failure is logged and null returned.
             try
             {
-                string _Empty = _Drive.DriveFormat;
-                return (_Empty);
+                return (_Drive.DriveFormat);
             }
             catch (Exception _Exception)
             {
@@ -74,7 +73,7 @@ internal sealed class DriveSource : ArchiveSource
     /// Projects each slot to its BytesPerCluster in the same order, so index i of the result
     /// matches index i of the cluster array.
     /// </summary>
-    public int[] MappedValues
+    public int[] ClusterSizes
     {
         get
         {
