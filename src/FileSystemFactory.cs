@@ -22,12 +22,12 @@ public sealed class FileSystemFactory : ISearchableFileSystemFactory
     /// <summary>
     /// Gets a file system object for the specified source.
     /// </summary>
-    /// <param name="path">The source to which the returned file system object is connected.</param>
+    /// <param name="source">The source to which the returned file system object is connected.</param>
     /// <returns>A file system object that watches the specified source.</returns>
-    public FileSystem GetFileSystem(ArchiveSource path)
+    public FileSystem GetFileSystem(ArchiveSource source)
     {
         // A new watcher is created on every call, so two calls for the same source give two
         // independent watchers that the caller owns.
-        return new ChangeJournalWatcher(path);
+        return new ChangeJournalWatcher(source);
     }
 }
