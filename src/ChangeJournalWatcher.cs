@@ -28,7 +28,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// slot never seen.
 	/// </summary>
 	private PagedArray<ushort> sequenceNumbers;
-	private volatile NtfsVolumeReader lastPart;
+	private volatile NtfsVolumeReader scanReader;
 	private DeviceTypes.JournalData journalData;
 	private volatile bool isActive;
 	/// <summary>
@@ -40,8 +40,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// reader is gone.
 	/// </summary>
 	private long parsedBlocks = -1L;
-	public ChangeJournalWatcher(ArchiveSource newStore)
-		: base(newStore)
+	public ChangeJournalWatcher(ArchiveSource source)
+		: base(source)
 	{
 	}
 	/// <summary>
@@ -49,7 +49,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// journal for waitRemoteData. If journal setup fails, the scan still runs, but isActive stays
 	/// false and live updates never start.
 	/// </summary>
-	protected override void BeginLoad(Action<int> AddProgressBarBlocks, Action<FoundFile> AddData)
+	protected override void BeginLoad(Action<int> completeCallback, Action<FoundFile> makeEntryCallback)
 	{
 		using (FileStream volHandle = AppServices.GetInstance().OpenVolumeStream(ProcessorName()))
 		{
@@ -63,20 +63,20 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 				journalData = DeviceIo.QueryStructure(volHandle.SafeFileHandle);
 				isActive = true;
 			}
-			catch (Exception z)
+			catch (Exception e)
 			{
-				Logger.Log("\r\n" + z.ToString());
+				Logger.Log("\r\n" + e.ToString());
 			}
-			lastPart = new NtfsVolumeReader(volHandle, ProcessorName());
-			AddProgressBarBlocks.Invoke(lastPart.GetRecordCount());
+			scanReader = new NtfsVolumeReader(volHandle, ProcessorName());
+			completeCallback.Invoke(scanReader.GetRecordCount());
 			// Publishes the total size before scanning, so progress still reads as complete once
-			// lastPart is nulled.
-			Thread.VolatileWrite(ref parsedBlocks, lastPart.GetDataSize());
+			// scanReader is nulled.
+			Thread.VolatileWrite(ref parsedBlocks, scanReader.GetDataSize());
 			try
 			{
-				lastPart.ScanRecords(this, AddData);
+				scanReader.ScanRecords(this, makeEntryCallback);
 				// Cleared only on success; ReadBounds then falls back to parsedBlocks.
-				lastPart = null;
+				scanReader = null;
 			}
 			catch
 			{
@@ -313,13 +313,13 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// <summary>
 	/// Field-by-field node comparison; Size carries the file size.
 	/// </summary>
-	private bool equaler(FileNode source, FileNode target)
+	private bool AreEqual(FileNode source, FileNode target)
 	{
 		return source.AccessedTime == target.AccessedTime && source.ModifiedTime == target.ModifiedTime && source.Flags == target.Flags && source.CreatedTime == target.CreatedTime && source.GetFolderCount() == target.GetFolderCount() && source.Index == target.Index && source.GetFileCount() == target.GetFileCount() && source.Name == target.Name && source.ParentIndex == target.ParentIndex && source.Size == target.Size;
 	}
-	protected override Matcher<FileNode> CreateFilter(ArchiveRequest title, SparseArray<FileNode> newTable, out bool isloop)
+	protected override Matcher<FileNode> CreateFilter(ArchiveRequest request, SparseArray<FileNode> entries, out bool checkAncestors)
 	{
-		return RuleBuilder<FileNode>.CreateRule(title, newTable, out isloop);
+		return RuleBuilder<FileNode>.CreateRule(request, entries, out checkAncestors);
 	}
 	/// <summary>
 	/// Starts journal following only if journal setup succeeded in BeginLoad. The thread is a
@@ -1307,11 +1307,11 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// </summary>
 	protected override void ReadBounds(out long currentSize, out long totalSize)
 	{
-		NtfsVolumeReader journalPart = lastPart;
-		if (journalPart != null)
+		NtfsVolumeReader reader = scanReader;
+		if (reader != null)
 		{
-			totalSize = journalPart.GetDataSize();
-			currentSize = journalPart.GetBytesProcessed();
+			totalSize = reader.GetDataSize();
+			currentSize = reader.GetBytesProcessed();
 			return;
 		}
 		currentSize = parsedBlocks;
