@@ -106,7 +106,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	{
 		if (Logger.IsDetailedLogging())
 		{
-			string[] str = new string[6]
+			Logger.Log(string.Concat(new string[6]
 			{
 				"MFTRecordID ",
 				datum.FileReference.ToString("d"),
@@ -114,44 +114,43 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 				datum.ParentReference.ToString("d"),
 				" ",
 				datum.Node.Name
-			};
-			Logger.Log(string.Concat(str));
+			}));
 		}
 		FileNode node = datum.Node;
 		// Low 48 bits are the MFT record number, high 16 bits the sequence number. For example,
 		// 0x0005_0000_0000_1234 is record 0x1234 with sequence 5.
-		long num = datum.FileReference & 281474976710655L;
-		ushort num2 = (ushort)(datum.FileReference >> 48);
-		bool flag = false;
+		long recordNumber = datum.FileReference & 281474976710655L;
+		ushort sequence = (ushort)(datum.FileReference >> 48);
+		bool conflict = false;
 		// A nonzero stored sequence means this record was already claimed, either by an earlier
 		// name (hard link) or as a placeholder parent. Only a differing sequence is a conflict.
-		if (sequenceNumbers.GetItem(num) != 0)
+		if (sequenceNumbers.GetItem(recordNumber) != 0)
 		{
-			if (sequenceNumbers.GetItem(num) != num2)
+			if (sequenceNumbers.GetItem(recordNumber) != sequence)
 			{
-				string str2;
+				string folderMark;
 				if (datum.Node.IsDirectory())
 				{
-					str2 = "\\";
+					folderMark = "\\";
 				}
 				else
 				{
-					str2 = "";
+					folderMark = "";
 				}
-				FileNode data = NodeTable().GetItem(crfIDs.GetItem(num));
-				string str3;
-				if (data != null)
+				FileNode official = NodeTable().GetItem(crfIDs.GetItem(recordNumber));
+				string officialPath;
+				if (official != null)
 				{
-					str3 = " OfficialFullPath " + data.Name;
+					officialPath = " OfficialFullPath " + official.Name;
 				}
 				else
 				{
-					str3 = " OfficialFullPath NullReferenceError";
+					officialPath = " OfficialFullPath NullReferenceError";
 				}
-				string[] obj = new string[12]
+				Logger.Log(string.Concat(new string[12]
 				{
 					"FileRecordReferenceError",
-					str2,
+					folderMark,
 					" newMFTRecordID ",
 					datum.FileReference.ToString("d"),
 					" officialMFTRecordID ",
@@ -159,47 +158,46 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					" ",
 					datum.Node.Name,
 					" officialSeqNo ",
-					sequenceNumbers.GetItem(num).ToString("d"),
+					sequenceNumbers.GetItem(recordNumber).ToString("d"),
 					Environment.NewLine,
-					str3
-				};
-				Logger.Log(string.Concat(obj));
-				flag = true;
+					officialPath
+				}));
+				conflict = true;
 			}
 		}
 		else
 		{
-			sequenceNumbers.SetItem(num, num2);
+			sequenceNumbers.SetItem(recordNumber, sequence);
 		}
-		long num3 = datum.ParentReference & 281474976710655L;
-		ushort num4 = (ushort)(datum.ParentReference >> 48);
-		if (!flag)
+		long parentRecordNumber = datum.ParentReference & 281474976710655L;
+		ushort parentSequence = (ushort)(datum.ParentReference >> 48);
+		if (!conflict)
 		{
 			node.CreatedTime = TimeZoneConverter.ConvertFromTicks(datum.CreationTime);
 			node.ModifiedTime = TimeZoneConverter.ConvertFromTicks(datum.LastWriteTime);
 			node.AccessedTime = TimeZoneConverter.ConvertFromTicks(datum.LastAccessTime);
 		}
-		if (flag)
+		if (conflict)
 		{
 			datum.Release();
 			return null;
 		}
-		uint num5;
+		uint index;
 		// A directory has exactly one name, so a slot already filled (placeholder from a child
 		// seen first) is reused rather than given a new ID. Otherwise children already pointing at
 		// it would lose their parent.
 		if (node.IsDirectory())
 		{
-			if (crfIDs.GetItem(num) == 0u)
+			if (crfIDs.GetItem(recordNumber) == 0u)
 			{
-				num5 = nextLocalID++;
-				crfIDs.SetItem(num, num5);
+				index = nextLocalID++;
+				crfIDs.SetItem(recordNumber, index);
 			}
 			else
 			{
 				if (Logger.IsDetailedLogging())
 				{
-					string[] obj2 = new string[6]
+					Logger.Log(string.Concat(new string[6]
 					{
 						"DirectoryAlreadyRegistered MFTRecordID ",
 						datum.FileReference.ToString("d"),
@@ -207,38 +205,37 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 						datum.ParentReference.ToString("d"),
 						" ",
 						datum.Node.Name
-					};
-					Logger.Log(string.Concat(obj2));
+					}));
 				}
-				num5 = crfIDs.GetItem(num);
+				index = crfIDs.GetItem(recordNumber);
 			}
 		}
 		else
 		{
 			// Each file name gets its own local ID. The first one goes into crfIDs and later ones
 			// are hard links recorded in HLinkIDs.
-			num5 = nextLocalID++;
-			if (crfIDs.GetItem(num) == 0u)
+			index = nextLocalID++;
+			if (crfIDs.GetItem(recordNumber) == 0u)
 			{
-				crfIDs.SetItem(num, num5);
+				crfIDs.SetItem(recordNumber, index);
 			}
 			else
 			{
-				if (HLinkIDs.GetItem(num) == null)
+				if (HLinkIDs.GetItem(recordNumber) == null)
 				{
-					HLinkIDs.SetItem(num, new ItemBuffer<uint>());
+					HLinkIDs.SetItem(recordNumber, new ItemBuffer<uint>());
 				}
-				HLinkIDs.GetItem(num).Add(num5);
+				HLinkIDs.GetItem(recordNumber).Add(index);
 			}
 		}
-		uint num6;
+		uint parentIndex;
 		// Parent not seen yet: reserve its ID and sequence now and leave a null table slot. When
-		// the parent directory arrives, line 143 finds the reserved ID and fills it in.
-		if (crfIDs.GetItem(num3) == 0u)
+		// the parent directory arrives, the directory branch above reuses the reserved ID.
+		if (crfIDs.GetItem(parentRecordNumber) == 0u)
 		{
 			if (Logger.IsDetailedLogging())
 			{
-				string[] obj3 = new string[6]
+				Logger.Log(string.Concat(new string[6]
 				{
 					"Not Exist Directory MFTRecordID ",
 					datum.FileReference.ToString("d"),
@@ -246,43 +243,42 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					datum.ParentReference.ToString("d"),
 					" ",
 					datum.Node.Name
-				};
-				Logger.Log(string.Concat(obj3));
+				}));
 			}
-			num6 = nextLocalID++;
-			crfIDs.SetItem(num3, num6);
-			sequenceNumbers.SetItem(num3, num4);
-			NodeTable().SetItem(num6, null);
+			parentIndex = nextLocalID++;
+			crfIDs.SetItem(parentRecordNumber, parentIndex);
+			sequenceNumbers.SetItem(parentRecordNumber, parentSequence);
+			NodeTable().SetItem(parentIndex, null);
 		}
 		else
 		{
 			// A parent whose sequence differs from the one recorded means the child points at a
 			// reused record, so the child is dropped.
-			if (sequenceNumbers.GetItem(num3) != num4)
+			if (sequenceNumbers.GetItem(parentRecordNumber) != parentSequence)
 			{
-				string str4;
+				string folderMark;
 				if (datum.Node.IsDirectory())
 				{
-					str4 = "\\";
+					folderMark = "\\";
 				}
 				else
 				{
-					str4 = "";
+					folderMark = "";
 				}
-				FileNode parentData = NodeTable().GetItem(crfIDs.GetItem(num3));
-				string str5;
-				if (parentData != null)
+				FileNode officialParent = NodeTable().GetItem(crfIDs.GetItem(parentRecordNumber));
+				string officialParentPath;
+				if (officialParent != null)
 				{
-					str5 = " OfficialParentFullPath " + parentData.Name;
+					officialParentPath = " OfficialParentFullPath " + officialParent.Name;
 				}
 				else
 				{
-					str5 = " OfficialParentFullPath NullReferenceError";
+					officialParentPath = " OfficialParentFullPath NullReferenceError";
 				}
-				string[] obj4 = new string[12]
+				Logger.Log(string.Concat(new string[12]
 				{
 					"FileRecordReferenceError",
-					str4,
+					folderMark,
 					" newMFTRecordID ",
 					datum.FileReference.ToString("d"),
 					" officialMFTRecordID ",
@@ -290,19 +286,18 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					" ",
 					datum.Node.Name,
 					" officialParentSeqNo ",
-					sequenceNumbers.GetItem(num3).ToString("d"),
+					sequenceNumbers.GetItem(parentRecordNumber).ToString("d"),
 					Environment.NewLine,
-					str5
-				};
-				Logger.Log(string.Concat(obj4));
+					officialParentPath
+				}));
 				datum.Release();
 				return null;
 			}
-			num6 = crfIDs.GetItem(num3);
+			parentIndex = crfIDs.GetItem(parentRecordNumber);
 		}
 		datum.Release();
-		node.Index = num5;
-		node.ParentIndex = num6;
+		node.Index = index;
+		node.ParentIndex = parentIndex;
 		// Only the root directory is its own parent; it is named after the volume.
 		if (node.Index == node.ParentIndex)
 		{
