@@ -339,7 +339,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	}
 	private static string describeRecord(string label, Element liveRecord)
 	{
-		object[] array = new object[6]
+		return string.Concat(new object[6]
 		{
 			label,
 			liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -347,13 +347,12 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			liveRecord.Name,
 			" ",
 			liveRecord.Record.Reason
-		};
-		return string.Concat(array);
+		});
 	}
 	/// <summary>
 	/// Live update loop. It reads journal records until isActive goes false, then applies each one
 	/// as a create, a delete, or a change to existing nodes (attributes, size, times, rename, hard
-	/// links). Nodes changed while handling a record are collected in list2 and announced together
+	/// links). Nodes changed while handling a record are collected in changed and announced together
 	/// in the finally block. The loop runs until Dispose or an error sets isActive false; any
 	/// exception escaping it ends live updates for good.
 	/// </summary>
@@ -363,26 +362,24 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		{
 			// Pending renames: each RENAME_OLD_NAME record stores its node under the full file
 			// reference until the matching RENAME_NEW_NAME record arrives.
-			ItemBuffer<KeyValuePair<ulong, FileNode>> list = new ItemBuffer<KeyValuePair<ulong, FileNode>>();
-			ItemBuffer<FileNode> list2 = new ItemBuffer<FileNode>();
-			NameFilter fTree = new NameFilter("recordFileMapAdd");
-			using (SafeFileHandle safeFileHandle = FileOpener.OpenVolume(ProcessorName(), true))
+			ItemBuffer<KeyValuePair<ulong, FileNode>> pendingRenames = new ItemBuffer<KeyValuePair<ulong, FileNode>>();
+			ItemBuffer<FileNode> changed = new ItemBuffer<FileNode>();
+			NameFilter ignoredNames = new NameFilter("recordFileMapAdd");
+			using (SafeFileHandle volumeHandle = FileOpener.OpenVolume(ProcessorName(), true))
 			{
-				string volLetter = ProcessorName();
-				DeviceTypes.JournalData usn_JOURNAL_DATA = journalData;
 				// Re-read on every check, so Dispose stops the reader.
 				StopSignal<bool> stopSignal = new StopSignal<bool>(() => isActive);
-				foreach (Element liveRecord in NativeJournal.ReadRecords(volLetter, usn_JOURNAL_DATA, stopSignal))
+				foreach (Element liveRecord in NativeJournal.ReadRecords(ProcessorName(), journalData, stopSignal))
 				{
 					// Controls whether the finally block publishes changes. It is cleared only
 					// when the record matched no known node, and set again if refreshing the
 					// parent produced anything.
-					bool flag = true;
+					bool publish = true;
 					try
 					{
-						if (Logger.IsDetailedLogging() && !fTree.Matches(liveRecord.Name))
+						if (Logger.IsDetailedLogging() && !ignoredNames.Matches(liveRecord.Name))
 						{
-							object[] array = new object[8]
+							Logger.Log(string.Concat(new object[8]
 							{
 								"MFTRecordID ",
 								liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -392,141 +389,139 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 								liveRecord.Name,
 								" ",
 								liveRecord.Record.Reason
-							};
-							Logger.Log(string.Concat(array));
+							}));
 						}
-						long num = (long)liveRecord.Record.FileReferenceNumber & 281474976710655L;
-						ushort num2 = (ushort)(liveRecord.Record.FileReferenceNumber >> 48);
-						long num3 = (long)liveRecord.Record.ParentFileReferenceNumber & 281474976710655L;
-						ushort num4 = (ushort)(liveRecord.Record.ParentFileReferenceNumber >> 48);
+						long recordNumber = (long)liveRecord.Record.FileReferenceNumber & 281474976710655L;
+						ushort sequence = (ushort)(liveRecord.Record.FileReferenceNumber >> 48);
+						long parentRecordNumber = (long)liveRecord.Record.ParentFileReferenceNumber & 281474976710655L;
+						ushort parentSequence = (ushort)(liveRecord.Record.ParentFileReferenceNumber >> 48);
 						// true means "treat as existing/ignore". Only a FILE_CREATE without
 						// FILE_DELETE can make it false, which routes the record to the insert
 						// path.
-						bool flag2 = true;
+						bool alreadyKnown = true;
 						if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_CREATE) == DeviceTypes.UsnReason.FILE_CREATE && (liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_DELETE) == 0)
 						{
-							if (num < crfIDs.GetCapacity() && crfIDs.GetItem(num) != 0u)
+							if (recordNumber < crfIDs.GetCapacity() && crfIDs.GetItem(recordNumber) != 0u)
 							{
 								// The same sequence and a live node means the create was already
 								// picked up by the scan, so it is not added twice.
-								if (sequenceNumbers.GetItem(num) == num2)
+								if (sequenceNumbers.GetItem(recordNumber) == sequence)
 								{
-									FileNode data = NodeTable().GetItem(crfIDs.GetItem(num));
-									if (data != null && !data.IsDeleted())
+									FileNode current = NodeTable().GetItem(crfIDs.GetItem(recordNumber));
+									if (current != null && !current.IsDeleted())
 									{
-										flag2 = true;
+										alreadyKnown = true;
 									}
-									else if (data == null)
+									else if (current == null)
 									{
 										// A folder whose slot a scanned child reserved has no node yet.
-										flag2 = false;
+										alreadyKnown = false;
 									}
 								}
-								else if (sequenceNumbers.GetItem(num) < num2)
+								else if (sequenceNumbers.GetItem(recordNumber) < sequence)
 								{
-									FileNode data2 = NodeTable().GetItem(crfIDs.GetItem(num));
-									if (data2 != null && !data2.IsDeleted())
+									FileNode current = NodeTable().GetItem(crfIDs.GetItem(recordNumber));
+									if (current != null && !current.IsDeleted())
 									{
-										flag2 = true;
-										string propName = "ItemRecreateWarning {0} {1} {2} {3}";
-										object[] array2 = new object[4];
-										array2[0] = liveRecord.Record.FileReferenceNumber;
-										array2[1] = data2.GetFullPath();
-										array2[2] = sequenceNumbers.GetItem(num);
-										array2[3] = liveRecord.Name;
-										Logger.Log(string.Format(propName, array2));
+										alreadyKnown = true;
+										object[] values = new object[4];
+										values[0] = liveRecord.Record.FileReferenceNumber;
+										values[1] = current.GetFullPath();
+										values[2] = sequenceNumbers.GetItem(recordNumber);
+										values[3] = liveRecord.Name;
+										Logger.Log(string.Format("ItemRecreateWarning {0} {1} {2} {3}", values));
 									}
 									else
 									{
-										flag2 = false;
+										alreadyKnown = false;
 									}
 								}
 								else
 								{
-									flag2 = true;
+									alreadyKnown = true;
 								}
 							}
 							else
 							{
 								// The record is new or beyond the scanned capacity, so it is
 								// inserted.
-								flag2 = false;
+								alreadyKnown = false;
 							}
 						}
-						if (!flag2)
+						if (!alreadyKnown)
 						{
-							FileNode eu = null;
+							FileNode node = null;
 							// Claims the slot for this sequence before assigning IDs, so later
 							// records with this sequence are accepted.
-							sequenceNumbers.SetItem(num, num2);
+							sequenceNumbers.SetItem(recordNumber, sequence);
 							if ((liveRecord.Record.FileAttributes & FileAttributes.Directory) == FileAttributes.Directory)
 							{
 								LinkedEntry entry = new LinkedEntry();
 								entry.fileCount = 0;
 								entry.folderCount = 0;
-								eu = entry;
+								node = entry;
 							}
 							else
 							{
-								eu = new FileNode();
+								node = new FileNode();
 							}
-							eu.tree = this;
-							eu.Name = liveRecord.Name;
+							node.tree = this;
+							node.Name = liveRecord.Name;
 							// Only the low 16 bits of the attributes fit in the node flags.
-							eu.Flags = (EntryFlags)(ushort)liveRecord.Record.FileAttributes;
-							uint num6;
-							if (eu.IsDirectory())
+							node.Flags = (EntryFlags)(ushort)liveRecord.Record.FileAttributes;
+							uint index;
+							if (node.IsDirectory())
 							{
-								if (crfIDs.GetItem(num) == 0u)
+								if (crfIDs.GetItem(recordNumber) == 0u)
 								{
-									num6 = nextLocalID++;
-									crfIDs.SetItem(num, num6);
+									index = nextLocalID++;
+									crfIDs.SetItem(recordNumber, index);
 								}
 								else
 								{
-									num6 = crfIDs.GetItem(num);
+									index = crfIDs.GetItem(recordNumber);
 								}
 							}
 							else
 							{
 								// A new file always takes a fresh ID, replacing any previous
 								// primary ID for this record.
-								num6 = nextLocalID++;
-								crfIDs.SetItem(num, num6);
+								index = nextLocalID++;
+								crfIDs.SetItem(recordNumber, index);
 							}
-							uint num8;
+							uint parentIndex;
 							// An unknown parent gets a reserved ID with no node, as in
 							// ConvertItem.
-							if (crfIDs.GetItem(num3) == 0u)
+							if (crfIDs.GetItem(parentRecordNumber) == 0u)
 							{
-								num8 = nextLocalID++;
-								crfIDs.SetItem(num3, num8);
+								parentIndex = nextLocalID++;
+								crfIDs.SetItem(parentRecordNumber, parentIndex);
 							}
 							else
 							{
-								num8 = crfIDs.GetItem(num3);
+								parentIndex = crfIDs.GetItem(parentRecordNumber);
 							}
-							eu.Index = num6;
-							eu.ParentIndex = num8;
-							bool flag3 = false;
+							node.Index = index;
+							node.ParentIndex = parentIndex;
+							bool queried = false;
 							// Times and size are read by file reference first; this works even
 							// when the path is not yet resolvable. If that fails, the path-based
 							// lookup below is tried.
 							try
 							{
-								NativeFileInfo.FILE_BASIC_INFORMATION fILE_BASIC_INFORMATION;
-								if (eu.IsDirectory())
+								NativeFileInfo.FILE_BASIC_INFORMATION info;
+								if (node.IsDirectory())
 								{
-									NativeFileInfo.QueryBasicInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION);
+									NativeFileInfo.QueryBasicInfo(volumeHandle, liveRecord.Record.FileReferenceNumber, out info);
 								}
 								else
 								{
-									eu.Size = NativeFileInfo.QueryStandardInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION);
+									node.Size = NativeFileInfo.QueryStandardInfo(volumeHandle, liveRecord.Record.FileReferenceNumber, out info);
 								}
-								eu.CreatedTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION.CreationTime);
-								eu.ModifiedTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION.LastWriteTime);
-								eu.AccessedTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION.LastAccessTime);
-								flag3 = true;
+								node.CreatedTime = TimeZoneConverter.ConvertFromTicks(info.CreationTime);
+								node.ModifiedTime = TimeZoneConverter.ConvertFromTicks(info.LastWriteTime);
+								node.AccessedTime = TimeZoneConverter.ConvertFromTicks(info.LastAccessTime);
+								queried = true;
 							}
 							catch (NativeException ex)
 							{
@@ -538,143 +533,143 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									Logger.Log(ex.ToString());
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
 								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Log(ex2.ToString());
+								Logger.Log(ex.ToString());
 							}
-							if (!flag3)
+							if (!queried)
 							{
 								try
 								{
-									if (eu.IsDirectory())
+									if (node.IsDirectory())
 									{
-										DirectoryInfo directoryInfo = new DirectoryInfo(eu.GetFullPath());
-										eu.CreatedTime = directoryInfo.CreationTime;
-										eu.ModifiedTime = directoryInfo.LastWriteTime;
-										eu.AccessedTime = directoryInfo.LastAccessTime;
+										DirectoryInfo directoryInfo = new DirectoryInfo(node.GetFullPath());
+										node.CreatedTime = directoryInfo.CreationTime;
+										node.ModifiedTime = directoryInfo.LastWriteTime;
+										node.AccessedTime = directoryInfo.LastAccessTime;
 									}
 									else
 									{
-										FileInfo fileInfo = new FileInfo(eu.GetFullPath());
-										eu.CreatedTime = fileInfo.CreationTime;
-										eu.ModifiedTime = fileInfo.LastWriteTime;
-										eu.AccessedTime = fileInfo.LastAccessTime;
-										eu.Size = fileInfo.Length;
+										FileInfo fileInfo = new FileInfo(node.GetFullPath());
+										node.CreatedTime = fileInfo.CreationTime;
+										node.ModifiedTime = fileInfo.LastWriteTime;
+										node.AccessedTime = fileInfo.LastAccessTime;
+										node.Size = fileInfo.Length;
 									}
 								}
 								catch (FileNotFoundException)
 								{
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
 									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Log(ex2.ToString());
+									Logger.Log(ex.ToString());
 								}
 							}
 							// Only the root is its own parent, so it takes the volume name.
-							if (eu.Index == eu.ParentIndex)
+							if (node.Index == node.ParentIndex)
 							{
-								eu.Name = ContextKey();
+								node.Name = ContextKey();
 							}
-							PublishNode(eu);
-							list2.Add(eu);
+							PublishNode(node);
+							changed.Add(node);
 						}
 						else if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_DELETE) == DeviceTypes.UsnReason.FILE_DELETE)
 						{
 							// Deletes are applied only when the sequence matches; this way a
 							// delete for an older file in a reused slot leaves the current entry
 							// alone. The crfIDs and HLinkIDs slots stay as they are.
-							if (num < sequenceNumbers.GetCapacity() && sequenceNumbers.GetItem(num) == num2)
+							if (recordNumber < sequenceNumbers.GetCapacity() && sequenceNumbers.GetItem(recordNumber) == sequence)
 							{
-								bool flag4 = false;
-								foreach (FileNode item in GetDataList(num))
+								bool removed = false;
+								foreach (FileNode item in GetDataList(recordNumber))
 								{
 									if (item != null)
 									{
 										RemoveNode(item);
-										flag4 = true;
+										removed = true;
 									}
 								}
-								if (!flag4)
+								if (!removed)
 								{
 									Logger.Log("TargetRecordIDs is EMPTY at deleting item in remote mode.");
 								}
 							}
 						}
-						else if (num < crfIDs.GetCapacity() && crfIDs.GetItem(num) != 0u && NodeTable().GetItem(crfIDs.GetItem(num)) != null && sequenceNumbers.GetItem(num) == num2)
+						else if (recordNumber < crfIDs.GetCapacity() && crfIDs.GetItem(recordNumber) != 0u && NodeTable().GetItem(crfIDs.GetItem(recordNumber)) != null && sequenceNumbers.GetItem(recordNumber) == sequence)
 						{
-							long num9 = 0L;
-							ItemBuffer<FileRef> data = null;
+							long size = 0L;
+							ItemBuffer<FileRef> links = null;
 							// Size-changing reasons; only these re-read the file size.
-							bool flag5 = (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_TRUNCATION) == DeviceTypes.UsnReason.DATA_TRUNCATION || (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_EXTEND) == DeviceTypes.UsnReason.DATA_EXTEND || (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_OVERWRITE) == DeviceTypes.UsnReason.DATA_OVERWRITE;
+							bool sizeChanged = (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_TRUNCATION) == DeviceTypes.UsnReason.DATA_TRUNCATION || (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_EXTEND) == DeviceTypes.UsnReason.DATA_EXTEND || (liveRecord.Record.Reason & DeviceTypes.UsnReason.DATA_OVERWRITE) == DeviceTypes.UsnReason.DATA_OVERWRITE;
 							// Link-changing records also fetch the file's full list of (parent,
 							// name) links.
-							bool flag6 = (liveRecord.Record.Reason & DeviceTypes.UsnReason.HARD_LINK_CHANGE) == DeviceTypes.UsnReason.HARD_LINK_CHANGE;
-							DateTime dateTime = default(DateTime);
-							DateTime dateTime2 = default(DateTime);
-							DateTime dateTime3 = default(DateTime);
-							bool flag7 = false;
-							bool flag8 = false;
-							NativeFileInfo.FILE_BASIC_INFORMATION fILE_BASIC_INFORMATION2;
-							if (flag5)
+							bool linksChanged = (liveRecord.Record.Reason & DeviceTypes.UsnReason.HARD_LINK_CHANGE) == DeviceTypes.UsnReason.HARD_LINK_CHANGE;
+							DateTime creationTime = default(DateTime);
+							DateTime lastWriteTime = default(DateTime);
+							DateTime lastAccessTime = default(DateTime);
+							bool queried = false;
+							bool readByPath = false;
+							NativeFileInfo.FILE_BASIC_INFORMATION info;
+							if (sizeChanged)
 							{
 								try
 								{
-									if (flag6)
+									if (linksChanged)
 									{
-										num9 = NativeFileInfo.QueryStandardInfoAndLinks(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION2, out data);
+										size = NativeFileInfo.QueryStandardInfoAndLinks(volumeHandle, liveRecord.Record.FileReferenceNumber, out info, out links);
 									}
 									else
 									{
-										num9 = NativeFileInfo.QueryStandardInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION2);
+										size = NativeFileInfo.QueryStandardInfo(volumeHandle, liveRecord.Record.FileReferenceNumber, out info);
 									}
-									flag7 = true;
+									queried = true;
 								}
-								catch (NativeException ex3)
+								catch (NativeException ex)
 								{
-									if (ex3.GetErrorCode() != NativeError.InvalidParameter && ex3.GetErrorCode() != NativeError.DeletePending && ex3.GetErrorCode() != NativeError.FileDeleted)
+									if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 									{
 										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Log(ex3.ToString());
+										Logger.Log(ex.ToString());
 									}
-									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
+									info = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
-								catch (Exception e3)
+								catch (Exception ex)
 								{
 									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Log(e3.ToString());
-									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
+									Logger.Log(ex.ToString());
+									info = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
-								if (!flag7)
+								if (!queried)
 								{
 									try
 									{
-										FileNode data2 = getData(num);
-										if (data2.IsDirectory())
+										FileNode node = getData(recordNumber);
+										if (node.IsDirectory())
 										{
-											DirectoryInfo directoryInfo2 = new DirectoryInfo(data2.GetFullPath());
-											dateTime = directoryInfo2.CreationTime;
-											dateTime2 = directoryInfo2.LastWriteTime;
-											dateTime3 = directoryInfo2.LastAccessTime;
+											DirectoryInfo directoryInfo = new DirectoryInfo(node.GetFullPath());
+											creationTime = directoryInfo.CreationTime;
+											lastWriteTime = directoryInfo.LastWriteTime;
+											lastAccessTime = directoryInfo.LastAccessTime;
 										}
 										else
 										{
-											FileInfo fileInfo2 = new FileInfo(data2.GetFullPath());
-											dateTime = fileInfo2.CreationTime;
-											dateTime2 = fileInfo2.LastWriteTime;
-											dateTime3 = fileInfo2.LastAccessTime;
-											num9 = fileInfo2.Length;
+											FileInfo fileInfo = new FileInfo(node.GetFullPath());
+											creationTime = fileInfo.CreationTime;
+											lastWriteTime = fileInfo.LastWriteTime;
+											lastAccessTime = fileInfo.LastAccessTime;
+											size = fileInfo.Length;
 										}
-										flag8 = true;
+										readByPath = true;
 									}
 									catch (FileNotFoundException)
 									{
 									}
-									catch (Exception e4)
+									catch (Exception ex)
 									{
 										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Log(e4.ToString());
+										Logger.Log(ex.ToString());
 									}
 								}
 							}
@@ -682,108 +677,108 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							{
 								try
 								{
-									if (flag6)
+									if (linksChanged)
 									{
-										NativeFileInfo.QueryBasicInfoAndLinks(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION2, out data);
+										NativeFileInfo.QueryBasicInfoAndLinks(volumeHandle, liveRecord.Record.FileReferenceNumber, out info, out links);
 									}
 									else
 									{
-										NativeFileInfo.QueryBasicInfo(safeFileHandle, liveRecord.Record.FileReferenceNumber, out fILE_BASIC_INFORMATION2);
+										NativeFileInfo.QueryBasicInfo(volumeHandle, liveRecord.Record.FileReferenceNumber, out info);
 									}
-									flag7 = true;
+									queried = true;
 								}
-								catch (NativeException ex4)
+								catch (NativeException ex)
 								{
-									if (ex4.GetErrorCode() != NativeError.InvalidParameter && ex4.GetErrorCode() != NativeError.DeletePending && ex4.GetErrorCode() != NativeError.FileDeleted)
+									if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 									{
 										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Log(ex4.ToString());
+										Logger.Log(ex.ToString());
 									}
-									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
+									info = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
-								catch (Exception e5)
+								catch (Exception ex)
 								{
 									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Log(e5.ToString());
-									fILE_BASIC_INFORMATION2 = default(NativeFileInfo.FILE_BASIC_INFORMATION);
+									Logger.Log(ex.ToString());
+									info = default(NativeFileInfo.FILE_BASIC_INFORMATION);
 								}
-								if (!flag7)
+								if (!queried)
 								{
 									try
 									{
-										FileNode data3 = getData(num);
-										if (data3.IsDirectory())
+										FileNode node = getData(recordNumber);
+										if (node.IsDirectory())
 										{
-											DirectoryInfo directoryInfo3 = new DirectoryInfo(data3.GetFullPath());
-											dateTime = directoryInfo3.CreationTime;
-											dateTime2 = directoryInfo3.LastWriteTime;
-											dateTime3 = directoryInfo3.LastAccessTime;
+											DirectoryInfo directoryInfo = new DirectoryInfo(node.GetFullPath());
+											creationTime = directoryInfo.CreationTime;
+											lastWriteTime = directoryInfo.LastWriteTime;
+											lastAccessTime = directoryInfo.LastAccessTime;
 										}
 										else
 										{
-											FileInfo fileInfo3 = new FileInfo(data3.GetFullPath());
-											dateTime = fileInfo3.CreationTime;
-											dateTime2 = fileInfo3.LastWriteTime;
-											dateTime3 = fileInfo3.LastAccessTime;
+											FileInfo fileInfo = new FileInfo(node.GetFullPath());
+											creationTime = fileInfo.CreationTime;
+											lastWriteTime = fileInfo.LastWriteTime;
+											lastAccessTime = fileInfo.LastAccessTime;
 										}
-										flag8 = true;
+										readByPath = true;
 									}
 									catch (FileNotFoundException)
 									{
 									}
-									catch (Exception e6)
+									catch (Exception ex)
 									{
 										Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-										Logger.Log(e6.ToString());
+										Logger.Log(ex.ToString());
 									}
 								}
 							}
-							if (flag7)
+							if (queried)
 							{
-								dateTime = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION2.CreationTime);
-								dateTime2 = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION2.LastWriteTime);
-								dateTime3 = TimeZoneConverter.ConvertFromTicks(fILE_BASIC_INFORMATION2.LastAccessTime);
+								creationTime = TimeZoneConverter.ConvertFromTicks(info.CreationTime);
+								lastWriteTime = TimeZoneConverter.ConvertFromTicks(info.LastWriteTime);
+								lastAccessTime = TimeZoneConverter.ConvertFromTicks(info.LastAccessTime);
 							}
-							if (flag7 || flag8)
+							if (queried || readByPath)
 							{
-								foreach (FileNode eu2 in GetDataList(num))
+								foreach (FileNode node in GetDataList(recordNumber))
 								{
-									if (eu2 != null)
+									if (node != null)
 									{
 										if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.BASIC_INFO_CHANGE) == DeviceTypes.UsnReason.BASIC_INFO_CHANGE)
 										{
-											eu2.Flags = (EntryFlags)(ushort)liveRecord.Record.FileAttributes;
+											node.Flags = (EntryFlags)(ushort)liveRecord.Record.FileAttributes;
 										}
-										if (flag5)
+										if (sizeChanged)
 										{
 											// Size changes are passed up as a delta so ancestor
 											// folder totals stay consistent. For example, a file
 											// going from 100 to 250 bytes adds 150 to each
 											// ancestor.
-											long offset = num9 - eu2.Size;
-											eu2.Size = num9;
-											AddWeightToAncestors(eu2, offset);
+											long delta = size - node.Size;
+											node.Size = size;
+											AddWeightToAncestors(node, delta);
 										}
-										eu2.CreatedTime = dateTime;
-										eu2.ModifiedTime = dateTime2;
-										eu2.AccessedTime = dateTime3;
+										node.CreatedTime = creationTime;
+										node.ModifiedTime = lastWriteTime;
+										node.AccessedTime = lastAccessTime;
 									}
 								}
 							}
 							// Old-name half of a rename. It is only matched when the old parent is
 							// known and current; the node whose parent and name equal the old ones
 							// is remembered.
-							if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.RENAME_OLD_NAME) == DeviceTypes.UsnReason.RENAME_OLD_NAME && num3 < crfIDs.GetCapacity() && crfIDs.GetItem(num3) != 0u && NodeTable().GetItem(crfIDs.GetItem(num3)) != null && sequenceNumbers.GetItem(num3) == num4)
+							if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.RENAME_OLD_NAME) == DeviceTypes.UsnReason.RENAME_OLD_NAME && parentRecordNumber < crfIDs.GetCapacity() && crfIDs.GetItem(parentRecordNumber) != 0u && NodeTable().GetItem(crfIDs.GetItem(parentRecordNumber)) != null && sequenceNumbers.GetItem(parentRecordNumber) == parentSequence)
 							{
-								foreach (FileNode eu3 in GetDataList(num))
+								foreach (FileNode node in GetDataList(recordNumber))
 								{
-									if (eu3 != null)
+									if (node != null)
 									{
-										if (eu3.ParentIndex != crfIDs.GetItem(num3) || eu3.Name != liveRecord.Name)
+										if (node.ParentIndex != crfIDs.GetItem(parentRecordNumber) || node.Name != liveRecord.Name)
 										{
 											continue;
 										}
-										list.Add(new KeyValuePair<ulong, FileNode>(liveRecord.Record.FileReferenceNumber, eu3));
+										pendingRenames.Add(new KeyValuePair<ulong, FileNode>(liveRecord.Record.FileReferenceNumber, node));
 										break;
 									}
 									// Reached only for a null entry before a match, because a
@@ -796,46 +791,46 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							// it under the new parent.
 							if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.RENAME_NEW_NAME) == DeviceTypes.UsnReason.RENAME_NEW_NAME)
 							{
-								FileNode eu4 = null;
-								for (int j = 0; j < list.Count; j++)
+								FileNode renamed = null;
+								for (int j = 0; j < pendingRenames.Count; j++)
 								{
-									if (list[j].Key == liveRecord.Record.FileReferenceNumber)
+									if (pendingRenames[j].Key == liveRecord.Record.FileReferenceNumber)
 									{
-										eu4 = list[j].Value;
-										list.RemoveAt(j);
+										renamed = pendingRenames[j].Value;
+										pendingRenames.RemoveAt(j);
 										break;
 									}
 								}
-								if (eu4 != null)
+								if (renamed != null)
 								{
-									foreach (FileNode eu5 in GetDataList(num))
+									foreach (FileNode node in GetDataList(recordNumber))
 									{
-										if (eu5 == eu4)
+										if (node == renamed)
 										{
 											try
 											{
-												eu5.Name = liveRecord.Name;
-												uint num7;
+												node.Name = liveRecord.Name;
+												uint parentIndex;
 												// A new parent that is unknown or beyond capacity
 												// gets a fresh ID with no node, like a placeholder
 												// parent.
-												if (num3 >= crfIDs.GetCapacity() || crfIDs.GetItem(num3) == 0u)
+												if (parentRecordNumber >= crfIDs.GetCapacity() || crfIDs.GetItem(parentRecordNumber) == 0u)
 												{
 													Logger.Log("ErrorDetector ParentMFTRecordID " + liveRecord.Record.ParentFileReferenceNumber.ToString("d"));
-													num7 = nextLocalID++;
-													crfIDs.SetItem(num3, num7);
+													parentIndex = nextLocalID++;
+													crfIDs.SetItem(parentRecordNumber, parentIndex);
 												}
 												else
 												{
-													num7 = crfIDs.GetItem(num3);
+													parentIndex = crfIDs.GetItem(parentRecordNumber);
 												}
-												MoveNode(eu5, num7);
+												MoveNode(node, parentIndex);
 											}
-											catch (Exception ex5)
+											catch (Exception ex)
 											{
-												Logger.Log(ex5.ToString());
+												Logger.Log(ex.ToString());
 											}
-											list2.Add(eu5);
+											changed.Add(node);
 											break;
 										}
 									}
@@ -845,15 +840,15 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 							// system. It adds nodes for links that are not indexed, then removes
 							// nodes whose (parent, name) is no longer in the list. Each affected
 							// parent folder is refreshed.
-							if (flag6)
+							if (linksChanged)
 							{
-								if (flag7)
+								if (queried)
 								{
 									if (Logger.IsDetailedLogging())
 									{
-										for (int k = 0; k < data.Count; k++)
+										for (int k = 0; k < links.Count; k++)
 										{
-											object[] obj = new object[13]
+											Logger.Log(string.Concat(new object[13]
 											{
 												"HardLinkEntry ",
 												liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -864,71 +859,69 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 												" Name:",
 												k,
 												" ID:",
-												data[k].ParentReference.ToString("d"),
+												links[k].ParentReference.ToString("d"),
 												" ",
-												data[k].Name,
+												links[k].Name,
 												"\r\n"
-											};
-											Logger.Log(string.Concat(obj));
+											}));
 										}
 									}
-									for (int l = 0; l < data.Count; l++)
+									for (int l = 0; l < links.Count; l++)
 									{
 										// Only links whose parent folder is already indexed get a
 										// node; others are logged and skipped.
-										if (!listContainsHLink(data[l], num))
+										if (!listContainsHLink(links[l], recordNumber))
 										{
-											long num10 = (long)data[l].ParentReference & 281474976710655L;
-											if (num10 < crfIDs.GetCapacity() && crfIDs.GetItem(num10) != 0u && NodeTable().GetItem(crfIDs.GetItem(num10)) != null)
+											long linkParentRecordNumber = (long)links[l].ParentReference & 281474976710655L;
+											if (linkParentRecordNumber < crfIDs.GetCapacity() && crfIDs.GetItem(linkParentRecordNumber) != 0u && NodeTable().GetItem(crfIDs.GetItem(linkParentRecordNumber)) != null)
 											{
-												if (NodeTable().GetItem(crfIDs.GetItem(num)) != null)
+												if (NodeTable().GetItem(crfIDs.GetItem(recordNumber)) != null)
 												{
 													// The new link node copies the primary node's data
 													// and changes only name, parent and ID.
-													FileNode eu6 = NodeTable().GetItem(crfIDs.GetItem(num)).ShallowCopy();
-													eu6.Name = data[l].Name;
-													eu6.ParentIndex = crfIDs.GetItem(num10);
-													eu6.Index = nextLocalID++;
+													FileNode link = NodeTable().GetItem(crfIDs.GetItem(recordNumber)).ShallowCopy();
+													link.Name = links[l].Name;
+													link.ParentIndex = crfIDs.GetItem(linkParentRecordNumber);
+													link.Index = nextLocalID++;
 													ItemBuffer<uint> linkIDs;
-													if (num < HLinkIDs.GetCapacity() && HLinkIDs.GetItem(num) != null)
+													if (recordNumber < HLinkIDs.GetCapacity() && HLinkIDs.GetItem(recordNumber) != null)
 													{
-														linkIDs = HLinkIDs.GetItem(num);
+														linkIDs = HLinkIDs.GetItem(recordNumber);
 													}
 													else
 													{
 														linkIDs = new ItemBuffer<uint>();
-														HLinkIDs.SetItem(num, linkIDs);
+														HLinkIDs.SetItem(recordNumber, linkIDs);
 													}
-													linkIDs.Add(eu6.Index);
-													PublishNode(eu6);
-													list2.Add(eu6);
+													linkIDs.Add(link.Index);
+													PublishNode(link);
+													changed.Add(link);
 													try
 													{
-														IEnumerable<FileNode> extendedInfo = GetExtendedInfo(safeFileHandle, data[l].ParentReference);
-														list2.AddRange(extendedInfo);
+														changed.AddRange(GetExtendedInfo(volumeHandle, links[l].ParentReference));
 													}
-													catch (NativeException ex6)
+													catch (NativeException ex)
 													{
-														if (ex6.GetErrorCode() != NativeError.InvalidParameter && ex6.GetErrorCode() != NativeError.DeletePending && ex6.GetErrorCode() != NativeError.FileDeleted)
+														if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 														{
 															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Log(ex6.ToString());
+															Logger.Log(ex.ToString());
 														}
 													}
-													catch (Win32Exception ex7)
+													catch (Win32Exception ex)
 													{
 														Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-														Logger.Log(ex7.ToString());
+														Logger.Log(ex.ToString());
 													}
-													catch (Exception e7)
+													catch (Exception ex)
 													{
 														Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-														Logger.Log(e7.ToString());
+														Logger.Log(ex.ToString());
 													}
 												}
 												else
 												{
-													string[] array11 = new string[6]
+													Logger.Log(string.Concat(new string[6]
 													{
 														"HardLinkCreateError ",
 														liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -936,13 +929,12 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 														liveRecord.Record.ParentFileReferenceNumber.ToString("d"),
 														" ",
 														liveRecord.Name
-													};
-													Logger.Log(string.Concat(array11));
+													}));
 												}
 											}
 											else
 											{
-												object[] array12 = new object[13]
+												Logger.Log(string.Concat(new object[13]
 												{
 													"HardLinkSearcherNotAwareOfTheFile ",
 													liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -953,76 +945,72 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 													" Name:",
 													l,
 													" ID:",
-													data[l].ParentReference.ToString("d"),
+													links[l].ParentReference.ToString("d"),
 													" ",
-													data[l].Name,
+													links[l].Name,
 													"\r\n"
-												};
-												Logger.Log(string.Concat(array12));
+												}));
 											}
 										}
 									}
-									ItemBuffer<uint> list3 = null;
-									if (num < HLinkIDs.GetCapacity())
+									ItemBuffer<uint> hardLinkIDs = null;
+									if (recordNumber < HLinkIDs.GetCapacity())
 									{
-										list3 = HLinkIDs.GetItem(num);
-										if (list3 != null)
+										hardLinkIDs = HLinkIDs.GetItem(recordNumber);
+										if (hardLinkIDs != null)
 										{
 											// Runs backwards so RemoveAt(m) does not shift entries
 											// not yet visited.
-											for (int m = list3.Count - 1; m >= 0; m--)
+											for (int m = hardLinkIDs.Count - 1; m >= 0; m--)
 											{
-												if (list3[m] != 0u)
+												if (hardLinkIDs[m] != 0u)
 												{
-													if (NodeTable().GetItem(list3[m]) == null)
+													if (NodeTable().GetItem(hardLinkIDs[m]) == null)
 													{
-														object[] array13 = new object[10]
+														Logger.Log(string.Concat(new object[10]
 														{
 															"FeatureCleaningBugAlert ",
 															m,
 															" index ",
-															list3[m],
+															hardLinkIDs[m],
 															" MFTRecordID ",
 															liveRecord.Record.FileReferenceNumber.ToString("d"),
 															" ParentMFTRecordID ",
 															liveRecord.Record.ParentFileReferenceNumber.ToString("d"),
 															" ",
 															liveRecord.Name
-														};
-														Logger.Log(string.Concat(array13));
+														}));
 													}
-													else if (!hLinkDataContains(NodeTable().GetItem(list3[m]), data))
+													else if (!hLinkDataContains(NodeTable().GetItem(hardLinkIDs[m]), links))
 													{
 														try
 														{
-															uint num15 = NodeTable().GetItem(list3[m]).ParentIndex;
-															ulong qRefrence = GetQRefrenceFromID(num15);
-															if (qRefrence != 0ul)
+															ulong parentReference = GetQRefrenceFromID(NodeTable().GetItem(hardLinkIDs[m]).ParentIndex);
+															if (parentReference != 0ul)
 															{
-																IEnumerable<FileNode> extendedInfo2 = GetExtendedInfo(safeFileHandle, qRefrence);
-																list2.AddRange(extendedInfo2);
+																changed.AddRange(GetExtendedInfo(volumeHandle, parentReference));
 															}
 														}
-														catch (NativeException ex8)
+														catch (NativeException ex)
 														{
-															if (ex8.GetErrorCode() != NativeError.InvalidParameter && ex8.GetErrorCode() != NativeError.DeletePending && ex8.GetErrorCode() != NativeError.FileDeleted)
+															if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 															{
 																Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-																Logger.Log(ex8.ToString());
+																Logger.Log(ex.ToString());
 															}
 														}
-														catch (Win32Exception ex9)
+														catch (Win32Exception ex)
 														{
 															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Log(ex9.ToString());
+															Logger.Log(ex.ToString());
 														}
-														catch (Exception e8)
+														catch (Exception ex)
 														{
 															Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-															Logger.Log(e8.ToString());
+															Logger.Log(ex.ToString());
 														}
-														RemoveNode(NodeTable().GetItem(list3[m]));
-														list3.RemoveAt(m);
+														RemoveNode(NodeTable().GetItem(hardLinkIDs[m]));
+														hardLinkIDs.RemoveAt(m);
 													}
 												}
 											}
@@ -1031,40 +1019,38 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 									// When the primary name itself is gone, the last hard-link ID
 									// is promoted to primary. If no other link is left, the slot
 									// is cleared to 0.
-									if (crfIDs.GetItem(num) != 0u && !hLinkDataContains(NodeTable().GetItem(crfIDs.GetItem(num)), data))
+									if (crfIDs.GetItem(recordNumber) != 0u && !hLinkDataContains(NodeTable().GetItem(crfIDs.GetItem(recordNumber)), links))
 									{
 										try
 										{
-											uint num16 = NodeTable().GetItem(crfIDs.GetItem(num)).ParentIndex;
-											ulong qRefrence2 = GetQRefrenceFromID(num16);
-											if (qRefrence2 != 0ul)
+											ulong parentReference = GetQRefrenceFromID(NodeTable().GetItem(crfIDs.GetItem(recordNumber)).ParentIndex);
+											if (parentReference != 0ul)
 											{
-												IEnumerable<FileNode> extendedInfo3 = GetExtendedInfo(safeFileHandle, qRefrence2);
-												list2.AddRange(extendedInfo3);
+												changed.AddRange(GetExtendedInfo(volumeHandle, parentReference));
 											}
 										}
-										catch (NativeException ex10)
+										catch (NativeException ex)
 										{
-											if (ex10.GetErrorCode() != NativeError.InvalidParameter && ex10.GetErrorCode() != NativeError.DeletePending && ex10.GetErrorCode() != NativeError.FileDeleted)
+											if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 											{
 												Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-												Logger.Log(ex10.ToString());
+												Logger.Log(ex.ToString());
 											}
 										}
-										catch (Win32Exception ex11)
+										catch (Win32Exception ex)
 										{
 											Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-											Logger.Log(ex11.ToString());
+											Logger.Log(ex.ToString());
 										}
-										catch (Exception e9)
+										catch (Exception ex)
 										{
 											Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-											Logger.Log(e9.ToString());
+											Logger.Log(ex.ToString());
 										}
-										RemoveNode(NodeTable().GetItem(crfIDs.GetItem(num)));
-										if (list3 == null || list3.Count == 0)
+										RemoveNode(NodeTable().GetItem(crfIDs.GetItem(recordNumber)));
+										if (hardLinkIDs == null || hardLinkIDs.Count == 0)
 										{
-											string[] array20 = new string[6]
+											Logger.Log(string.Concat(new string[6]
 											{
 												"childClearingWarning ",
 												liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -1072,20 +1058,19 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 												liveRecord.Record.ParentFileReferenceNumber.ToString("d"),
 												" ",
 												liveRecord.Name
-											};
-											Logger.Log(string.Concat(array20));
-											crfIDs.SetItem(num, 0u);
+											}));
+											crfIDs.SetItem(recordNumber, 0u);
 										}
 										else
 										{
-											crfIDs.SetItem(num, list3[list3.Count - 1]);
-											list3.RemoveAt(list3.Count - 1);
+											crfIDs.SetItem(recordNumber, hardLinkIDs[hardLinkIDs.Count - 1]);
+											hardLinkIDs.RemoveAt(hardLinkIDs.Count - 1);
 										}
 									}
 								}
 								else
 								{
-									string[] array14 = new string[6]
+									Logger.Log(string.Concat(new string[6]
 									{
 										"HLinkDeletingError ",
 										liveRecord.Record.FileReferenceNumber.ToString("d"),
@@ -1093,47 +1078,45 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 										liveRecord.Record.ParentFileReferenceNumber.ToString("d"),
 										" ",
 										liveRecord.Name
-									};
-									Logger.Log(string.Concat(array14));
+									}));
 								}
 							}
 						}
 						else
 						{
-							flag = false;
+							publish = false;
 						}
 						// Structural changes also refresh the parent folder's times. If that
-						// produced nodes, the record is published even when flag was cleared
+						// produced nodes, the record is published even when publish was cleared
 						// above.
 						if ((liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_CREATE) == DeviceTypes.UsnReason.FILE_CREATE || (liveRecord.Record.Reason & DeviceTypes.UsnReason.FILE_DELETE) == DeviceTypes.UsnReason.FILE_DELETE || (liveRecord.Record.Reason & DeviceTypes.UsnReason.RENAME_OLD_NAME) == DeviceTypes.UsnReason.RENAME_OLD_NAME || (liveRecord.Record.Reason & DeviceTypes.UsnReason.RENAME_NEW_NAME) == DeviceTypes.UsnReason.RENAME_NEW_NAME)
 						{
-							int count = list2.Count;
+							int count = changed.Count;
 							try
 							{
-								IEnumerable<FileNode> extendedInfo4 = GetExtendedInfo(safeFileHandle, liveRecord.Record.ParentFileReferenceNumber);
-								list2.AddRange(extendedInfo4);
+								changed.AddRange(GetExtendedInfo(volumeHandle, liveRecord.Record.ParentFileReferenceNumber));
 							}
-							catch (NativeException ex12)
+							catch (NativeException ex)
 							{
-								if (ex12.GetErrorCode() != NativeError.InvalidParameter && ex12.GetErrorCode() != NativeError.DeletePending && ex12.GetErrorCode() != NativeError.FileDeleted)
+								if (ex.GetErrorCode() != NativeError.InvalidParameter && ex.GetErrorCode() != NativeError.DeletePending && ex.GetErrorCode() != NativeError.FileDeleted)
 								{
 									Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-									Logger.Log(ex12.ToString());
+									Logger.Log(ex.ToString());
 								}
 							}
-							catch (Win32Exception ex13)
+							catch (Win32Exception ex)
 							{
 								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Log(ex13.ToString());
+								Logger.Log(ex.ToString());
 							}
-							catch (Exception e10)
+							catch (Exception ex)
 							{
 								Logger.Log(describeRecord("MFTRecordID ", liveRecord));
-								Logger.Log(e10.ToString());
+								Logger.Log(ex.ToString());
 							}
-							if (count < list2.Count)
+							if (count < changed.Count)
 							{
-								flag = true;
+								publish = true;
 							}
 						}
 					}
@@ -1141,23 +1124,23 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 					{
 						// Publishes all collected nodes, then signals completion, even when
 						// processing the record threw.
-						if (flag)
+						if (publish)
 						{
-							for (int n = 0; n < list2.Count; n++)
+							for (int n = 0; n < changed.Count; n++)
 							{
-								RaiseNodeReady(list2[n]);
+								RaiseNodeReady(changed[n]);
 							}
-							list2.Clear();
+							changed.Clear();
 							InvokeCompleted();
 						}
 					}
 				}
 			}
 		}
-		catch (Exception ex14)
+		catch (Exception ex)
 		{
 			isActive = false;
-			Logger.Log("KernelOrProcessErrorDetected " + ex14.ToString());
+			Logger.Log("KernelOrProcessErrorDetected " + ex.ToString());
 		}
 	}
 	/// <summary>
