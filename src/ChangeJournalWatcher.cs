@@ -1163,25 +1163,25 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// Callers enumerate it inside their own try blocks via AddRange. It yields nothing when the
 	/// reference is unknown, beyond capacity, or has a stale sequence.
 	/// </summary>
-	private IEnumerable<FileNode> GetExtendedInfo(SafeFileHandle sfh, ulong pQRefrence)
+	private IEnumerable<FileNode> GetExtendedInfo(SafeFileHandle volumeHandle, ulong reference)
 	{
-		long x = (long)pQRefrence & 281474976710655L;
-		ushort num = (ushort)(pQRefrence >> 48);
-		if (x < crfIDs.GetCapacity() && crfIDs.GetItem(x) != 0u && NodeTable().GetItem(crfIDs.GetItem(x)) != null && sequenceNumbers.GetItem(x) == num)
+		long recordNumber = (long)reference & 281474976710655L;
+		ushort sequence = (ushort)(reference >> 48);
+		if (recordNumber < crfIDs.GetCapacity() && crfIDs.GetItem(recordNumber) != 0u && NodeTable().GetItem(crfIDs.GetItem(recordNumber)) != null && sequenceNumbers.GetItem(recordNumber) == sequence)
 		{
-			NativeFileInfo.FILE_BASIC_INFORMATION fr;
-			NativeFileInfo.QueryBasicInfo(sfh, pQRefrence, out fr);
-			DateTime creationTime = TimeZoneConverter.ConvertFromTicks(fr.CreationTime);
-			DateTime lastWriteTime = TimeZoneConverter.ConvertFromTicks(fr.LastWriteTime);
-			DateTime lastAccessTime = TimeZoneConverter.ConvertFromTicks(fr.LastAccessTime);
-			foreach (FileNode data in GetDataList(x))
+			NativeFileInfo.FILE_BASIC_INFORMATION info;
+			NativeFileInfo.QueryBasicInfo(volumeHandle, reference, out info);
+			DateTime creationTime = TimeZoneConverter.ConvertFromTicks(info.CreationTime);
+			DateTime lastWriteTime = TimeZoneConverter.ConvertFromTicks(info.LastWriteTime);
+			DateTime lastAccessTime = TimeZoneConverter.ConvertFromTicks(info.LastAccessTime);
+			foreach (FileNode node in GetDataList(recordNumber))
 			{
-				if (data != null)
+				if (node != null)
 				{
-					data.CreatedTime = creationTime;
-					data.ModifiedTime = lastWriteTime;
-					data.AccessedTime = lastAccessTime;
-					yield return data;
+					node.CreatedTime = creationTime;
+					node.ModifiedTime = lastWriteTime;
+					node.AccessedTime = lastAccessTime;
+					yield return node;
 				}
 			}
 		}
