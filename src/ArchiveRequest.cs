@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// What a search asks for. A null condition, or an nq instance, means no condition.
+/// What a search asks for. A null condition, or a NoCondition instance, means no condition.
 /// </summary>
 public sealed class ArchiveRequest
 {

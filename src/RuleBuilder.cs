@@ -14,21 +14,21 @@ public static class RuleBuilder<T> where T : FileNode {
 		if ( !vpIn.IncludesFolders() ) {
 			list.Add(qx<T>.enh());
 		}
-		// A condition of type nq is skipped, so it adds no rule.
-		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(nq<long>)) ) {
+		// A NoCondition matcher is skipped, so it adds no rule.
+		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(NoCondition<long>)) ) {
 			list.Add(new tj<T>(vpIn.GetSizeCondition()));
 		}
-		if ( vpIn.GetModifiedCondition() != null && !vpIn.GetModifiedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+		if ( vpIn.GetModifiedCondition() != null && !vpIn.GetModifiedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
 			list.Add(new ik<T>(vpIn.GetModifiedCondition()));
 		}
-		if ( vpIn.GetCreatedCondition() != null && !vpIn.GetCreatedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+		if ( vpIn.GetCreatedCondition() != null && !vpIn.GetCreatedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
 			list.Add(new TimestampFilter<T>(vpIn.GetCreatedCondition()));
 		}
-		if ( vpIn.GetAccessedCondition() != null && !vpIn.GetAccessedCondition().GetType().Equals(typeof(nq<DateTime>)) ) {
+		if ( vpIn.GetAccessedCondition() != null && !vpIn.GetAccessedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
 			list.Add(new qd<T>(vpIn.GetAccessedCondition()));
 		}
 		Matcher<string> gbh = vpIn.GetNameCondition();
-		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(nq<string>)) ) {
+		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(NoCondition<string>)) ) {
 			list.Add(new ko<T>(gbh));
 		}
 		Matcher<string>[] gba = vpIn.GetMasks();
@@ -61,10 +61,10 @@ public static class RuleBuilder<T> where T : FileNode {
 				}
 			}
 		}
-		// Zero rules give nq's dvx result, one rule is returned as is, two use gf, more use ia.
+		// Zero rules give the NoCondition instance, one rule is returned as is, two use gf, more use ia.
 		switch ( list.Count ) {
 		case 0:
-			return nq<T>.dvx();
+			return NoCondition<T>.GetInstance();
 		case 1:
 			return list[0];
 		case 2:
