@@ -12,7 +12,7 @@ public static class RuleBuilder<T> where T : FileNode {
 			list.Add(AnyRule<T>.GetInstance());
 		}
 		if ( !vpIn.IncludesFolders() ) {
-			list.Add(qx<T>.enh());
+			list.Add(FilesOnlyRule<T>.GetInstance());
 		}
 		// A NoCondition matcher is skipped, so it adds no rule.
 		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(NoCondition<long>)) ) {
