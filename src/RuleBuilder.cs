@@ -16,20 +16,20 @@ public static class RuleBuilder<T> where T : FileNode {
 		}
 		// A NoCondition matcher is skipped, so it adds no rule.
 		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(NoCondition<long>)) ) {
-			list.Add(new tj<T>(vpIn.GetSizeCondition()));
+			list.Add(new SizeRule<T>(vpIn.GetSizeCondition()));
 		}
 		if ( vpIn.GetModifiedCondition() != null && !vpIn.GetModifiedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
-			list.Add(new ik<T>(vpIn.GetModifiedCondition()));
+			list.Add(new ModifiedTimeRule<T>(vpIn.GetModifiedCondition()));
 		}
 		if ( vpIn.GetCreatedCondition() != null && !vpIn.GetCreatedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
 			list.Add(new TimestampFilter<T>(vpIn.GetCreatedCondition()));
 		}
 		if ( vpIn.GetAccessedCondition() != null && !vpIn.GetAccessedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
-			list.Add(new qd<T>(vpIn.GetAccessedCondition()));
+			list.Add(new AccessedTimeRule<T>(vpIn.GetAccessedCondition()));
 		}
 		Matcher<string> gbh = vpIn.GetNameCondition();
 		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(NoCondition<string>)) ) {
-			list.Add(new ko<T>(gbh));
+			list.Add(new NameRule<T>(gbh));
 		}
 		Matcher<string>[] gba = vpIn.GetMasks();
 		Matcher<T>[] items;

@@ -1,11 +1,11 @@
 /// <summary>
 /// Tests the node's size.
 /// </summary>
-public sealed class tj<T> : Matcher<T> where T : FileNode
+public sealed class SizeRule<T> : Matcher<T> where T : FileNode
 {
     private readonly Matcher<long> matcher;
 
-    public tj(Matcher<long> matcher)
+    public SizeRule(Matcher<long> matcher)
     {
         this.matcher = matcher;
     }

@@ -3,11 +3,11 @@ using System;
 /// <summary>
 /// Tests the node's accessed time.
 /// </summary>
-public sealed class qd<T> : Matcher<T> where T : FileNode
+public sealed class AccessedTimeRule<T> : Matcher<T> where T : FileNode
 {
     private readonly Matcher<DateTime> matcher;
 
-    public qd(Matcher<DateTime> matcher)
+    public AccessedTimeRule(Matcher<DateTime> matcher)
     {
         this.matcher = matcher;
     }

@@ -3,11 +3,11 @@ using System;
 /// <summary>
 /// Tests the node's modified time.
 /// </summary>
-public sealed class ik<T> : Matcher<T> where T : FileNode
+public sealed class ModifiedTimeRule<T> : Matcher<T> where T : FileNode
 {
     private readonly Matcher<DateTime> matcher;
 
-    public ik(Matcher<DateTime> matcher)
+    public ModifiedTimeRule(Matcher<DateTime> matcher)
     {
         this.matcher = matcher;
     }

@@ -1,11 +1,11 @@
 /// <summary>
 /// Tests the node's name.
 /// </summary>
-public sealed class ko<T> : Matcher<T> where T : FileNode
+public sealed class NameRule<T> : Matcher<T> where T : FileNode
 {
     private readonly Matcher<string> matcher;
 
-    public ko(Matcher<string> matcher)
+    public NameRule(Matcher<string> matcher)
     {
         this.matcher = matcher;
     }
