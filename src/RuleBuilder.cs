@@ -61,16 +61,17 @@ public static class RuleBuilder<T> where T : FileNode {
 				}
 			}
 		}
-		// Zero rules give the NoCondition instance, one rule is returned as is, two use gf, more use ia.
+		// Zero rules give the NoCondition instance, one rule is returned as is, two use AndPairRule,
+		// more use AndListRule.
 		switch ( list.Count ) {
 		case 0:
 			return NoCondition<T>.GetInstance();
 		case 1:
 			return list[0];
 		case 2:
-			return new gf<T>(list[0], list[1]);
+			return new AndPairRule<T>(list[0], list[1]);
 		default:
-			return new ia<T>(list);
+			return new AndListRule<T>(list);
 		}
 	}
 

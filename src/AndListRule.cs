@@ -3,11 +3,11 @@ using System.Collections.Generic;
 /// <summary>
 /// Matches when every matcher of the list matches, asked in list order.
 /// </summary>
-public sealed class ia<T> : Matcher<T>
+public sealed class AndListRule<T> : Matcher<T>
 {
     private readonly List<Matcher<T>> matchers;
 
-    public ia(List<Matcher<T>> matchers)
+    public AndListRule(List<Matcher<T>> matchers)
     {
         this.matchers = matchers;
     }
