@@ -46,7 +46,7 @@ public static class RuleBuilder<T> where T : FileNode {
 				}
 				else {
 					items = CreatePathFilters(gba, arIn);
-					list.Add(new ji<T>(items, arIn));
+					list.Add(new UnanchoredChainFilter<T>(items, arIn));
 				}
 			}
 			else {

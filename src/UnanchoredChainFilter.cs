@@ -4,13 +4,13 @@
 /// ChainFilter the chain need not start at the root, and unlike ChainValidator it need not end at
 /// the parent. The node itself is not tested.
 /// </summary>
-public sealed class ji<T> : Matcher<T> where T : FileNode
+public sealed class UnanchoredChainFilter<T> : Matcher<T> where T : FileNode
 {
     private readonly Matcher<T>[] matchers;
     private readonly SparseArray<T> nodes;
     private readonly ItemBuffer<T> ancestors = new ItemBuffer<T>();
 
-    public ji(Matcher<T>[] matchers, SparseArray<T> nodes)
+    public UnanchoredChainFilter(Matcher<T>[] matchers, SparseArray<T> nodes)
     {
         this.matchers = matchers;
         this.nodes = nodes;
