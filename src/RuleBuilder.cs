@@ -6,58 +6,56 @@ using System.IO;
 /// Builds one combined matcher from a request; each active condition adds one rule.
 /// </summary>
 public static class RuleBuilder<T> where T : FileNode {
-	public static Matcher<T> CreateRule(ArchiveRequest vpIn, SparseArray<T> arIn, out bool bIsMaskQueryUsed) {
+	public static Matcher<T> CreateRule(ArchiveRequest request, SparseArray<T> nodes, out bool usesMasks) {
 		List<Matcher<T>> list = new List<Matcher<T>>();
-		if ( !vpIn.IncludesFiles() ) {
+		if ( !request.IncludesFiles() ) {
 			list.Add(AnyRule<T>.GetInstance());
 		}
-		if ( !vpIn.IncludesFolders() ) {
+		if ( !request.IncludesFolders() ) {
 			list.Add(FilesOnlyRule<T>.GetInstance());
 		}
 		// A NoCondition matcher is skipped, so it adds no rule.
-		if ( vpIn.GetSizeCondition() != null && !vpIn.GetSizeCondition().GetType().Equals(typeof(NoCondition<long>)) ) {
-			list.Add(new SizeRule<T>(vpIn.GetSizeCondition()));
+		if ( request.GetSizeCondition() != null && !request.GetSizeCondition().GetType().Equals(typeof(NoCondition<long>)) ) {
+			list.Add(new SizeRule<T>(request.GetSizeCondition()));
 		}
-		if ( vpIn.GetModifiedCondition() != null && !vpIn.GetModifiedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
-			list.Add(new ModifiedTimeRule<T>(vpIn.GetModifiedCondition()));
+		if ( request.GetModifiedCondition() != null && !request.GetModifiedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
+			list.Add(new ModifiedTimeRule<T>(request.GetModifiedCondition()));
 		}
-		if ( vpIn.GetCreatedCondition() != null && !vpIn.GetCreatedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
-			list.Add(new TimestampFilter<T>(vpIn.GetCreatedCondition()));
+		if ( request.GetCreatedCondition() != null && !request.GetCreatedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
+			list.Add(new TimestampFilter<T>(request.GetCreatedCondition()));
 		}
-		if ( vpIn.GetAccessedCondition() != null && !vpIn.GetAccessedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
-			list.Add(new AccessedTimeRule<T>(vpIn.GetAccessedCondition()));
+		if ( request.GetAccessedCondition() != null && !request.GetAccessedCondition().GetType().Equals(typeof(NoCondition<DateTime>)) ) {
+			list.Add(new AccessedTimeRule<T>(request.GetAccessedCondition()));
 		}
-		Matcher<string> gbh = vpIn.GetNameCondition();
-		if ( gbh != null && !((object)gbh).GetType().Equals(typeof(NoCondition<string>)) ) {
-			list.Add(new NameRule<T>(gbh));
+		Matcher<string> nameMatcher = request.GetNameCondition();
+		if ( nameMatcher != null && !nameMatcher.GetType().Equals(typeof(NoCondition<string>)) ) {
+			list.Add(new NameRule<T>(nameMatcher));
 		}
-		Matcher<string>[] gba = vpIn.GetMasks();
+		Matcher<string>[] masks = request.GetMasks();
 		Matcher<T>[] items;
 		// True when name masks are present; the caller receives it even if no other rule is added.
-		bIsMaskQueryUsed = gba != null && gba.Length > 0;
-		if ( bIsMaskQueryUsed ) {
-			if ( vpIn.IsPathQuery() ) { 
-				// Rooted queries match against the GetRootedMasks matchers, other queries against
-				// the GetMasks masks.
-				if ( IsRootedQuery(vpIn) ) {
-					Matcher<string>[] gbb = vpIn.GetRootedMasks();
-					Matcher<T>[] items2 = CreatePathFilters(gbb, arIn);
-					list.Add(new ChainFilter<T>(items2, arIn));
+		usesMasks = masks != null && masks.Length > 0;
+		if ( usesMasks ) {
+			if ( request.IsPathQuery() ) { 
+				// Rooted queries match against the rooted masks, other queries against the plain
+				// masks.
+				if ( IsRootedQuery(request) ) {
+					items = CreatePathFilters(request.GetRootedMasks(), nodes);
+					list.Add(new ChainFilter<T>(items, nodes));
 				}
 				else {
-					items = CreatePathFilters(gba, arIn);
-					list.Add(new UnanchoredChainFilter<T>(items, arIn));
+					items = CreatePathFilters(masks, nodes);
+					list.Add(new UnanchoredChainFilter<T>(items, nodes));
 				}
 			}
 			else {
-				if ( IsRootedQuery(vpIn) ) {
-					Matcher<string>[] gbb2 = vpIn.GetRootedMasks();
-					Matcher<T>[] items3 = CreatePathFilters(gbb2, arIn);
-					list.Add(new ChainValidator<T>(items3, arIn));
+				if ( IsRootedQuery(request) ) {
+					items = CreatePathFilters(request.GetRootedMasks(), nodes);
+					list.Add(new ChainValidator<T>(items, nodes));
 				}
 				else {
-					items = CreatePathFilters(gba, arIn);
-					list.Add(new ChainValidator<T>(items, arIn));
+					items = CreatePathFilters(masks, nodes);
+					list.Add(new ChainValidator<T>(items, nodes));
 				}
 			}
 		}
@@ -76,16 +74,16 @@ public static class RuleBuilder<T> where T : FileNode {
 	}
 
 	/// <summary>
-	/// Returns false for IsNotRooted or when the query holds either table string; an exception from
-	/// IsPathRooted is logged and also gives false.
+	/// Returns false for the not-rooted override or when the query holds either table string; an
+	/// exception from IsPathRooted is logged and also gives false.
 	/// </summary>
-	private static bool IsRootedQuery(ArchiveRequest vpIn) {
-		if ( vpIn.IsNotRooted() || vpIn.GetQuery().Contains(StringTable.Get(-302983707)) || vpIn.GetQuery().Contains(StringTable.Get(-302986147)) ) {
+	private static bool IsRootedQuery(ArchiveRequest request) {
+		if ( request.IsNotRooted() || request.GetQuery().Contains(StringTable.Get(-302983707)) || request.GetQuery().Contains(StringTable.Get(-302986147)) ) {
 			return false;
 		}
 		bool result;
 		try {
-			result = Path.IsPathRooted(vpIn.GetQuery());
+			result = Path.IsPathRooted(request.GetQuery());
 		}
 		catch ( Exception ex ) {
 			Logger.Log(ex.ToString());
@@ -94,10 +92,10 @@ public static class RuleBuilder<T> where T : FileNode {
 		return result;
 	}
 
-	private static Matcher<T>[] CreatePathFilters(Matcher<string>[] aExtensionsIn, SparseArray<T> arIn) {
-		Matcher<T>[] array = new Matcher<T>[aExtensionsIn.Length];
-		for ( int i = 0; i < aExtensionsIn.Length; i++ ) {
-			array[i] = new CachedPathFilter<T>(aExtensionsIn[i], arIn);
+	private static Matcher<T>[] CreatePathFilters(Matcher<string>[] masks, SparseArray<T> nodes) {
+		Matcher<T>[] array = new Matcher<T>[masks.Length];
+		for ( int i = 0; i < masks.Length; i++ ) {
+			array[i] = new CachedPathFilter<T>(masks[i], nodes);
 		}
 		return array;
 	}
