@@ -393,7 +393,7 @@ public class FileNode
         if (first == second)
             return 0;
 
-        return PatternMatching.emw(first.Name, second.Name);
+        return PatternMatching.CompareNames(first.Name, second.Name);
     }
 
     internal virtual FileNode ShallowCopy()

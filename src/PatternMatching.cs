@@ -44,7 +44,7 @@ public static class PatternMatching
     /// <summary>
     /// The order of two sibling names, ignoring case.
     /// </summary>
-    public static int emw(string first, string second)
+    public static int CompareNames(string first, string second)
     {
         return string.Compare(first, second, StringComparison.OrdinalIgnoreCase);
     }
