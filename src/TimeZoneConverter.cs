@@ -3,7 +3,7 @@ using System.Globalization;
 
 public static class TimeZoneConverter
 {
-	private static dm[] yearRules;
+	private static DaylightRule[] yearRules;
 
 	private static DaylightTime[] daylightCache;
 
@@ -15,7 +15,7 @@ public static class TimeZoneConverter
 
 	static TimeZoneConverter()
 	{
-		yearRules = new dm[System.DateTime.MaxValue.Year + 1];
+		yearRules = new DaylightRule[System.DateTime.MaxValue.Year + 1];
 		daylightCache = new DaylightTime[System.DateTime.MaxValue.Year + 1];
 		System.DateTime reference = new System.DateTime(2010, 1, 1);
 		System.DateTime localReference = reference.ToLocalTime();
@@ -34,11 +34,11 @@ public static class TimeZoneConverter
 		}
 		try
 		{
-			yearRules[2010] = new dm
+			yearRules[2010] = new DaylightRule
 			{
-				bgn = daylightChanges.Start.ToFileTime(),
-				bgm = daylightChanges.End.ToFileTime() - daylightChanges.Delta.Ticks,
-				bgo = fileTimeOffset + daylightChanges.Delta.Ticks
+				Start = daylightChanges.Start.ToFileTime(),
+				End = daylightChanges.End.ToFileTime() - daylightChanges.Delta.Ticks,
+				Offset = fileTimeOffset + daylightChanges.Delta.Ticks
 			};
 			rulesAvailable = true;
 		}
@@ -68,21 +68,21 @@ public static class TimeZoneConverter
 			int year = GetYear(fileTime);
 			if (IsYearInRange(year))
 			{
-				dm rule = yearRules[year];
+				DaylightRule rule = yearRules[year];
 				if (rule == null)
 				{
 					DaylightTime daylightChanges = System.TimeZone.CurrentTimeZone.GetDaylightChanges(year);
-					rule = new dm
+					rule = new DaylightRule
 					{
-						bgn = daylightChanges.Start.ToFileTime(),
-						bgm = daylightChanges.End.ToFileTime() - daylightChanges.Delta.Ticks,
-						bgo = fileTimeOffset + daylightChanges.Delta.Ticks
+						Start = daylightChanges.Start.ToFileTime(),
+						End = daylightChanges.End.ToFileTime() - daylightChanges.Delta.Ticks,
+						Offset = fileTimeOffset + daylightChanges.Delta.Ticks
 					};
 					yearRules[year] = rule;
 				}
-				if (rule.bgn <= rule.bgm ? fileTime >= rule.bgn && fileTime < rule.bgm : fileTime >= rule.bgn || fileTime < rule.bgm)
+				if (rule.Start <= rule.End ? fileTime >= rule.Start && fileTime < rule.End : fileTime >= rule.Start || fileTime < rule.End)
 				{
-					return new System.DateTime(fileTime + rule.bgo, DateTimeKind.Local);
+					return new System.DateTime(fileTime + rule.Offset, DateTimeKind.Local);
 				}
 				return new System.DateTime(fileTime + fileTimeOffset, DateTimeKind.Local);
 			}

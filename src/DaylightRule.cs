@@ -1,9 +1,9 @@
 /// <summary>
 /// One year's daylight-saving rule in FILETIME units: start, end, and the offset inside it.
 /// </summary>
-public sealed class dm
+public sealed class DaylightRule
 {
-    public long bgn;
-    public long bgm;
-    public long bgo;
+    public long Start;
+    public long End;
+    public long Offset;
 }
