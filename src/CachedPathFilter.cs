@@ -14,9 +14,9 @@ internal sealed class CachedPathFilter<T> : Matcher<T> where T : FileNode {
     }
 
     public bool Matches(T node) {
-        // Value 0 means not evaluated yet. An index at or past the cache length goes to the name
+        // None means not evaluated yet. An index at or past the cache length goes to the name
         // matcher.
-        if (node.Index >= cache.GetLongLength() || cache.GetItem(node.Index) == 0) {
+        if (node.Index >= cache.GetLongLength() || cache.GetItem(node.Index) == CacheState.None) {
             if (nameMatcher.Matches(node.Name)) {
                 cache.SetItem(node.Index, CacheState.Match);
                 return true;
