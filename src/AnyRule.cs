@@ -12,7 +12,7 @@ public sealed class AnyRule<T> : Matcher<T> where T : FileNode {
 		return instance;
 	}
 
-	public bool Matches(T arIn) {
-		return arIn.IsDirectory();
+	public bool Matches(T node) {
+		return node.IsDirectory();
 	}
 }
