@@ -127,7 +127,7 @@ public static class Logger
 
     private static StreamWriter OpenWriter()
     {
-        int num = 0;
+        int attempt = 0;
         for (;;)
         {
             try
@@ -140,12 +140,12 @@ public static class Logger
                 Log(exc.ToString());
                 // Six attempts in all, with no delay between them. Failures are queued through Log
                 // before the last one is rethrown.
-                if (num >= 5)
+                if (attempt >= 5)
                 {
                     throw;
                 }
             }
-            num++;
+            attempt++;
         }
     }
 
@@ -160,35 +160,34 @@ public static class Logger
         writer.Close();
         writer.Dispose();
         List<FileInfo> list = new List<FileInfo>();
-        long num = 0L;
-        int num2 = 0;
+        long totalLength = 0L;
+        int index = 0;
         // Archives are counted from index 0 up to the first missing one. Files past a gap are
         // ignored.
         for (;;)
         {
-            string part = GetArchivePath(num2);
-            FileInfo fileInfo = new FileInfo(part);
+            FileInfo fileInfo = new FileInfo(GetArchivePath(index));
             if (!fileInfo.Exists)
             {
                 break;
             }
             list.Add(fileInfo);
-            num += fileInfo.Length;
-            num2++;
+            totalLength += fileInfo.Length;
+            index++;
         }
         string text = null;
         // Under detailed logging the archive total is effectively uncapped. Otherwise it is held
         // below 10 MiB.
-        int num3 = IsDetailedLogging() ? int.MaxValue : 10485760;
+        int limit = IsDetailedLogging() ? int.MaxValue : 10485760;
         // The highest-indexed archives are the oldest and are deleted first. text ends as the
         // lowest freed name.
-        while (num >= (long)num3)
+        while (totalLength >= limit)
         {
-            FileInfo fileInfo2 = list[list.Count - 1];
-            num -= fileInfo2.Length;
-            fileInfo2.Delete();
+            FileInfo oldest = list[list.Count - 1];
+            totalLength -= oldest.Length;
+            oldest.Delete();
             list.RemoveAt(list.Count - 1);
-            text = fileInfo2.FullName;
+            text = oldest.FullName;
         }
         if (text == null)
         {
@@ -197,10 +196,10 @@ public static class Logger
         // Each archive moves up one index, highest first, so every destination is already free.
         // Example: with 0 to 2 present, 2 goes to 3, 1 to 2, 0 to 1, and the log is compressed
         // into 0.
-        for (int num4 = list.Count - 1; num4 >= 0; num4--)
+        for (int i = list.Count - 1; i >= 0; i--)
         {
             string full = text;
-            text = list[num4].FullName;
+            text = list[i].FullName;
             try
             {
                 // The delegate runs immediately, while text already holds the source path.
@@ -250,18 +249,18 @@ public static class Logger
 
     private static void Compress(string srcPath, string dstPath)
     {
-        using (FileStream fileStream = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        using (FileStream source = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.None))
         {
             // CreateNew fails rather than overwrite an existing archive.
-            using (FileStream fileStream2 = new FileStream(dstPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (FileStream target = new FileStream(dstPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // The inner using disposes the gzip stream before its file, so the gzip trailer is
                 // written.
-                using (GZipStream gZipStream = new GZipStream(fileStream2, CompressionMode.Compress))
+                using (GZipStream gZipStream = new GZipStream(target, CompressionMode.Compress))
                 {
                     byte[] array = new byte[65536];
                     int count;
-                    while ((count = fileStream.Read(array, 0, array.Length)) > 0)
+                    while ((count = source.Read(array, 0, array.Length)) > 0)
                     {
                         gZipStream.Write(array, 0, count);
                     }
