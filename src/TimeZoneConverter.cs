@@ -126,7 +126,7 @@ public static class TimeZoneConverter
 
 	private static int GetYear(long fileTime)
 	{
-		int days = (int)(fileTime / 864000000000L);
+		int days = (int)(fileTime / TimeSpan.TicksPerDay);
 		int fourCenturies = days / 146097;
 		days -= fourCenturies * 146097;
 		int centuries = days / 36524;
