@@ -20,8 +20,8 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
         this.contextKey = source.GetContextKey();
         this.pending = new ObjectPool<T>();
         this.indexCompleted = false;
-        this.registeredArrays = new SparseArray<ObjectPool<FileNode>>(5L);
-        this.arrayHandles = new IdPool<int>(100);
+        this.registeredQueues = new SparseArray<ObjectPool<FileNode>>(5L);
+        this.queueHandles = new IdPool<int>(100);
     }
     #region Fields
 
@@ -54,12 +54,12 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     /// <summary>
     /// Queues of running searches that receive newly converted entries.
     /// </summary>
-    private volatile SparseArray<ObjectPool<FileNode>> registeredArrays;
+    private volatile SparseArray<ObjectPool<FileNode>> registeredQueues;
 
     /// <summary>
     /// Handles freed by finished searches; reused before new ones are counted up.
     /// </summary>
-    private IdPool<int> arrayHandles;
+    private IdPool<int> queueHandles;
 
     /// <summary>
     /// Raised when conversion and folder totals are finished, before the drained event.
@@ -76,7 +76,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     /// <summary>
     /// Last handle handed out; starts at -1 so the first Interlocked.Increment yields 0.
     /// </summary>
-    private int currentArrayHandleIndex = -1;
+    private int currentQueueHandleIndex = -1;
     #endregion
 
     #region Abstract Methods
@@ -206,12 +206,12 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     /// A zero timeout makes the take fail at once when no freed handle exists, rather than waiting
     /// for one.
     /// </summary>
-    private int GetRegisteredArrayHandle()
+    private int GetQueueHandle()
     {
         int newHandle;
-        if (!arrayHandles.TryTake(out newHandle, 0))
+        if (!queueHandles.TryTake(out newHandle, 0))
         {
-            newHandle = Interlocked.Increment(ref currentArrayHandleIndex);
+            newHandle = Interlocked.Increment(ref currentQueueHandleIndex);
         }
         return newHandle;
     }
@@ -220,17 +220,17 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     /// Returns -1 once loading has finished and the queue table is gone, so the caller knows no
     /// live entries will arrive.
     /// </summary>
-    private int RegisterArray(ObjectPool<FileNode> arrayWatcher)
+    private int RegisterQueue(ObjectPool<FileNode> queue)
     {
-        int newHandle = GetRegisteredArrayHandle();
+        int newHandle = GetQueueHandle();
 
-        var currentRegistered = registeredArrays;
+        var currentRegistered = registeredQueues;
         if (currentRegistered != null)
         {
-            currentRegistered.SetItem(newHandle, arrayWatcher);
+            currentRegistered.SetItem(newHandle, queue);
             // The table may be cleared by the loader between the check and the store; -1 then
             // tells the caller the queue will never be completed.
-            if (registeredArrays == null)
+            if (registeredQueues == null)
             {
                 return -1;
             }
@@ -243,15 +243,15 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
     /// A handle of -1 was never registered and is ignored; a freed handle goes back to the pool
     /// only while the table still exists.
     /// </summary>
-    private void DeRegisterArray(int handle)
+    private void DeregisterQueue(int handle)
     {
         if (handle != -1)
         {
-            var currentRegistered = registeredArrays;
+            var currentRegistered = registeredQueues;
             if (currentRegistered != null)
             {
                 currentRegistered.SetItem(handle, null);
-                arrayHandles.Add(handle);
+                queueHandles.Add(handle);
             }
         }
     }
@@ -549,9 +549,9 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                         node.Flags = node.Flags & ~EntryFlags.Deleted;
                         nodes.SetItem(node.Index, node);
 
-                        for (int i = 0; i < registeredArrays.GetLongLength(); i++)
+                        for (int i = 0; i < registeredQueues.GetLongLength(); i++)
                         {
-                            ObjectPool<FileNode> queue = registeredArrays.GetItem(i);
+                            ObjectPool<FileNode> queue = registeredQueues.GetItem(i);
                             if (queue != null)
                             {
                                 queue.Add(node);
@@ -572,8 +572,8 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             indexCompleted = true;
             pending = null;
 
-            var queues = registeredArrays;
-            registeredArrays = null;
+            var queues = registeredQueues;
+            registeredQueues = null;
             for (int i = 0; i < queues.GetLongLength(); i++)
             {
                 if (queues.GetItem(i) != null)
@@ -764,7 +764,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
             if (!indexCompleted)
             {
                 liveQueue = new ObjectPool<FileNode>();
-                handle = RegisterArray(liveQueue);
+                handle = RegisterQueue(liveQueue);
                 if (handle == -1)
                 {
                     liveQueue = null;
@@ -828,7 +828,7 @@ public abstract class GraphProcessor<T> : FileSystem, IDisposable
                         }
                     }
                 }
-                DeRegisterArray(handle);
+                DeregisterQueue(handle);
             }
 
             // Entries still held back name folders that never arrived; names matching a fixed
