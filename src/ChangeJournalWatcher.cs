@@ -39,7 +39,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 	/// -1 until the MFT size is known; ReadBounds reports it as both done and total once the scan
 	/// reader is gone.
 	/// </summary>
-	private long parsedBlocks = -1L;
+	private long dataSize = -1L;
 	public ChangeJournalWatcher(ArchiveSource source)
 		: base(source)
 	{
@@ -71,11 +71,11 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			completeCallback.Invoke(scanReader.GetRecordCount());
 			// Publishes the total size before scanning, so progress still reads as complete once
 			// scanReader is nulled.
-			Thread.VolatileWrite(ref parsedBlocks, scanReader.GetDataSize());
+			Thread.VolatileWrite(ref dataSize, scanReader.GetDataSize());
 			try
 			{
 				scanReader.ScanRecords(this, makeEntryCallback);
-				// Cleared only on success; ReadBounds then falls back to parsedBlocks.
+				// Cleared only on success; ReadBounds then falls back to dataSize.
 				scanReader = null;
 			}
 			catch
@@ -1292,8 +1292,8 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 			currentSize = reader.GetBytesProcessed();
 			return;
 		}
-		currentSize = parsedBlocks;
-		totalSize = parsedBlocks;
+		currentSize = dataSize;
+		totalSize = dataSize;
 	}
 	/// <summary>
 	/// Only stops the journal loop; the thread leaves at its next stop check.
