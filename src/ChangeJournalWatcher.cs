@@ -306,7 +306,7 @@ public sealed class ChangeJournalWatcher : GraphProcessor<FoundFile>
 		return node;
 	}
 	/// <summary>
-	/// Field-by-field node comparison; Size carries the file size.
+	/// Field-by-field node comparison.
 	/// </summary>
 	private bool AreEqual(FileNode source, FileNode target)
 	{
