@@ -150,7 +150,6 @@ public sealed class KeyCaptureForm : Form
 
 	private void Form_KeyPress(Object sender, KeyPressEventArgs e)
 	{
-		Object.Equals(null, null);
 	}
 
 	protected override void Dispose(Boolean disposing)
