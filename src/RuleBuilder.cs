@@ -9,7 +9,7 @@ public static class RuleBuilder<T> where T : FileNode {
 	public static Matcher<T> CreateRule(ArchiveRequest request, SparseArray<T> nodes, out bool usesMasks) {
 		List<Matcher<T>> list = new List<Matcher<T>>();
 		if ( !request.IncludesFiles() ) {
-			list.Add(AnyRule<T>.GetInstance());
+			list.Add(FoldersOnlyRule<T>.GetInstance());
 		}
 		if ( !request.IncludesFolders() ) {
 			list.Add(FilesOnlyRule<T>.GetInstance());
